@@ -1,0 +1,14 @@
+/*
+ * A byte-backed enum in which Master takes the top value 255, leaving 3 to 254 unnamed.
+ */
+namespace SolriNix.DoublePics.StoreModel
+{
+    /// <summary>Korrektur der Zähler bei der Selbsteinschätzung der ähnlichen Bilder</summary>
+    public enum FalsePositiveKind : byte
+    {
+        NoFP = 0,
+        Mistake = 1,
+        Series = 2,
+        Master = 255,
+    }
+}
