@@ -92,7 +92,7 @@ namespace SolriNix.Common
             this.suiteName = suiteName;
 
             // When NullIfEmpty yields null, the built-in default address is used instead.
-            this.uploadAddress = uploadAddress.NullIfEmpty(trim: true) ?? DefaultUploadAddress;
+            this.uploadAddress = uploadAddress.NullIfEmpty(trimWhitespace: true) ?? DefaultUploadAddress;
             logger.Debug("appusage-uploadaddress is: {0}", this.uploadAddress);
 
             var specFolder = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
@@ -478,7 +478,7 @@ namespace SolriNix.Common
             {
                 // The name comes from the current UTC time, so a name clash makes CreateNew throw;
                 // the retry after 10 ms gets a new timestamp, for up to 5 attempts.
-                var path = Path.Combine(logDir.FullName, FileSystemTools.ToFilesystemSafeString(DateTime.UtcNow, fixedSeconds: 3) + ".collX");
+                var path = Path.Combine(logDir.FullName, FileSystemTools.ToFilesystemSafeString(DateTime.UtcNow, secondFractionDecimals: 3) + ".collX");
                 try
                 {
                     fs = new FileStream(path, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.Delete);

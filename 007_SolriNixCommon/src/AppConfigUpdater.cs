@@ -324,7 +324,7 @@ namespace SolriNix.Common
         logger.Debug("ApplicationDeployment.CurrentDeployment.ActivationUri (AppConfigUpdater): {0}", activationUri);
         if (activationUri != null)
         {
-          NameValueCollection parameters = activationUri.Query.ParseQueryString();
+          NameValueCollection parameters = StringExtensions.ParseQueryString(activationUri.Query);
           realmName = parameters["appConfigRealmName"];
           realmCredential = parameters["appConfigRealmCredential"];
         }

@@ -50,19 +50,21 @@ namespace SolriNix.Common.Hashing
 
 		protected override byte[] HashFinal()
 		{
-			return Hash;
+			// For empty input the running value stays at all ones and inverts to 0, so the
+			// result is four zero bytes. On little-endian machines the reversal puts the most
+			// significant byte first.
+			var ret = BitConverter.GetBytes(~_crc32Value);
+			Array.Reverse(ret);
+			return ret;
 		}
 
 		public override byte[] Hash
 		{
 			get
 			{
-				// For empty input the running value stays at all ones and inverts to 0, so the
-				// result is four zero bytes. On little-endian machines the reversal puts the most
-				// significant byte first.
-				var ret = BitConverter.GetBytes(~_crc32Value);
-				Array.Reverse(ret);
-				return ret;
+				// The finished hash is kept by the base class, because Mono already resets the
+				// running value at the end of TransformFinalBlock.
+				return HashValue ?? HashFinal();
 			}
 		}
 

@@ -235,7 +235,8 @@ namespace SolriNix.Common.UpdateCheck
             CurrentVersion,
             NewerThanLastUsage,
             LastUsageVersion,
-            JustChangelog
+            JustChangelog,
+            OlderThanLastUsage
         }
     }
 }

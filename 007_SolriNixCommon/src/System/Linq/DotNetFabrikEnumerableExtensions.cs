@@ -26,9 +26,9 @@ namespace System.Linq
     using System.Text;
     using System.Threading;
     using System.Threading.Tasks;
-    using DotNetFabrik.Basal;
+    using SolriNix.Basal;
     using SolriNix.Common;
-    using DotNetFabrik.Public.Basics;
+    using SolriNix.Public.Basics;
     using JetBrains.Annotations;
 
     public static class DotNetFabrikEnumerableExtensions
@@ -948,7 +948,7 @@ namespace System.Linq
         /// first mode and R, A, B, A1 in the second. Items already visited are not tracked, so
         /// subSelector must never lead back to an ancestor, or the walk does not end.
         /// </summary>
-        public static IEnumerable<T> GetRecursive<T>(this IEnumerable<T> source, Func<T, IEnumerable<T>> subSelector, bool immediateLevelEnterMode, ExceptionHandler<T> subEnumeratorExceptionHandler = null)
+        public static IEnumerable<T> GetRecursive<T>(this IEnumerable<T> source, Func<T, IEnumerable<T>> subSelector, bool immediateLevelEnterMode = false, ExceptionHandler<T> subEnumeratorExceptionHandler = null)
         {
             // Copies all roots when enumeration starts, so the source is read once and in full.
             var candidates = new LinkedList<T>(source);
