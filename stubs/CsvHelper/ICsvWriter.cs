@@ -1,0 +1,12 @@
+// Stand-in for CsvHelper 2.x's ICsvWriter (the members the callers use).
+namespace CsvHelper
+{
+    public interface ICsvWriter
+    {
+        /// <summary>Adds a field to the current record.</summary>
+        void WriteField(string field);
+
+        /// <summary>Ends the current record.</summary>
+        void NextRecord();
+    }
+}
