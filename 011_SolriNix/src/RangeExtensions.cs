@@ -6,7 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
-using DotNetFabrik.Public.Basics;
+using SolriNix.Public.Basics;
 using JetBrains.Annotations;
 
 namespace SolriNix

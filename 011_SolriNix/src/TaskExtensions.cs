@@ -496,7 +496,7 @@ namespace SolriNix
                 obj.UpdateIsDone = true;
                 obj.OnPropertyChanged(UpdateIsInProgressProp);
                 obj.OnPropertyChanged(UpdateDoneProp);
-                DotNetFabrikNullSafeEventHandlerFireHelper.Fire(obj.Completed, obj);
+                SolriNixNullSafeEventHandlerFireHelper.Fire(obj.Completed, obj);
             }
 
             /// <summary>

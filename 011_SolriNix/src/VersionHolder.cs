@@ -1,7 +1,7 @@
 using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Reflection;
-using DotNetFabrik.Public.Basics;
+using SolriNix.Public.Basics;
 using JetBrains.Annotations;
 
 #pragma warning disable 618

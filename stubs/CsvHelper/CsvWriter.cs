@@ -34,6 +34,11 @@ namespace CsvHelper
                 writer.Write(field);
         }
 
+        public void WriteField<T>(T field)
+        {
+            WriteField(Convert.ToString(field, configuration.CultureInfo));
+        }
+
         /// <summary>
         /// Ends the record with the writer's line end.
         /// </summary>

@@ -6,6 +6,9 @@ namespace CsvHelper
         /// <summary>Adds a field to the current record.</summary>
         void WriteField(string field);
 
+        /// <summary>Adds a field written with the configured culture.</summary>
+        void WriteField<T>(T field);
+
         /// <summary>Ends the current record.</summary>
         void NextRecord();
     }

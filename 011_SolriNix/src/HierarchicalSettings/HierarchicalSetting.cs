@@ -5,7 +5,7 @@
  */
 using System;
 using System.Runtime.Serialization;
-using DotNetFabrik.Public.Basics;
+using SolriNix.Public.Basics;
 using JetBrains.Annotations;
 
 namespace SolriNix.HierarchicalSettings

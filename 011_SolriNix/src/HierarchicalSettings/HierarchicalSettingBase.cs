@@ -11,7 +11,7 @@ namespace SolriNix.HierarchicalSettings
     [DataContract(Name = "Setting", Namespace = Namespace)][UsedImplicitly]
     internal abstract class HierarchicalSettingBase : IExtensibleDataObject
     {
-        internal const string Namespace = "http://schemas.dotnetfabrik.example/hierarchicalSettings";
+        internal const string Namespace = "http://schemas.solrinix.de/hierarchicalSettings";
 
         /// <summary>
         /// Lets callers holding only the base type learn the entry's value type and read its value.
