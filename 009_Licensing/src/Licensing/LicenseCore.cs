@@ -21,7 +21,7 @@ namespace Licensing
     internal abstract partial class LicenseCore
     {
         protected static readonly Task<string> LicenseTask;
-        protected static readonly object Logger;
+        protected static readonly Logger Logger;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal static RSACryptoServiceProvider CreateRsaProvider()
