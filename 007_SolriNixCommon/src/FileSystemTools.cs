@@ -105,7 +105,7 @@ namespace SolriNix.Common
 		/// Replaces characters one by one and keeps the length; for example "a:b" becomes "a_b". A
 		/// null filename throws.
 		/// </summary>
-		public static string ReplaceInvalidFileNameChars(string filename, char replacement = '_')
+		public static string ReplaceInvalidFileNameChars(this string filename, char replacement = '_')
 		{
 			var sb = new StringBuilder(capacity: filename.Length);
 			foreach (var c in filename)

@@ -18,12 +18,14 @@ using System.Data.Entity.Core.Objects.DataClasses;
 using System.Diagnostics;
 using System.Linq;
 using System.Linq.Expressions;
+using System.Reflection;
 using System.Threading;
 using SolriNix.Basal.Tools;
 using SolriNix.Basal.Tools.Public;
 using SolriNix.Common;
 using SolriNix.Public.Basics;
 using JetBrains.Annotations;
+using Contract = System.Diagnostics.Contracts.Contract;
 
 namespace System.Linq
 // ReSharper restore CheckNamespace
@@ -224,8 +226,7 @@ namespace System.Linq
 		///  Returns a normnal ObservableCollection with a few additional binding muss to the object set.
 		/// </returns>
 		[Pure, NotNull, TypicalAliases("IObjectSet", "IObjectSet<T>",
-			"System.Data.Objects.IObjectSet<T>", "System.Data.Objects.ObjectSet<T>", "System.Data.Objects.ObjectSet"),
-		 InstantHandle]
+			"System.Data.Objects.IObjectSet<T>", "System.Data.Objects.ObjectSet<T>", "System.Data.Objects.ObjectSet")]
 		public static DelegatedObservableCollection<T> ToDelegatedAddableObservable<T>(
 			[NotNull] this ObjectSet<T> source)
 			where T : class
@@ -254,8 +255,7 @@ namespace System.Linq
 		///  Simply resynchronize the collection with SaveChanges().
 		/// </returns>
 		[Pure, NotNull, TypicalAliases("IObjectSet", "IObjectSet<T>",
-			"System.Data.Objects.IObjectSet<T>", "System.Data.Objects.ObjectSet<T>", "System.Data.Objects.ObjectSet"),
-		 InstantHandle]
+			"System.Data.Objects.IObjectSet<T>", "System.Data.Objects.ObjectSet<T>", "System.Data.Objects.ObjectSet")]
 		public static DelegatedObservableCollection<T> ToDelegatedAddableObservable<T>(
 			[NotNull] this ObjectSet<T> source,
 			[CanBeNull, InstantHandle] Func<ObjectSet<T>, IEnumerable<T>> sortingAndFiltering)

@@ -147,7 +147,7 @@ namespace SolriNix.EF.Tools
 
             // Each block returned by GetSqlGoBlocks runs as a separate store command, in order;
             // the log shows at most the first 50 characters.
-            foreach (var sql in sqlScript.GetAllLines().GetSqlGoBlocks(trimActive: true))
+            foreach (var sql in sqlScript.GetAllLines().GetSqlGoBlocks(true))
             {
                 versionContext.Logger.WriteLine("[{0}] exec {1} character sql statement '{2}...'", name, sql.Length,
                                                 sql.Substring(0, Math.Min(sql.Length, 50)));
