@@ -7,7 +7,7 @@ using System.IO;
 
 namespace SolriNix.VirtualFileSystem
 {
-    public interface IVfsFile
+    public interface IVfsFile : IEquatable<IVfsFile>
     {
         string Name { get; }
 
@@ -35,6 +35,11 @@ namespace SolriNix.VirtualFileSystem
         void Refresh();
 
         void Delete();
+
+        /// <summary>
+        /// Opens the file for reading, sharing read access.
+        /// </summary>
+        StreamWithVfsSource OpenRead();
 
         /// <summary>
         /// With nonseekableForwardOnly the caller promises to read once from start to end.

@@ -34,5 +34,10 @@ namespace SolriNix.VirtualFileSystem
         /// The file of that name in this folder; it need not exist.
         /// </summary>
         IVfsFile GetFile(string name);
+
+        /// <summary>
+        /// The subfolder of that name; it need not exist.
+        /// </summary>
+        IVfsFolder GetFolder(string name);
     }
 }

@@ -1,9 +1,11 @@
 /*
  * A medium (disk, archive, server, ...) that holds a tree of virtual folders and files.
  */
+using System;
+
 namespace SolriNix.VirtualFileSystem
 {
-    public interface IVfsMedium
+    public interface IVfsMedium : IEquatable<IVfsMedium>, IDisposable
     {
         IVfsFolder RootFolder { get; }
     }

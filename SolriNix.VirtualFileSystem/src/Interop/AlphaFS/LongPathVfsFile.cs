@@ -52,10 +52,23 @@ namespace SolriNix.VirtualFileSystem.Interop.AlphaFS
             info.Delete();
         }
 
+        public StreamWithVfsSource OpenRead()
+        {
+            return OpenRead(FileShare.Read);
+        }
+
         public StreamWithVfsSource OpenRead(FileShare share, bool nonseekableForwardOnly = false)
         {
             var stream = info.Open(FileMode.Open, FileAccess.Read, share);
             return new StreamWithVfsSource(stream, this);
+        }
+
+        /// <summary>
+        /// Local files are equal when their full paths are, ignoring case.
+        /// </summary>
+        public bool Equals(IVfsFile other)
+        {
+            return other is LongPathVfsFile file && string.Equals(file.info.FullName, info.FullName, StringComparison.OrdinalIgnoreCase);
         }
 
         public override string ToString()

@@ -62,6 +62,11 @@ namespace SolriNix.VirtualFileSystem.Interop.AlphaFS
             return new LongPathVfsFile(Path.Combine(info.FullName, name), medium);
         }
 
+        public IVfsFolder GetFolder(string name)
+        {
+            return new LongPathVfsFolder(Path.Combine(info.FullName, name), medium);
+        }
+
         public override string ToString()
         {
             return info.FullName;
