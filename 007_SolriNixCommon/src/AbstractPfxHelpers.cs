@@ -11,7 +11,7 @@ namespace SolriNix.Common
          return (new [] { ex }).Concat(GetInnerExceptionsIfAggregateException(ex));
       }
 
-      public static IEnumerable<Exception> GetInnerExceptionsIfAggregateException(Exception ex)
+      public static IEnumerable<Exception> GetInnerExceptionsIfAggregateException(this Exception ex)
       {
         AggregateException aggregateException = ex as AggregateException;
         if (aggregateException != null)

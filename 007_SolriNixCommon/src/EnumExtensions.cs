@@ -19,7 +19,7 @@ namespace SolriNix.Common
 		/// <summary>
 		/// Parses a member name or number; throws ArgumentException for an unknown name.
 		/// </summary>
-		public static T Parse<T>(string value, bool ignoreCase)
+		public static T Parse<T>(this string value, bool ignoreCase)
 			where T : struct
 		{
 			return (T)Enum.Parse(typeof(T), value, ignoreCase);

@@ -53,6 +53,7 @@ namespace SolriNix.Common
 
 			set
 			{
+				this.OnDataObjChanging(value);
 				var old = this.dataObj;
 				if (!this.ChangeAndNotify(ref this.dataObj, value, DataObjProp))
 				{
@@ -80,6 +81,13 @@ namespace SolriNix.Common
 		{
 			this.Dispose(true);
 			GC.SuppressFinalize(this);
+		}
+
+		/// <summary>
+		/// Called before every assignment of DataObj, while the old object is still in place.
+		/// </summary>
+		protected virtual void OnDataObjChanging(T newValue)
+		{
 		}
 
 		protected virtual void AttachDependencies(T newInstance)

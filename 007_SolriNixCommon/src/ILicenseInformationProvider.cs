@@ -114,6 +114,7 @@ namespace SolriNix.Common
 		DeprecatedAndExpired = ExpiredEvaluation,
 		WrongHardware = HardwareNotMatched,
 		LicenseNotValid = HardwareNotMatched,
+		AwaitingUpgrade = SubscriptionExpiredObligingnessMode,
 	}
 
 	/// <summary>

@@ -1,14 +1,16 @@
 /*
  * Raises events without the null check at every call site: a handler that nobody subscribed is
  * simply skipped. The WPF variant runs each subscriber on the dispatcher thread its target belongs
- * to (or on the given dispatcher).
+ * to (or on the given dispatcher). They stand in the root namespace SolriNix, so that code anywhere
+ * below it finds them without a using directive, as the callers expect.
  */
 using System;
 using System.ComponentModel;
 using System.Linq.Expressions;
 using System.Windows.Threading;
+using SolriNix.Common;
 
-namespace SolriNix.Common
+namespace SolriNix
 {
 	public static class SolriNixNullSafeEventHandlerFireHelper
 	{

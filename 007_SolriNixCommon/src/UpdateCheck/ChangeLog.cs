@@ -23,7 +23,7 @@ namespace SolriNix.Common.UpdateCheck
         private bool isLoading;
         private Exception loadException;
         private string currentAppVersionString;
-        public enum Mode { Uninitialized = 0, Storage = 1, UpdateCheck = 2, LatestChangeLog = 3, FullChangelog = 4 }
+        public enum Mode { Uninitialized = 0, Storage = 1, UpdateCheck = 2, LatestChangeLog = 3, FullChangelog = 4, FirstUse = LatestChangeLog, Full = FullChangelog }
         private Mode mode;
         private string[] editionOrder;
 

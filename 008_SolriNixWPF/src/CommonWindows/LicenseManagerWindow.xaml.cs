@@ -60,7 +60,7 @@ namespace SolriNix.WPF.CommonWindows {
       var valid = validator(local);
       // A licence awaiting upgrade takes the dialog path even when the validator accepts it;
       // because valid is then true, the configurator leaves the application running on close.
-      bool cont=local.LicenseStatus == LicenseStatus.AwaitingUpgrade;
+      bool cont=local.LicenseStatus == MappedLicenseStatus.AwaitingUpgrade;
       if(valid && !cont)
         // ReSharper disable once AssignNullToNotNullAttribute
         line.ContinueWith(task => {

@@ -38,7 +38,7 @@ namespace SolriNix.WPF.CommonWindows
 			public Uri CurrentUri {
 				get { return uri; }
 				internal set {
-					SetProperty( ref uri, value, sbws => sbws.CurrentUri );
+					this.ChangeAndNotify( ref uri, value, sbws => sbws.CurrentUri );
 				}
 			}
 		}

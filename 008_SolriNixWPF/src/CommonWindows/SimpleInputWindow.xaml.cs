@@ -40,7 +40,7 @@ namespace SolriNix.WPF.CommonWindows
 			}
 		}
 
-		[SuppressMessage( "Microsoft.Security", "CA2122:DoNotIndirectlyExposeMethodsWithLinkDemands", MessageContext = "Application.Current.MainWindow", Justification = "I consider this safe here." )]
+		[SuppressMessage( "Microsoft.Security", "CA2122:DoNotIndirectlyExposeMethodsWithLinkDemands", MessageId = "Application.Current.MainWindow", Justification = "I consider this safe here." )]
 		public static bool Execute( Window owner, string windowTitle, string inputLabel, ref string text ) {
 			var win = new SimpleInputWindow { ShowInTaskbar = DefaultShowInTaskBar };
 			if ( owner != null )

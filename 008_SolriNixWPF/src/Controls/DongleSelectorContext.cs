@@ -67,7 +67,7 @@ namespace SolriNix.WPF.Controls
 			set
 			{
 				this.selectedDongle = value;
-				OnPropertyChanged(dsc => dsc.SelectedDongle);
+				this.OnPropertyChanged(dsc => dsc.SelectedDongle);
 				// Lets bound controls enable or disable the select action as soon as the selection
 				// changes.
 				this.selectCommand.OnCanExecuteChanged();
@@ -80,7 +80,7 @@ namespace SolriNix.WPF.Controls
 			var oldSel = SelectedDongle;
 			// The bound view reads Dongles again, which runs the query afresh because the cache
 			// was cleared.
-			OnPropertyChanged(dsc => dsc.Dongles); //Clear old query
+			this.OnPropertyChanged(dsc => dsc.Dongles); //Clear old query
 
 			//try to find the previously slected dongle in the new query and select it. Workaround for broken SelectedValue
 			if (oldSel != null)

@@ -10,6 +10,7 @@ using System.Windows.Media;
 using System.Windows.Markup;
 using SolriNix.Common;
 using System.Reflection;
+using DependsOnAttribute = System.Windows.Markup.DependsOnAttribute;
 
 namespace SolriNix.WPF.Controls
 {

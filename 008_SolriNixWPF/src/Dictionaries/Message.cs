@@ -1,0 +1,46 @@
+/*
+ * Keys of the texts in dictionaries/messages.xaml; each member's name is its x:Key there.
+ */
+namespace SolriNix.WPF.Controls.Dictionaries
+{
+    public enum Message
+    {
+        AbortThreadMessage,
+        AboutCommandText,
+        ApplyCommandText,
+        BugReportFailed,
+        BugReportFailedTitle,
+        CancelConfirmationQuestion,
+        ClickonceUpdateUriExpectationFailedMessage,
+        ClickonceUpdateUriExpectationFailedTitle,
+        DeleteJobDirectoryItemsDone,
+        DeleteJobDirectoryItemsMessage,
+        DeleteJobDirectoryItemsTitle,
+        DownloadConfirmationsNeeded,
+        ErroneousConfiguration,
+        ErrorLogSavedMessage,
+        ErrorLogSavedTitle,
+        Expect100ContinueCorrectionNotification,
+        FeedbackCommandText,
+        LargeNumberP3,
+        LargeNumberP6,
+        LargeNumberP9,
+        LargeNumberP12,
+        LargeNumberP15,
+        LargeNumberP18,
+        LargeNumberP21,
+        LargeNumberP24,
+        LargeNumberP27,
+        LargeNumberP30,
+        LargeNumberP33,
+        LargeNumberP36,
+        LargeNumberP39,
+        LicenseInfoCommandText,
+        NoResponseTitle,
+        PleaseWaitLabel,
+        TerminateCommandText,
+        ThrowTestExceptionCommandText,
+        UriNotRelative,
+        WikiHelpWindowTitle
+    }
+}
