@@ -7,7 +7,7 @@ using System.Collections.Generic;
 
 namespace SolriNix.Common
 {
-	public class AutoConstructDictionary<TKey, TValue> : Dictionary<TKey, TValue>
+	public class AutoConstructDictionary<TKey, TValue> : Dictionary<TKey, TValue>, IDictionary<TKey, TValue>
 	{
 		private readonly Func<TKey, TValue> factory;
 
