@@ -9,7 +9,6 @@ using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
 using System.Text;
 using SolriNix.Common;
-using SolriNix.EntityFramework;
 using SolriNix.Public.DoublePics.REST.Types;
 using System.Diagnostics.CodeAnalysis;
 

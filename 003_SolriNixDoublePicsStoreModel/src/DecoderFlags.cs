@@ -43,6 +43,16 @@ namespace SolriNix.DoublePics.StoreModel
         /// The union of every named bit. AllProbes adds nothing here because its bits are already
         /// included.
         /// </summary>
-        All = FrameDecodingInProgress | AllFramesDecoded | ProbedImage | ProbedMovie | HasServerSearchResult
+        All = FrameDecodingInProgress | AllFramesDecoded | ProbedImage | ProbedMovie | HasServerSearchResult,
+
+        // names the callers use
+        ExistingFramesValid = AllFramesDecoded,
+        ProbingMask = AllProbes,
+        MayContainImage = ProbedImage,
+        MayContainMultipleFrames = ProbedMovie,
+        GDIPlus = ProbedImage,
+        FFmpeg = ProbedMovie,
+        MovieFrame = ProbedMovie,
+        HighQualityProblem = HasServerSearchResult
     }
 }

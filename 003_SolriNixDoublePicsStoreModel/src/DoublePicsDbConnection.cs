@@ -17,7 +17,6 @@ using System.IO;
 using System.Reflection;
 using SolriNix.Common;
 using SolriNix.DoublePics.StoreModel.Helpers;
-using SolriNix.EntityFramework;
 using JetBrains.Annotations;
 using NLog;
 

@@ -10,5 +10,16 @@ namespace SolriNix.DoublePics.StoreModel
         Mistake = 1,
         Series = 2,
         Master = 255,
+
+        // names the callers use
+        None = NoFP,
+        Remove = NoFP,
+        Undetermined = NoFP,
+        False = NoFP,
+        OnMistake = Mistake,
+        FalsePositiveMistake = Mistake,
+        OnSeries = Series,
+        FalsePositiveSeries = Series,
+        UndefinedSymbolReserveForTwoLookaheadOperators = Master,
     }
 }

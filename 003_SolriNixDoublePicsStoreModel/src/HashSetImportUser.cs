@@ -8,7 +8,6 @@ using System;
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
 using System.Linq.Expressions;
-using SolriNix.EntityFramework;
 
 namespace SolriNix.DoublePics.StoreModel
 {

@@ -204,6 +204,24 @@ namespace SolriNix.DoublePics.StoreModel
 		}
 
 		/// <summary>
+		/// Gives every pair of the given slots the kind and saves; Remove deletes the pairs instead.
+		/// Returns the number of rows the save wrote.
+		/// </summary>
+		public static int ChangeImageGroupFalsePositiveKind(DoublePicsEntities context, IList<ImageSlot> images, FalsePositiveKind kind)
+		{
+			for (var i = 0; i < images.Count; i++)
+			{
+				for (var j = i + 1; j < images.Count; j++)
+				{
+					var pair = images[i].CreateFalsePositivePair(images[j], kind, () => context.FalsePositives.Add(context.FalsePositives.Create()));
+					if (pair != null && kind == FalsePositiveKind.Remove)
+						context.FalsePositives.Remove(pair);
+				}
+			}
+			return context.SaveChanges();
+		}
+
+		/// <summary>
 		/// Finds or creates the pair between this slot and another and sets its Kind. The search
 		/// runs in the collection where this slot holds the matching role, and SingleOrDefault
 		/// throws if more than one pair matches.

@@ -13,6 +13,13 @@ namespace SolriNix.DoublePics.StoreModel
         /// <summary>flag indicating that a source DB was integrated with errors here</summary>
         FailedIntegration = 2,
         /// <summary>flag indicating that a source DB was successfully integrated here</summary>
-        SuccessIntegration = 3
+        SuccessIntegration = 3,
+
+        // names the callers use
+        Undefined = None,
+        NotUsed = None,
+        Pending = PendingIntegration,
+        Failure = FailedIntegration,
+        Success = SuccessIntegration
     }
 }

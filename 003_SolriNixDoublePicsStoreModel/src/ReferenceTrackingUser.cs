@@ -12,7 +12,7 @@ using JetBrains.Annotations;
 using SolriNix.Common;
 
 namespace SolriNix.DoublePics.StoreModel {
-    public abstract class ReferenceTrackingUser:Helpers.SpecialPurposeUser {
+    public abstract class ReferenceTrackingUser:SpecialPurposeUser {
         private const char Separator = ';';
 
         [NotNull]

@@ -21,6 +21,12 @@ namespace SolriNix.DoublePics.StoreModel
         Extracting = 0b0000000000001000,
         Processing = 0b0000000000010000,
         Pattern = 0b0000000000100000,
-        MetaData = 0b0000000001000000
+        MetaData = 0b0000000001000000,
+
+        // names the callers use
+        Undefined = 0,
+        OpenFile = FileOpen,
+        ReadImage = Probing,
+        ComputeHash = Hashing
     }
 }

@@ -11,7 +11,6 @@ using System.Data.Entity.Infrastructure;
 using System.Linq;
 using SolriNix.Common;
 using SolriNix.Common.Hashing;
-using SolriNix.DoublePics.StoreModel.Model;
 using SolriNix.DoublePics.StoreModel.SchemaScripts;
 
 namespace SolriNix.DoublePics.StoreModel.ComplexUpgrades {

@@ -11,6 +11,7 @@ using System;
 using System.Data;
 using System.Data.Common;
 using System.Data.SQLite;
+using System.Linq;
 using JetBrains.Annotations;
 
 namespace SolriNix.DoublePics.StoreModel.Helpers

@@ -35,6 +35,26 @@ namespace SolriNix.DoublePics.StoreModel.Helpers
         /// <summary>used when update disk</summary>
         SyncHashTreeStorage,
         /// <summary>used for master DB: values from <see cref="IntegrationStatus"/></summary>
-        IntegrationStatus
+        IntegrationStatus,
+        /// <summary>when the DB was created (UTC)</summary>
+        CreationDate,
+        /// <summary>when an integration DB was transferred (UTC)</summary>
+        TransferDateTime,
+        /// <summary>server option: use the categories of the server for integration</summary>
+        UseRemoteCategories,
+        /// <summary>server option: hide the integration categories of the server</summary>
+        HideRemoteCategories,
+
+        // names the callers use; the stored key is the name declared first for a value
+        ServerDefaultUri = ServerUri,
+        ServerDisabled = DisableServer,
+        ServerIsIntegrationPoint = IntegrationStatus,
+        ImageHashTreeStoragePaths = HashStoragePaths,
+        SourceDbId = SourceDB,
+        IntegrationId = SourceIdentName,
+        LocalSchemaChecksum = SourceIdentName,
+        IntegrationTransferDateTime = TransferDateTime,
+        ServerOption_UseRemoteCategoriesForIntegration = UseRemoteCategories,
+        ServerOption_HideRemoteIntegrationCategories = HideRemoteCategories
     }
 }

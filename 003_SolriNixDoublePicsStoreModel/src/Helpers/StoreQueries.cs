@@ -169,6 +169,28 @@ namespace SolriNix.DoublePics.StoreModel.Helpers
     }
 
 
+    /// <summary>
+    /// Selects the folder and every folder below it by their RootPath; no folder selects all.
+    /// </summary>
+    public static Expression<Func<Folder, bool>> BuildRecursiveChildrenExpression([CanBeNull] Folder folder)
+    {
+      if (folder == null)
+        return candidate => true;
+      var rootPath = folder.RootPath;
+      return candidate => candidate.RootPath.StartsWith(rootPath);
+    }
+
+    /// <summary>
+    /// Selects the folder and every folder above it by their RootPath; no folder selects all.
+    /// </summary>
+    public static Expression<Func<Folder, bool>> BuildRecursiveParentsExpression([CanBeNull] Folder folder)
+    {
+      if (folder == null)
+        return candidate => true;
+      var rootPath = folder.RootPath;
+      return candidate => rootPath.StartsWith(candidate.RootPath);
+    }
+
     public static Expression<Func<File, long?>> BuildMd5HashIdExpression()
     {
       // Sums the Ids of the file's hashes whose source acronym is MD5.
