@@ -44,7 +44,7 @@ namespace SolriNix.DoublePics.LogicalModel
 			void dumpForensicData(DoublePicsEntities context)
 			{
 				pcb.SetProgress(null, "generating unique hash");
-				SchemaTools.DumpForensicRelevantData(context, forensicRelevantOutput, ref fc, ref ic, ref cc, ref xc);
+				SchemaTools.DumpForensicRelevantData(context, forensicRelevantOutput, out fc, out ic, out cc, out xc);
 			}
 
 			CreateDatabaseExport(

@@ -20,6 +20,7 @@ using SolriNix.DoublePics.Core;
 using SolriNix.DoublePics.LogicalModel.ScanProcess;
 using SolriNix.DoublePics.StoreModel;
 using SolriNix.DoublePics.StoreModel.Helpers;
+using File = System.IO.File;
 using NLog;
 
 namespace SolriNix.DoublePics.LogicalModel
@@ -174,7 +175,7 @@ namespace SolriNix.DoublePics.LogicalModel
             return result;
         }
 
-        public void InitializeContextAndBuildDictionaries(DoublePicsEntities context, ISchemaUpdateProgressCallbacks schemaUpdateProgress)
+        public void InitializeContextAndBuildDictionaries(DoublePicsEntities context, ISchemaUpdateProgressCallbacks schemaUpdateProgress = null)
         {
             this.CurrentUser = SchemaTools.InitializeContext(context, schemaUpdateProgress);
 

@@ -11,6 +11,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Linq.Expressions;
 using SolriNix.DoublePics.StoreModel;
+using LinqKit;
 
 namespace SolriNix.DoublePics.LogicalModel
 {
@@ -65,6 +66,33 @@ namespace SolriNix.DoublePics.LogicalModel
             .Where(h => h.Files.Any(f2 => f2.Size == file.Size && f2.FileId != file.FileId))
             .Select(h => h.Source)
             .Sum(hs => hs.BitMask) ?? 0L;
+
+      /// <summary>
+      /// Translatable projection of all figures of a file. Without additional hashes only the MD5
+      /// hashes count for <see cref="Hashes"/> and <see cref="HashDupes"/>.
+      /// </summary>
+      public static Expression<Func<File, FileStatistics>> BuildExpression(bool additionalHashes)
+      {
+         Expression<Func<Hash, bool>> isCounted = h => additionalHashes || h.Source.Acronym == "MD5";
+         Expression<Func<File, FileStatistics>> expression = file => new FileStatistics
+         {
+            FrameCount = FrameCountExpression.Invoke(file),
+            PatternErrors = PatternErrorsExpression.Invoke(file),
+            BaseSlotIndex = BaseSlotIndexExpression.Invoke(file),
+            Hashes = (long?)file.Hashes.Where(h => isCounted.Invoke(h)).Select(h => h.Source).Sum(hs => hs.BitMask) ?? 0L,
+            HashDupes = (long?)file.Hashes
+               .Where(h => isCounted.Invoke(h) && h.Files.Any(f2 => f2.Size == file.Size && f2.FileId != file.FileId))
+               .Select(h => h.Source)
+               .Sum(hs => hs.BitMask) ?? 0L,
+            InfoBits = (InfoBit)((HasHashWithHashSetMatchExpression.Invoke(file) ? (int)InfoBit.HasHashWithHashSetMatch : 0)
+                                 | (HasHashHistoryParentsExpression.Invoke(file) ? (int)InfoBit.HasHashHistoryParents : 0)
+                                 | (HasHashHistoryChildrenExpression.Invoke(file) ? (int)InfoBit.HasHashHistoryChildren : 0)
+                                 | (HasDeletedFileHashExpression.Invoke(file) ? (int)InfoBit.HasDeletedFileHash : 0)
+                                 | (HasCategoriesExpression.Invoke(file) ? (int)InfoBit.HasCategories : 0)
+                                 | (HasContainerExpression.Invoke(file) ? (int)InfoBit.HasContainer : 0))
+         };
+         return expression.Expand();
+      }
 
       /// <summary>Value of expression <see cref="BaseSlotIndexExpression"/></summary>
       public int? BaseSlotIndex

@@ -12,6 +12,15 @@ namespace SolriNix.DoublePics.LogicalModel
     UncheckableVirtual = 4,
     Server = 5,
     NoParser = 6,
-    Removed = 7
+    Removed = 7,
+
+    // names the callers use
+    NotQueried = Unknown,
+    Pending = Unknown,
+    DoesExist = Exists,
+    Present = Exists,
+    Gone = Missing,
+    None = Missing,
+    Unavailable = NoParser
   }
 }

@@ -15,6 +15,7 @@ using System.IO;
 using System.Linq;
 using SolriNix.DoublePics.StoreModel;
 using SolriNix.DoublePics.StoreModel.Helpers;
+using File = System.IO.File;
 using JetBrains.Annotations;
 
 namespace SolriNix.DoublePics.LogicalModel

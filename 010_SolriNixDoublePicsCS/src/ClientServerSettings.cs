@@ -23,9 +23,9 @@ namespace SolriNix.DoublePics.CS
 			// Registration must come before the JobDirectory check below, since that property
 			// reads the registered config. The job folder is registered for the local user, while
 			// the other two are registered for the roaming user.
-			RegisterLocalUser(ref jobDirectory, x => x.JobDirectory, null);
-			RegisterRoamingUser(ref interchangeZipPassword, x => x.InterchangeZipPassword, "<default-interchange-zip-password>");
-			RegisterRoamingUser(ref returnEmail, x => x.ReturnEmail, null);
+			RegisterLocalUser(out jobDirectory, x => x.JobDirectory);
+			RegisterRoamingUser(out interchangeZipPassword, x => x.InterchangeZipPassword, "<default-interchange-zip-password>");
+			RegisterRoamingUser(out returnEmail, x => x.ReturnEmail);
 			// The default is assigned through the setter, so it is written into the config.
 			if (JobDirectory == null)
 				JobDirectory = new GenericFolderConnection

@@ -724,7 +724,7 @@ namespace SolriNix.DoublePics.CS
 							if (source != null && source.Exists)
 							{
 								hashValue = null;
-								hsf = hts.IntegrateAndReturnStorageLocation(source, false, ref hashValue);
+								hsf = hts.IntegrateAndReturnStorageLocation(source.OpenRead(), false, ref hashValue);
 								if (hashValue != null && !hashValue.SequenceEqual(sourceHash.Value))
 									logger.Warn("File {0} has different hash than stored in DB!", source);
 							}

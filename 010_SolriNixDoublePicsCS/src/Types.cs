@@ -24,7 +24,12 @@ namespace SolriNix.DoublePics.CS
         Ftp,
 
         [EnumMember]
-        Unc
+        Unc,
+
+        /// <summary>
+        /// The server's own job folder (004), a local or UNC folder.
+        /// </summary>
+        Custom = Unc
     }
 
     /// <summary>
@@ -93,12 +98,18 @@ namespace SolriNix.DoublePics.CS
         /// </summary>
         [JobTypeAttribute("mit Fehler abgebrochen", JobTypeKind.Failed)]
         [UsedImplicitly]
-        Failed
+        Failed,
+
+        /// <summary>
+        /// The name 001 gives the integration job (the database handed over for integration).
+        /// </summary>
+        Exchange = Integration
     }
 
     [XmlType(Namespace = "http://schemas.solrinix.de/doublepics")]
     public enum SpecialResultTransform
     {
-        NoTransform, XwaysRtd
+        NoTransform, XwaysRtd,
+        None = NoTransform
     }
 }

@@ -52,6 +52,11 @@ namespace Alphaleonis.Win32.Filesystem
             return info.EnumerateFiles().Select(f => new FileInfo(f.FullName));
         }
 
+        public IEnumerable<FileInfo> EnumerateFiles(string searchPattern)
+        {
+            return info.EnumerateFiles(searchPattern).Select(f => new FileInfo(f.FullName));
+        }
+
         public override string ToString()
         {
             return info.ToString();

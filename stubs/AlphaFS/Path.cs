@@ -18,6 +18,26 @@ namespace Alphaleonis.Win32.Filesystem
             return System.IO.Path.GetFileName(path);
         }
 
+        public static string GetFileNameWithoutExtension(string path)
+        {
+            return System.IO.Path.GetFileNameWithoutExtension(path);
+        }
+
+        public static string GetDirectoryName(string path)
+        {
+            return System.IO.Path.GetDirectoryName(path);
+        }
+
+        public static string GetExtension(string path)
+        {
+            return System.IO.Path.GetExtension(path);
+        }
+
+        public static string GetFullPath(string path)
+        {
+            return System.IO.Path.GetFullPath(path);
+        }
+
         public static string ChangeExtension(string path, string extension)
         {
             return System.IO.Path.ChangeExtension(path, extension);

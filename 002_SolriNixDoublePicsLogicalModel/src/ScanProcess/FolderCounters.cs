@@ -251,7 +251,12 @@ namespace SolriNix.DoublePics.LogicalModel.ScanProcess
         {
             UnknownNotChecked,
             Error,
-            IsData
+            IsData,
+
+            // names the callers use
+            NoProblem = UnknownNotChecked,
+            ProcessingError = Error,
+            InvalidImage = IsData
         }
 
         /// <summary>

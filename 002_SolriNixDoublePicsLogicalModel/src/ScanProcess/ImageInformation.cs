@@ -18,7 +18,12 @@ namespace SolriNix.DoublePics.LogicalModel.ScanProcess
     public sealed class ImageInformation
     {
         public string Format { get; }
-        public PixelFormat PixelFormat { get; }
+        public PixelFormat PixelFormat => (PixelFormat)pixelFormat;
+        /// <summary>
+        /// Boxed, so that the class (and the delayed slot data that calls it) loads where WPF
+        /// imaging is missing, as under Mono.
+        /// </summary>
+        private readonly object pixelFormat;
         public int Height { get; }
         public int Width { get; }
         /// <summary>
@@ -33,8 +38,8 @@ namespace SolriNix.DoublePics.LogicalModel.ScanProcess
         /// </summary>
         private ImageInformation(BitmapFrame frame, string nullDecoderFallback)
         {
-            ImageOrientation outOrientation;
-var transform = ImageProcessor.GetDerotationTransformFromMetadata(frame, out outOrientation);
+            ImageOrientation outOrientation = ImageOrientation.Normal;
+var transform = ImageProcessor.GetDerotationTransformFromMetadata(frame, ref outOrientation);
 
 BitmapSource corrected;
 
@@ -47,7 +52,7 @@ this.Width  = corrected.PixelWidth;
 this.Height = corrected.PixelHeight;
 
 
-            PixelFormat = frame.Format;
+            pixelFormat = frame.Format;
             Format = GetFormatString(frame, nullDecoderFallback);
         }
 

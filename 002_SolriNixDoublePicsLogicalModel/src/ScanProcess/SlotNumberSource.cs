@@ -6,6 +6,11 @@ namespace SolriNix.DoublePics.LogicalModel.ScanProcess
   public enum SlotNumberSource
   {
     Image,
-    Thumb
+    Thumb,
+
+    // names the callers use
+    AutoIncrementPositive = Image,
+    Create = Image,
+    ThumbsicClientContext = Thumb
   }
 }

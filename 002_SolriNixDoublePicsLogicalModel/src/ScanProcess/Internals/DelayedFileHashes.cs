@@ -58,7 +58,7 @@ namespace SolriNix.DoublePics.LogicalModel.ScanProcess.Internals
         {
             // Only load the hashes now. Otherwise the lazy-load might be initiated by someone else and make the
             // process take up to +100% time.
-            context.Entry(file).Collection(File.HashesExpression).LoadIfNotLoaded();
+            context.Entry(file).Collection(StoreModel.File.HashesExpression).LoadIfNotLoaded();
 
             int operationsCount = 0;
             HashValueStorage currentHash;

@@ -2,10 +2,14 @@
  * Holds the result of a frame-decoding pass for a file: the highest frame index still referenced,
  * whether the pass succeeded and the decoder version, all fixed at construction. It also supplies
  * InvalidFormat, the Format marker that DelayedFileInvalidateExistingFrames writes into the Images
- * rows of a file whose frames are being decoded again, along with a class logger.
+ * rows of a file whose frames are being decoded again, along with a class logger. HandleFile
+ * removes the file's slots above that index and writes the decoding state onto the file.
  */
 namespace SolriNix.DoublePics.LogicalModel.ScanProcess.Internals
 {
+    using System.Data.Entity;
+    using System.Linq;
+
     using SolriNix.DoublePics.StoreModel;
     using SolriNix.VirtualFileSystem;
 
@@ -76,6 +80,55 @@ namespace SolriNix.DoublePics.LogicalModel.ScanProcess.Internals
             // Zero is accepted here and marks a failed library call or error-code read, and any
             // other value is expected to be positive.
             this.decoderVersion = decoderVersion;
+        }
+
+        /// <inheritdoc />
+        public override int HandleFile(DoublePicsEntities context, File file)
+        {
+            var operationsCount = 0;
+
+            // A newly added file has no stored slots beyond those of this batch, so only stored
+            // files are queried. Each outdated slot takes along the rows that point at it; its
+            // number is found free again when the slot provider is next built.
+            if (context.Entry(file).State != EntityState.Added)
+            {
+                var outdatedSlots = context.Entry(file).Collection(StoreModel.File.ImagesExpression).Query()
+                    .Where(sl => sl.Index > this.highestFrameIndex)
+                    .ToList();
+                foreach (var slot in outdatedSlots)
+                {
+                    context.FalsePositives.RemoveRange(slot.FalsePositivesHigher.Concat(slot.FalsePositivesLower).ToList());
+                    context.ServerHits.RemoveRange(slot.ServerHits.ToList());
+                    context.ImageSearchGroups.RemoveRange(slot.SearchGroups.ToList());
+                    context.ImagePatternErrors.RemoveRange(slot.ImagePatternErrors.ToList());
+                    context.ImageCategories.RemoveRange(slot.ImageCategories.ToList());
+                    if (slot.ExternalImageFrame != null)
+                    {
+                        context.ExternalImageFrames.Remove(slot.ExternalImageFrame);
+                    }
+
+                    if (slot.Metadata != null)
+                    {
+                        context.ImageMetadata.Remove(slot.Metadata);
+                    }
+
+                    context.ImageSlots.Remove(slot);
+                    operationsCount++;
+                }
+
+                if (outdatedSlots.Count > 0)
+                {
+                    logger.Debug("removed {0} outdated slots of file #{1}", outdatedSlots.Count, file.FileId);
+                }
+            }
+
+            // The remaining frames are valid only when the pass succeeded; the decoder version is
+            // written either way, zero marking a failed pass.
+            file.HighestFrameIndex = this.highestFrameIndex;
+            file.AllFramesDecoded = this.success;
+            file.FrameDecodingInProgress = false;
+            file.DecoderVersion = this.decoderVersion;
+            return operationsCount + 1;
         }
     }
 }
