@@ -46,6 +46,7 @@ using LinqKit;
 using NLog;
 using DbSetting = SolriNix.DoublePics.StoreModel.Helpers.DbSetting;
 using File = SolriNix.DoublePics.StoreModel.File;
+using Filter = SolriNix.Public.DoublePics.REST.Types.Filter;
 
 
 namespace SolriNix.DoublePics.AppState {
@@ -96,7 +97,7 @@ namespace SolriNix.DoublePics.AppState {
 		/// are removed by the per-file change method. The dictionary is also the lock object for
 		/// flaggedForProcessingCount and flaggedForProcessingSizeSum.
 		/// </summary>
-		[CollectionAccess(CollectionAccessType.UpdatedContent)]
+		// not valid on fields: [CollectionAccess(CollectionAccessType.UpdatedContent)]
 		private readonly Dictionary<Int64, HashSet<Int64>> flaggedPerFolder = new Dictionary<Int64, HashSet<Int64>>();
 
 		private static readonly PropCache<AppState, Object> CurrentBusyNotificationExpression =
@@ -105,7 +106,7 @@ namespace SolriNix.DoublePics.AppState {
 		/// Busy notifications in push order; the top entry is what CurrentBusyNotification shows.
 		/// Access is guarded by locking the stack itself.
 		/// </summary>
-		[CollectionAccess(CollectionAccessType.UpdatedContent)]
+		// not valid on fields: [CollectionAccess(CollectionAccessType.UpdatedContent)]
 		private readonly Stack<BusyNotification> busyNotificationStack = new Stack<BusyNotification>(3);
 
 		private readonly Dispatcher dispatcher;
@@ -825,14 +826,14 @@ namespace SolriNix.DoublePics.AppState {
 				// Loads every file with its Classifications into the context, so the returned
 				// entities carry them already. Change detection stays off on this context after
 				// the call.
-				context.DB.Files.Include(f => f.Classifications).Load();
+				context.DB.Files.Include(f => f.Categories).Load();
 				context.DB.Configuration.AutoDetectChangesEnabled = false;
 				// totalFiles counts all files; the list holds only files with no Image, no
 				// classification and null Pages. Locals are used because lambdas cannot capture
 				// out parameters.
 				totalCount = context.DB.Files.Count();
 				// ReSharper disable once AccessToModifiedClosure
-				return context.DB.Files.Where(f => f.Image == null && !f.Classifications.Any() && f.Pages == null).ToList();
+				return context.DB.Files.Where(f => !f.Images.Any() && !f.Categories.Any() && f.HighestFrameIndex == null).ToList();
 			});
 			totalFiles = totalCount;
 			return rv;
@@ -990,7 +991,7 @@ namespace SolriNix.DoublePics.AppState {
 			Int32 cc = 0;
 			Int32 xc = 0;
 			this.ContextAccessor.ExecuteAgainstContext($@"Dump forensic relevant data", context => {
-				SchemaTools.DumpForensicRelevantData(context.DB, output, ref fc, ref ic, ref cc, ref xc);
+				SchemaTools.DumpForensicRelevantData(context.DB, output, out fc, out ic, out cc, out xc);
 			});
 			fileCount = fc;
 			imageCount = ic;

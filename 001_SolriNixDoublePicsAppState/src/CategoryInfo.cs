@@ -30,11 +30,11 @@ namespace SolriNix.DoublePics.AppState
     /// Cached property accessors handed to ChangeAndNotify so the setters below raise notifications
     /// for the right property.
     /// </summary>
-    private static readonly PropCache<CategoryInfo, int?> UsageCountProp = Prop(() => (CategoryInfo hsi) => hsi.UsageCount);
-    private static readonly PropCache<CategoryInfo, int?> HistoryCountProp = Prop(() => (CategoryInfo hsi) => hsi.HistoryCount);
-    private static readonly PropCache<CategoryInfo, int?> FolderCountProp = Prop(() => (CategoryInfo hsi) => hsi.FolderCount);
+    private static readonly PropCache<CategoryInfo, int?> UsageCountProp = Prop<CategoryInfo, int?>(() => (CategoryInfo hsi) => hsi.UsageCount);
+    private static readonly PropCache<CategoryInfo, int?> HistoryCountProp = Prop<CategoryInfo, int?>(() => (CategoryInfo hsi) => hsi.HistoryCount);
+    private static readonly PropCache<CategoryInfo, int?> FolderCountProp = Prop<CategoryInfo, int?>(() => (CategoryInfo hsi) => hsi.FolderCount);
 
-    private static readonly PropCache<CategoryInfo, bool> StatisticsAreOutdatedProp = Prop(() => (CategoryInfo hsi) => hsi.StatisticsAreOutdated);
+    private static readonly PropCache<CategoryInfo, bool> StatisticsAreOutdatedProp = Prop<CategoryInfo, bool>(() => (CategoryInfo hsi) => hsi.StatisticsAreOutdated);
 
     #endregion
 
@@ -272,7 +272,7 @@ namespace SolriNix.DoublePics.AppState
         // A non-positive diff is passed to every value stat, a positive one only to the value at
         // categoryIndex. Example: with usageCount null, TrackUsageCount(3, 2) gives 3 and adds 3
         // to value 2 only; TrackUsageCount(-1, 2) then gives 2 and passes -1 to all values.
-        if (diff <= 0)
+        if (diff == 0)
         {
           foreach (var cvs in valueStatistics.Values)
           {
@@ -296,7 +296,7 @@ namespace SolriNix.DoublePics.AppState
           return;
         }
         HistoryCount = (historyCount ?? 0) + diff;
-        if (diff <= 0)
+        if (diff == 0)
         {
           foreach (var cvs in valueStatistics.Values)
           {
@@ -320,7 +320,7 @@ namespace SolriNix.DoublePics.AppState
           return;
         }
         FolderCount = (folderCount ?? 0) + diff;
-        if (diff <= 0)
+        if (diff == 0)
         {
           foreach (var cvs in valueStatistics.Values)
           {

@@ -63,7 +63,7 @@ namespace SolriNix.DoublePics.AppState
 			this.disableServer = this.CreateBoolSettingWrapper(DbSetting.ServerDisabled, false);
 			this.syncCategories = this.CreateBoolSettingWrapper(DbSetting.SyncCategories, true);
 			this.syncFilters = this.CreateBoolSettingWrapper(DbSetting.SyncFilters, true);
-			this.integrationStatus = this.CreateEnumSettingWrapper(DbSetting.ServerIsIntegrationPoint, IntegrationStatus.Pending);
+			this.integrationStatus = this.CreateEnumSettingWrapper(DbSetting.ServerIsIntegrationPoint, StoreModel.IntegrationStatus.Pending);
 
 			// Clearing an address that was set turns the server off, and typing an address where
 			// there was none turns it back on; the second rule treats a whitespace-only old value

@@ -361,6 +361,7 @@ namespace SolriNix.DoublePics.AppState
                 // Starting at -1 makes the first increment give index 0, matching lastDiv's
                 // initial 0.
                 counter = -1;
+                lastDiv = -1;
                 }
 
             public AbstractFolder CurrentSub => currentSub;

@@ -50,7 +50,7 @@ namespace SolriNix.DoublePics.AppState
       // dropped.
       var matchingHashes = appState.
         HashNames.
-        Where(kv => (kv.Key & fileInfo.FileStats.Hashes) == kv.Key).
+        Where(kv => (kv.Key & (fileInfo.FileStats?.Hashes ?? 0)) == kv.Key).
         Select(kv => new FileHashInfo(kv.Key, fileInfo));
       AddRange(matchingHashes);
 

@@ -104,7 +104,7 @@ namespace SolriNix.DoublePics.AppState
 
 			// A null AffectedFiles set means the change applies to all files.
 			WeakEventManager<AppState, ImageCategoriesChangedEventArgs>.AddHandler(
-				sender: appState,
+				source: appState,
 			    eventName: nameof(AppState.ImageCategoriesChanged),
 			    handler: (sender, args) => { if (args.AffectedFiles == null || args.AffectedFiles.Contains(File)) InvalidateCategoryInfo(); }
 			    );
@@ -275,7 +275,7 @@ namespace SolriNix.DoublePics.AppState
 
 				return weakThis.AppState.ContextAccessor.CreateWeakReferencedAsyncTask<FileInformation, object>(
 					$"load categoryinfo for: {weakThis}",
-				     weakThis, (wc,fi) => FileCategoryFromSlot(wc,fi), DispatcherPriority.DataBind
+				     weakThis, FileCategoryFromSlot, DispatcherPriority.DataBind
 					);
 			}
 		}

@@ -327,7 +327,7 @@ namespace SolriNix.DoublePics.AppState {
                             }
                             return list;
                         },
-                                                                                    applyAsActiveChange: true);
+                                                                                    true);
                 return folderCategoriesLoader = funcTask.CreateMonitor();
             }
         }
@@ -506,7 +506,7 @@ namespace SolriNix.DoublePics.AppState {
             // Created on the first export, with one notification so bindings see ServerExports
             // become non-null.
             if (serverExports == null) {
-                serverExports = new ServerExportsCollection(AppState);
+                serverExports = new ServerExportsCollection(AppState, null);
                 OnPropertyChanged((FolderInformation fi) => fi.ServerExports);
             }
             return serverExports.Add(export);

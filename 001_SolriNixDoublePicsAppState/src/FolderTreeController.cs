@@ -13,6 +13,7 @@ using SolriNix.Common;
 using SolriNix.Common.JobDirectory;
 using SolriNix.DoublePics.AppState.FolderContentSearch;
 using SolriNix.DoublePics.AppState.FolderContentSearch.Fragments;
+using SolriNix.DoublePics.AppState.Search;
 using SolriNix.DoublePics.AppState.Search.Preparation;
 using SolriNix.DoublePics.AppState.UserFeedback;
 using SolriNix.DoublePics.Core;
@@ -158,7 +159,7 @@ namespace SolriNix.DoublePics.AppState
 
         public IFolderStatProvider SelectedFolder
         {
-            get => this.selectedFolder;
+            get => (IFolderStatProvider)this.selectedFolder;
             set
             {
                 // Selection changes that arrive while the snapshot is applying its order again are
@@ -401,7 +402,7 @@ namespace SolriNix.DoublePics.AppState
             // Hands the categories controller a fixed ImmutableArray of the selected
             // FileInformation items, or null when nothing is selected. Later changes to the
             // observable selection don't change the array it holds.
-            this.Categories.AttachToSelection(this.multiSelection?.Count > 0 ? this.multiSelection.OfType<FileInformation>().Let(us => { var b = ImmutableArray.CreateBuilder<FileInformation>(this.multiSelection.Count); b.AddRange(us); return b; }).MoveToImmutable() : (ImmutableArray<FileInformation>?)null);
+            this.Categories.AttachToSelection(this.multiSelection?.Count > 0 ? this.multiSelection.OfType<FileInformation>().Let(us => { var b = ImmutableArray.CreateBuilder<FileInformation>(this.multiSelection.Count); b.AddRange(us); return b; }).ToImmutable() : (ImmutableArray<FileInformation>?)null);
         }
 
         /// <summary>

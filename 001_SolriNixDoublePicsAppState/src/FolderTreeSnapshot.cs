@@ -43,6 +43,7 @@ namespace SolriNix.DoublePics.AppState
             LoadingStatistics,
             FullyLoaded,
             ReApplyOrdering,
+            InLoadingPhaseI = LoadingFolders,
         }
 
         #region Fields
@@ -346,7 +347,7 @@ namespace SolriNix.DoublePics.AppState
         [UsedImplicitly]
         public void ExpandFoldersWithIntegrationJobs()
         {
-            ExpandFoldersRecursivlyWithDirectCondition(fo => fo.IntegrationStatus != FolderIntegrationStatus.NoIntegrationJobs);
+            ExpandFoldersRecursivlyWithDirectCondition(fo => fo.IntegrationStatus != IntegrationStatus.NotUsed);
         }
 
         [UsedImplicitly]
@@ -571,7 +572,7 @@ namespace SolriNix.DoublePics.AppState
                 .SelectMany(h => h.HashSetEntries)
                 .GetGroupCount(hse => hse.HashSetId);
 
-            StatisticsProgressText = Message.R_GroupCountStats.Translate(Message.R_HashSetExclusiveCounts, TotalHashSetStatistics, TotalHashSetStatistics);
+            StatisticsProgressText = Message.R_GroupCountStats.Translate(Message.R_HashSetExclusiveCounts.Translate(), TotalHashSetStatistics, TotalHashSetStatistics);
             foreach (var grp in slowHashSetInfoStat)
             {
                 if (cts.IsCancellationRequested)

@@ -24,11 +24,11 @@ namespace SolriNix.DoublePics.AppState
   {
     #region static methods
 
-    private static readonly PropCache<FullImageInfo, IVfsFile> SourceFileProp = Prop(() => (FullImageInfo fii) => fii.SourceFile);
+    private static readonly PropCache<FullImageInfo, IVfsFile> SourceFileProp = Prop<FullImageInfo, IVfsFile>(() => (FullImageInfo fii) => fii.SourceFile);
 
-    private static readonly PropCache<FullImageInfo, bool> SourceFileIsOriginalSourceProp = Prop(() => (FullImageInfo fii) => fii.SourceFileIsOriginalSource);
+    private static readonly PropCache<FullImageInfo, bool> SourceFileIsOriginalSourceProp = Prop<FullImageInfo, bool>(() => (FullImageInfo fii) => fii.SourceFileIsOriginalSource);
 
-    private static readonly PropCache<FullImageInfo, BitmapSource> ImageProp = Prop(() => (FullImageInfo fii) => fii.Image);
+    private static readonly PropCache<FullImageInfo, BitmapSource> ImageProp = Prop<FullImageInfo, BitmapSource>(() => (FullImageInfo fii) => fii.Image);
 
     #endregion
     private IVfsFile sourceFile;

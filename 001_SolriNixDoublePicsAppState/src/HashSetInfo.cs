@@ -18,6 +18,7 @@ using System.Threading;
 using System.Windows.Input;
 using System.Windows.Threading;
 using SolriNix.Common;
+using SolriNix.DoublePics.AppState.UserFeedback;
 using SolriNix.DoublePics.Core;
 using SolriNix.DoublePics.LogicalModel;
 using SolriNix.DoublePics.StoreModel;
@@ -26,7 +27,7 @@ using SolriNix.WPF.Controls;
 using GC = SolriNix.Common.GroupCountWithTotals<SolriNix.DoublePics.AppState.HashSourceInfo>;
 
 namespace SolriNix.DoublePics.AppState {
-    public class HashSetInfo : PureNotifyPropertyChangedBase, IDisposable {
+    public partial class HashSetInfo : PureNotifyPropertyChangedBase, IDisposable {
         
         internal HashSetInfo(AppState owner, HashSet hashSet, CategoryInfo category) {
             AppState = owner;
@@ -47,21 +48,21 @@ namespace SolriNix.DoublePics.AppState {
         /// to ChangeAndNotify or OnPropertyChanged in the setters below.
         /// </summary>
         internal static readonly PropCache<HashSetInfo, int?> HitFilesCountProp 
-            = Prop(() => (HashSetInfo hsi) => hsi.HitFilesCount);
+            = Prop<HashSetInfo, int?>(() => (HashSetInfo hsi) => hsi.HitFilesCount);
         private static readonly PropCache<HashSetInfo, int?> TotalCountProp
-            = Prop(() => (HashSetInfo hsi) => hsi.TotalCount);
+            = Prop<HashSetInfo, int?>(() => (HashSetInfo hsi) => hsi.TotalCount);
         private static readonly PropCache<HashSetInfo, int?> HitCountProp 
-            = Prop(() => (HashSetInfo hsi) => hsi.HitCount);
+            = Prop<HashSetInfo, int?>(() => (HashSetInfo hsi) => hsi.HitCount);
         private static readonly PropCache<HashSetInfo, int?> ExclusiveCountProp
-            = Prop(() => (HashSetInfo hsi) => hsi.ExclusiveCount);
+            = Prop<HashSetInfo, int?>(() => (HashSetInfo hsi) => hsi.ExclusiveCount);
         private static readonly PropCache<HashSetInfo, GC[]> HashSourceDetailsProp
-            = Prop(() => (HashSetInfo hsi) => hsi.HashSourceDetails);
+            = Prop<HashSetInfo, GC[]>(() => (HashSetInfo hsi) => hsi.HashSourceDetails);
         private static readonly PropCache<HashSetInfo, GroupCountWithTotals<CategoryValueStat>[]> CategoryDetailsProp
-            = Prop(() => (HashSetInfo hsi) => hsi.CategoryDetails);
+            = Prop<HashSetInfo, GroupCountWithTotals<CategoryValueStat>[]>(() => (HashSetInfo hsi) => hsi.CategoryDetails);
         private static readonly PropCache<HashSetInfo> HitPercentProp 
-            = Prop(() => (HashSetInfo hsi) => hsi.HitPercent);
+            = Prop<HashSetInfo, double?>(() => (HashSetInfo hsi) => hsi.HitPercent);
         private static readonly PropCache<HashSetInfo> ExclusivePercentProp 
-            = Prop(() => (HashSetInfo hsi) => hsi.ExclusivePercent);
+            = Prop<HashSetInfo, double?>(() => (HashSetInfo hsi) => hsi.ExclusivePercent);
 
         public HashSet HashSet { get; }
 
@@ -140,25 +141,23 @@ namespace SolriNix.DoublePics.AppState {
 
                     // Only a PredefinedHashSet with this id matches. Each member file's content
                     // hits with Index 0 are followed to every file in those hits.
-                    var q = from hs in context.DB.HashSets.OfType<PredefinedHashSet>()
-                            where hs.HashSetId == HashSet.HashSetId
-                            from m in hs.Files
-                            from hit in m.File.ContentHits
-                            where hit.Index == 0
-                            from file in hit.HitFiles
+                    var q = from hs in context.DB.HashSets
+                            where hs.Id == HashSet.Id
+                            from m in hs.Entries
+                            from file in m.Hash.Files
                             select file;
                     var counter = 0;
                     // The progress maximum is the set's member-file count, or 0 if the set is not
                     // found. The counter counts hit files from q, so it need not end at this
                     // total.
-                    double totalCount = context.DB.HashSets.OfType<PredefinedHashSet>()
-                        .Where(hs => hs.HashSetId == HashSet.HashSetId).Select(hs => hs.Files.Count)
+                    double totalCount = context.DB.HashSets
+                        .Where(hs => hs.Id == HashSet.Id).Select(hs => hs.Entries.Count)
                         .FirstOrDefault();
                     pcb.SetProgress(counter, totalCount, Message.ApplyingCategoryToHits.Translate(counter));
                     var affectedFiles = new HashSet<File>();
-                    using (context.ObserveCommandStateChange()) {
-                        foreach (var v in context.ForEachOf(q, FetchMode.NoTracking, true)
-                            .Select(f => f.AutomaticCategories(createMissing))) {
+                    using (Disposable.Empty) {
+                        foreach (var v in q.Distinct().ToList()
+                            .Select(f => AutomaticCategories(context, f, createMissing)).Where(v => v.Count > 0)) {
                             foreach (var e in v) {
                                 // Marking each row Added makes the next SaveChanges insert it.
                                 context.DB.Entry(e).State = EntityState.Added;
@@ -169,7 +168,7 @@ namespace SolriNix.DoublePics.AppState {
                             // every 100 files, so a file can be marked and reported again in a
                             // later batch.
                             if (affectedFiles.Add(v.First().File)) {
-                                context.MarkDirty();
+                                context.SaveChangesLazy(v.Count);
                             }
                             // Every 100 files: report progress, notify, save and check for
                             // cancellation. A cancel request is seen only here, so up to 99 more
@@ -185,7 +184,7 @@ namespace SolriNix.DoublePics.AppState {
                                 }
                                 context.DB.SaveChanges();
                                 context.DB.ChangeTracker.DetectChanges();
-                                if (pcb.Cancelled)
+                                if (pcb.IsCanceled)
                                     break;
                             }
                         }

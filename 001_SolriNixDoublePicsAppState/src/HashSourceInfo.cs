@@ -18,6 +18,7 @@ using System.Runtime.CompilerServices;
 using System.Windows.Input;
 using System.Windows.Threading;
 using SolriNix.Common;
+using SolriNix.DoublePics.AppState.UserFeedback;
 using SolriNix.DoublePics.Core;
 using SolriNix.DoublePics.Core.Hashing;
 using SolriNix.DoublePics.ForensicReports;

@@ -253,7 +253,7 @@ namespace SolriNix.DoublePics.AppState
 			/// <summary>
 			///		Contains the WorkItem object that is used with the AppState.ContextAccessor.
 			/// </summary>
-			private readonly SolriNix.EF.Tools46.ContextAccessorWorkItem cawi;
+			private readonly SolriNix.EF.Tools.ContextAccessorWorkItem cawi;
 
 			/// <summary>
 			/// Dispose sets this flag on the calling thread, and the queued work reads it between

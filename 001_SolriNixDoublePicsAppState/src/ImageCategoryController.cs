@@ -35,7 +35,7 @@ using JetBrains.Annotations;
 
 namespace SolriNix.DoublePics.AppState
 {
-  public sealed class ImageCategoryController
+  public sealed partial class ImageCategoryController
     : PureNotifyPropertyChangedBase
     , IDisposable
   {

@@ -22,6 +22,7 @@ using SolriNix.EF.Tools;
 using SolriNix.EF.Tools46;
 using SolriNix.Public.Basics;
 using SolriNix.Public.DoublePics.REST.Types.Categories;
+using RestCategoryInfo = SolriNix.Public.DoublePics.REST.Types.Categories.CategoryInfo;
 using SolriNix.Public.DoublePics.REST.Types.Filter;
 using SolriNix.Public.DoublePics.REST.Types.Integration;
 using SolriNix.Public.DoublePics.REST.Types.Status;
@@ -61,7 +62,7 @@ namespace SolriNix.DoublePics.AppState {
         /// Server-side description per local category; lookups below treat a missing entry or a
         /// null value as "not an integration category".
         /// </summary>
-        private readonly Dictionary<Category, CategoryInfo> serverCategories = new Dictionary<Category, CategoryInfo>();
+        private readonly Dictionary<Category, RestCategoryInfo> serverCategories = new Dictionary<Category, RestCategoryInfo>();
         /// <summary>
         /// Maps a category value's XmlId to the node path of the integration point it was created
         /// on.
@@ -346,7 +347,7 @@ namespace SolriNix.DoublePics.AppState {
         /// does not add to the set. Categories with integration points always get ForceSpecific
         /// set.
         /// </summary>
-        private static Category TransformCategory(CategoryInfo missingCategory, IDbSet<Category> categorySet) {
+        private static Category TransformCategory(RestCategoryInfo missingCategory, IDbSet<Category> categorySet) {
             var cat = categorySet.Create();
             cat.UniqueId = missingCategory.UniqueId;
             cat.Name = missingCategory.Name;
@@ -535,7 +536,7 @@ namespace SolriNix.DoublePics.AppState {
         /// them recursively, skipping nodes without a point. It returns folder id to node path; a
         /// null response gives an empty dictionary, and a repeated folder id would throw.
         /// </summary>
-        private async Task<Dictionary<long, string>> LoadIntegrationPointPathsAsync(CategoryInfo category) {
+        private async Task<Dictionary<long, string>> LoadIntegrationPointPathsAsync(RestCategoryInfo category) {
             var pointRoots = await this.Communicator.GetIntegrationPointsAsync(category.Id, false, this.status.PrimaryDb).ConfigureAwait(false);
             return pointRoots.EmptyIfNull().GetRecursive(x => x.Children).Select(x => x.Point).NonNull().ToDictionary(p => p.FolderId, p => p.GetNodePath());
         }

@@ -280,7 +280,7 @@ namespace SolriNix.DoublePics.AppState
                 var folderTreeSnapshot = Export.FolderId != null
                     ? folderTreeController.CurrentSnapshot.TryGetFolder(Export.FolderId.Value)
                     : null;
-                folderTreeController.ChangeFolderSelectionByEngine(folderTreeSnapshot
+                folderTreeController.ChangeFolderSelectionByEngine((IFolderStatProvider)folderTreeSnapshot
                                                                    ?? folderTreeController.CurrentSnapshot, true);
 
                 // Single throws unless there is exactly one file search and this export appears
@@ -497,7 +497,7 @@ namespace SolriNix.DoublePics.AppState
                             // Only assignments made by this export's own import user are copied;
                             // other users' categories on the same slot stay out of the report. All
                             // references of the slot share the one resulting array.
-                            var categories = context.Entry(sl).Collection(slot => slot.Categories).Query()
+                            var categories = context.Entry(sl).Collection(slot => slot.ImageCategories).Query()
                                 .Where(ic => (ic.User as ServerExportImportUser).ServerExportId == exportId) // only use those imported-from-server
                                 .Select(ic => ic.CategoryValue.CategoryValueId);
                             var xmlCategories = categories.AsEnumerable().Select(id => categoryDict[id]).ToArray();
@@ -1114,7 +1114,7 @@ namespace SolriNix.DoublePics.AppState
             pcb.SetProgressText("[1/2] tracking {0:n0} affected files", imageFileIDs.Count);
 
             imageFileIDs.Sort();
-            Expression<Func<File, bool>> imageFileNotTaggedExpression = File.HasServerSearchResultFlagExpression.Not();
+            Expression<Func<File, bool>> imageFileNotTaggedExpression = PredicateBuilder.Not(File.HasServerSearchResultFlagExpression);
             context.Connection.SetPurePrimaryKeyVirtualTableData(imageFileIDs);
             var improperFileIds =
                 context.Files.FilterByVirtualPurePrimaryKeys(context).Where(imageFileNotTaggedExpression)

@@ -218,6 +218,15 @@ namespace SolriNix.Common
 		}
 
 		/// <summary>
+		/// Raises the cached property's change on another object (AppState.SetObservable).
+		/// </summary>
+		public static void OnPropertyChanged<TSelf>(this TSelf obj, PropCache<TSelf> property)
+			where TSelf : INotifyPropertyChangedEventHandlerAccess
+		{
+			Raise(obj, property.EventArgs);
+		}
+
+		/// <summary>
 		/// The member path of the lambda: <c>x => x.A</c> gives "A", <c>x => x.A.B</c> gives "A.B".
 		/// The instance only fixes the type and may be null.
 		/// </summary>

@@ -39,6 +39,11 @@ namespace Alphaleonis.Win32.Filesystem
             return info.Open(mode, access, share);
         }
 
+        public FileStream OpenRead()
+        {
+            return info.OpenRead();
+        }
+
         public void Delete()
         {
             info.Delete();

@@ -67,6 +67,11 @@ namespace ICSharpCode.TreeView
         protected virtual object GetModel() => null;
 
         /// <summary>
+        /// The object this node stands for, as GetModel gives it.
+        /// </summary>
+        public object Model => GetModel();
+
+        /// <summary>
         /// Called after IsExpanded turned false.
         /// </summary>
         protected virtual void OnCollapsing()

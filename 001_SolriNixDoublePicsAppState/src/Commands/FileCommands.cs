@@ -50,7 +50,7 @@ namespace SolriNix.DoublePics.AppState.Commands
          bool disposeMayBeIgnored;
          Exception streamException;
          // Opens a stream only to test it and disposes it at once, so every check costs one open.
-         using( StreamWithVfsSource _ = fi.GetStreamAndPath( false, out disposeMayBeIgnored, out streamException ) )
+         using( StreamWithVfsSource _ = fi.GetStreamAndPath( false, out disposeMayBeIgnored, out streamException, false ) )
             return _ != null;
       }
 
@@ -59,7 +59,7 @@ namespace SolriNix.DoublePics.AppState.Commands
          string target;
          bool disposeMayBeIgnored;
          Exception streamException;
-         using( StreamWithVfsSource stream = fi.GetStreamAndPath( false, out disposeMayBeIgnored, out streamException ) )
+         using( StreamWithVfsSource stream = fi.GetStreamAndPath( false, out disposeMayBeIgnored, out streamException, false ) )
          {
             if( stream == null )
                throw new WarningException( "Lost!" );
@@ -101,7 +101,7 @@ namespace SolriNix.DoublePics.AppState.Commands
 
          bool disposeMayBeIgnored;
          Exception streamException;
-         using( StreamWithVfsSource stream = fi.GetStreamAndPath( false, out disposeMayBeIgnored, out streamException ) )
+         using( StreamWithVfsSource stream = fi.GetStreamAndPath( false, out disposeMayBeIgnored, out streamException, false ) )
 
             CopyToFile( stream, source, appState );
       }

@@ -78,7 +78,7 @@ namespace SolriNix.DoublePics.AppState.FolderContentSearch
         static Expression<Func<StoreModel.File, bool>> ExpressionBuilder(bool value, Expression<Func<StoreModel.File, bool>> valueExtractor)
         {
             if (!value)
-                return valueExtractor.Not();
+                return PredicateBuilder.Not(valueExtractor);
             return valueExtractor;
         }
 

@@ -37,7 +37,7 @@ using NLog;
 
 namespace SolriNix.DoublePics.AppState.FolderContentSearch
 {
-	public sealed class FolderContentSearchResult : FolderContentSearchResult<FileInformation, long>
+	public sealed partial class FolderContentSearchResult : FolderContentSearchResult<FileInformation, long>
 	{
 		/// <summary>
 		/// Returned as LoaderChunkSize, the piece size the base loader works with.
@@ -273,7 +273,7 @@ namespace SolriNix.DoublePics.AppState.FolderContentSearch
 						 Created = fi.File.CreatedUtc.ToLocalTime(),
 						 Modified = fi.File.ModifiedUtc.ToLocalTime()
 					 };
-					 hit.SetThumbnail(fi.AddImageResizedToReportBitmapCache(cache));
+					 hit.SetThumbnail(fi.AddImageResizedToReportBitmapCache(cache, 400, 400));
 					 return new ReportGroup
 					 {
 						 AllHits = new List<ReportHit>

@@ -82,7 +82,7 @@ namespace SolriNix.DoublePics.AppState.FolderContentSearch
                      result.AddRange( groupsCounts );
                      return result;
                   },
-                  showIndicator: true, priority: DispatcherPriority.Normal );
+                  true, priority: DispatcherPriority.Normal );
             // Conditions with suggestions also start in Equals mode, even when their text is
             // editable.
             mode = StringConditionMode.Equals;

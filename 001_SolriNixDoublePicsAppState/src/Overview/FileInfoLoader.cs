@@ -38,8 +38,8 @@ namespace SolriNix.DoublePics.AppState.Overview {
                                                          AsyncLoaderStack.AddToNetworkLoaderQueue<object>(null, target => run.Invoke());
                                                          return;
                                                      }),
-                                                     dataSetter: null,
-                                                     mainDispatcherPriority: DispatcherPriority.Background);
+                                                     successFinalizer: null,
+                                                     priority: DispatcherPriority.Background);
 
         public abstract string Placeholder {
             get;

@@ -221,7 +221,7 @@ namespace SolriNix.DoublePics.AppState.Overview
 				{
 					bool isOriginal;
 					Exception err;
-					using (var source = sfi.GetStreamAndPath(false, out isOriginal, out err))
+					using (var source = sfi.GetStreamAndPath(false, out isOriginal, out err, false))
 
 						if (source == null)
 							skipped.Add(Tuple.Create(sfi, err));

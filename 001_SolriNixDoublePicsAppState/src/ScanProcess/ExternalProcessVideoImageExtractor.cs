@@ -254,6 +254,7 @@ namespace SolriNix.DoublePics.AppState.ScanProcess
 			finally
 			{
 				cancellation.Dispose();
+				this.currentRun = null;
 			}
 		}
 	}

@@ -25,7 +25,7 @@ using NLog;
 
 namespace SolriNix.DoublePics.AppState.ScanProcess {
 	
-	internal sealed class FileProcessingData : FileProcessingProgressInfo, IDisposable {
+	internal sealed partial class FileProcessingData : FileProcessingProgressInfo, IDisposable {
 		internal const int ImageDecoderVersion = ImageFileImageExtractor.DecoderVersion;
 		internal const int MovieDecoderVersion = 0;
 		private static readonly Logger logger = LogManager.GetCurrentClassLogger();

@@ -108,10 +108,10 @@ namespace SolriNix.DoublePics.AppState.ScanProcess {
 			for (int i = 0; i < workers.Length; i++) {
                 workers[i] = new ScanWorkerThread(this, i + 1);
             }
-            videoProbingRespawnManager = new RespawnManager<VideoProbingService, IVideoProbingService, IVideoProbingServiceCallback, ScanRunContext>("DoublePics", VersionHolder.Instance.Version, this);
+            videoProbingRespawnManager = new RespawnManager<VideoProbingService, IVideoProbingService, IVideoProbingServiceCallback, ScanRunContext>("DoublePics", VersionHolder.InternalInstance.Version, this);
 			videoProbingRespawnManager.StartRespawningProcesses(ProcessPriorityClass.AboveNormal);
 
-            sceneDetectionRespawnManager = new RespawnManager<SceneDetectionService, ISceneDetectionService, ISceneDetectionServiceCallback, ScanWorkerThread>("DoublePics", workers, VersionHolder.Instance.Version);
+            sceneDetectionRespawnManager = new RespawnManager<SceneDetectionService, ISceneDetectionService, ISceneDetectionServiceCallback, ScanWorkerThread>("DoublePics", workers, VersionHolder.InternalInstance.Version);
 			sceneDetectionRespawnManager.StartRespawningProcesses(ProcessPriorityClass.BelowNormal);
 		}
 
@@ -170,10 +170,10 @@ namespace SolriNix.DoublePics.AppState.ScanProcess {
 
 			workQueue.CompleteAdding();
 
-			videoProbingRespawnManager.DisposeAndSetNull();
+			DisposableHelpers.DisposeAndSetNull(ref videoProbingRespawnManager);
 			workers.DisposeAll();
 			workers = null;
-			OnPropertyChanged(src => src.Workers);
+			this.OnPropertyChanged(src => src.Workers);
 
 			// as we (respectively the workers) continue to change properties the housekeeping has to be done after we disposed the worker threads!
 			ItemsPending = 0;
@@ -187,10 +187,10 @@ namespace SolriNix.DoublePics.AppState.ScanProcess {
 				ipd.DisposeExplicitly();
 			}
 
-			workQueue.DisposeAndSetNull();
-			cancellation.DisposeAndSetNull();
+			DisposableHelpers.DisposeAndSetNull(ref workQueue);
+			DisposableHelpers.DisposeAndSetNull(ref cancellation);
 
-			sceneDetectionRespawnManager.DisposeAndSetNull();
+			DisposableHelpers.DisposeAndSetNull(ref sceneDetectionRespawnManager);
 
 			// logging tracking-messages in reverse order works better
 			var pg = this;
@@ -233,7 +233,7 @@ namespace SolriNix.DoublePics.AppState.ScanProcess {
 			// ASSERTION: called by workerthread
 			var count = bulk.ItemsCount;
 			var folder = bulk.Folder;			
-			delayedItemsCount += count;
+			Interlocked.Add(ref delayedItemsCount, count);
 			
 			// return after counting to be sure to update state afterwards
 			if (count == 0) {

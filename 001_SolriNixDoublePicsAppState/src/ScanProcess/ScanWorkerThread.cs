@@ -43,7 +43,7 @@ namespace SolriNix.DoublePics.AppState.ScanProcess
         }
     }
 
-	internal sealed class ScanWorkerThread : ScanWorkerInfo, IWorkerWithRespawningClientService<SceneDetectionService, ISceneDetectionServiceCallback, ScanWorkerThread>, IDisposable {
+	internal sealed partial class ScanWorkerThread : ScanWorkerInfo, IWorkerWithRespawningClientService<SceneDetectionService, ISceneDetectionServiceCallback, ScanWorkerThread>, IDisposable {
 		private readonly ScanRunContext owner;
 		private readonly System.Threading.Thread thread;
         private SceneDetectionService currentService;
@@ -60,7 +60,7 @@ namespace SolriNix.DoublePics.AppState.ScanProcess
 
 		#region IWorkerWithRespawningClientService<IIdle>
 
-		Guid IWorkerWithRespawningClientService<SceneDetectionService, ISceneDetectionServiceCallback, ScanWorkerThread>.UniqueId { get; }
+		Guid IWorkerWithRespawningClientService<SceneDetectionService, ISceneDetectionServiceCallback, ScanWorkerThread>.UniqueId { get; } = Guid.NewGuid();
 
 		void IWorkerWithRespawningClientService<SceneDetectionService, ISceneDetectionServiceCallback, ScanWorkerThread>.ConnectionChanged(SceneDetectionService boundService) {
 			this.currentService = boundService;

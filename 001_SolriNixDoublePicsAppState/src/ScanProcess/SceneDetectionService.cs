@@ -31,7 +31,7 @@ namespace SolriNix.DoublePics.AppState.ScanProcess {
         private static readonly Logger logger = LogManager.GetCurrentClassLogger();
 
         public override Version ServerVersion {
-            get { return VersionHolder.Instance.Version; }
+            get { return VersionHolder.InternalInstance.Version; }
         }
 
         /// <summary>

@@ -26,7 +26,7 @@ namespace SolriNix.DoublePics.AppState.ScanProcess {
         /// Reports the same shared version as the scene-detection service.
         /// </summary>
         public override Version ServerVersion {
-            get { return VersionHolder.Instance.Version; }
+            get { return VersionHolder.InternalInstance.Version; }
         }
     }
 }

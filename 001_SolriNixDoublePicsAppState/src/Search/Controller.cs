@@ -28,7 +28,7 @@ using NLog;
 namespace SolriNix.DoublePics.AppState.Search
 {
     [CLSCompliant(false)]
-    public sealed class Controller : PureNotifyPropertyChangedBase, IDisposable
+    public sealed partial class Controller : PureNotifyPropertyChangedBase, IDisposable
     {
         private static readonly Logger logger = LogManager.GetCurrentClassLogger();
 
@@ -239,7 +239,7 @@ namespace SolriNix.DoublePics.AppState.Search
             {
                 var list = prov.ReloadableSearchResults;
                 if (list == null || list.Count == 0)
-                    return;
+                    continue;
                 foreach (long searchId in deletedImageSearchIds)
                 {
                     var indexOf = -1;

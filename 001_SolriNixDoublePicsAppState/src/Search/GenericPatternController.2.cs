@@ -169,7 +169,7 @@ namespace SolriNix.DoublePics.AppState.Search
         }
 
         protected abstract CompareOptionsBase GetOptions();
-        public abstract ISlotBasedMemoryAccessor GetLockedSlotHandle(long? slot);
+        public abstract ISlotBasedMemoryAccessor GetLockedSlotHandle(long? slot = null);
         public abstract bool CompareTwoSlots(ISlotBasedMemoryAccessor scanSlotHandle, long repoSlot, ISlotBasedMemoryAccessor repoSlotHandle, out int totalDifference, out ImageOrientation orientation, ref int counter);
         public abstract IEnumerable<TinySlotInfo> ApplyQueryOptimizer(IQueryable<ImageSlot> input, bool isRepoScope, System.Threading.CancellationToken cancelToken, Action<int> informativeProgressUpdater);
         internal abstract bool IsValidFor(IImageSearchQueryOptimizer optimizer);

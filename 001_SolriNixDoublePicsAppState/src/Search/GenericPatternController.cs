@@ -29,7 +29,7 @@ namespace SolriNix.DoublePics.AppState.Search
     /// </summary>
     [CLSCompliant(false)]
     [DataContract]
-    public sealed class GenericPatternController<TOptions,TSlot>: GenericPatternController
+    public sealed partial class GenericPatternController<TOptions,TSlot>: GenericPatternController
         where TOptions : CompareOptionsBase, IApplyDataMemberValues<TOptions>, IHelpContextProvider
         where TSlot : ISlotBasedMemoryAccessor
     {

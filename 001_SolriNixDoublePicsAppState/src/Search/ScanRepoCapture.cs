@@ -115,7 +115,7 @@ namespace SolriNix.DoublePics.AppState.Search
         {
             var repoExpression = this.UnexcludedRepoScope(context);
             var scanExpression = this.ScanScope(context);
-            return repoExpression.AndExtended(scanExpression.Not());
+            return repoExpression.AndExtended(PredicateBuilder.Not(scanExpression));
         }
     }
 }

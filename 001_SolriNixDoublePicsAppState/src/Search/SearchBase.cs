@@ -36,7 +36,7 @@ namespace SolriNix.DoublePics.AppState.Search
    using NLog;
 
    [CLSCompliant(false)]
-   public abstract class SearchBase : PureNotifyPropertyChangedBase
+   public abstract partial class SearchBase : PureNotifyPropertyChangedBase
    {
       /// <summary>
       /// Shared by all searches and incremented atomically, so each started search gets a distinct

@@ -19,7 +19,7 @@ using System.Windows.Input;
 
 namespace SolriNix.DoublePics.AppState.UserFeedback
 {
-    public class CategoryEditor : PureNotifyPropertyChangedBase
+    public partial class CategoryEditor : PureNotifyPropertyChangedBase
     {
         /// <summary>
         /// Set only when an existing category is loaded, and null for a new one; Remove relies on

@@ -47,7 +47,7 @@ namespace SolriNix.DoublePics.AppState.UserFeedback
 
             // Runs the code synchronously. The result is true unless the code marked the callback
             // as canceled.
-            var pcb = new DummyProgressCallback(true);
+            IProgressCallback pcb = new DummyProgressCallback(true);
             code(pcb);
             return !pcb.IsCanceled;
         }

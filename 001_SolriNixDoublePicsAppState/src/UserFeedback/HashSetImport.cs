@@ -338,7 +338,7 @@ namespace SolriNix.DoublePics.AppState.UserFeedback
                 ".csv",
                 this.FileName,
                 "Comma separated values|*.csv|All files|*.*",
-                OpenFileDialogBehavior.PassFilterParameterToFileDialog,
+                1,
                 null);
 
             if (selectedFileName == null)
@@ -596,7 +596,7 @@ namespace SolriNix.DoublePics.AppState.UserFeedback
 
         IEnumerable<string[]> EnumRows(IProgressCallback pcb = null)
         {
-            if (!File.Exists(this.FileName))
+            if (!System.IO.File.Exists(this.FileName))
             {
                 // A missing or null file name yields no rows rather than an exception.
                 yield break;

@@ -60,7 +60,7 @@ namespace SolriNix.DoublePics.AppState.UserFeedback
         /// <summary>
         /// Falls back to the folder tree's current snapshot when no root folder was given.
         /// </summary>
-        public IFolderStatProvider NonNullRoot => this.Root ?? this.Owner.FolderTreeController.CurrentSnapshot;
+        public IFolderStatProvider NonNullRoot => (IFolderStatProvider)this.Root ?? this.Owner.FolderTreeController.CurrentSnapshot;
 
         public bool HasRoot => this.Root != null;
 
@@ -170,10 +170,10 @@ namespace SolriNix.DoublePics.AppState.UserFeedback
                                                                                                        this.Root?.Folder,
                                                                                                        pcb,
                                                                                                        strm,
-                                                                                                       ref fileCount,
-                                                                                                       ref imageCount,
-                                                                                                       ref categoryCount,
-                                                                                                       ref categoryWithXmlIdCount),
+                                                                                                       out fileCount,
+                                                                                                       out imageCount,
+                                                                                                       out categoryCount,
+                                                                                                       out categoryWithXmlIdCount),
                                                                              DispatcherPriority.Normal);
                         }
                         else
@@ -229,10 +229,10 @@ namespace SolriNix.DoublePics.AppState.UserFeedback
                                                                                                                       this.Root?.Folder,
                                                                                                                       pcb,
                                                                                                                       strm,
-                                                                                                                      ref fileCount,
-                                                                                                                      ref imageCount,
-                                                                                                                      ref categoryCount,
-                                                                                                                      ref categoryWithXmlIdCount);
+                                                                                                                      out fileCount,
+                                                                                                                      out imageCount,
+                                                                                                                      out categoryCount,
+                                                                                                                      out categoryWithXmlIdCount);
                                                                                  },
                                                                                  DispatcherPriority.Normal);
                                 // Puts back the caller's progress text, which the export step

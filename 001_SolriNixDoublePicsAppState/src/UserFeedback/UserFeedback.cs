@@ -12,6 +12,7 @@ using System;
 using System.IO;
 using System.Linq;
 using JetBrains.Annotations;
+using SolriNix.Common;
 using SolriNix.DoublePics.Core;
 using LinqKit;
 using NLog;
@@ -60,9 +61,12 @@ namespace SolriNix.DoublePics.AppState.UserFeedback
 				// Only hashes of this source whose Kind is SHA-256 are selected. The query is lazy
 				// and runs when enumerated at the ToArray below, which is still inside the context
 				// callback.
-				IEnumerable<StoreModel.Hash> hashes = context.DB.Hashes.Where (h => h.SourceID == target.HashSourceID && h.Kind == (int)HashKind.WellKnown_Sha256);
+				IEnumerable<StoreModel.Hash> hashes = context.DB.Hashes.Where (h => h.SourceId == target.HashSource.HashId);
 
 				if (Range == HashSourceExportRange.HashesWithFiles)
+					hashes = ((IQueryable<StoreModel.Hash>) hashes).Where (h => h.Files.Any ());
+
+				if (Range == HashSourceExportRange.HashesWithExistingFiles)
 					{
 					// ToArray loads the hashes first, so each hash can load its Files collection
 					// through the context in memory. A hash is kept if at least one of its files
@@ -75,6 +79,8 @@ namespace SolriNix.DoublePics.AppState.UserFeedback
 					}
 
 				byte[][] binaryHashes = hashes.Select (hash => hash.Value).ToArray ();
+				// One hash per line, as hexadecimal text.
+				File.WriteAllLines (FileName, binaryHashes.Select (StoreModel.Hash.BytesToString));
 				});
 			}
 		}
@@ -156,7 +162,7 @@ namespace SolriNix.DoublePics.AppState.UserFeedback
 			{
 			// The pattern is prefix, job type, "_", ident, "_", machine, ".", job type. With ident
 			// "a/b" and machine "PC1", this gives "CoPiEx<type>_a_b_PC1.<type>".
-			return string.Format ("{3}{2}_{0}_{1}.{2}", Common.FileSystemTools.ReplaceInvalidFileNameChars (jobIdent, '_'), Common.FileSystemTools.ReplaceInvalidFileNameChars (machineName, '_'), CS.MainJobType.SearchJob, JobPrefix);
+			return string.Format ("{3}{2}_{0}_{1}.{2}", Common.FileSystemTools.ReplaceInvalidFileNameChars (jobIdent, '_'), Common.FileSystemTools.ReplaceInvalidFileNameChars (machineName, '_'), CS.MainJobType.Search, JobPrefix);
 			}
 
 		[CLSCompliant (false)]
@@ -165,7 +171,7 @@ namespace SolriNix.DoublePics.AppState.UserFeedback
 			var appState = AppState;
 			// Offline, the writer targets the configured job directory. Connected, it uses the
 			// server communicator instead.
-			var jobWriter = CS.JobWriter.Create (IsServerConnected ? null : CS.ClientServerSettings.Singleton.JobDirectory, IsServerConnected ? appState.ServerConnection.Communicator : null, Name, CS.MainJobType.SearchJob, JobPrefix);
+			var jobWriter = CS.JobWriter.Create (IsServerConnected ? null : CS.ClientServerSettings.Singleton.JobDirectory, IsServerConnected ? appState.ServerConnection.Communicator : null, Name, CS.MainJobType.Search, JobPrefix);
 			appState.ContextAccessor.ExecuteAgainstContext (pcb, out StoreModel.ServerExport export, context =>
 				{
 				var exp = context.DB.ServerExports.Create ();

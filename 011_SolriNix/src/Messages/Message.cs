@@ -108,6 +108,8 @@ namespace SolriNix.DoublePics.Core
         TabHeaderImageBasedSearch,
         TheHitListIsEmpty,
         WritingRankingList,
-        msgcUnpackingCompletionNotice
+        msgcUnpackingCompletionNotice,
+        DescFileHashSearchSetup,
+        TabHeaderFileHashSearch
     }
 }

@@ -43,6 +43,16 @@ namespace SolriNix.DoublePics.Core
             return FormattableStringFactory.Create(MessageTexts.Instance[msg], args);
         }
 
+        public static void SetProgressText(this IProgressCallback pcb, Message msg, params object[] args)
+        {
+            pcb.SetProgressText(msg.Translate(args));
+        }
+
+        public static void SetProgressText(this IProgressCallback pcb, DbMessage msg, params object[] args)
+        {
+            pcb.SetProgressText(msg.Translate(args));
+        }
+
         private static string Translate<TEnum>(ILocalizedMessages<TEnum> texts, TEnum msg, object[] args) where TEnum : struct, IConvertible, IFormattable, IComparable
         {
             return args.Length == 0 ? texts[msg] : texts.Get(msg, args);

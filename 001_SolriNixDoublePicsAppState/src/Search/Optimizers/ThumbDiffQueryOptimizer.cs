@@ -82,7 +82,7 @@ namespace SolriNix.DoublePics.AppState.Search.Optimizers
 			return
 				((IQueryable<SlotInfoWithThumbSlotNumber>)
 				 TinySlotInfo.Transform(input, transformator, isRepoScope)).AsCancellable(cancelToken,
-				                                                                          informativeProgressUpdater, true);
+				                                                                          1000, informativeProgressUpdater);
 		}
 
 		/// <summary>

@@ -43,7 +43,7 @@ namespace SolriNix.DoublePics.AppState.Search.Preparation
     /// </summary>
     [ImageBasedSearchSetup.LocalSearchExport]
     [CLSCompliant(false)]
-    public sealed class ImageBasedSearchSetup : SearchSetupBase
+    public sealed partial class ImageBasedSearchSetup : SearchSetupBase
     {
         #region fixed fields
 
@@ -296,7 +296,7 @@ namespace SolriNix.DoublePics.AppState.Search.Preparation
         private sealed class LocalSearchExportAttribute : SearchExportAttribute
         {
             public LocalSearchExportAttribute()
-                : base((long) SearchOperationMode.ImageComparison, SearchResultMode.Images, "CockpitImageComparison")
+                : base((int) SearchOperationMode.ImageComparison, SearchResultMode.Images, "CockpitImageComparison")
             { }
 
             public override string Description

@@ -49,7 +49,7 @@ namespace SolriNix.DoublePics.AppState.Search.ResultGenerators
 {
 	/// <seealso cref="SolriNix.DoublePics.AppState.Search.ResultGenerators.ImageSearchResultGenerator{SolriNix.DoublePics.AppState.Search.Storage.StoredImageSearch}" />
 	[CLSCompliant(false)]
-	public class ImageSearchResultRun : ImageSearchResultGenerator<StoredImageSearch>
+	public partial class ImageSearchResultRun : ImageSearchResultGenerator<StoredImageSearch>
 	{
 		/// <summary>The <see cref="LoadedScanSlots" /> property key.</summary>
 		private static readonly PropCache<ImageSearchResultRun, int?> LoadedScanSlotsProp = PureNotifyPropertyChangedBase.Prop<ImageSearchResultRun, int?>(() => isrr => isrr.LoadedScanSlots);

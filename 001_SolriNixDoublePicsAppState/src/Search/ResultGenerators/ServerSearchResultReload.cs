@@ -17,6 +17,7 @@ using SolriNix.DoublePics.AppState.Search.Storage;
 using SolriNix.DoublePics.CorePatterns;
 using SolriNix.DoublePics.Core;
 using SolriNix.DoublePics.StoreModel;
+using SolriNix.Public.DoublePics.REST.Types;
 using NLog;
 using ServerHit = SolriNix.DoublePics.StoreModel.ServerHit;
 
@@ -91,7 +92,7 @@ namespace SolriNix.DoublePics.AppState.Search.ResultGenerators
 						{
 							// Groups are numbered from 1 in the order the slots were loaded.
 							var group = new ImageGroup(1, ++groupCounter, Target);
-							var imageHit = new ImageHit(Target, HitScope.MainHit, slot, group, 0, ImageOrientation.Default);
+							var imageHit = new ImageHit(Target, HitScope.MainHit, slot, group, 0, ImageOrientation.Default, FalsePositiveKind.None);
 							group.InternalList.Add(imageHit);
 							foreach (var serverHit in groupedTinyHits[slot.SlotNumber])
 								group.InternalList.Add(new ServerImageHit(group, CurrentOptions.Options, serverHit));

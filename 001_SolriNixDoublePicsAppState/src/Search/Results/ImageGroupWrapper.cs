@@ -109,7 +109,7 @@ namespace SolriNix.DoublePics.AppState.Search.Results
 						// Enabled while a next item exists: position 3 of 5 gives 4 < 5, true;
 						// position 4 gives false. The count is taken from the source collection,
 						// not from the view.
-						IList sourceCollection = groupsCollectionView.SourceCollection;
+						IList sourceCollection = (IList)groupsCollectionView.SourceCollection;
 						
 						return groupsCollectionView.CurrentPosition + 1 < sourceCollection.Count;
 					}
@@ -148,7 +148,7 @@ namespace SolriNix.DoublePics.AppState.Search.Results
 			set
 			{
 				multiSelection = value;
-				OnPropertyChanged(igw => igw.MultiSelection);
+				this.OnPropertyChanged(igw => igw.MultiSelection);
 			}
 		}
 

@@ -145,7 +145,7 @@ namespace SolriNix.DoublePics.AppState.Search.Results
 			Boolean? isForeground = (Scope == HitScope.BothForeground) ? true : ((Scope == HitScope.BothBackground) ? (Boolean?)false : null);
 
 			// With no pattern on the current options, null is passed as the pattern.
-			fileInfo = new FileInformation(Image.File, Group.AppState, slotIndex: Image.Index, isInForeground: isForeground, pattern: pattern?.Pattern);
+			fileInfo = new FileInformation(Image.File, Group.AppState, imageIndex: Image.Index, thumbnailOverride: isForeground, forcedPattern: pattern?.Pattern);
 
 			cachedFileInfo.SetTarget(fileInfo);
 			return fileInfo;

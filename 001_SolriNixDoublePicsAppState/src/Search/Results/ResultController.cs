@@ -781,7 +781,7 @@ namespace SolriNix.DoublePics.AppState.Search.Results
             // The prompt receives the group count and the total hit count. A null path means no
             // folder was chosen, and the copy ends here.
             var targetPath = uf.SelectFolderDialog(Message.StartCopyProcedureToSelectTargetFolderMessage.Translate(groups.Count
-                    , groups.Sum(g => g.Items.Count)));
+                    , groups.Sum(g => g.Items.Count)), true);
             if (targetPath == null)
             {
                 return;

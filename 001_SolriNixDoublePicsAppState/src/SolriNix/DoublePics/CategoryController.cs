@@ -168,7 +168,7 @@ namespace SolriNix.DoublePics
 
 					// The count is taken before Distinct. It only sets the progress total and
 					// allows an early exit, so it can be larger than the number of lines written.
-					var count = queryHashes.CountSQLiteIndexFriendlyWithoutGrouping();
+					var count = queryHashes.CountSQLiteIndexFriendlyWithoutGrouping(System.Threading.CancellationToken.None);
 					if( count == 0 )
 						return 0;
 
@@ -207,7 +207,7 @@ namespace SolriNix.DoublePics
 							// invalid characters replaced by '_'. For example, value "A/B" with
 							// XmlId x1 and acronym MD5 gives "A_B [x1].md5". CreateText overwrites
 							// an existing file.
-							var filename = FileSystemTools.ReplaceInvalidFileNameChars( $"{categoryValue.Name} [{categoryValue.XmlId}].{SelectedExportHashSource.HashSource.Acronym.ToLowerInvariant()}", replacementChar: '_' );
+							var filename = FileSystemTools.ReplaceInvalidFileNameChars( $"{categoryValue.Name} [{categoryValue.XmlId}].{SelectedExportHashSource.HashSource.Acronym.ToLowerInvariant()}", replacement: '_' );
 							var file = System.IO.File.CreateText( System.IO.Path.Combine( targetDir, filename ) );
 							writer = file;
 						}
@@ -304,7 +304,7 @@ namespace SolriNix.DoublePics
 								EditingData = null;
 								Reload( context.DB );
 							}, priority: DispatcherPriority.Normal );
-						}, context: "DB activity" );
+						}, title: "DB activity" );
 				}
 				finally
 				{
@@ -372,7 +372,7 @@ namespace SolriNix.DoublePics
 
 						// Assignments are counted per SourceType. A kind with no entries leaves
 						// its count at 0, the default from TryGetValue.
-						var kinds = toremove.Assignments.GroupBy( ic => ic.SourceType ).Select( g => new { Kind = g.Key, Count = g.Count() } ).ToDictionary( a => a.Kind, a => a.Count );
+						var kinds = toremove.Assignments.GroupBy( ic => ic.SupersededById == null ? hACTIVECATEGORY : (short)ImageCategoryHistorySourceType.HHISTORY ).Select( g => new { Kind = g.Key, Count = g.Count() } ).ToDictionary( a => a.Kind, a => a.Count );
 						kinds.TryGetValue( hACTIVECATEGORY, out var ACTIVECATEGORY );
 						kinds.TryGetValue( (short)ImageCategoryHistorySourceType.HHISTORY, out var HISTORY );
 						var c = new RefCounters();
@@ -382,7 +382,7 @@ namespace SolriNix.DoublePics
 						c.ActiveImages = ACTIVECATEGORY;
 						c.HistoryImages = HISTORY;
 						counters = c;
-					}, priority: DispatcherPriority.Background ) , context: "checking usage" );
+					}, priority: DispatcherPriority.Background ) , title: "checking usage" );
 				if( counters == null )
 					return true;
 				bool query;
@@ -392,14 +392,14 @@ namespace SolriNix.DoublePics
 				{
 					query = true;
 					AppState.UserFeedback.ShowYesNoQueryMessageBox( 
-						ref query, defaultValue: false, caption: TitleOrCaption.DeleteCategory, 
+						ref query, showCancelButton: false, title: TitleOrCaption.DeleteCategory, 
 						message: $"There exist only history tracks ({counters.HistoryImages:n0}) for this category value.\r\nContinue with removing?"
 					);
 				}
 				else
 				{
 					query = false;
-					AppState.UserFeedback.ShowYesNoQueryMessageBox( ref query, defaultValue: false, caption: TitleOrCaption.DeleteCategory,
+					AppState.UserFeedback.ShowYesNoQueryMessageBox( ref query, showCancelButton: false, title: TitleOrCaption.DeleteCategory,
 						message:
 						$"Value is referenced by {counters.ConsumingExports} exports, {counters.Folders} folders, {counters.HashSetEntries} hashset-entries, {counters.ActiveImages} active images and {counters.HistoryImages} history entries.\r\nReally delete without replacement?"
 					);
@@ -412,7 +412,7 @@ namespace SolriNix.DoublePics
 					pcb => AppState.ContextAccessor.ExecuteAgainstContext( pcb, wc => 
 						RemoveCategoryValue( pcb, wc, toremove, null ),
 						priority: DispatcherPriority.Normal ),
-						context: null );
+						title: null );
 				return true;
 			}
 
@@ -616,7 +616,7 @@ namespace SolriNix.DoublePics
 					// stored values rather than from unsaved tracked changes.
 					context.DB.Entry( source.Category ).Reload();
 					return new CategoryEditor( this, source );
-				}, @throw: false, priority: DispatcherPriority.Normal );
+				}, false, priority: DispatcherPriority.Normal );
 				EditingData = null;
 				loadTask.ContinueWith( task =>
 				{

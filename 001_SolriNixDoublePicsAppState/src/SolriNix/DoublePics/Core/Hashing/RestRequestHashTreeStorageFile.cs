@@ -10,6 +10,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Net;
 using SolriNix.Common;
+using SolriNix.DoublePics.AppState.Overview;
 using SolriNix.Public.DoublePics.REST;
 using SolriNix.Public.DoublePics.REST.Types;
 using SolriNix.VirtualFileSystem;
