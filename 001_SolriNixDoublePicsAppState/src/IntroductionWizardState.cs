@@ -10,6 +10,15 @@ namespace SolriNix.DoublePics.AppState
       Scan,
       Manage,
       Filter,
-      Dedupe
+      Dedupe,
+
+      // names the callers (004) use
+      None = Inactive,
+      DatabaseSetup = Database,
+      ScanConfigurationAndStart = Scan,
+      ManageFlaggedFiles = Manage,
+      LocateAndChangeFilters = Filter,
+      Deduplication = Dedupe,
+      DataExportDone = Scan
    }
 }

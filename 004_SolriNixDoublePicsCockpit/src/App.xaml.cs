@@ -26,7 +26,7 @@ using System.Windows.Shell;
 using System.Windows.Threading;
 using SolriNix.Common;
 using SolriNix.Common.BugServiceReference;
-using SolriNix.Common.UpdateCheck.ChangeLog;
+using SolriNix.Common.UpdateCheck;
 using SolriNix.DoublePics.AppState;
 using SolriNix.DoublePics.ForensicReports;
 using SolriNix.DoublePics.LogicalModel;
@@ -315,7 +315,7 @@ namespace SolriNix.DoublePics.Cockpit
 					if (!patternCollection.Exists)
 						throw new PureInformativeException("Missing:" + Environment.NewLine + Path.ChangeExtension(patternCollection.BaseFilename, ".dpdb"));
 
-					if (!File.Exists(patternCollection.SQLiteFilename))
+					if (!System.IO.File.Exists(patternCollection.SQLiteFilename))
 						throw new PureInformativeException("Missing:" + Environment.NewLine + patternCollection.SQLiteFilename);
 					baseFilename = patternCollection.BaseFilename;
 				}
@@ -408,7 +408,7 @@ namespace SolriNix.DoublePics.Cockpit
 			DoublePics.AppState.AppState.IsRunningWpfGui = true;
 			// Created here on the UI thread, so the SynchronizationContext and Dispatcher handed
 			// to AppState are the UI thread's.
-			var appState = AppState = new AppState.AppState(SynchronizationContext.Current, CockpitLicense.Singleton, Dispatcher);
+			var appState = AppState = new AppState.AppState(SynchronizationContext.Current, CockpitLicense.Singleton, Dispatcher, null);
 
 			logger.Trace("initialize appstate from cockpit-settings");
 			Settings.Default.InitializeAppState(appState);
@@ -478,6 +478,7 @@ namespace SolriNix.DoublePics.Cockpit
 			// setter raises no notification, hence the explicit OnPropertyChanged.
 			MainWindowSingleton = new MainWindow(this);
 			OnPropertyChanged(nameof(MainWindowSingleton));
+			MainWindowSingleton.Show();
 
 			foreach (var item in jumpList.JumpItems)
 				logger.Info("existing JI in cat [{0}]: {1}", item.CustomCategory, item);
@@ -517,7 +518,7 @@ namespace SolriNix.DoublePics.Cockpit
 			if (e.ApplicationExitCode == 0)
 			{
 				Settings.Default.Save();
-				Options.Singleton.Save(StoragePriority.User);
+				Options.Singleton.Save(StoragePriority.RoamingUserAppData);
 			}
 			else
 			{

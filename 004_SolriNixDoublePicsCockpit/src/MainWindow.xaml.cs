@@ -35,7 +35,7 @@ using ActiproSoftware.Windows.Controls.Docking;
 using ActiproSoftware.Windows.Controls.Docking.Serialization;
 using SolriNix.Basal;
 using SolriNix.Common;
-using SolriNix.Common.XMLDsig;
+using SolriNix.XMLDsig;
 using SolriNix.DoublePics.AppState;
 using SolriNix.DoublePics.AppState.Overview;
 using SolriNix.DoublePics.AppState.Search;
@@ -61,6 +61,7 @@ using SolriNix.WPF.Interop.Xceed.Grid;
 using SolriNix.EF.Tools;
 using SolriNix.EF.Tools.SpecializedExtensions;
 using Microsoft.Win32;
+using JetBrains.Annotations;
 using NLog;
 using Ookii.Dialogs.Wpf;
 using Xceed.FileSystem;
@@ -509,7 +510,7 @@ namespace SolriNix.DoublePics.Cockpit
         {
             if (App.State.SearchPreparation.SelectedSearchProvider is ImageBasedSearchSetup ibs && ibs.SelectedPatternOrSelf == ibs)
             {
-                ibs.SelectedPatternOrSelf = ibs.AvailablePatterns.FirstOrDefault() ?? ibs;
+                ibs.SelectedPatternOrSelf = (object)ibs.AvailablePatterns.FirstOrDefault() ?? ibs;
             }
 
             this.partSearchPreparation.Activate();
@@ -755,7 +756,7 @@ namespace SolriNix.DoublePics.Cockpit
                 int done = 0;
                 // The recursive walk runs in foreground mode with the worker callback above; the
                 // loop after it then drains whatever chunks were produced.
-                App.State.ContextAccessor.WorkOnFilesRecursively(folder, pcb, callback, mode: AsyncMode.Foreground);
+                App.State.ContextAccessor.WorkOnFilesRecursively(folder, pcb, callback, asyncMode: AsyncMode.Foreground);
 
                 // Each chunk advances the progress by its size, so the example above reports 8,192
                 // / 20,000, 16,384 / 20,000 and 20,000 / 20,000. The flag change is invoked
@@ -897,7 +898,7 @@ namespace SolriNix.DoublePics.Cockpit
                 // from disk, are passed on for removal; entries that still exist stay in the
                 // database.
                 var wnd = new ProgressWindow(window, pcb =>
-                                                     changes = App.State.ContextAccessor.RemoveRecursively(fsp, pcb, filter: fo => fo.Exists() == FileSystemExistence.None, fileFilter: fi => fi.Exists() == FileSystemExistence.None)
+                                                     changes = App.State.ContextAccessor.RemoveRecursively(fsp, pcb, folderFilter: fo => fo.Exists() == FileSystemExistence.None, fileFilter: fi => fi.Exists() == FileSystemExistence.None)
                 )
                 {
                     Title = Message.RemovingFilesThatAreMissing.Translate(),
@@ -994,7 +995,7 @@ namespace SolriNix.DoublePics.Cockpit
             // failure grid is shown.
             IList<System.Tuple<AbstractFile, AbstractFile, Exception>> failedFiles = null;
 
-            var progress = new ProgressWindow(window, pcb => App.State.ContextAccessor.ExportFilesRecursively(fsp, pcb, settings, ref failedFiles))
+            var progress = new ProgressWindow(window, pcb => App.State.ContextAccessor.ExportFilesRecursively(fsp, pcb, settings, out failedFiles))
             {
                 Title = Message.CopyingFiles.Translate(),
                 Width = window.Width / 2
@@ -1936,7 +1937,7 @@ namespace SolriNix.DoublePics.Cockpit
                 return;
             }
 
-            AnonymousAppUsageCollector.Track(MaWiCoBi.RemoveAllFlaggedFiles, count: noFiles);
+            AnonymousAppUsageCollector.Track(MaWiCoBi.RemoveAllFlaggedFiles, 1, noFiles);
 
             ProgressWindow.Execute(this, TitleOrCaption.DbCleanup.Translate(), pcb =>
             {
@@ -1952,7 +1953,7 @@ namespace SolriNix.DoublePics.Cockpit
                     return true;
                 };
 
-                App.State.RemoveAllFlaggedForProcessingFiles(pcb, filter: filter);
+                App.State.RemoveAllFlaggedForProcessingFiles(pcb, filter: filter, isDeletion: false);
             }, true);
         }
 
@@ -1997,7 +1998,7 @@ namespace SolriNix.DoublePics.Cockpit
 
             try
             {
-                AnonymousAppUsageCollector.Track(MaWiCoBi.DeleteAllFlaggedFiles, count: noFiles);
+                AnonymousAppUsageCollector.Track(MaWiCoBi.DeleteAllFlaggedFiles, 1, noFiles);
 
                 ProgressWindow.Execute(this, Message.DeletingFiles.Translate(), pcb =>
                 {
@@ -2066,7 +2067,7 @@ namespace SolriNix.DoublePics.Cockpit
 
             int count = App.State.RemoveAllProcessingFlags();
 
-            AnonymousAppUsageCollector.Track(MaWiCoBi.RemoveAllProcessingFlags, count: count);
+            AnonymousAppUsageCollector.Track(MaWiCoBi.RemoveAllProcessingFlags, 1, count);
             MessageBox.Show(this, Message.RemovedAllProcessingFlagsFrom.Translate(count), cmd.Text);
         }
 
@@ -2374,7 +2375,7 @@ namespace SolriNix.DoublePics.Cockpit
         private void FlagEntireImageGroupAsFalsePositiveMistakeCommandBindingExecuted(object sender, ExecutedRoutedEventArgs e)
         {
             int countOfChanges = ((ImageGroup)e.Parameter).FlagEntireGroupAsFalsePositives(FalsePositiveKind.OnMistake);
-            AnonymousAppUsageCollector.Track(MaWiCoBi.FlagEntireImageGroupAsFalsePositiveMistake, count: countOfChanges);
+            AnonymousAppUsageCollector.Track(MaWiCoBi.FlagEntireImageGroupAsFalsePositiveMistake, 1, countOfChanges);
 
             MessageBox.Show(Message.CountOfFlagEntireImageGroupAsFalsePositiveMistake.Translate(countOfChanges), Message.Apply.Translate());
         }
@@ -2382,7 +2383,7 @@ namespace SolriNix.DoublePics.Cockpit
         private void FlagEntireImageGroupAsFalsePositiveSeriesCommandBindingExecuted(object sender, ExecutedRoutedEventArgs e)
         {
             int countOfChanges = ((ImageGroup)e.Parameter).FlagEntireGroupAsFalsePositives(FalsePositiveKind.OnSeries);
-            AnonymousAppUsageCollector.Track(MaWiCoBi.FlagEntireImageGroupAsFalsePositiveSeries, count: countOfChanges);
+            AnonymousAppUsageCollector.Track(MaWiCoBi.FlagEntireImageGroupAsFalsePositiveSeries, 1, countOfChanges);
             MessageBox.Show(Message.CountOfFlagEntireImageGroupAsFalsePositiveSeries.Translate(countOfChanges), Message.Apply.Translate());
         }
 
@@ -2398,14 +2399,14 @@ namespace SolriNix.DoublePics.Cockpit
         private void FlagSelectionAsFalsePositiveMistakeCommandBindingExecuted(object sender, ExecutedRoutedEventArgs e)
         {
             int countOfChanges = ((ImageGroupWrapper)e.Parameter).ApplyFalsePositiveChangeOnSelection(FalsePositiveKind.OnMistake);
-            AnonymousAppUsageCollector.Track(MaWiCoBi.FlagSelectionAsFalsePositiveMistake, count: countOfChanges);
+            AnonymousAppUsageCollector.Track(MaWiCoBi.FlagSelectionAsFalsePositiveMistake, 1, countOfChanges);
             MessageBox.Show(Message.CountOfFlagEntireImageGroupAsFalsePositiveMistake.Translate(countOfChanges), Message.Apply.Translate());
         }
 
         private void FlagSelectionAsFalsePositiveSeriesCommandBindingExecuted(object sender, ExecutedRoutedEventArgs e)
         {
             int countOfChanges = ((ImageGroupWrapper)e.Parameter).ApplyFalsePositiveChangeOnSelection(FalsePositiveKind.OnSeries);
-            AnonymousAppUsageCollector.Track(MaWiCoBi.FlagSelectionAsFalsePositiveSeries, count: countOfChanges);
+            AnonymousAppUsageCollector.Track(MaWiCoBi.FlagSelectionAsFalsePositiveSeries, 1, countOfChanges);
             MessageBox.Show(Message.CountOfFlagEntireImageGroupAsFalsePositiveSeries.Translate(countOfChanges), Message.Apply.Translate());
         }
 
@@ -2417,7 +2418,7 @@ namespace SolriNix.DoublePics.Cockpit
         private void RemoveEntireImageGroupFalsePositivesCommandBindingExecuted(object sender, ExecutedRoutedEventArgs e)
         {
             int countOfChanges = ((ImageGroup)e.Parameter).FlagEntireGroupAsFalsePositives(FalsePositiveKind.None);
-            AnonymousAppUsageCollector.Track(MaWiCoBi.RemoveEntireImageGroupFalsePositives, count: countOfChanges);
+            AnonymousAppUsageCollector.Track(MaWiCoBi.RemoveEntireImageGroupFalsePositives, 1, countOfChanges);
             MessageBox.Show(Message.CountOfFlagEntireImageGroupAsFalsePositiveNone.Translate(countOfChanges), Message.Apply.Translate());
         }
 

@@ -6,6 +6,11 @@ namespace SolriNix.DoublePics.AppState.Search
    public enum SearchResultMode
    {
       Files,
-      Images
+      Images,
+
+      // names the callers (004) use
+      FileHash = Files,
+      ImageHash = Images,
+      ImageBased = Images
    }
 }

@@ -5,6 +5,8 @@ namespace SolriNix.DoublePics.AppState.UserFeedback
 {
     public enum HitListKind
     {
-        Unset, SequentialImages, ConsolidatedImages, ImageOptimizer, Files
+        Unset, SequentialImages, ConsolidatedImages, ImageOptimizer, Files,
+        // name the callers (004) use
+        ShowOnlyDuplicateFiles = Files
     }
 }

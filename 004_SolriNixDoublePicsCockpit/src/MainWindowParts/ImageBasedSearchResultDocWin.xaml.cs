@@ -68,7 +68,7 @@ namespace SolriNix.DoublePics.Cockpit.MainWindowParts
                 && controller.Provider.ResultGenerator.CanPause
                 && controller.Provider.IsRunning)
             {
-                var result = MessageBoxResult.No;
+                var result = MessageBox.Show(Window.GetWindow(this), "The search is still running. Keep it running after its window is closed?", Title, MessageBoxButton.YesNoCancel, MessageBoxImage.Question, MessageBoxResult.No);
                 keepRunningOnClose = (result == MessageBoxResult.Yes);
                 if (result == MessageBoxResult.Cancel)
                 {

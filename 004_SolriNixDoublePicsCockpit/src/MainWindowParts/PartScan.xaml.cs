@@ -16,6 +16,7 @@ using Alphaleonis.Win32.Filesystem;
 
 using SolriNix.DoublePics.AppState.ScanProcess;
 using SolriNix.Common;
+using SolriNix.DoublePics.Core;
 using SolriNix.WPF.Controls;
 
 using NLog;

@@ -18,6 +18,7 @@ using ActiproSoftware.Windows.Controls.Navigation;
 using SolriNix.DoublePics.Cockpit.Properties;
 using SolriNix.DoublePics.Cockpit.ToolClasses;
 using SolriNix.WPF.Controls;
+using EventDrivenConverter = SolriNix.WPF.Controls.EventDrivenConverter;
 
 namespace SolriNix.DoublePics.Cockpit.Presenters
 {

@@ -39,7 +39,7 @@ namespace SolriNix.DoublePics.Cockpit.Properties
 			RegisterLocalUser<WindowPropertiesSettings>(
 				out mainWindowLocation,
 				c => c.MainWindowLocation,
-				null );
+				(WindowPropertiesSettings)null );
 			
 			RegisterLocalUser<XElement>(
 				out mainWindowDockLayout,

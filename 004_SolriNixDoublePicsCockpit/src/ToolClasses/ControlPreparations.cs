@@ -96,7 +96,7 @@ namespace SolriNix.DoublePics.Cockpit.ToolClasses {
 		/// <summary>
 		/// Hooks up command binding and command delegates for tree and files lists.
 		/// </summary>
-		public static void HookNumpadToCategoryToggle(FrameworkElement selectionHost, ImageCategoriesController controller) {
+		public static void HookNumpadToCategoryToggle(this FrameworkElement selectionHost, ImageCategoriesController controller) {
       if (!CockpitLicense.Singleton.FeatureCategories)
         return;
 

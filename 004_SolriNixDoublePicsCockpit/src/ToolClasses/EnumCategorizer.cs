@@ -41,38 +41,41 @@ namespace SolriNix.DoublePics.Cockpit.ToolClasses {
 
 		private static FilterGroup GetGroup(FileConditions filter) {
 			switch (filter) {
-				case FileConditions.NoEntry:
-				case FileConditions.Unter:
-				case FileConditions.FileExists:
-				case FileConditions.TooBigFile:
-				case FileConditions.TextOrRtf:
-				case FileConditions.IsExe:
+				case FileConditions.FileName:
+				case FileConditions.FileSize:
+				case FileConditions.FolderName:
+				case FileConditions.FolderNameInPath:
+				case FileConditions.VirtualContainer:
 					return FilterGroup.FileSystem;
-				case FileConditions.Earlier:
-				case FileConditions.EarlierPlus1D:
-				case FileConditions.EarlierPlus1W:
-				case FileConditions.EarlierPlus1M:
+				case FileConditions.CreationDate:
+				case FileConditions.CreationYear:
+				case FileConditions.CreationHour:
+				case FileConditions.CreationMonth:
+				case FileConditions.CreationDay:
 					return FilterGroup.FileCreation;
-				case FileConditions.Modified:
-				case FileConditions.ModifiedPlus1D:
-				case FileConditions.ModifiedPlus1W:
-				case FileConditions.ModifiedPlus1M:
+				case FileConditions.ModificationDate:
+				case FileConditions.ModificationYear:
+				case FileConditions.ModificationHour:
+				case FileConditions.ModificationMonth:
+				case FileConditions.ModificationDay:
 					return FilterGroup.FileModification;
 				// ScanInfo and VaryingDbData are also used by the image mapping, so file and image
 				// conditions can land in the same group.
-				case FileConditions.AudiTrail:
-				case FileConditions.InconsistentScanInformation:
-				case FileConditions.Scanned:
-				case FileConditions.ScannedInNextTimeWindow:
+				case FileConditions.DbAddDate:
+				case FileConditions.DbUpdateDate:
+				case FileConditions.FrameCount:
+				case FileConditions.ErrorMessage:
+				case FileConditions.FreshestMetadata:
+				case FileConditions.HasServerSearchResult:
 					return FilterGroup.ScanInfo;
-				case FileConditions.FileCrcComputed:
-				case FileConditions.FileHash1Computed:
-				case FileConditions.FileHash2Computed:
-				case FileConditions.FileHash3Computed:
-				case FileConditions.FileHash0Computed:
+				case FileConditions.HashDupeState:
+				case FileConditions.HashDupeStateSameFolder:
+				case FileConditions.HashDupeCount:
+				case FileConditions.HashHistory:
+				case FileConditions.HashDeletedFileState:
+				case FileConditions.HashTreeHashState:
 					return FilterGroup.HashState;
-				case FileConditions.VaryingFileData:
-				case FileConditions.WrongFileData:
+				case FileConditions.UnconfirmedCategorization:
 					return FilterGroup.VaryingDbData;
 				default:
 					return FilterGroup.InDevelopment;
@@ -81,47 +84,44 @@ namespace SolriNix.DoublePics.Cockpit.ToolClasses {
 
 		private static FilterGroup GetGroup(ImageConditions filter) {
 			switch (filter) {
-				case ImageConditions.ExistingImageSpec:
-				case ImageConditions.JpegImage:
-				case ImageConditions.HasExifProperties:
-				case ImageConditions.CorrespondingImageSpec:
+				case ImageConditions.Width:
+				case ImageConditions.Height:
+				case ImageConditions.PixelAmount:
+				case ImageConditions.Bpp:
+				case ImageConditions.Format:
+				case ImageConditions.Orientation:
 					return FilterGroup.ImageSpec;
-				case ImageConditions.HasExifThumbnail:
-				case ImageConditions.CorrespondingThumbSpec:
+				case ImageConditions.ThumbWidth:
+				case ImageConditions.ThumbHeight:
+				case ImageConditions.ThumbFingerprint:
+				case ImageConditions.CachedPreview:
 					return FilterGroup.ThumbnailSpec;
-				case ImageConditions.PresentInResultTree:
-				case ImageConditions.TagError:
-				case ImageConditions.ZeroFile:
-				case ImageConditions.NoJpegImage:
+				case ImageConditions.ApplicationName:
+				case ImageConditions.Title:
+				case ImageConditions.Subject:
+				case ImageConditions.MetaComment:
+				case ImageConditions.Rating:
 					return FilterGroup.ApplicationMetadata;
-				case ImageConditions.HasCameraModName:
-				case ImageConditions.HasFirmware:
-				case ImageConditions.HasModelname:
+				case ImageConditions.CameraManufacturer:
+				case ImageConditions.CameraModel:
 					return FilterGroup.CameraMetadata;
-				case ImageConditions.HasExifOriginalDateTime:
-				// HasExiforIhelperEntries falls through to the date-taken group along with the
-				// cases below, despite the blank line.
-				case ImageConditions.HasExiforIhelperEntries:
-
-				case ImageConditions.HasExifDateTime:
-				case ImageConditions.HasExifDigitizedDateTime:
+				case ImageConditions.DateTaken:
+				case ImageConditions.DateTakenYear:
+				case ImageConditions.DateTakenHour:
+				case ImageConditions.DateTakenMonth:
+				case ImageConditions.DateTakenDay:
+				case ImageConditions.DateAcquired:
 					return FilterGroup.CameraDateTaken;
-				case ImageConditions.HasExifISOspeed:
-				case ImageConditions.HasExifShutterSpeed:
-				case ImageConditions.HasExifMeteringMode:
-				case ImageConditions.HasExifFstop:
+				case ImageConditions.GpsLatLong:
+				case ImageConditions.GpsDirection:
+				case ImageConditions.GpsAltitude:
 					return FilterGroup.CameraSensors;
-				case ImageConditions.HasCopyrightHolder:
-				case ImageConditions.HasCopyrightUsage:
-				case ImageConditions.HasKeywords:
+				case ImageConditions.Copyright:
 					return FilterGroup.UserMetadata;
 				// These image conditions share the ScanInfo group with the file scan conditions.
-				case ImageConditions.HasTag:
-				case ImageConditions.HadServerTransactions:
-				case ImageConditions.HasProgramTag:
+				case ImageConditions.ImageSearchResults:
 					return FilterGroup.ScanInfo;
-				case ImageConditions.FriendsAndFoes:
-				case ImageConditions.Inherited:
+				case ImageConditions.FalsePositive:
 					return FilterGroup.VaryingDbData;
 				default:
 					return FilterGroup.InDevelopment;

@@ -130,7 +130,7 @@ namespace SolriNix.DoublePics.Cockpit.MainWindowParts.OverviewParts
             }
 
             var valueInBaseMinutes = (double) e.Value;
-            e.Result = ImageMetadata.BuildCoordinateString(valueInBaseMinutes, s[0], s[1]);
+            e.Result = StoreModel.ImageMetadata.BuildCoordinateString(valueInBaseMinutes, s[0], s[1]);
         }
 
         private void ZoomLevelToVisibilityConv_OnConverting(object sender, ConverterEventArgs e)

@@ -15,6 +15,11 @@ namespace SolriNix.Public.DoublePics.REST.Types.Status
 
         public int ProtocolVersion { get; set; }
 
+        /// <summary>
+        /// The server's job folder (a local or UNC path); the Cockpit uses it as custom job folder.
+        /// </summary>
+        public string JobDirectory { get; set; }
+
         public ServerOperationMode OperationMode { get; set; }
 
         public PerDbInfo PrimaryDb { get; set; }
