@@ -1,11 +1,12 @@
 /*
  * The post-connect step, run inside the context accessor once the database is initialised: it
- * reads the database's identity and hash sources, sets up the hash tree storage from the
- * configured folders, pairs the database's patterns with the collection's handlers, fills the four
- * observable collections and reloads the controllers. With the server feature and a configured,
- * enabled server, the server connection is built, its status read and, as configured, filters and
- * categories are synchronised. Finally the folder tree is reloaded (blocking in wait mode), and on
- * the synchronization context the connect notification ends and ReconnectComplete is raised.
+ * reads the database's identity, gives every known hash generator its hash source and reads them,
+ * sets up the hash tree storage from the configured folders, pairs the database's patterns with
+ * the collection's handlers, fills the four observable collections and reloads the controllers.
+ * With the server feature and a configured, enabled server, the server connection is built, its
+ * status read and, as configured, filters and categories are synchronised. Finally the folder
+ * tree is reloaded (blocking in wait mode), and on the synchronization context the connect
+ * notification ends and ReconnectComplete is raised.
  */
 using System;
 using System.Collections.Generic;
@@ -13,6 +14,7 @@ using System.Linq;
 using SolriNix.Common;
 using SolriNix.DoublePics.AppState.FolderContentSearch;
 using SolriNix.DoublePics.Core;
+using SolriNix.DoublePics.LogicalModel;
 using SolriNix.DoublePics.StoreModel;
 
 namespace SolriNix.DoublePics.AppState
@@ -22,6 +24,10 @@ namespace SolriNix.DoublePics.AppState
 		private void ConnectedEvent(DoublePicsEntities context, bool waitMode)
 		{
 			this.DbGuid = context.DBGUID;
+			// Every hash generator the program knows gets its hash source (MD5 switched on), also
+			// in databases made without them.
+			HashGenerators.FillInMissingGenerators(context);
+			context.SaveChanges();
 			var dbHashSources = context.HashSources.OrderBy(hs => hs.HashId).ToList();
 			this.hashNames = dbHashSources.ToDictionary(hs => hs.HashId, hs => hs.Acronym);
 			var hashSourceInfos = dbHashSources.Select(hs => new HashSourceInfo(this, hs)).ToList();

@@ -269,9 +269,9 @@ namespace SolriNix.DoublePics.AppState
           return;
         }
         UsageCount = (usageCount ?? 0) + diff;
-        // A non-positive diff is passed to every value stat, a positive one only to the value at
+        // A zero diff is passed to every value stat, any other only to the value at
         // categoryIndex. Example: with usageCount null, TrackUsageCount(3, 2) gives 3 and adds 3
-        // to value 2 only; TrackUsageCount(-1, 2) then gives 2 and passes -1 to all values.
+        // to value 2 only; TrackUsageCount(-1, 2) then gives 2 and passes -1 to value 2 only.
         if (diff == 0)
         {
           foreach (var cvs in valueStatistics.Values)

@@ -358,8 +358,8 @@ namespace SolriNix.DoublePics.AppState
                 {
                 this.root = root;
                 this.filesPerFolder = filesPerFolder;
-                // Starting at -1 makes the first increment give index 0, matching lastDiv's
-                // initial 0.
+                // Starting at -1 makes the first increment give index 0, which differs from
+                // lastDiv's initial -1, so the first file already opens "1..N".
                 counter = -1;
                 lastDiv = -1;
                 }
@@ -369,9 +369,8 @@ namespace SolriNix.DoublePics.AppState
 
             public void IncreaseCounter()
                 {
-                // With filesPerFolder 1000, calls 1 to 1000 give div 0, equal to lastDiv, so no
-                // subfolder is made and those files stay in root. Call 1001 gives div 1 and
-                // creates "1001..2000", and call 2001 creates "2001..3000".
+                // With filesPerFolder 1000, call 1 gives div 0 and creates "1..1000", call 1001
+                // gives div 1 and creates "1001..2000", and call 2001 creates "2001..3000".
                 int div = ++counter / filesPerFolder;
                 if (div == lastDiv)
                     {

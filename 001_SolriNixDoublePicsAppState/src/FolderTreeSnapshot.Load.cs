@@ -1,10 +1,11 @@
 /*
  * The loading side of the snapshot. Load (on the context accessor) builds one FolderInformation
- * per stored folder, wires each to its sorted sub folders and server exports, hands the roots to
- * the tree on the synchronization context and then queues the statistics, unless the snapshot was
- * made without them. The statistic loaders each fill the counters of one kind of object (category
- * values, server exports, hash sets, hash sources) from grouped queries: the fast ones first, the
- * slow ones after the folder statistics. Each loader stops when the shared cts is cancelled.
+ * per stored folder, wires each to its sorted sub folders and server exports, follows drive
+ * changes, hands the roots to the tree on the synchronization context and then queues the
+ * statistics, unless the snapshot was made without them. The statistic loaders each fill the
+ * counters of one kind of object (category values, server exports, hash sets, hash sources) from
+ * grouped queries: the fast ones first, the slow ones after the folder statistics. Each loader
+ * stops when the shared cts is cancelled.
  */
 using System;
 using System.Collections.Generic;
@@ -13,6 +14,7 @@ using System.Linq;
 using System.Windows.Threading;
 using SolriNix.Common;
 using SolriNix.DoublePics.Core;
+using SolriNix.DoublePics.LogicalModel;
 using SolriNix.DoublePics.StoreModel;
 using Message = SolriNix.DoublePics.Core.Message;
 
@@ -55,6 +57,8 @@ namespace SolriNix.DoublePics.AppState
             var rootFolders = ApplyFolderSort(folderDictionary.Values.Where(fi => fi.Folder.ParentFolderId == null)).ToList();
             foreach (var root in rootFolders)
                 root.CalculateVirtualRootAndRecursiveFileExistence(FolderVirtualRoot.NoFilesYet);
+            // Drive changes are handled once the folder indexes are filled (Dispose detaches).
+            MediaManager.LogicalDisksChanged += MediaManagerOnLogicalDisksChanged;
 
             Action attachRoots = () =>
             {

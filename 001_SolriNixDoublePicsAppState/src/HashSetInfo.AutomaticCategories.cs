@@ -1,8 +1,9 @@
 /*
- * The category rows that applying a hash set adds to one hit file: for every entry of this set
- * whose hash the file carries, each of the entry's category values that the file does not have
- * enabled yet. The rows are marked auto-created and belong to the set's import user (or the
- * current user when the set has none); the caller adds them to the context.
+ * The category rows that applying a hash set adds to one hit file: the set's own category (as its
+ * unspecific value) and, for every entry of this set whose hash the file carries, each of the
+ * entry's category values, as far as the file does not have them enabled yet. The rows are marked
+ * auto-created and belong to the set's import user (or the current user when the set has none);
+ * the caller adds them to the context.
  */
 using System;
 using System.Collections.Generic;
@@ -25,8 +26,13 @@ namespace SolriNix.DoublePics.AppState
                 .Select(cv => new { cv.CategoryId, cv.Index })
                 .Distinct()
                 .ToList();
+            var setCategoryId = db.HashSets.Where(hs => hs.Id == hashSetId).Select(hs => hs.CategoryId).FirstOrDefault();
+            if (setCategoryId != null)
+                values.Add(new { CategoryId = setCategoryId.Value, Index = (short)0 });
             var existing = new HashSet<long>(db.ImageCategories
                 .Where(ic => ic.FileId == file.FileId && ic.SupersededById == null && ic.IsEnabled)
+                .Select(ic => new { ic.CategoryId, ic.CategoryIndex })
+                .AsEnumerable()
                 .Select(ic => (ic.CategoryId << 16) + ic.CategoryIndex));
             User user = db.HashSets.Where(hs => hs.Id == hashSetId).SelectMany(hs => hs.ImageCategoryApplyUser).FirstOrDefault()
                         ?? context.Accessor.ConnectionData.CurrentUser;

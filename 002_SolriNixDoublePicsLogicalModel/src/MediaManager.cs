@@ -66,10 +66,18 @@ namespace SolriNix.DoublePics.LogicalModel
 			}
 			// The query polls every 3 seconds for creation and deletion of logical disks and
 			// excludes modification events, so the handler only ever sees mounts and removals.
-			var mw = new ManagementEventWatcher(new WqlEventQuery("select * from __InstanceOperationEvent within 3"
-			                                                      + @" where TargetInstance isa 'Win32_LogicalDisk' and __CLASS != '__InstanceModificationEvent'"));
-			mw.EventArrived += LogicalDiskEventArrived;
-			mw.Start();
+			try
+			{
+				var mw = new ManagementEventWatcher(new WqlEventQuery("select * from __InstanceOperationEvent within 3"
+				                                                      + @" where TargetInstance isa 'Win32_LogicalDisk' and __CLASS != '__InstanceModificationEvent'"));
+				mw.EventArrived += LogicalDiskEventArrived;
+				mw.Start();
+			}
+			catch (NotImplementedException ex)
+			{
+				// Mono has no WMI: drives mounted later are then not tracked.
+				logger.Warn(ex, "no WMI, drive changes are not tracked: {0}", ex.Message);
+			}
 		}
 
 		private static readonly Func<char, bool> CharIsControlDelegate = char.IsControl;

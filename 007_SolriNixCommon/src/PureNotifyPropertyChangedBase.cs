@@ -14,6 +14,7 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using System.Runtime.Serialization;
 using System.Windows;
 
 namespace SolriNix.Common
@@ -88,6 +89,7 @@ namespace SolriNix.Common
 		}
 	}
 
+	[DataContract(Namespace = "urn:schemas-solrinix-de:common")]
 	public abstract class PureNotifyPropertyChangedBase : INotifyPropertyChanged, INotifyPropertyChangedEventHandlerAccess
 	{
 		/// <summary>
@@ -258,7 +260,8 @@ namespace SolriNix.Common
 				member = body as MemberExpression;
 			}
 
-			if (names.Count == 0 || !(body is ParameterExpression))
+			// 'x => x' names the whole object and gives the empty name (every property changed).
+			if (!(body is ParameterExpression))
 			{
 				throw new ArgumentException("Expected a property access like 'x => x.Property': " + property, "property");
 			}

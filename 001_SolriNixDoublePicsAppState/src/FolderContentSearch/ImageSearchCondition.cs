@@ -3,6 +3,7 @@
  * results of the app's single image-based search setup. The condition keeps the selected stored
  * search and a mode, and either change triggers a reload. Saved state holds the mode and the
  * search's id. On restore the search is looked up again by that id among the available searches.
+ * The filter matches files by their images' rows in the selected search.
  */
 using JetBrains.Annotations;
 using System;
@@ -51,6 +52,30 @@ public class ImageSearchCondition : ConditionBase {
         var pk = ImageSearch?.Storage.SearchId;
         storage.Add(
             new XElement("value", new XAttribute("mode", Mode), pk));
+    }
+
+    /// <summary>
+    /// Over the file's images and their rows in the selected search: contained at all, primary
+    /// (first of a group), non-primary in some group, or contained but never primary. Without a
+    /// selected search nothing matches.
+    /// </summary>
+    protected override Expression<Func<F, bool>> DoBuildFilter() {
+        if (ImageSearch == null)
+            return f => false;
+        var searchId = ImageSearch.Storage.SearchId;
+        switch (Mode) {
+        case ImageSearchMode.ContainedInSearch:
+            return f => f.Images.Any(i => i.SearchGroups.Any(g => g.SearchId == searchId));
+        case ImageSearchMode.IsPrimary:
+            return f => f.Images.Any(i => i.SearchGroups.Any(g => g.SearchId == searchId && g.IndexInGroup == 0));
+        case ImageSearchMode.IsNonPrimary:
+            return f => f.Images.Any(i => i.SearchGroups.Any(g => g.SearchId == searchId && g.IndexInGroup > 0));
+        case ImageSearchMode.IsAllNonPrimary:
+            return f => f.Images.Any(i => i.SearchGroups.Any(g => g.SearchId == searchId))
+                        && !f.Images.Any(i => i.SearchGroups.Any(g => g.SearchId == searchId && g.IndexInGroup == 0));
+        default:
+            throw new ArgumentOutOfRangeException(nameof(Mode));
+        }
     }
 
     protected internal override void ApplyCapturedState(XElement storage) {

@@ -2,11 +2,12 @@
  * The per-file step a scan worker runs for a file with a frame extractor (probed and hashed
  * before it was queued). Every extracted frame gets its slot (created on first sight), then each
  * pattern of the run whose usage bit the slot lacks is computed from the frame's pixels and stored;
- * a pattern that fails is recorded as the slot's pattern error. Unless the scan skips it, the
- * encoded frame is cached as an external frame under its MD5, which also becomes the slot's fast
- * preview. The slot data and metadata go into the folder's delayed changes, the run counts the
- * frame, and at the end frames beyond the last one extracted are trimmed. A cancel returns false
- * with result code 0.
+ * a pattern that fails is recorded as the slot's pattern error. A frame file found by RegEx movie
+ * detection is recorded as the slot's external frame at its relative path, with the MD5 of its
+ * file. Otherwise, unless the scan skips it, a video's encoded frame is cached as an external frame
+ * under its MD5, which also becomes the slot's fast preview. The slot data and metadata go into
+ * the folder's delayed changes, the run counts the frame, and at the end frames beyond the last one
+ * extracted are trimmed. A cancel returns false with result code 0.
  */
 using System;
 using System.Collections.Generic;
@@ -32,7 +33,7 @@ namespace SolriNix.DoublePics.AppState.ScanProcess {
 			var scanItem = Folder.ScanItem;
 			int highestFrameIndex = -1;
 			Stream.Position = 0;
-			foreach (var frame in Extractor.ExtractFrames(Stream, sds, (percent, position) => Progress = percent, cancellationToken)) {
+			foreach (var frame in Extractor.ExtractFrames(Stream, sds, SetProgress, cancellationToken)) {
 				if (TriggerCancelRequest || cancellationToken.IsCancellationRequested) {
 					return false;
 				}
@@ -62,7 +63,10 @@ namespace SolriNix.DoublePics.AppState.ScanProcess {
 				}
 
 				Guid? fastPreviewMd5 = null;
-				if (Extractor.CreateExternalImageFrameCache && !scanItem.SkipExternalImageFrameCache) {
+				if (ExternalRelativePath != null) {
+					// a frame file of the movie frame subfolder (RegEx movie detection) is the external frame itself
+					Folder.SetFileExternalImageFrame(File, slotNumber, ExternalRelativePath, Stream.Length, indexMd5);
+				} else if (Extractor.CreateExternalImageFrameCache && !scanItem.SkipExternalImageFrameCache) {
 					using (var frameStream = new MemoryStream()) {
 						var encoder = new WmpBitmapEncoder();
 						encoder.Frames.Add(frame.Frame);

@@ -185,10 +185,10 @@ namespace SolriNix.DoublePics.AppState.UserFeedback
                             // options.
                             if (this.ConnectToServer)
                             {
-                                context[DbSetting.IntegrationId].AsString = this.Name;
-                                context[DbSetting.ServerUri].AsString = this.ServerUri;
-                                context[DbSetting.ServerOption_UseRemoteCategoriesForIntegration].AsBoolean = true;
-                                context[DbSetting.ServerOption_HideRemoteIntegrationCategories].AsBoolean = true;
+                                context[DbSetting.IntegrationId, true].AsString = this.Name;
+                                context[DbSetting.ServerUri, true].AsString = this.ServerUri;
+                                context[DbSetting.ServerOption_UseRemoteCategoriesForIntegration, true].AsBoolean = true;
+                                context[DbSetting.ServerOption_HideRemoteIntegrationCategories, true].AsBoolean = true;
                             }
                         });
 

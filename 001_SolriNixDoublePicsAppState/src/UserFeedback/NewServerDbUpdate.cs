@@ -193,9 +193,9 @@ namespace SolriNix.DoublePics.AppState.UserFeedback
                                                                       collection,
                                                                       targetContext =>
                                                                       {
-                                                                          targetContext[DbSetting.IntegrationTransferDateTime].AsDateTime = jobWriter.UtcTimeStamp;
-                                                                          targetContext[DbSetting.SourceDbId].AsGuid = this.Owner.DbGuid;
-                                                                          targetContext[DbSetting.IntegrationId].AsString = this.Name;
+                                                                          targetContext[DbSetting.IntegrationTransferDateTime, true].AsDateTime = jobWriter.UtcTimeStamp;
+                                                                          targetContext[DbSetting.SourceDbId, true].AsGuid = this.Owner.DbGuid;
+                                                                          targetContext[DbSetting.IntegrationId, true].AsString = this.Name;
                                                                       });
                                 collection.CopyPatternDefinitionsFrom(this.Owner.PatternCollection);
                                 collection.SaveSettings();

@@ -1,8 +1,8 @@
 /*
- * Supplies application-state objects behind three tasks: exporting one hash source's SHA-256
- * hashes, showing translated progress and message dialogs, and packaging a search job for the
- * matching server. HashSourceExport holds the user's file name and range choices, and its Execute
- * gathers the matching hash values inside a database context. NewServerExport reads tolerances
+ * Supplies application-state objects behind three tasks: exporting one hash source's hashes,
+ * showing translated progress and message dialogs, and packaging a search job for the matching
+ * server. HashSourceExport holds the user's file name and range choices, and its Execute gathers
+ * the matching hash values inside a database context and writes them to the file. NewServerExport reads tolerances
  * from the connected server or from fixed values. Its Execute creates an export record, writes a
  * temporary database, and zips it with a job details file through a job writer. The context calls
  * run in sequence, and cleanup in the finally block runs whether the export succeeds, fails or is
@@ -58,9 +58,8 @@ namespace SolriNix.DoublePics.AppState.UserFeedback
 			pcb.SetProgressText (Message.WritingRankingList, target.HashSource.Acronym);
 			target.AppState.ContextAccessor.ExecuteAgainstContext (pcb, context =>
 				{
-				// Only hashes of this source whose Kind is SHA-256 are selected. The query is lazy
-				// and runs when enumerated at the ToArray below, which is still inside the context
-				// callback.
+				// Only hashes of this source are selected. The query is lazy and runs when
+				// enumerated at the ToArray below, which is still inside the context callback.
 				IEnumerable<StoreModel.Hash> hashes = context.DB.Hashes.Where (h => h.SourceId == target.HashSource.HashId);
 
 				if (Range == HashSourceExportRange.HashesWithFiles)

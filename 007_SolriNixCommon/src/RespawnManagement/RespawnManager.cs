@@ -10,8 +10,6 @@
 using System;
 using System.Diagnostics;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.ServiceModel;
 using System.Threading;
 using NLog;
@@ -58,7 +56,7 @@ namespace SolriNix.Common.RespawnManagement
 		public void StartRespawningProcesses(ProcessPriorityClass priorityClass)
 		{
 			this.priority = priorityClass;
-			this.address = new Uri(string.Format("net.tcp://127.0.0.1:{0}/{1}/{2}/{3}", GetFreePort(), this.appName, this.version, typeof(TContract).Name));
+			this.address = RespawnBinding.CreateLoopbackAddress(string.Format("{0}/{1}/{2}", this.appName, this.version, typeof(TContract).Name));
 			this.host = new ServiceHost(typeof(TService));
 			this.host.AddServiceEndpoint(typeof(TContract), RespawnBinding.Create(), this.address);
 			this.host.Open();
@@ -125,20 +123,6 @@ namespace SolriNix.Common.RespawnManagement
 					this.host.Abort();
 				}
 				this.host = null;
-			}
-		}
-
-		private static int GetFreePort()
-		{
-			var listener = new TcpListener(IPAddress.Loopback, 0);
-			listener.Start();
-			try
-			{
-				return ((IPEndPoint) listener.LocalEndpoint).Port;
-			}
-			finally
-			{
-				listener.Stop();
 			}
 		}
 

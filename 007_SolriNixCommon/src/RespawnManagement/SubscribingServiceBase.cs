@@ -2,7 +2,10 @@
  * Base of the services that respawned helpers talk to. WCF creates one instance per helper
  * session; the helper's Subscribe call takes the session's callback channel and binds the instance
  * to the client the helper was started for. When the session ends, WCF disposes the instance and
- * the client is told that its service is gone.
+ * the client is told that its service is gone. Mono's WCF cannot take the reply of a callback
+ * operation on the service side of a duplex channel (its dispatcher reads the reply as a request),
+ * so a helper under Mono hosts its callback at an address of its own, and the instance reaches it
+ * through a channel of its own instead of the session's callback channel.
  */
 using System;
 using System.ServiceModel;
@@ -16,6 +19,7 @@ namespace SolriNix.Common.RespawnManagement
 		where TClient : class, IWorkerWithRespawningClientService<TSelf, TCallback, TClient>
 	{
 		private RespawnRegistry.Slot slot;
+		private ICommunicationObject ownCallbackChannel;
 
 		public abstract Version ServerVersion { get; }
 
@@ -24,14 +28,22 @@ namespace SolriNix.Common.RespawnManagement
 		/// </summary>
 		public TCallback Callback { get; private set; }
 
-		WcfBugsWorkarounds.Version ISubscribingService.Subscribe(Guid clientId)
+		WcfBugsWorkarounds.Version ISubscribingService.Subscribe(Guid clientId, string callbackAddress)
 		{
 			var registered = RespawnRegistry.Find(clientId);
 			if (registered == null)
 			{
 				throw new FaultException("Unknown client " + clientId);
 			}
-			this.Callback = OperationContext.Current.GetCallbackChannel<TCallback>();
+			if (callbackAddress == null)
+			{
+				this.Callback = OperationContext.Current.GetCallbackChannel<TCallback>();
+			}
+			else
+			{
+				this.Callback = ChannelFactory<TCallback>.CreateChannel(RespawnBinding.Create(), new EndpointAddress(callbackAddress));
+				this.ownCallbackChannel = (ICommunicationObject) this.Callback;
+			}
 			this.slot = registered;
 			registered.Connect(this);
 			return this.ServerVersion;
@@ -46,6 +58,7 @@ namespace SolriNix.Common.RespawnManagement
 		protected virtual void Dispose(bool disposing)
 		{
 			Interlocked.Exchange(ref this.slot, null)?.Disconnect(this);
+			Interlocked.Exchange(ref this.ownCallbackChannel, null)?.Abort();
 		}
 	}
 }

@@ -20,12 +20,22 @@ namespace SolriNix.Common.WMI
 		public ulong FileIndex { get; private set; }
 
 		/// <summary>
-		/// Null when the path cannot be opened or read. Folders are opened with backup semantics,
-		/// which needs no access rights to their content.
+		/// Null when the path cannot be opened or read, also where there is no Win32 file API (Mono
+		/// outside Windows). Folders are opened with backup semantics, which needs no access rights
+		/// to their content.
 		/// </summary>
 		public static ByHandleFileInformation? GetForFileOrDirectory(string path)
 		{
-			using (var handle = CreateFile(path, 0, FileShare.ReadWrite | FileShare.Delete, IntPtr.Zero, FileMode.Open, FileFlagBackupSemantics, IntPtr.Zero))
+			SafeFileHandle opened;
+			try
+			{
+				opened = CreateFile(path, 0, FileShare.ReadWrite | FileShare.Delete, IntPtr.Zero, FileMode.Open, FileFlagBackupSemantics, IntPtr.Zero);
+			}
+			catch (TypeLoadException)
+			{
+				return null;
+			}
+			using (var handle = opened)
 			{
 				NativeInformation information;
 				if (handle.IsInvalid || !GetFileInformationByHandle(handle, out information))

@@ -23,14 +23,23 @@ namespace SolriNix.Common.WMI
 				return;
 			}
 
-			ulong freeBytesAvailable, totalNumberOfBytes, totalNumberOfFreeBytes;
-			Failed = !GetDiskFreeSpaceEx(path, out freeBytesAvailable, out totalNumberOfBytes, out totalNumberOfFreeBytes);
+			ulong freeBytesAvailable, totalNumberOfBytes = 0, totalNumberOfFreeBytes;
+			try
+			{
+				Failed = !GetDiskFreeSpaceEx(path, out freeBytesAvailable, out totalNumberOfBytes, out totalNumberOfFreeBytes);
+			}
+			catch (TypeLoadException)
+			{
+				// no Win32 API here (Mono outside Windows)
+				Failed = true;
+			}
 			TotalNumberOfBytes = totalNumberOfBytes;
 			cache[path] = this;
 		}
 
 		/// <summary>
-		/// True when the volume could not be queried; the figures are zero then.
+		/// True when the volume could not be queried (also where there is no Win32 API); the figures
+		/// are zero then.
 		/// </summary>
 		public bool Failed { get; }
 

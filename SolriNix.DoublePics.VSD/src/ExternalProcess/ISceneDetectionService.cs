@@ -4,7 +4,9 @@
  * buffer once, then for each frame fills the buffer (32 bits per pixel, BGR, rows of width * 4
  * bytes), calls NotifyBufferHasBeenFilled and waits for NotifyBufferHasBeenRead before it fills
  * the buffer again. It reports progress and ends every run with RunCompleted; a cancelled run is
- * confirmed with CancellationInProgressConfirmation before its RunCompleted.
+ * confirmed with CancellationInProgressConfirmation before its RunCompleted. The callback is a
+ * service contract of its own too, so that a helper under Mono can host it (see
+ * SubscribingServiceBase).
  */
 using System;
 using System.ServiceModel;
@@ -35,6 +37,7 @@ namespace SolriNix.DoublePics.VSD.ExternalProcess
 		void CancellationInProgressConfirmation();
 	}
 
+	[ServiceContract(Namespace = "urn:schemas-solrinix-de:vsd")]
 	public interface ISceneDetectionServiceCallback
 	{
 		[OperationContract(IsOneWay = true)]

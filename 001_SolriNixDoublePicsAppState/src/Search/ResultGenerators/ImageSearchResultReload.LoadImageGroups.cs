@@ -5,6 +5,7 @@
  * the load with null.
  */
 using System.Collections.Generic;
+using System.Data.Entity;
 using System.Linq;
 using SolriNix.Common;
 using SolriNix.DoublePics.AppState.Search.Results;
@@ -20,7 +21,9 @@ namespace SolriNix.DoublePics.AppState.Search.ResultGenerators
 		{
 			var db = workContext.DB;
 			long searchId = Storage.Storage.SearchId;
-			var rows = db.ImageSearchGroups
+			// Read without tracking: DeleteStoredImageSearch removes the rows by SQL, which tracked
+			// copies would contradict on the next save.
+			var rows = db.ImageSearchGroups.AsNoTracking()
 				.Where(g => g.SearchId == searchId)
 				.OrderBy(g => g.GroupNumber)
 				.ThenBy(g => g.IndexInGroup)

@@ -1,0 +1,66 @@
+using System.IO;
+using System.Linq;
+using SolriNix.DoublePics.AppState;
+using SolriNix.DoublePics.LogicalModel;
+using SolriNix.DoublePics.StoreModel;
+using SolriNix.Tests.Patterns;
+using Xunit;
+
+namespace SolriNix.Tests.AppStateJobs
+{
+	[Collection(nameof(PatternFactoryCollection))]
+	public class HashSetTests : AppStateTestBase
+	{
+		[Fact]
+		public void CsvHashSet_Imported_ItsCategoryAppliedToTheFilesWithItsHashes()
+		{
+			CreateCollection();
+			WithAccessor(accessor => accessor.ExecuteAgainstContext($"fill", context =>
+			{
+				var md5 = context.DB.HashSources.Single(hs => hs.Acronym == "MD5");
+				var folder = AddFolder(context.DB, null, "Pictures");
+				for (var i = 1; i <= 3; i++)
+				{
+					var hash = context.DB.Hashes.Create();
+					hash.Source = md5;
+					hash.Value = Enumerable.Repeat((byte)i, 16).ToArray();
+					AddFile(context.DB, folder, "f" + i + ".jpg").Hashes.Add(hash);
+				}
+				context.DB.SaveChanges();
+			}));
+			var csv = Path.Combine(Directory, "known.csv");
+			System.IO.File.WriteAllLines(csv, new[] { "md5,note" }.Concat(new byte[] { 1, 3, 9 }.Select(b => Hash.BytesToString(Enumerable.Repeat(b, 16).ToArray()) + ",seen")));
+			var appState = NewAppState();
+			appState.ConnectToDbWithWait(new DoublePicsDb(BaseFilename));
+			Gui.Send(_ =>
+			{
+				appState.CategoryController.InitializeNewCategory();
+				appState.CategoryController.EditingData.Name = "Known";
+				appState.CategoryController.EditingData.SaveCommand.Execute(null);
+				User.FileToPick = csv;
+				appState.HashSources.Single(hs => hs.HashSource.Acronym == "MD5").ImportCsvCommand.Execute(null);
+			}, null);
+			Assert.Equal("The CSV import is done: 3 entries have been imported.", User.Messages.Last());
+
+			// Opened again, the set is listed with its statistics; the user gives it the category
+			// and applies it.
+			appState.DisconnectIfConnected();
+			Gui.Send(_ => appState.ConnectToDb(new DoublePicsDb(BaseFilename)), null);
+			var snapshot = WaitFor(() => appState.FolderTreeController.CurrentSnapshot?.LoadingStatus == FolderTreeSnapshot.Status.FullyLoaded ? appState.FolderTreeController.CurrentSnapshot : null);
+			WaitFor(() => snapshot.IsLoadingStatistics ? null : snapshot);
+			var known = appState.HashSets.Single(hs => hs.HashSet.Name == "known");
+			Assert.Equal(new int?[] { 3, 2, 2 }, new[] { known.TotalCount, known.HitCount, known.HitFilesCount });
+			Gui.Send(_ =>
+			{
+				known.Category = appState.CategoryController.Categories.Single(ci => ci.Category.Name == "Known");
+				known.ApplyCategoryToHitsCommand.Execute(null);
+			}, null);
+			Assert.Equal("The category has been assigned 2 times.", User.Messages.Last());
+
+			var categorised = appState.ContextAccessor.ExecuteAgainstContext($"check", context =>
+				context.DB.ImageCategories.Where(ic => ic.IsEnabled && ic.AutoCreated && ic.CategoryValue.Category.Name == "Known")
+					.Select(ic => ic.File.Name).OrderBy(n => n).ToArray());
+			Assert.Equal(new[] { "f1.jpg", "f3.jpg" }, categorised);
+		}
+	}
+}

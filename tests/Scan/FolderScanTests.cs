@@ -1,0 +1,83 @@
+using System.IO;
+using System.Linq;
+using System.Threading;
+using SolriNix.DoublePics.AppState.ScanProcess;
+using SolriNix.Tests.AppStateJobs;
+using SolriNix.Tests.Patterns;
+using Xunit;
+
+namespace SolriNix.Tests.Scan
+{
+	/// <summary>
+	/// Folder scans through ScanState, with its helper processes. Pictures are not analysed:
+	/// decoding them is WPF's, which Mono lacks, so the files are hashed only.
+	/// </summary>
+	[Collection(nameof(PatternFactoryCollection))]
+	public class FolderScanTests : AppStateTestBase
+	{
+		private ScanItem Scan(string folder)
+		{
+			var scanState = AppState.ScanState;
+			scanState.PathToAdd = folder;
+			var item = scanState.AddPathToQueue(false);
+			item.AnalyzeImages = false;
+			Assert.True(scanState.StartScanningWithWait(CancellationToken.None, _ => { }));
+			Gui.Drain();
+			return item;
+		}
+
+		private string[] HashesByName()
+		{
+			return AppState.ContextAccessor.ExecuteAgainstContext($"read files", context => context.DB.Files
+				.SelectMany(f => f.Hashes.Where(h => h.Source.Acronym == "MD5"), (f, h) => new { f.Name, h.Id })
+				.ToList()
+				.OrderBy(f => f.Name)
+				.Select(f => f.Name + "=" + f.Id)
+				.ToArray());
+		}
+
+		[Fact]
+		public void Scan_TwoIdenticalFilesAndAnother_StoresThreeFilesSharingOneHash()
+		{
+			OpenAppState();
+			var folder = Path.Combine(Directory, "files");
+			System.IO.Directory.CreateDirectory(folder);
+			File.WriteAllText(Path.Combine(folder, "a.dat"), "same content");
+			File.WriteAllText(Path.Combine(folder, "b.dat"), "same content");
+			File.WriteAllText(Path.Combine(folder, "c.dat"), "other content");
+
+			var item = Scan(folder);
+
+			var hashes = HashesByName().Select(h => h.Split('=')).ToArray();
+			Assert.Equal(new[] { "a.dat", "b.dat", "c.dat" }, hashes.Select(h => h[0]));
+			Assert.Equal(hashes[0][1], hashes[1][1]);
+			Assert.NotEqual(hashes[0][1], hashes[2][1]);
+			var counters = item.PreviousFolders.Single(f => f.FullPath.Name == "files");
+			Assert.Equal(new[] { 3, 3, 0, 0, 0 }, new[] { counters.TotalFiles, counters.UnknownFiles, counters.SkippedUnchanged, counters.FailedProbes, counters.ProcessingErrors });
+			Assert.Equal(1, item.FoldersDone);
+		}
+
+		[Fact]
+		public void Rescan_SkipsUnchangedFiles_AndProcessesTheChangedOneAgain()
+		{
+			OpenAppState();
+			var folder = Path.Combine(Directory, "files");
+			System.IO.Directory.CreateDirectory(folder);
+			File.WriteAllText(Path.Combine(folder, "a.dat"), "first");
+			File.WriteAllText(Path.Combine(folder, "b.dat"), "second");
+			File.WriteAllText(Path.Combine(folder, "c.dat"), "third");
+			Scan(folder);
+			var before = HashesByName();
+
+			var unchanged = Scan(folder);
+			File.WriteAllText(Path.Combine(folder, "b.dat"), "second, changed");
+			var changed = Scan(folder);
+
+			Assert.Equal(new[] { 3, 3, 0 }, new[] { unchanged.TotalFiles, unchanged.SkippedUnchanged, unchanged.UnknownFiles });
+			Assert.Equal(new[] { 3, 2, 1 }, new[] { changed.TotalFiles, changed.SkippedUnchanged, changed.UnknownFiles });
+			var after = HashesByName();
+			Assert.Equal(new[] { before[0], before[2] }, new[] { after[0], after[2] });
+			Assert.NotEqual(before[1], after[1]);
+		}
+	}
+}

@@ -1,0 +1,44 @@
+using System.IO;
+using System.Linq;
+using System.Threading;
+using SolriNix.DoublePics.AppState.Search;
+using SolriNix.DoublePics.AppState.Search.Preparation;
+using SolriNix.DoublePics.AppState.UserFeedback;
+using SolriNix.Common;
+using SolriNix.Tests.Patterns;
+using Xunit;
+
+namespace SolriNix.Tests.Search
+{
+	[Collection(nameof(PatternFactoryCollection))]
+	public class FileHashSearchTests : SearchTestBase
+	{
+		[Fact]
+		public void ScannedFolderWithTwoEqualFiles_GivesOneGroup_AndSmartFlaggingFlagsOneOfThem()
+		{
+			OpenAppState();
+			var folder = Path.Combine(Directory, "files");
+			System.IO.Directory.CreateDirectory(folder);
+			File.WriteAllText(Path.Combine(folder, "a.dat"), "same content");
+			File.WriteAllText(Path.Combine(folder, "b.dat"), "same content");
+			File.WriteAllText(Path.Combine(folder, "c.dat"), "other content");
+			AppState.ScanState.PathToAdd = folder;
+			AppState.ScanState.AddPathToQueue(false).AnalyzeImages = false;
+			Assert.True(AppState.ScanState.StartScanningWithWait(CancellationToken.None, _ => { }));
+			Gui.Drain();
+
+			var setup = Setup<FileHashSearchSetup>();
+			setup.HashAcronym = "MD5";
+			var search = Run<FileHashSearch>(setup);
+
+			var group = Assert.Single(search.Groups);
+			Assert.Equal(new[] { "a.dat", "b.dat" }, group.Select(hit => hit.FileInfo.File.Name));
+			Assert.Equal(2, search.Hits.Count);
+
+			new SmartFlaggingOptions { HitListKind = HitListKind.ShowOnlyDuplicateFiles, IgnoreMultiImageFiles = false }
+				.Execute(new DummyProgressCallback(false), AppState, search.Groups.ToArray(), false);
+			Gui.Drain();
+			Assert.Equal(new[] { false, true }, group.Select(hit => AppState.IsFlaggedForProcessing(hit.FileInfo.File)));
+		}
+	}
+}
