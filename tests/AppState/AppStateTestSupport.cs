@@ -96,20 +96,6 @@ namespace SolriNix.Tests.AppStateJobs
 	}
 
 	/// <summary>
-	/// A test whose path builds WPF objects (ImageCategoryController's ListCollectionView). Under
-	/// Mono the test build has only WPF's reference assemblies, whose members have no bodies, so
-	/// such a test runs on Windows only.
-	/// </summary>
-	public sealed class WpfObjectsFactAttribute : Xunit.FactAttribute
-	{
-		public WpfObjectsFactAttribute()
-		{
-			if (Type.GetType("Mono.Runtime") != null)
-				Skip = "Builds WPF collection views, which do not run under Mono.";
-		}
-	}
-
-	/// <summary>
 	/// The host's feature switches: everything, the server connection only when a test asks.
 	/// </summary>
 	internal sealed class Features : AppStateType.IFeatureSet

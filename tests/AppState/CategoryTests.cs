@@ -13,7 +13,7 @@ namespace SolriNix.Tests.AppStateJobs
 	[Collection(nameof(PatternFactoryCollection))]
 	public class CategoryTests : AppStateTestBase
 	{
-		[WpfObjectsFact]
+		[Fact]
 		public void ValueAttachedToTwoSelectedFiles_IsSavedShownAfterReopeningAndExported()
 		{
 			CreateCollection();

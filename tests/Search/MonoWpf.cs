@@ -143,3 +143,24 @@ namespace SolriNix.Tests.Search
 		}
 	}
 }
+
+namespace SolriNix.Tests.Search
+{
+	using System.Collections;
+	using System.Runtime.Serialization;
+	using System.Windows.Data;
+
+	/// <summary>
+	/// Stand-in for WPF's ListCollectionView(IList) constructor, whose body the reference assembly
+	/// lacks; under Mono the test build turns the project's <c>new ListCollectionView(list)</c> to
+	/// this one. The view is made without WPF's constructor, so it holds no state and its members
+	/// still throw: it serves paths that build the view but do not use it.
+	/// </summary>
+	public static class MonoWpfListCollectionView
+	{
+		public static ListCollectionView New(IList list)
+		{
+			return (ListCollectionView)FormatterServices.GetUninitializedObject(typeof(ListCollectionView));
+		}
+	}
+}

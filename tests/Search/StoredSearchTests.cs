@@ -13,6 +13,9 @@ namespace SolriNix.Tests.Search
 		public void FinishedSearch_IsStored_ReloadsWithTheSameGroups_AndIsDeleted()
 		{
 			var setup = CreatePicturesAndConnect();
+			Run<ImageBasedSearch>(setup);
+			((StoredImageSearch)Assert.Single(setup.ReloadableSearchResults)).RemoveCommand.Execute(null);
+			setup.SelectedPattern = setup.AvailablePatterns.Single(p => p.Pattern.Description == "SQ24");
 			var groups = Members(Run<ImageBasedSearch>(setup).SequentialGroups);
 
 			Connect();

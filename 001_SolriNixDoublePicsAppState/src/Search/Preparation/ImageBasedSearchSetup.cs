@@ -229,6 +229,8 @@ namespace SolriNix.DoublePics.AppState.Search.Preparation
                         int removedGroups = ent.Database.ExecuteSqlCommand(
                             "DELETE FROM [ImageSearchGroups] WHERE [SearchId]={0}", searchId);
                         logger.Debug("deleted {0} rows from ImageSearchGroup in {1:n1}s", removedGroups, sw.Elapsed.TotalSeconds);
+                        // Rows still tracked from a run in this session are gone now: detach them so SaveChanges skips them.
+                        ent.Detach(ent.ChangeTracker.Entries<ImageSearchGroup>().Where(e => e.Entity.SearchId == searchId).Select(e => e.Entity).ToList(), sw);
 
                         ent.ImageSearches.Remove(search);
                         var objectContext = ((IObjectContextAdapter) ent).ObjectContext;
