@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using SolriNix.Common;
@@ -86,6 +87,32 @@ namespace SolriNix.Tests.AppStateJobs
 				Hash.BytesToString(Enumerable.Repeat((byte)1, 16).ToArray()) + " 0000000000000064",
 				Hash.BytesToString(Enumerable.Repeat((byte)2, 16).ToArray()) + " 00000000000000C8"
 			}, System.IO.File.ReadAllLines(exported));
+		}
+
+		[Fact]
+		public void BlankName_IsRefusedWithAMessage_AndTheNextCategorySaves()
+		{
+			var appState = OpenAppState();
+			var categories = appState.CategoryController;
+
+			// The user clears the name of a new category and saves: the program refuses it.
+			var error = Assert.ThrowsAny<System.Exception>(() => Gui.Send(_ =>
+			{
+				categories.InitializeNewCategory();
+				categories.EditingData.Name = " ";
+				categories.EditingData.SaveCommand.Execute(null);
+			}, null));
+			Assert.IsType<WarningException>(error.InnerException);
+
+			// ...enters a name and saves again.
+			Gui.Send(_ =>
+			{
+				categories.EditingData.Name = "Colour";
+				categories.EditingData.SaveCommand.Execute(null);
+			}, null);
+			Gui.Drain();
+			Assert.Empty(Gui.Errors);
+			Assert.Equal(new[] { "Colour" }, categories.Categories.Select(ci => ci.Category.Name));
 		}
 	}
 }

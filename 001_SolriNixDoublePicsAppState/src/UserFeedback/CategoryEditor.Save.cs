@@ -2,9 +2,11 @@
  * Writes the edited values into the store's entities: an existing category is updated, a new one
  * is created (with its unspecific "*" value, which holds the category's XmlId and tooltip). Rows
  * loaded from the store update their value; new rows become values after the highest index. The
- * caller adds a new category to the context and saves.
+ * caller adds a new category to the context and saves. A blank name is refused before anything is
+ * created or changed, so no half-made category stays in the context to break later saves.
  */
 using System;
+using System.ComponentModel;
 using System.Linq;
 using SolriNix.DoublePics.StoreModel;
 using JetBrains.Annotations;
@@ -16,6 +18,11 @@ namespace SolriNix.DoublePics.AppState.UserFeedback
         [NotNull]
         internal Category Save([NotNull] DoublePicsEntities context)
         {
+            if (string.IsNullOrWhiteSpace(Name))
+            {
+                throw new WarningException("Name cannot be empty!");
+            }
+
             var cat = this.category;
             if (cat == null)
             {
