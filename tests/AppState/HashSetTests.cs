@@ -62,5 +62,21 @@ namespace SolriNix.Tests.AppStateJobs
 					.Select(ic => ic.File.Name).OrderBy(n => n).ToArray());
 			Assert.Equal(new[] { "f1.jpg", "f3.jpg" }, categorised);
 		}
+
+		[Fact]
+		public void CsvHashSet_Imported_IsListedWithoutReopening()
+		{
+			var appState = OpenAppState();
+			var csv = Path.Combine(Directory, "known.csv");
+			System.IO.File.WriteAllLines(csv, new[] { "md5", Hash.BytesToString(Enumerable.Repeat((byte)1, 16).ToArray()) });
+			Gui.Send(_ =>
+			{
+				User.FileToPick = csv;
+				appState.HashSources.Single(hs => hs.HashSource.Acronym == "MD5").ImportCsvCommand.Execute(null);
+			}, null);
+			Gui.Drain();
+			Assert.Empty(Gui.Errors);
+			Assert.Equal(new[] { "known" }, appState.HashSets.Select(hs => hs.HashSet.Name));
+		}
 	}
 }

@@ -293,6 +293,7 @@ namespace SolriNix.DoublePics.AppState.UserFeedback
             pcb.SetProgressText(Message.LHashSetImport_ImportingEntries);
 
             int entriesImportedCount;
+            var createdHashSets = new List<HashSet>();
 
             // Entries are produced, imported and saved against one context; objects created while
             // building the data are saved by the same SaveChanges.
@@ -301,7 +302,7 @@ namespace SolriNix.DoublePics.AppState.UserFeedback
                 {
                     // BuildImportData is an iterator, so the file is only read and hash sets or
                     // categories only created as ImportHashSetEntries enumerates it.
-                    var tmp = BuildImportData(context.DB, pcb);
+                    var tmp = BuildImportData(context.DB, createdHashSets, pcb);
                     var importedCount = Target.ImportHashSetEntries(tmp, context, pcb);
 
                     context.DB.SaveChanges();
@@ -309,6 +310,16 @@ namespace SolriNix.DoublePics.AppState.UserFeedback
                     return importedCount;
                 },
                 System.Windows.Threading.DispatcherPriority.Normal);
+
+            // The new sets are listed at once, as a text import lists its new set, and before the
+            // statistics reload so that it counts them too.
+            AppState.SynchronizationContext.Send(_ =>
+            {
+                foreach (var hashSet in createdHashSets)
+                {
+                    AppState.AddHashSet(hashSet);
+                }
+            }, null);
 
             // Runs after the context work so the folder tree statistics reflect the newly stored
             // entries.
@@ -434,7 +445,7 @@ namespace SolriNix.DoublePics.AppState.UserFeedback
             this.HashColumn = this.Columns.EmptyIfNull().FirstOrDefault(ci => ci.DistinctValues.All(s => s.Length == expectedLength && s.All(c => hexdigits.Contains(c))));
         }
 
-        IEnumerable<HashSetEntryImportData> BuildImportData(SolriNix.DoublePics.StoreModel.DoublePicsEntities context, IProgressCallback pcb)
+        IEnumerable<HashSetEntryImportData> BuildImportData(SolriNix.DoublePics.StoreModel.DoublePicsEntities context, ICollection<HashSet> createdHashSets, IProgressCallback pcb)
         {
             // One case-insensitive comparer is used for hash set, category and value names, so
             // "Malware" and "malware" resolve to the same object.
@@ -490,6 +501,7 @@ namespace SolriNix.DoublePics.AppState.UserFeedback
                     // Registering the new set means every later row with the same name, in any
                     // casing, lands in this one object.
                     hashsetDict.Add(targetHashSetName, targetHashSet);
+                    createdHashSets.Add(targetHashSet);
                 }
 
                 ICollection<CategoryValue> linkedCategoryValues = null;
