@@ -1,5 +1,6 @@
 /*
- * A document window with three option tabs. The constructor replaces a tab's content with a brush
+ * A document window with three option tabs and the tabs of the database's hash sources and hash
+ * sets. The constructor replaces a tab's content with a brush
  * when its licensed feature is missing. The window is not database-specific, can always be closed,
  * and clears its DataContext on close.
  */
