@@ -58,10 +58,6 @@ namespace SolriNix.DoublePics.AppState
 			this.SetServerExports(this.FeatureSet.FeatureServerConnection
 				? context.ServerExports.ToList().Select(se => new ServerExportInfo(se, this)).ToList()
 				: new List<ServerExportInfo>());
-			var userId = this.Connection.CurrentUser?.UserId;
-			this.SetStoredFilters(context.StoredFilters.Where(sf => sf.UserId == userId).ToList()
-				.Select(sf => new StoredFilterInfo(sf, this.FolderTreeController))
-				.ToList());
 
 			if (this.FeatureSet.FeatureServerConnection && !this.Configuration.DisableServer.Value && !String.IsNullOrWhiteSpace(this.Configuration.ServerUri.Value)) {
 				this.ServerConnection = new ServerConnection(this, context);
@@ -83,6 +79,12 @@ namespace SolriNix.DoublePics.AppState
 					}
 				}
 			}
+
+			// Built after the server synchronisation, so the filters it brings in are listed too.
+			var userId = this.Connection.CurrentUser?.UserId;
+			this.SetStoredFilters(context.StoredFilters.Where(sf => sf.UserId == userId).ToList()
+				.Select(sf => new StoredFilterInfo(sf, this.FolderTreeController))
+				.ToList());
 
 			this.SearchPreparation.Reload(context);
 			this.FolderTreeController.Reload(waitMode, false);

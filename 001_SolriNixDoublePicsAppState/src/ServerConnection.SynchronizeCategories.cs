@@ -38,7 +38,7 @@ namespace SolriNix.DoublePics.AppState
                 var paths = this.LoadIntegrationPointPathsAsync(remote).Result;
                 var points = this.Communicator.GetIntegrationPointsAsync(remote.Id, true, this.status.PrimaryDb).Result;
                 foreach (var value in points.EmptyIfNull().GetRecursive(x => x.Children).Select(x => x.Point).NonNull().SelectMany(p => p.Values.EmptyIfNull())) {
-                    if (value.XmlId != null && paths.TryGetValue(value.FolderId, out var path)) {
+                    if (value.XmlId != null && paths.TryGetValue(value.Parent.FolderId, out var path)) {
                         this.integrationPointNames[value.XmlId] = path;
                     }
                 }
