@@ -1,5 +1,6 @@
 /*
- * A document window with three option tabs. The constructor replaces a tab's content with a brush
+ * A document window with the database's settings (AppState.Configuration) in two tabs: the hash
+ * tree storage folders and the server. The constructor replaces a tab's content with a brush
  * when its licensed feature is missing. The window is not database-specific, can always be closed,
  * and clears its DataContext on close.
  */
@@ -23,11 +24,9 @@ namespace SolriNix.DoublePics.Cockpit.MainWindowParts
                 ControlPreparations.ReplaceContentWithBrush(tabServer);
             }
 
-            // One license flag covers both the hash tree tab and the hash file backup tab.
             if (!CockpitLicense.Singleton.FeatureAdditionalHashes)
             {
                 ControlPreparations.ReplaceContentWithBrush(tabHashTree);
-                ControlPreparations.ReplaceContentWithBrush(tabHashes);
             }
         }
 
@@ -43,7 +42,7 @@ namespace SolriNix.DoublePics.Cockpit.MainWindowParts
 
         void IDocWindowCommunication.NotifyClosed()
         {
-            // Clearing DataContext detaches the checkbox bindings from the options object.
+            // Clearing DataContext detaches the bindings from the configuration.
             this.DataContext = null;
         }
     }
