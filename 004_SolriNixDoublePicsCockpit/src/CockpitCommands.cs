@@ -64,6 +64,7 @@ namespace SolriNix.DoublePics.Cockpit
 		public static readonly RoutedUICommand ImportServerResultCommand = Create("Import server result", nameof(ImportServerResultCommand));
 		public static readonly RoutedUICommand RemoveServerResultCommand = Create("Remove imported server result", nameof(RemoveServerResultCommand));
 		public static readonly RoutedUICommand ViewServerResultReportCommand = Create("Show server result report", nameof(ViewServerResultReportCommand));
+		public static readonly RoutedUICommand ShowServerConnectionCommand = Create("Server", nameof(ShowServerConnectionCommand));
 
 		#endregion
 

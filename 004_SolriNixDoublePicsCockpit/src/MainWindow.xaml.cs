@@ -1756,6 +1756,20 @@ namespace SolriNix.DoublePics.Cockpit
             this.ActivateOrCreateDocument<DatabaseOptionsAndToolsDocWin>();
         }
 
+        private void ShowServerConnectionCommandBindingCanExecute(object sender, CanExecuteRoutedEventArgs e)
+        {
+            e.CanExecute = App.State.ServerConnection != null;
+        }
+
+        /// <summary>
+        /// Reopens the server connection's document of the open database, or activates it.
+        /// </summary>
+        private void ShowServerConnectionCommandBindingExecuted(object sender, ExecutedRoutedEventArgs e)
+        {
+            var sc = App.State.ServerConnection;
+            this.ActivateOrCreateDocument(() => new ServerConnectionDocWin(sc));
+        }
+
         private void ImportHashSetCommandBindingOnCanExecute(object sender, CanExecuteRoutedEventArgs e)
         {
             e.CanExecute = App.State.IsConnected && CockpitLicense.Singleton.FeatureAdditionalHashes && e.Parameter is HashSourceInfo;

@@ -1,6 +1,6 @@
 /*
- * Document window of the server connection, opened when a database with a server reconnects; it
- * belongs to that database and closes with it.
+ * Document window of the server connection, opened when a database with a server reconnects and
+ * from the Windows menu; it belongs to that database and closes with it.
  */
 using ActiproSoftware.Windows.Controls.Docking;
 using SolriNix.DoublePics.AppState;
