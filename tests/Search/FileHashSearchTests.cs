@@ -40,5 +40,32 @@ namespace SolriNix.Tests.Search
 			Gui.Drain();
 			Assert.Equal(new[] { false, true }, group.Select(hit => AppState.IsFlaggedForProcessing(hit.FileInfo.File)));
 		}
+
+		[Fact]
+		public void FilesDeletedAfterTheScan_AreNotFlagged_WhenSmartFlaggingChecksThatTheFilesExist()
+		{
+			OpenAppState();
+			var folder = Path.Combine(Directory, "files");
+			System.IO.Directory.CreateDirectory(folder);
+			foreach (var name in new[] { "a.dat", "b.dat", "c.dat", "d.dat" })
+				File.WriteAllText(Path.Combine(folder, name), "same content");
+			AppState.ScanState.PathToAdd = folder;
+			AppState.ScanState.AddPathToQueue(false).AnalyzeImages = false;
+			Assert.True(AppState.ScanState.StartScanningWithWait(CancellationToken.None, _ => { }));
+			Gui.Drain();
+			File.Delete(Path.Combine(folder, "b.dat"));
+			File.Delete(Path.Combine(folder, "d.dat"));
+
+			var setup = Setup<FileHashSearchSetup>();
+			setup.HashAcronym = "MD5";
+			var search = Run<FileHashSearch>(setup);
+			var group = Assert.Single(search.Groups);
+			Assert.Equal(new[] { "a.dat", "b.dat", "c.dat", "d.dat" }, group.Select(hit => hit.FileInfo.File.Name));
+
+			new SmartFlaggingOptions { HitListKind = HitListKind.ShowOnlyDuplicateFiles, IgnoreMultiImageFiles = false, CheckFilesExist = true }
+				.Execute(new DummyProgressCallback(false), AppState, search.Groups.ToArray(), false);
+			Gui.Drain();
+			Assert.Equal(new[] { false, false, true, false }, group.Select(hit => AppState.IsFlaggedForProcessing(hit.FileInfo.File)));
+		}
 	}
 }

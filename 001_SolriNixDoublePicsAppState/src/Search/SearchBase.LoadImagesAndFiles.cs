@@ -31,6 +31,7 @@ namespace SolriNix.DoublePics.AppState.Search
                continue;
             if (ignoreNonexisting && !MediaManager.ToVfs(slot.File).Exists)
                continue;
+            this.TrackMaterializedFile(slot.File, "LIAF");
             result.Add(slot);
          }
          return result;

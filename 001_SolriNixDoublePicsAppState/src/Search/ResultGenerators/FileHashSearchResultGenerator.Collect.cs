@@ -62,6 +62,7 @@ namespace SolriNix.DoublePics.AppState.Search.ResultGenerators
 				foreach (long fileId in hashGroup.Files)
 				{
 					var file = files[fileId];
+					Target.TrackMaterializedFile(file, "FHS");
 					bool inScan = scanFiles.Contains(fileId);
 					bool inRepo = repoFiles.Contains(fileId);
 					var scope = inScan && inRepo ? HitScope.TwoEquals3 : inScan ? HitScope.TwoEquals : HitScope.TwoEquals2;
