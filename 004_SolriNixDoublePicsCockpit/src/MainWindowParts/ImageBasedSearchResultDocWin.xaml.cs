@@ -1,10 +1,11 @@
 /*
  * Shows image-similarity results in a docked document window. The constructor wraps the search
  * provider in a ResultController, which becomes the data context and also supplies the categories
- * that the numpad keys toggle. The categories pane is closed when the license lacks that feature.
- * SpreadCommandBindings copies the window's bindings onto both panes so that SelectImageHitCommand
- * resolves inside them. Closing hands the controller's cleanup to a background task and reports
- * any failure back on the UI thread.
+ * that the numpad keys toggle. The categories pane is closed when the license lacks that feature,
+ * the movie pane when the movie-frames optimizer did not run. SpreadCommandBindings copies the
+ * window's bindings onto the panes so that SelectImageHitCommand resolves inside them. Closing
+ * hands the controller's cleanup to a background task and reports any failure back on the UI
+ * thread.
  */
 using System;
 using System.Windows;
@@ -13,6 +14,7 @@ using System.Windows.Input;
 using ActiproSoftware.Windows.Controls.Docking;
 
 using SolriNix.DoublePics.AppState.Search;
+using SolriNix.DoublePics.AppState.Search.Optimizers;
 using SolriNix.DoublePics.AppState.Search.Results;
 using SolriNix.DoublePics.Cockpit.ToolClasses;
 
@@ -53,6 +55,12 @@ namespace SolriNix.DoublePics.Cockpit.MainWindowParts
             if (!CockpitLicense.Singleton.FeatureCategories)
             {
                 partCategories.Close();
+            }
+
+            // The movie pane has content only when the movie-frames optimizer ran.
+            if (!(provider.CurrentOptions.Optimizer is MovieFramesQueryOptimizer))
+            {
+                partMovies.Close();
             }
 
             this.HookNumpadToCategoryToggle(controller.Categories);
@@ -99,6 +107,7 @@ namespace SolriNix.DoublePics.Cockpit.MainWindowParts
             // a pane find the window's handlers there.
             partHitslist.CommandBindings.AddRange(CommandBindings);
             partCategories.CommandBindings.AddRange(CommandBindings);
+            partMovies.CommandBindings.AddRange(CommandBindings);
         }
 
         #region command bindings
