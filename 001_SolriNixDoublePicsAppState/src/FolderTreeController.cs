@@ -640,13 +640,16 @@ namespace SolriNix.DoublePics.AppState
         bool CanExecuteCreateServerUpdateJob(object dummy) { return this.AppState.IsConnected && this.AppState.FeatureSet.FeatureServerConnection; }
 
         /// <summary>
-        /// Builds a new server update job named after AppState.ForensicIdent and hands it to the
-        /// user-feedback layer to prepare.
+        /// Builds a new server update job named after AppState.ForensicIdent, hands it to the
+        /// user-feedback layer to prepare and runs it when accepted.
         /// </summary>
         void ExecuteCreateServerUpdateJob(object dummy)
         {
             NewServerDbUpdate job = new NewServerDbUpdate(this.AppState, null) {Name = this.AppState.ForensicIdent, DoObfuscate = true};
-            this.AppState.UserFeedback.PrepareServerUpdateJob(job);
+            if (this.AppState.UserFeedback.PrepareServerUpdateJob(job))
+            {
+                job.ExecuteDbUpdate();
+            }
         }
 
         /// <summary>

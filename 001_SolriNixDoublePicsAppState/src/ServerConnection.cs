@@ -146,7 +146,8 @@ namespace SolriNix.DoublePics.AppState {
             if (!string.IsNullOrWhiteSpace(configuration.ServerUser.Value) && !string.IsNullOrWhiteSpace(configuration.ServerPassword.Value)) {
                 credential = new NetworkCredential(configuration.ServerUser.Value, configuration.ServerPassword.Value);
             }
-            return new NonPublicServerCommunicator(configuration.ServerUri.Value, LicenseInformation.Default.VersionHolder);
+            // A host that initialized no licence information (the tests) sends no version.
+            return new NonPublicServerCommunicator(configuration.ServerUri.Value, LicenseInformation.Default?.VersionHolder);
         }
         public void DumpCategoryContent(CatValInfo cvi, bool tryUseIntegrationManager = true) {
             this.DumpCategoryContent(cvi.XmlId, cvi.Category, cvi.Value, tryUseIntegrationManager);

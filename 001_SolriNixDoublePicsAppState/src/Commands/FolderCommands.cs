@@ -1,8 +1,8 @@
 /*
  * Supplies one shared set of WPF commands for a folder item: select it in the folder tree, reveal
- * it in Windows Explorer, and prepare a server update job. Each command pairs an execute method
- * with a can-execute check through DirectCommand. The internal static methods can also be called
- * directly.
+ * it in Windows Explorer, and prepare and run a server update job. Each command pairs an execute
+ * method with a can-execute check through DirectCommand. The internal static methods can also be
+ * called directly.
  */
 using System.IO;
 using System.Windows.Input;
@@ -36,8 +36,11 @@ namespace SolriNix.DoublePics.AppState.Commands
       public ICommand FocusInWindowsExplorer { get; } =
          DirectCommand.Create<FolderInformation>( DoFocusInWindowsExplorer, CanFocusInWindowsExplorer );
 
+      /// <summary>
+      /// The folder tree's root (a snapshot, no folder) disables it.
+      /// </summary>
       public ICommand CreateServerUpdateJob { get; } =
-         DirectCommand.Create<FolderInformation>( DoCreateServerUpdateJob, CanCreateServerUpdateJob );
+         new DirectCommand( fo => DoCreateServerUpdateJob( (FolderInformation)fo ), fo => CanCreateServerUpdateJob( fo as FolderInformation ) );
 
 
       internal static bool CanCreateServerUpdateJob( FolderInformation fo )
@@ -54,13 +57,14 @@ namespace SolriNix.DoublePics.AppState.Commands
       {
          AppState appState = fo.AppState;
          // The job settings take the folder's normalized name before they are handed on to prepare
-         // the job.
+         // the job; an accepted job runs.
          var settings = new NewServerDbUpdate( appState, fo )
          {
             Name = fo.NormalizedName,
             DoObfuscate = true
          };
-         appState.UserFeedback.PrepareServerUpdateJob( settings );
+         if( appState.UserFeedback.PrepareServerUpdateJob( settings ) )
+            settings.ExecuteDbUpdate();
       }
 
       internal static bool CanFocusInWindowsExplorer( FolderInformation fo )

@@ -73,6 +73,21 @@ namespace SolriNix.DoublePics.AppState.UserFeedback
         public bool IncludeHashMatchFiles { get; set; }
 
         /// <summary>
+        /// Runs the job of an accepted dialog as a DbUpdate under the progress window and shows its
+        /// result message; a packaged live collection is opened again afterwards.
+        /// </summary>
+        public void ExecuteDbUpdate()
+        {
+            var baseFilename = this.Owner.PatternCollection.BaseFilename;
+            string result = null;
+            if (this.Owner.UserFeedback.RunWithProgress(pcb => result = this.Execute(pcb, () => this.Owner.ConnectToDb(new DoublePicsDb(baseFilename)), MainJobType.DbUpdate, Message.GatheringInfo))
+                && result != null)
+            {
+                this.Owner.UserFeedback.ShowInfoMessageBox(TitleOrCaption.Information, result);
+            }
+        }
+
+        /// <summary>
         /// Returns the result message for DbUpdate, the job path for Exchange, or null when
         /// cancelled.
         /// </summary>
