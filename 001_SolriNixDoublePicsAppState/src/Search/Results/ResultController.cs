@@ -737,7 +737,7 @@ namespace SolriNix.DoublePics.AppState.Search.Results
                 var groups = new List<ReportGroup>(input.Count);
                 // The sort settings are read once before the background run, so every group uses
                 // the same order even if the user changes it meanwhile.
-                var sortOrder = this.HitSortOrder;
+                var sortOrder = this.HitSortOrder ?? NamedSortDescriptionCollection.Empty;
                 var invert = this.InvertHitSortOrder;
                 this.Provider.AppState.UserFeedback.RunWithProgress((IProgressCallback pcb) =>
                 {
