@@ -2,6 +2,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using SolriNix.DoublePics.AppState.ScanProcess;
+using SolriNix.DoublePics.LogicalModel;
 using SolriNix.Tests.AppStateJobs;
 using SolriNix.Tests.Patterns;
 using Xunit;
@@ -78,6 +79,42 @@ namespace SolriNix.Tests.Scan
 			var after = HashesByName();
 			Assert.Equal(new[] { before[0], before[2] }, new[] { after[0], after[2] });
 			Assert.NotEqual(before[1], after[1]);
+		}
+
+		[Fact]
+		public void ScanCancelledPartWay_StartedAgain_StoresAllFiles_AndTheDatabaseReopens()
+		{
+			OpenAppState();
+			var folder = Path.Combine(Directory, "files");
+			for (var f = 0; f < 10; f++)
+			{
+				var sub = System.IO.Directory.CreateDirectory(Path.Combine(folder, "f" + f)).FullName;
+				for (var i = 0; i < 20; i++)
+					File.WriteAllText(Path.Combine(sub, i + ".dat"), f + "/" + i);
+			}
+			var scanState = AppState.ScanState;
+			scanState.PathToAdd = folder;
+			var item = scanState.AddPathToQueue(false);
+			item.AnalyzeImages = false;
+			// The user cancels once two folders are done.
+			var cancel = new CancellationTokenSource();
+			item.PropertyChanged += (sender, e) =>
+			{
+				if (item.FoldersDone == 2)
+					cancel.Cancel();
+			};
+			Assert.False(scanState.StartScanningWithWait(cancel.Token, _ => { }));
+			Gui.Drain();
+			Assert.InRange(HashesByName().Length, 0, 199);
+
+			Scan(folder);
+
+			Assert.Equal(200, HashesByName().Length);
+			AppState.DisconnectIfConnected();
+			AppState.ConnectToDbWithWait(new DoublePicsDb(BaseFilename));
+			Gui.Drain();
+			Assert.True(AppState.IsConnected);
+			Assert.NotNull(AppState.FolderTreeController.CurrentSnapshot);
 		}
 	}
 }

@@ -12,6 +12,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.ServiceModel;
 using System.Threading;
+using System.Threading.Tasks;
 using NLog;
 
 namespace SolriNix.Common.RespawnManagement
@@ -59,7 +60,10 @@ namespace SolriNix.Common.RespawnManagement
 			this.address = RespawnBinding.CreateLoopbackAddress(string.Format("{0}/{1}/{2}", this.appName, this.version, typeof(TContract).Name));
 			this.host = new ServiceHost(typeof(TService));
 			this.host.AddServiceEndpoint(typeof(TContract), RespawnBinding.Create(), this.address);
-			this.host.Open();
+			// Mono's NetTcpBinding opens its listeners and channel factories inside a transaction
+			// scope that it never disposes: the opening thread keeps an ambient transaction, in which
+			// that thread's later database work would enlist. So the host opens on a thread of its own.
+			Task.Factory.StartNew(this.host.Open, TaskCreationOptions.LongRunning).GetAwaiter().GetResult();
 			foreach (var slot in this.slots)
 			{
 				slot.Start();

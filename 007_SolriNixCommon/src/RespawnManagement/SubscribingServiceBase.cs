@@ -10,6 +10,7 @@
 using System;
 using System.ServiceModel;
 using System.Threading;
+using System.Threading.Tasks;
 
 namespace SolriNix.Common.RespawnManagement
 {
@@ -41,7 +42,9 @@ namespace SolriNix.Common.RespawnManagement
 			}
 			else
 			{
-				this.Callback = ChannelFactory<TCallback>.CreateChannel(RespawnBinding.Create(), new EndpointAddress(callbackAddress));
+				// Opening the channel's factory leaves a transaction scope on the opening thread under
+				// Mono (see RespawnManager); this pool thread goes on to other work, so it opens elsewhere.
+				this.Callback = Task.Factory.StartNew(() => ChannelFactory<TCallback>.CreateChannel(RespawnBinding.Create(), new EndpointAddress(callbackAddress)), TaskCreationOptions.LongRunning).GetAwaiter().GetResult();
 				this.ownCallbackChannel = (ICommunicationObject) this.Callback;
 			}
 			this.slot = registered;
