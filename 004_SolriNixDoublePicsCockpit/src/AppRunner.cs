@@ -11,6 +11,7 @@
 using System;
 using System.Diagnostics;
 using System.Globalization;
+using System.IO.Packaging;
 using System.Threading;
 using SolriNix.Common;
 using SolriNix.DoublePics.Cockpit.Properties;
@@ -45,8 +46,9 @@ namespace SolriNix.DoublePics.Cockpit
 			}
 
 			StopWatchedTraceOutput("AppRunner: runtime check and splash");
+			// The pack scheme is known to Uri only once PackUriHelper is used (App has not yet run).
 			if (!RuntimeVersionChecker.Check403Installed(new Uri("Images/splash.png", UriKind.Relative), out closeSplash,
-				new Uri("pack://application:,,,/SolriNix.DoublePics.Cockpit;component/Images/splash.png")))
+				new Uri(PackUriHelper.UriSchemePack + "://application:,,,/SolriNix.DoublePics.Cockpit;component/Images/splash.png")))
 			{
 				return 1;
 			}
