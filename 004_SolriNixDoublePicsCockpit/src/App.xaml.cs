@@ -313,7 +313,7 @@ namespace SolriNix.DoublePics.Cockpit
 				using (patternCollection)
 				{
 					if (!patternCollection.Exists)
-						throw new PureInformativeException("Missing:" + Environment.NewLine + Path.ChangeExtension(patternCollection.BaseFilename, ".dpdb"));
+						throw new PureInformativeException("Missing:" + Environment.NewLine + patternCollection.BaseFilename + ".dpdb");
 
 					if (!System.IO.File.Exists(patternCollection.SQLiteFilename))
 						throw new PureInformativeException("Missing:" + Environment.NewLine + patternCollection.SQLiteFilename);
@@ -433,7 +433,7 @@ namespace SolriNix.DoublePics.Cockpit
 				var pc = appState.PatternCollection;
 				if (pc == null) return;
 
-				var name = Path.ChangeExtension(pc.BaseFilename, ".dpdb");
+				var name = pc.BaseFilename + ".dpdb";
 
 				// Moves the name to the top: every case-insensitive match is removed, the name is
 				// inserted at index 0, and the list is cut to 20, so a full list of 20 without the

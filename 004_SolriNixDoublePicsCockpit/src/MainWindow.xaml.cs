@@ -664,9 +664,8 @@ namespace SolriNix.DoublePics.Cockpit
 
         /// <summary>
         /// Reopens the remembered database when the licence is valid or in evaluation. The stored
-        /// base name gets its extension replaced by .dpdb, so Archive\Cases and Archive\Cases.old
-        /// both become Archive\Cases.dpdb. An empty or whitespace setting, which closing a database
-        /// leaves behind, opens nothing.
+        /// base name gets .dpdb appended, so a dot in it (Archive\a.b_[2026-12-18]) stays. An empty
+        /// or whitespace setting, which closing a database leaves behind, opens nothing.
         /// </summary>
         internal static void TryLoadPreviousLoadedDb()
         {
@@ -682,7 +681,7 @@ namespace SolriNix.DoublePics.Cockpit
                 return;
             }
 
-            App.CurrentApp.OpenExistingDb(Path.ChangeExtension(dbDirectory, ".dpdb"));
+            App.CurrentApp.OpenExistingDb(dbDirectory + ".dpdb");
         }
 
         /// <summary>
