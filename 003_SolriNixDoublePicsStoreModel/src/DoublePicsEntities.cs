@@ -358,6 +358,10 @@ namespace SolriNix.DoublePics.StoreModel
                     logger.Warn("SQLite files '{0}*' in '{1}' still in use after {2} s", fileNameFilter, directoryName, timeoutSeconds);
                     return;
                 }
+                // System.Data.SQLite keeps a closed connection's file open until the statements that
+                // Entity Framework left undisposed are finalized, so each round lets the finalizers run.
+                GC.Collect();
+                GC.WaitForPendingFinalizers();
                 Thread.Sleep(100);
             }
         }
