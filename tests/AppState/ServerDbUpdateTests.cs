@@ -1,7 +1,5 @@
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using DoublePicsServer;
 using SolriNix.DoublePics.LogicalModel;
@@ -22,13 +20,9 @@ namespace SolriNix.Tests.AppStateJobs
 		public void FolderDbUpdateJob_AcceptedInItsDialog_IsUploadedToTheServer()
 		{
 			var serverFolder = Path.Combine(Directory, "server");
-			var probe = new TcpListener(IPAddress.Loopback, 0);
-			probe.Start();
-			var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-			probe.Stop();
 			using (var server = new StandInServer(serverFolder))
 			{
-				server.Start(port);
+				server.Start(SolriNix.Tests.REST.ServerCommunicatorTests.FreePort());
 				CreateCollection();
 				WithAccessor(accessor => accessor.ExecuteAgainstContext($"fill", context =>
 				{

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Xml.Linq;
 using DoublePicsServer;
 using Newtonsoft.Json;
@@ -32,12 +30,8 @@ namespace SolriNix.Tests.AppStateJobs
 
 		public ServerSynchronizationTests()
 		{
-			var probe = new TcpListener(IPAddress.Loopback, 0);
-			probe.Start();
-			var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-			probe.Stop();
 			server = new StandInServer(serverFolder);
-			server.Start(port);
+			server.Start(SolriNix.Tests.REST.ServerCommunicatorTests.FreePort());
 			ServerFile("status.json", new StatusResult { PrimaryDb = new PerDbInfo { Name = "main" } });
 		}
 

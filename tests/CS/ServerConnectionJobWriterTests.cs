@@ -1,7 +1,5 @@
 using System;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using DoublePicsServer;
 using SolriNix.Common.JobDirectory;
@@ -25,12 +23,8 @@ namespace SolriNix.Tests.CS
 			// Under Mono the details serializer cannot search all loaded types (some need WPF), so the
 			// details type is registered as a host program does.
 			JobPartial.PreregisterKnownJobDetailsTypes(typeof(SearchJobDetails));
-			var probe = new TcpListener(IPAddress.Loopback, 0);
-			probe.Start();
-			var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-			probe.Stop();
 			server = new StandInServer(folder);
-			server.Start(port);
+			server.Start(SolriNix.Tests.REST.ServerCommunicatorTests.FreePort());
 		}
 
 		public void Dispose()

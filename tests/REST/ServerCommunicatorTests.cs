@@ -20,7 +20,7 @@ namespace SolriNix.Tests.REST
 			Assert.Throws<WebException>(() => communicator.GetStatus(false));
 		}
 
-		private static int FreePort()
+		internal static int FreePort()
 		{
 			var probe = new TcpListener(IPAddress.Loopback, 0);
 			probe.Start();
