@@ -103,6 +103,15 @@ namespace SolriNix.DoublePics.AppState {
             }
         }
 
+        /// <summary>
+        /// After the categories are reloaded, the set's category is the reloaded info with the same
+        /// id, so the category lists find it again; nothing is saved.
+        /// </summary>
+        internal void CategoriesReloaded(IEnumerable<CategoryInfo> categories) {
+            if (category != null)
+                this.ChangeAndNotify(ref category, categories.FirstOrDefault(ci => ci.Category.CategoryId == category.Category.CategoryId), c => c.Category, true);
+        }
+
         public ICommand ApplyCategoryToHitsCommand {
             get {
                 // A new command is built on every read. The message box shows assignments after

@@ -78,5 +78,33 @@ namespace SolriNix.Tests.AppStateJobs
 			Assert.Empty(Gui.Errors);
 			Assert.Equal(new[] { "known" }, appState.HashSets.Select(hs => hs.HashSet.Name));
 		}
+
+		[Fact]
+		public void HashSetCategory_CategoriesReloaded_IsTheReloadedCategoryAndStaysStored()
+		{
+			var appState = OpenAppState();
+			var csv = Path.Combine(Directory, "known.csv");
+			System.IO.File.WriteAllLines(csv, new[] { "md5", Hash.BytesToString(Enumerable.Repeat((byte)1, 16).ToArray()) });
+			Gui.Send(_ =>
+			{
+				appState.CategoryController.InitializeNewCategory();
+				appState.CategoryController.EditingData.Name = "Known";
+				appState.CategoryController.EditingData.SaveCommand.Execute(null);
+				User.FileToPick = csv;
+				appState.HashSources.Single(hs => hs.HashSource.Acronym == "MD5").ImportCsvCommand.Execute(null);
+			}, null);
+			Gui.Drain();
+			var known = appState.HashSets.Single();
+			Gui.Send(_ => known.Category = appState.CategoryController.Categories.Single(ci => ci.Category.Name == "Known"), null);
+
+			// The server's category synchronisation and the integration operations reload them.
+			appState.ContextAccessor.ExecuteAgainstContext($"reload", context => appState.CategoryController.Reload(context.DB));
+			Gui.Drain();
+
+			Assert.Empty(Gui.Errors);
+			Assert.Same(appState.CategoryController.Categories.Single(ci => ci.Category.Name == "Known"), known.Category);
+			var stored = appState.ContextAccessor.ExecuteAgainstContext($"check", context => context.DB.HashSets.Select(hs => hs.Category.Name).Single());
+			Assert.Equal("Known", stored);
+		}
 	}
 }

@@ -8,12 +8,15 @@
 using System;
 using System.Collections.ObjectModel;
 using System.Linq;
+using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Threading;
 using ActiproSoftware.Windows.Controls.Docking;
 using ActiproSoftware.Windows.Controls.Docking.Serialization;
 using SolriNix.DoublePics.AppState;
 using SolriNix.DoublePics.Cockpit.Properties;
 using SolriNix.VirtualFileSystem;
+using SolriNix.WPF.Controls;
 
 namespace SolriNix.DoublePics.Cockpit.MainWindowParts
 {
@@ -125,6 +128,16 @@ namespace SolriNix.DoublePics.Cockpit.MainWindowParts
 		internal void SaveLayoutForNextRun(DockSiteLayoutSerializer ser)
 		{
 			Options.Singleton.PartOverviewDockLayout = Options.WriteDockLayout(ser, this.dockSite);
+		}
+
+		/// <summary>
+		/// The server update job's command depends on the folder it is handed, and the command
+		/// manager does not ask it again: each opening asks it once the menu items hold the folder.
+		/// </summary>
+		private void FolderTreeMenu_OnOpened(object sender, RoutedEventArgs e)
+		{
+			var command = (DirectCommand)App.State?.FolderCommands.CreateServerUpdateJob;
+			this.Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() => command?.OnCanExecuteChanged()));
 		}
 
 		/// <summary>

@@ -597,6 +597,10 @@ namespace SolriNix.DoublePics
 					{
 						this.PrivateCategoriesReloaded.FireIfNotNull( this, cats );
 						this.OnPropertyChanged( cc => cc.AllCategoryValues );
+						// The hash sets take the reloaded infos of their categories; nothing is saved.
+						if( cats != null )
+							foreach( var hsi in AppState.HashSets.EmptyIfNull() )
+								hsi.CategoriesReloaded( cats );
 					}, null );
 				AppState.NotifyImageCategoriesChanged( null, this );
 			}
