@@ -98,6 +98,8 @@ namespace SolriNix.DoublePics.AppState
 						frame.Frame.Freeze();
 						frames[index++].SetResult(frame);
 					}
+					if (index < frames.Length)
+						throw new InvalidDataException($"Decoder yielded only {index} of {frames.Length} expected frames.");
 				}
 				catch (Exception ex)
 				{

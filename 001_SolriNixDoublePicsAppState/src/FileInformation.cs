@@ -462,7 +462,7 @@ namespace SolriNix.DoublePics.AppState
 			}
 
 			// The expected frame count can exceed the real one; for example, Index 3 with 3
-			// decoded frames yields null.
+			// decoded frames makes the indexer throw.
 			return Slot.Index < helper.FrameCount
 				? helper[Slot.Index].Frame
 				: null;
