@@ -1190,6 +1190,12 @@ namespace SolriNix.DoublePics.AppState {
 					diff.Add(key, Tuple.Create(folderId, false));
 					allItems.Remove(key);
 				}
+				if (allItems.Count == 0) {
+					this.flaggedPerFolder.Remove(folderId);
+				}
+				if (this.flaggedPerFolder.Count == 0) {
+					this.flaggedForProcessingSizeSum = 0;
+				}
 			}
 			this.NotifyFileFlagsChanged(diff);
 		}

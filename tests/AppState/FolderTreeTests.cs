@@ -39,5 +39,40 @@ namespace SolriNix.Tests.AppStateJobs
 			Assert.Equal(5, snapshot.Statistics.RecursiveFileCount);
 			Assert.Empty(Gui.Errors);
 		}
+
+		[Fact]
+		public void FlaggedFileRemoved_Reload_FlaggedSizeIsZero()
+		{
+			CreateCollection();
+			long folderId = 0, fileId = 0;
+			WithAccessor(accessor => accessor.ExecuteAgainstContext($"fill", context =>
+			{
+				var pictures = AddFolder(context.DB, null, "Pictures");
+				var file = AddFile(context.DB, pictures, "a.jpg", 1);
+				file.Size = 1000;
+				context.DB.SaveChanges();
+				folderId = pictures.FolderId;
+				fileId = file.FileId;
+			}));
+
+			var appState = NewAppState();
+			Gui.Send(_ => appState.ConnectToDb(new DoublePicsDb(BaseFilename)), null);
+			var first = WaitFor(() => appState.FolderTreeController.CurrentSnapshot?.LoadingStatus == FolderTreeSnapshot.Status.FullyLoaded ? appState.FolderTreeController.CurrentSnapshot : null);
+			Gui.Send(_ => appState.ChangeFlaggedForProcessing(new[] { new TinyFileInfo { FileId = fileId, FolderId = folderId, Size = 1000 } }, true), null);
+			Assert.Equal(1, appState.GetFlaggedForProcessingCount(out var flaggedSize));
+			Assert.Equal(1000, flaggedSize);
+
+			appState.ContextAccessor.ExecuteAgainstContext($"remove", context =>
+			{
+				context.DB.Files.Remove(context.DB.Files.Find(fileId));
+				context.DB.SaveChanges();
+			});
+			Gui.Send(_ => appState.FolderTreeController.ReloadFull(), null);
+			WaitFor(() => appState.FolderTreeController.CurrentSnapshot != first && appState.FolderTreeController.CurrentSnapshot?.LoadingStatus == FolderTreeSnapshot.Status.FullyLoaded ? appState.FolderTreeController.CurrentSnapshot : null);
+
+			Assert.Equal(0, appState.GetFlaggedForProcessingCount(out flaggedSize));
+			Assert.Equal(0, flaggedSize);
+			Assert.Empty(Gui.Errors);
+		}
 	}
 }
