@@ -131,11 +131,12 @@ namespace SolriNix.DoublePics.AppState.Commands
       {
          // GetTempFileName creates a zero-byte file with a unique name. The copy goes to a sibling
          // file with the wanted extension, so tmpA1.tmp becomes tmpA1.jpg. The placeholder is
-         // deleted in finally in every case.
+         // deleted in finally unless it is the target itself, as for a .tmp extension.
          string tempFile = Path.GetTempFileName();
+         string target = null;
          try
          {
-            string target = Path.ChangeExtension( tempFile, extension );
+            target = Path.ChangeExtension( tempFile, extension );
             if( CopyToFile( sourceStream, target, appState ) )
                return target;
 
@@ -146,7 +147,8 @@ namespace SolriNix.DoublePics.AppState.Commands
          }
          finally
          {
-            File.Delete( tempFile );
+            if( !string.Equals( target, tempFile, StringComparison.OrdinalIgnoreCase ) )
+               File.Delete( tempFile );
          }
       }
 
