@@ -133,9 +133,9 @@ namespace SolriNix.DoublePics.AppState
 		internal void Reload(DoublePicsEntities context, out string[] hashStoragePaths)
 		{
 			// The row is looked up with false here, while saving uses true; no row gives null
-			// paths, and an empty stored string splits into one empty entry.
+			// paths, and an empty stored string gives no entries.
 			var setting = context[DbSetting.ImageHashTreeStoragePaths, false];
-			var hashStoragePaths_ = (setting == null) ? null : (setting.AsString ?? string.Empty).Split('|');
+			var hashStoragePaths_ = (setting == null) ? null : (setting.AsString ?? string.Empty).Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
 			hashStoragePaths = hashStoragePaths_;
 			// Out parameters cannot be captured by a lambda, so the posted callback uses this
 			// local copy; the caller gets the array at once, while the observable list is replaced
@@ -203,8 +203,9 @@ namespace SolriNix.DoublePics.AppState
 				throw new PureInformativeException("The folder does not exist!");
 
 			// Trailing separators are trimmed so that a path with and without a final backslash
-			// counts as the same folder in the duplicate check below.
-			hashRootCandidateDir = hashRootCandidateDir.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+			// counts as the same folder in the duplicate check below; a drive root keeps its own.
+			if (Path.GetPathRoot(hashRootCandidateDir) != hashRootCandidateDir)
+				hashRootCandidateDir = hashRootCandidateDir.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
 
 			// A folder that is not yet a repository is accepted only if it is empty and the user
 			// agrees to create one there; declining returns with nothing changed.
@@ -266,11 +267,12 @@ namespace SolriNix.DoublePics.AppState
 		/// </summary>
 		async void RediscoverServers()
 		{
+			var knownServers = this.discoveredServers.ToArray();
 			var task = Task.Run(() =>
 			{
 				// Seeded with the servers already listed, ignoring case, so all three rounds and
 				// any later rerun add only addresses not seen before.
-				var deduplicator = new HashSet<string>(this.discoveredServers, StringComparer.OrdinalIgnoreCase);
+				var deduplicator = new HashSet<string>(knownServers, StringComparer.OrdinalIgnoreCase);
 
 				var workMethod = new Action<string>(uri =>
 				{
