@@ -150,7 +150,7 @@ namespace SolriNix.DoublePics.AppState
 
 			~CancelOnFinalizeObjectWrapper()
 			{
-				cawi.CancelIfPendingInQueue();
+				cawi?.CancelIfPendingInQueue();
 			}
 
 			public void TrackWorkItem(ContextAccessorWorkItem cawi)
