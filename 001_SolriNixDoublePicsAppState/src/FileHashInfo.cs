@@ -73,7 +73,7 @@ namespace SolriNix.DoublePics.AppState
         if (hashLoaderTask == null)
           return "not hashed";
         if (hashLoaderTask.IsFaulted)
-          return hashLoaderTask.Exception.Message;
+          return hashLoaderTask.Exception.GetBaseException().Message;
         if (!hashLoaderTask.IsCompleted)
           return "... loading ...";
         byte[] rawHash = hashLoaderTask.Result.Hash;
@@ -109,7 +109,7 @@ namespace SolriNix.DoublePics.AppState
       {
         EnsureLoaderTaskStarted();
         // Reads false until the load has finished.
-        return hashLoaderTask?.IsCompleted==true && hashLoaderTask.Result.FileDeleted;
+        return hashLoaderTask?.Status==TaskStatus.RanToCompletion && hashLoaderTask.Result.FileDeleted;
       }
     }
 
@@ -118,7 +118,7 @@ namespace SolriNix.DoublePics.AppState
       get
       {
         EnsureLoaderTaskStarted();
-        return (hashLoaderTask?.IsCompleted==true) ? hashLoaderTask.Result.HashSets : null;
+        return (hashLoaderTask?.Status==TaskStatus.RanToCompletion) ? hashLoaderTask.Result.HashSets : null;
       }
     }
 
@@ -147,7 +147,7 @@ namespace SolriNix.DoublePics.AppState
       get
       {
         EnsureLoaderTaskStarted();
-        return (hashLoaderTask?.IsCompleted==true) ? hashLoaderTask.Result.OtherFiles : null;
+        return (hashLoaderTask?.Status==TaskStatus.RanToCompletion) ? hashLoaderTask.Result.OtherFiles : null;
       }
     }
 
@@ -156,7 +156,7 @@ namespace SolriNix.DoublePics.AppState
       get
       {
         EnsureLoaderTaskStarted();
-        return (hashLoaderTask?.IsCompleted==true) ? hashLoaderTask.Result.Parents : (int?) null;
+        return (hashLoaderTask?.Status==TaskStatus.RanToCompletion) ? hashLoaderTask.Result.Parents : (int?) null;
       }
     }
 
@@ -165,7 +165,7 @@ namespace SolriNix.DoublePics.AppState
       get
       {
         EnsureLoaderTaskStarted();
-        return (hashLoaderTask?.IsCompleted==true) ? hashLoaderTask.Result.Children : (int?) null;
+        return (hashLoaderTask?.Status==TaskStatus.RanToCompletion) ? hashLoaderTask.Result.Children : (int?) null;
       }
     }
 
@@ -174,7 +174,7 @@ namespace SolriNix.DoublePics.AppState
       get
       {
         EnsureLoaderTaskStarted();
-        if (hashLoaderTask?.IsCompleted != true)
+        if (hashLoaderTask?.Status != TaskStatus.RanToCompletion)
           return null;
         HashInfo hashInfo = hashLoaderTask.Result;
         return FileStatistics.CalcHashHistoryState(hashInfo.Parents>0, hashInfo.Children>0);
