@@ -260,7 +260,7 @@ namespace SolriNix.DoublePics.AppState
 		/// <summary>
 		/// A file probed as an image or movie whose statistics report zero frames.
 		/// </summary>
-		public override bool JustData => (File.ProbedImage || File.ProbedMovie) && FileStats.FrameCount == 0;
+		public override bool JustData => (File.ProbedImage || File.ProbedMovie) && FileStats?.FrameCount == 0;
 
 		public override GenericObjectWrapper<object> CategoryInfo
 		{
