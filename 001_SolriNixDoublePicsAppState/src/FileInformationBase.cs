@@ -779,6 +779,7 @@ namespace SolriNix.DoublePics.AppState
 				if (!updateInvoker("SetImage (quickPreview:true)", pii => pii.SetImage(DeskewPatternThumb(patternThumbnail.Value), true)))
 				{
 					AppState.CatchFireAndForgetTaskException(strmTask, "GetStreamAndPath");
+					strmTask.ContinueWith(t => t.Result?.Dispose(), TaskContinuationOptions.OnlyOnRanToCompletion);
 					return;
 				}
 			}
@@ -1011,7 +1012,7 @@ namespace SolriNix.DoublePics.AppState
 					dpiY = 96;
 				}
 
-				if (overallScale < 1 || dpiX != options.DpiX || dpiY != options.DpiY)
+				if (overallScale < 1 || overallScale > 1 && useThumbnailForResizing || dpiX != options.DpiX || dpiY != options.DpiY)
 				{
 					if (cancellation.IsCancellationRequested)
 					{
@@ -1116,6 +1117,7 @@ namespace SolriNix.DoublePics.AppState
 
 			if (cancellation.IsCancellationRequested)
 			{
+				owningStream?.Dispose();
 				return;
 			}
 
