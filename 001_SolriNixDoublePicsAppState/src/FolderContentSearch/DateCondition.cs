@@ -57,9 +57,9 @@ public class DateCondition : ConditionBase {
 
     public override string Describe(ref bool handledNegate) {
         var day = EffectiveValue;
-        // The next day is 24 hours after the UTC start, so the selected day is the half-open range
-        // from day up to, but not including, nextDay.
-        var nextDay = day.AddDays(1);
+        // The next day starts at the following local midnight in UTC, so the selected day is the
+        // half-open range from day up to, but not including, nextDay.
+        var nextDay = DateTime.SpecifyKind(Value.Date.AddDays(1), DateTimeKind.Local).ToUniversalTime();
         return $"{Key} {Operator(mode, day, nextDay)}";
     }
 
