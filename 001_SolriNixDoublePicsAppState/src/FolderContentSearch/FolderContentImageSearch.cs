@@ -61,7 +61,7 @@ namespace SolriNix.DoublePics.AppState.FolderContentSearch
 
         protected override void Disconnect()
         {
-            var ast =  this.Owner.AppState;
+            var ast =  this.Owner?.AppState;
         }
 
         /// <summary>
