@@ -126,9 +126,15 @@ namespace SolriNix.DoublePics.AppState.FolderContentSearch
     {
       get => this.loadProgress;
       // The new value is posted to AppState's dispatcher, so the getter returns the old value
-      // until that runs, and AppState must not be null when this is set.
-      protected set => this.AppState.Dispatcher.BeginInvoke((Action) (() =>
-                                                              this.ChangeAndNotify(ref this.loadProgress, value, LoadProgressProp)));
+      // until that runs; without an AppState the value is set directly.
+      protected set
+      {
+        if(this.AppState == null)
+          this.ChangeAndNotify(ref this.loadProgress, value, LoadProgressProp);
+        else
+          this.AppState.Dispatcher.BeginInvoke((Action) (() =>
+                                                  this.ChangeAndNotify(ref this.loadProgress, value, LoadProgressProp)));
+      }
     }
 
     public bool Disposed
@@ -184,7 +190,12 @@ namespace SolriNix.DoublePics.AppState.FolderContentSearch
         };
         // "Dispose" might have already been called from due to navigation away from the search!
         if(!this.disposed)
-          this.AppState.Dispatcher.BeginInvoke(action, ResultToGuiDispatchPriority);
+        {
+          if(this.AppState == null)
+            action();
+          else
+            this.AppState.Dispatcher.BeginInvoke(action, ResultToGuiDispatchPriority);
+        }
       });
     }
 
