@@ -2,7 +2,7 @@
  * Loads one chunk of the result inside the context: the files of the chunk's IDs with their parent
  * folders, together with their statistics, which go into the app state's statistics cache. The
  * file information objects come back in the order of the IDs; each loaded file advances the
- * counter.
+ * counter, and each loaded file is held by a usage count that releasing the result lowers again.
  */
 using System;
 using System.Collections.Generic;
@@ -11,6 +11,7 @@ using System.Linq;
 using System.Linq.Expressions;
 using SolriNix.DoublePics.LogicalModel;
 using SolriNix.DoublePics.StoreModel;
+using SolriNix.EF.Tools;
 using LinqKit;
 
 namespace SolriNix.DoublePics.AppState.FolderContentSearch
@@ -34,6 +35,7 @@ namespace SolriNix.DoublePics.AppState.FolderContentSearch
 					continue;
 				}
 				this.AppState.FileStatCache[id] = item.Statistics;
+				item.File.ChangeUsageCounter(UsageChange.Increment, "FTC: new FISF");
 				list.Add(new FileInformation(item.File, this.AppState, null));
 				counter++;
 			}

@@ -357,7 +357,7 @@ namespace SolriNix.DoublePics.AppState.FolderContentSearch
 				{
 					foreach (FileInformation fileInformation in chunk)
 					{
-						fileInformation.File.ChangeUsageCounter(UsageChange.IncrementOnly, "FTC: new FISF");
+						fileInformation.File.ChangeUsageCounter(UsageChange.Decrement, "FTC: new FISF");
 					}
 					chunk.Clear();
 				}
@@ -391,7 +391,7 @@ namespace SolriNix.DoublePics.AppState.FolderContentSearch
 				{
 					foreach (FileInformation fileInformation in list)
 					{
-						fileInformation.File.ChangeUsageCounter(UsageChange.IncrementOnly, "FTC: new FISF");
+						fileInformation.File.ChangeUsageCounter(UsageChange.Decrement, "FTC: new FISF");
 					}
 					bool more = detachContext.SaveChangesLazy(list.Count);
 					list.Clear();
