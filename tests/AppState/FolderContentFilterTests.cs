@@ -96,6 +96,26 @@ namespace SolriNix.Tests.AppStateJobs
 			Assert.Empty(Gui.Errors);
 		}
 
+		[Fact]
+		public void SavedFilterWithImageSearchConditionButNoStoredSearch_AppliesAgain()
+		{
+			var appState = OpenAppState();
+			var controller = appState.FolderTreeController;
+			var imageSearch = controller.FolderContentSearchFilters.OfType<FolderContentImageSearch>().Single();
+			Gui.Send(_ => imageSearch.AddAllConditionsCommand.Execute(null), null);
+			Assert.Null(imageSearch.Conditions.OfType<ImageSearchCondition>().Single().ImageSearch);
+
+			User.TextToEnter = "no stored search";
+			Gui.Send(_ => controller.SaveFilterCommand.Execute(null), null);
+			var saved = appState.StoredFilters.Single();
+			Gui.Send(_ => imageSearch.Conditions.Clear(), null);
+			Gui.Send(_ => controller.ApplyStoredFilterCommand.Execute(saved), null);
+
+			var restored = imageSearch.Conditions.OfType<ImageSearchCondition>().Single();
+			Assert.Null(restored.ImageSearch);
+			Assert.Equal(System.Enum.GetValues(typeof(ImageConditions)).Length, imageSearch.Conditions.Count);
+		}
+
 		private string[] CapturedFileNames()
 		{
 			var filter = AppState.FolderTreeController.CreateSearchCapture().GetFileFilter(false);

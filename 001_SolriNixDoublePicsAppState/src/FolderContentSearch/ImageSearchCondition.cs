@@ -82,7 +82,7 @@ public class ImageSearchCondition : ConditionBase {
         var value = storage.Element("value");
         if (Enum.TryParse(value.Attribute("mode").Value, out ImageSearchMode m))
             Mode = m;
-        var pk = (long?)value; // Must be done Last because this one invokes parameterized query
+        var pk = string.IsNullOrEmpty(value.Value) ? null : (long?)value; // Must be done Last because this one invokes parameterized query
         // If no available search has the saved id, ImageSearch ends up null.
         ImageSearch = AvailableSearches.EmptyIfNull().OfType<StoredImageSearch>()
             .SingleOrDefault(sis => sis.Storage.SearchId == pk);
