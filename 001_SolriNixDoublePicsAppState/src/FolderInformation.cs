@@ -656,11 +656,10 @@ namespace SolriNix.DoublePics.AppState {
         private void EnsureExpanded(FolderInformation callingChild, bool collapseOtherChildren) {
             IsExpanded = true;
             long? parentFolderId = Folder?.ParentFolderId;
-            if (parentFolderId == null)
-                return;
-
-            FolderInformation parent = Owner.TryGetFolder(parentFolderId.Value);
-            parent.EnsureExpanded(this, collapseOtherChildren);
+            if (parentFolderId != null) {
+                FolderInformation parent = Owner.TryGetFolder(parentFolderId.Value);
+                parent.EnsureExpanded(this, collapseOtherChildren);
+            }
 
             if (collapseOtherChildren)
                 foreach (FolderInformation sub in SubFolders) {
