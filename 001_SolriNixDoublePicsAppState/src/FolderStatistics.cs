@@ -456,7 +456,7 @@ namespace SolriNix.DoublePics.AppState
 
             /// <summary>
             /// The root's recursive sizes are the divisor for every node, so the root gets 1.0, and
-            /// a child holding 250 of 1000 bytes gets 0.25.
+            /// a child holding 250 of 1000 bytes gets 0.25. A root size of 0 gives every node 0.
             /// </summary>
             public void PropagateTotalDbPercentages(FolderStatistics node)
             {
@@ -470,8 +470,12 @@ namespace SolriNix.DoublePics.AppState
             {
                 // The sums are doubles, so the division is done in floating point rather than
                 // integer division.
-                node.TotalDbFileSizePercent = node.RecursiveFileSize / this.totalDbFileSizeSum;
-                node.TotalDbFrameSizePercent = node.RecursiveFrameSize / this.totalDbFrameSizeSum;
+                node.TotalDbFileSizePercent = this.totalDbFileSizeSum != 0
+                    ? node.RecursiveFileSize / this.totalDbFileSizeSum
+                    : 0;
+                node.TotalDbFrameSizePercent = this.totalDbFrameSizeSum != 0
+                    ? node.RecursiveFrameSize / this.totalDbFrameSizeSum
+                    : 0;
 
                 foreach (var sub in this.childrenRetrieval(node))
                 {
