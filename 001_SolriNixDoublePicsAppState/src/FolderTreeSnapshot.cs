@@ -541,10 +541,10 @@ namespace SolriNix.DoublePics.AppState
 
             foreach (var medium in SubFolders)
             {
-                // The whole handler returns, with no notification, as soon as one root is not a
-                // Medium or has not checked existence yet.
+                // A root that is not a Medium or has not checked existence yet is skipped, and the
+                // remaining roots are still examined.
                 if (!(medium.Folder?.RootDetails is Medium) || !medium.HasCheckedExists)
-                    return;
+                    continue;
 
                 // Exists is cached, so the old value is read before the reset and compared with
                 // the freshly computed one.
