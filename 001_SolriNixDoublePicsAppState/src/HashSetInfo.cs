@@ -225,8 +225,10 @@ namespace SolriNix.DoublePics.AppState {
         public int? TotalCount {
             get { return totalCount; }
             internal set {
-                if(this.ChangeAndNotify(ref totalCount, value, TotalCountProp))
+                if (this.ChangeAndNotify(ref totalCount, value, TotalCountProp)) {
                     this.OnPropertyChanged(HitPercentProp);
+                    this.OnPropertyChanged(ExclusivePercentProp);
+                }
             }
         }
 
