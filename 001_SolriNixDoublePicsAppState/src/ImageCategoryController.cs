@@ -900,6 +900,7 @@ namespace SolriNix.DoublePics.AppState
 
       var cvs = this.AppState.CategoryController.TrackCreatedAdHocCategoryValue(cv, this.Source);
       var stat = this.CreateSelectableCategoryValue(cvs);
+      this.valueDict[stat.Data] = stat;
       this.SelectableValues.InsertSorted(stat, x => x.Data.Value);
 
       this.EnsurePartOfFavorites(stat);

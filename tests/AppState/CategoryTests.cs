@@ -114,5 +114,62 @@ namespace SolriNix.Tests.AppStateJobs
 			Assert.Empty(Gui.Errors);
 			Assert.Equal(new[] { "Colour" }, categories.Categories.Select(ci => ci.Category.Name));
 		}
+
+		[Fact]
+		public void CustomValueAddedWithTwoSelectedFiles_IsShownAsChosenAndSaved()
+		{
+			CreateCollection();
+			WithAccessor(accessor => accessor.ExecuteAgainstContext($"fill", context =>
+			{
+				var folder = AddFolder(context.DB, null, "Pictures");
+				for (var i = 1; i <= 2; i++)
+					AddFile(context.DB, folder, "f" + i + ".jpg", i);
+				context.DB.SaveChanges();
+			}));
+			var appState = NewAppState();
+			appState.ConnectToDbWithWait(new DoublePicsDb(BaseFilename));
+
+			// A single-value category "Colour" with the value Red.
+			Gui.Send(_ =>
+			{
+				appState.CategoryController.InitializeNewCategory();
+				var editor = appState.CategoryController.EditingData;
+				editor.Name = "Colour";
+				User.TextToEnter = "Red";
+				editor.AddValueCommand.Execute(null);
+				editor.SaveCommand.Execute(null);
+			}, null);
+			Gui.Drain();
+			Assert.Empty(Gui.Errors);
+
+			// The user selects both files and adds the ad hoc value Green to the category.
+			var selection = appState.ContextAccessor.ExecuteAgainstContext($"select", context =>
+				context.DB.Files.ToList().Select(f => new FileInformation(f, appState, null)).ToList());
+			Gui.Send(_ =>
+			{
+				appState.FolderTreeController.MultiSelection = new ObservableCollection<object>(selection);
+				appState.FolderTreeController.MultiSelectionOnCollectionChanged(null, selection);
+			}, null);
+			appState.ContextAccessor.WaitForIdle();
+			string shown = null;
+			Gui.Send(_ =>
+			{
+				var colour = appState.FolderTreeController.Categories.Single(icc => icc.Source.Category.Name == "Colour");
+				User.TextToEnter = "Green";
+				colour.AddCustomValueCommand.Execute(null);
+				// The value box shows the chosen value.
+				shown = colour.ValueStatIndex?.Data.Value;
+			}, null);
+			appState.ContextAccessor.WaitForIdle();
+			Gui.Drain();
+
+			Assert.Empty(Gui.Errors);
+			Assert.Equal("Green", shown);
+			var stored = appState.ContextAccessor.ExecuteAgainstContext($"check", context =>
+				context.DB.ImageCategories.Where(ic => ic.IsEnabled && ic.CategoryValue.Category.Name == "Colour")
+					.Select(ic => ic.CategoryValue.Value).ToArray());
+			Assert.Equal(new[] { "Green", "Green" }, stored);
+		}
+
 	}
 }
