@@ -250,6 +250,7 @@ namespace SolriNix.DoublePics.AppState.Overview
 									catch (OperationCanceledException)
 									{
 										File.Delete(target.Name);
+										skipped.Add(Tuple.Create<ServerFileInformation, Exception>(sfi, null));
 									}
 						}
 				}
