@@ -144,7 +144,14 @@ namespace SolriNix.DoublePics.AppState.ScanProcess
 			if (scanRunContext.CheckFolderInUse(fsInfo.Item1, out var isFolderSeenBefore) is ManualResetEventSlim waiter)
 			{
 				logger.Info("waiting for awaiter to release: {0}", fsInfo.Item1);
-				waiter.Wait(cancellation);
+				try
+				{
+					waiter.Wait(cancellation);
+				}
+				catch (OperationCanceledException)
+				{
+					return null;
+				}
 				if (cancellation.IsCancellationRequested)
 					return null;
 			}
