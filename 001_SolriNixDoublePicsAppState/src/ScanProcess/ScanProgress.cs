@@ -284,12 +284,12 @@ namespace SolriNix.DoublePics.AppState.ScanProcess
     }
 
     /// <summary>
-    /// Adds a whole batch at once with a plain, non-interlocked add, for example when a subclass
+    /// Adds a whole batch at once with an interlocked add, for example when a subclass
     /// cancels items that were never started.
     /// </summary>
     protected void IncCancellationCounter(int value)
     {
-      this.itemsCanceled += value;
+      Interlocked.Add(ref this.itemsCanceled, value);
       this.OnPropertyChanged(ItemsCanceledExpression);
     }
   }
