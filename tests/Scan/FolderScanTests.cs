@@ -116,5 +116,39 @@ namespace SolriNix.Tests.Scan
 			Assert.True(AppState.IsConnected);
 			Assert.NotNull(AppState.FolderTreeController.CurrentSnapshot);
 		}
+
+		[Fact]
+		public void CancelScanWithWait_FromAnotherThreadWhileAWaitingScanRuns_StopsTheScan()
+		{
+			OpenAppState();
+			var folder = Path.Combine(Directory, "files");
+			for (var f = 0; f < 5; f++)
+			{
+				var sub = System.IO.Directory.CreateDirectory(Path.Combine(folder, "f" + f)).FullName;
+				for (var i = 0; i < 5; i++)
+					File.WriteAllText(Path.Combine(sub, i + ".dat"), f + "/" + i);
+			}
+			var scanState = AppState.ScanState;
+			scanState.PathToAdd = folder;
+			var item = scanState.AddPathToQueue(false);
+			item.AnalyzeImages = false;
+			// The scan holds after its first folder until the cancel has been asked for.
+			var running = new ManualResetEventSlim();
+			item.PropertyChanged += (sender, e) =>
+			{
+				if (item.FoldersDone == 1 && !running.IsSet)
+				{
+					running.Set();
+					SpinWait.SpinUntil(() => !scanState.CanCancelScan, 30000);
+				}
+			};
+			var scan = System.Threading.Tasks.Task.Run(() => scanState.StartScanningWithWait(CancellationToken.None, _ => { }));
+			Assert.True(running.Wait(30000));
+
+			scanState.CancelScan(true);
+
+			Assert.False(scan.Result);
+			Assert.False(scanState.IsScanning);
+		}
 	}
 }

@@ -241,9 +241,14 @@ namespace SolriNix.DoublePics.AppState.ScanProcess
         throw new ArgumentNullException(nameof(progressCallback));
       }
 
-      var result = this.StartScanning(
-                     CancellationTokenSource.CreateLinkedTokenSource(cancellationToken),
-                     progressCallback).Value;
+      var linkedSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+      var started = this.StartScanning(linkedSource, progressCallback);
+      if (started == null)
+      {
+        linkedSource.Dispose();
+      }
+
+      var result = started.Value;
       this.ContextAccessor.WaitForIdle(DispatcherPriority.SystemIdle);
       return result;
     }
@@ -262,7 +267,16 @@ namespace SolriNix.DoublePics.AppState.ScanProcess
       this.cancelSource.Cancel();
       if (wait)
       {
-        this.scanTask.Wait();
+        var task = this.scanTask;
+        if (this.AppState.Dispatcher?.CheckAccess() == true)
+        {
+          // Keeps the dispatcher pumping so marshalled calls from the scan thread can complete.
+          var frame = new DispatcherFrame();
+          task.ContinueWith(_ => frame.Continue = false, TaskScheduler.Default);
+          Dispatcher.PushFrame(frame);
+        }
+
+        task.Wait();
       }
     }
 
