@@ -131,6 +131,9 @@ namespace SolriNix.DoublePics.AppState.Search {
 		internal List<ImageHitBase> MergeMetaGroups(ImageGroup @group, [CanBeNull] HashSet<ImageHitBase> regroupedItems) {
 			List<ImageHitBase> uniqueMetaHits = new List<ImageHitBase>(@group.InternalList.Count);
 			List<ImageHitBase> newUniqueHitsSink = new List<ImageHitBase>(@group.InternalList.Count);
+			if (this.uniqueImageHitsDict == null) {
+				return newUniqueHitsSink;
+			}
 			foreach (ImageHitBase groupHit in @group.Items) {
 				ImageHitBase metaHit;
 				object uniqueKeyObj;
