@@ -69,12 +69,13 @@ namespace SolriNix.DoublePics.AppState.Search
         public ImageBasedSearchSetup Host
         {
             get => host;
-            // The setter subscribes to both the options and the host, then adapts once; Create
+            // The setter subscribes to the options and to the host if any, then adapts once; Create
             // assigns it exactly once per instance.
             private set
             {
                 host = value;
                 Options.PropertyChanged += (sender, args) => NotifyOptimizerWithChangedOptions();
+                if (host != null)
                 host.PropertyChanged += (sender, args) =>
                     {
                         // Only a change of the selected pattern matters here, because adaptation
