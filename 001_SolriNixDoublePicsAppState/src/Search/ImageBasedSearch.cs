@@ -112,7 +112,7 @@ namespace SolriNix.DoublePics.AppState.Search
                 this.OnPropertyChanged(ibs => ibs.SequentialGroups);
                 // The re-enable command is disabled while blocked, so its CanExecute must be
                 // re-queried on the dispatcher.
-                reenableLiveUpdateCommand.OnCanExecuteChanged(AppState.Dispatcher);
+                reenableLiveUpdateCommand?.OnCanExecuteChanged(AppState.Dispatcher);
                 if (value)
                 {
                     // Blocking latches LiveUpdateDisabled; clearing the block does not clear it,
@@ -154,7 +154,7 @@ namespace SolriNix.DoublePics.AppState.Search
             var state = AppState;
             state.ContextAccessor.ExecuteAgainstContext(DbMessage.TB17.Translate2FS(), context =>
             {
-                foreach (var group in SequentialGroups)
+                foreach (var group in sequentialGroups)
                 {
                     var resultGroupItems = group.Items.OfType<ImageHit>().Where(ih => ih.Scope == HitScope.Result || (IncludeIntersectItemsForCategoryMerge && ih.Scope == HitScope.Intersect)).Select(ih => ih.Image).ToArray();
                     // Every item not in Result scope receives the merged categories.
@@ -283,6 +283,10 @@ namespace SolriNix.DoublePics.AppState.Search
                     }
                 }
 
+                // The increment precedes the queuing, so the handler's decrement always follows it
+                // and only the handler that empties the queue sees 0.
+                int localLength = Interlocked.Increment(ref dispatchQueueLength);
+
                 // ApplicationIdle priority lets input and rendering run before each batch; without
                 // a dispatcher the batch is posted to the synchronization context instead.
                 if (AppState.Dispatcher != null)
@@ -294,9 +298,6 @@ namespace SolriNix.DoublePics.AppState.Search
                     AppState.SynchronizationContext.Post(_ => { handler(); }, null);
                 }
 
-                // The increment follows the queuing, so a handler that already ran takes the count
-                // to -1 and this brings it back to 0; 0 therefore means that batch has finished.
-                int localLength = Interlocked.Increment(ref dispatchQueueLength);
                 if (localLength == 0) return;
                 logger.Info("dispatch overlapped: {0}", localLength);
 
