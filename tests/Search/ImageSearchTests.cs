@@ -24,7 +24,10 @@ namespace SolriNix.Tests.Search
 		private const int Width = 96;
 		private const int Height = 72;
 
-		internal ImageBasedSearchSetup CreatePicturesAndConnect()
+		/// <summary>
+		/// scaleOfA sets the stored size of a.png; 10 gives it a hundred times b.png's pixels.
+		/// </summary>
+		internal ImageBasedSearchSetup CreatePicturesAndConnect(int scaleOfA = 10)
 		{
 			CreateCollection();
 			var picture = Picture((x, y) => Color(x * 255 / Width, y * 255 / Height, (x * y) % 256));
@@ -36,7 +39,7 @@ namespace SolriNix.Tests.Search
 				var info = db.PatternColl.Patterns.Single(p => p.Description == "SQ24");
 				var pattern = context.DB.Patterns.Single(p => p.UniqueId == info.UniqueId);
 				var folder = AddFolder(context.DB, null, "pictures");
-				foreach (var (name, pixels, scale) in new[] { ("a.png", picture, 10), ("b.png", alike, 1), ("c.png", different, 1) })
+				foreach (var (name, pixels, scale) in new[] { ("a.png", picture, scaleOfA), ("b.png", alike, 1), ("c.png", different, 1) })
 				{
 					var slotNumber = db.GetNextFreeSlot(SlotNumberSource.Image);
 					var slot = AddFile(context.DB, folder, name, slotNumber).Images.Single();
@@ -97,6 +100,15 @@ namespace SolriNix.Tests.Search
 			setup.SelectedPattern = pattern;
 			pattern.SelectedQueryOptimizer = optimizers.OfType<NoOptimizer>().Single();
 			Assert.Empty(Run<ImageBasedSearch>(setup).SequentialGroups);
+		}
+
+		[Fact]
+		public void PixelAmountOptimizer_ComparesPicturesOfTheSameSize()
+		{
+			var setup = CreatePicturesAndConnect(scaleOfA: 1);
+			setup.SelectedPattern.SelectedQueryOptimizer = setup.SelectedPattern.ValidOptimizers.OfType<PixelAmountQueryOptimizer>().Single();
+			var search = Run<ImageBasedSearch>(setup);
+			Assert.Equal(new[] { "a.png", "b.png" }, Assert.Single(Members(search.Consolidated.MetaGroups)));
 		}
 	}
 }

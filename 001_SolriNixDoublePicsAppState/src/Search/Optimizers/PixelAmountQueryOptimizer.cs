@@ -133,16 +133,16 @@ namespace SolriNix.DoublePics.AppState.Search.Optimizers
 			#region Determine PixelThreshold
 
 			// Pixel amount is an area, so the factor is squared: with 10, the threshold is a
-			// hundredth of the outer amount (LargeImagesFirst) or a hundred times it.
+			// hundred times the outer amount (LargeImagesFirst) or a hundredth of it.
 			var differenceFactorSquare = Math.Pow(DifferenceFactor, 2);
 
-			// Example: an outer slot of 4,000,000 pixels with the defaults gives 4,000,000 / 100 =
-			// 40,000.
+			// Example: an outer slot of 4,000,000 pixels with the defaults gives 4,000,000 * 100 =
+			// 400,000,000.
 			var pixelThreshold =
 				(long)
 				Math.Round(LargeImagesFirst
-					           ? slotOuterCasted.PixelAmount/differenceFactorSquare
-					           : slotOuterCasted.PixelAmount*differenceFactorSquare, MidpointRounding.AwayFromZero);
+					           ? slotOuterCasted.PixelAmount*differenceFactorSquare
+					           : slotOuterCasted.PixelAmount/differenceFactorSquare, MidpointRounding.AwayFromZero);
 
 			// The cursor keeps its position across calls, so entries skipped for one outer slot
 			// stay skipped for all later ones.
