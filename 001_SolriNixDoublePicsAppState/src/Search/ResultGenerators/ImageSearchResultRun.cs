@@ -482,6 +482,7 @@ namespace SolriNix.DoublePics.AppState.Search.ResultGenerators
 			var degreeOfParallelism = LicenseInformation.Default?.DegreeOfParallelism ?? 2;
 			var preparedLoopsCounter = degreeOfParallelism * 64;
 			var preparedLoops = new BlockingCollection<SlotLoop>(preparedLoopsCounter);
+			var stopThreads = CancellationTokenSource.CreateLinkedTokenSource(CancelToken);
 
 			#region start loopsPrepareProducer task
 			// collecting slot loops and RepoLoopItems in slot sequence order as basis for parallel processing
@@ -501,7 +502,7 @@ namespace SolriNix.DoublePics.AppState.Search.ResultGenerators
 						 // TryAdd with timeout -1 waits without limit, but it still throws
 						 // OperationCanceledException when the token is cancelled; the catch below
 						 // handles that.
-						 if (CancelToken.IsCancellationRequested || !preparedLoops.TryAdd(slotLoop, -1, CancelToken))
+						 if (CancelToken.IsCancellationRequested || !preparedLoops.TryAdd(slotLoop, -1, stopThreads.Token))
 							 break;
 
 						 count++;
@@ -541,7 +542,7 @@ namespace SolriNix.DoublePics.AppState.Search.ResultGenerators
 					Interlocked.Increment(ref activeThreads);
 					try
 					{
-						foreach (var preparedLoop in preparedLoops.GetConsumingEnumerable(CancelToken))
+						foreach (var preparedLoop in preparedLoops.GetConsumingEnumerable(stopThreads.Token))
 						{
 							sw.Start();
 							var item = DoComparison(preparedLoop);
@@ -557,7 +558,7 @@ namespace SolriNix.DoublePics.AppState.Search.ResultGenerators
 							// Counts pair comparisons for the rate that is logged when the last
 							// thread finishes.
 							Interlocked.Add(ref totalCompares, item.CompareCount);
-							if (!compareResults.TryAdd(item, -1, CancelToken))
+							if (!compareResults.TryAdd(item, -1, stopThreads.Token))
 								break;
 						}
 					}
@@ -626,15 +627,18 @@ namespace SolriNix.DoublePics.AppState.Search.ResultGenerators
 				finally
 				{
 					// The finally blocks run when the consumer finishes or disposes the
-					// enumerator; they wait for all compare threads and then for the producer
-					// thread before the iterator completes.
+					// enumerator; they stop and wait for all compare threads and then for the
+					// producer thread before the iterator completes.
+					stopThreads.Cancel();
 					foreach (var thread in compareThreads)
 						thread.Join();
 				}
 			}
 			finally
 			{
+				stopThreads.Cancel();
 				loopPrepareThread.Join();
+				stopThreads.Dispose();
 			}
 		}
 
