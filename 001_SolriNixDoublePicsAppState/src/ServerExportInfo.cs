@@ -481,11 +481,13 @@ namespace SolriNix.DoublePics.AppState
                         {
                             pcb.SetProgress(++counter, allHitSlotNumbers.Count);
 
-                            // The allFiles and allReferences indexers throw if stage 1 or 2 did
-                            // not record this slot's file or slot number.
+                            // Slots whose file stage 1 did not collect are skipped; the
+                            // allReferences indexer throws if stage 2 did not record the slot number.
+                            if (!allFiles.TryGetValue(sl.FileId, out var collectedFile))
+                                continue;
                             var suspic = new XmlSuspicious
                             {
-                                File = allFiles[sl.FileId],
+                                File = collectedFile,
                                 Width = sl.Width,
                                 Height = sl.Height,
                                 Index = sl.Index,
