@@ -171,5 +171,35 @@ namespace SolriNix.Tests.AppStateJobs
 			Assert.Equal(new[] { "Green", "Green" }, stored);
 		}
 
+		[Fact]
+		public void NewCategoryStartedWhileTheSelectedOneLoads_KeepsTheNewEditor()
+		{
+			var appState = OpenAppState();
+			var categories = appState.CategoryController;
+			Gui.Send(_ =>
+			{
+				categories.InitializeNewCategory();
+				categories.EditingData.Name = "Colour";
+				categories.EditingData.SaveCommand.Execute(null);
+			}, null);
+			appState.ContextAccessor.WaitForIdle();
+			Gui.Drain();
+
+			// The user selects Colour and, before its editor has loaded, starts a new category.
+			object fresh = null;
+			Gui.Send(_ =>
+			{
+				categories.SelectedCategory = categories.Categories.Single(ci => ci.Category.Name == "Colour");
+				categories.InitializeNewCategory();
+				fresh = categories.EditingData;
+			}, null);
+			appState.ContextAccessor.WaitForIdle();
+			Gui.Drain();
+
+			Assert.Empty(Gui.Errors);
+			Assert.Null(categories.SelectedCategory);
+			Assert.Same(fresh, categories.EditingData);
+			Assert.False(categories.IsLoading);
+		}
 	}
 }

@@ -86,14 +86,19 @@ namespace SolriNix.DoublePics
 				get => selectedCategory;
 				// The change is announced before the editor is replaced. A non-null value starts
 				// an asynchronous load that sets EditingData later. Null clears the editor at
-				// once. Assigning the same category again reloads it from the database.
+				// once and discards a pending load. Assigning the same category again reloads it
+				// from the database.
 				set {
 					selectedCategory = value;
 					this.OnPropertyChanged( cc => cc.SelectedCategory );
 					if (value != null)
 						LoadFromDbObject( value );
 					else
+					{
+						Interlocked.Increment( ref loadCycle );
+						IsLoading = false;
 						EditingData = null;
+					}
 				}
 			}
 
@@ -355,7 +360,7 @@ namespace SolriNix.DoublePics
 			private bool RemoveOrReplaceWithUserFeedbackInternal( CategoryValue toremove )
 			{
 				// Counting runs in its own background-priority context, before any question is
-				// asked. If it leaves counters null, the method returns true without asking or
+				// asked. If it leaves counters null, the method returns false without asking or
 				// deleting.
 				RefCounters counters = null;
 				AppState.UserFeedback.RunWithProgress( 
@@ -384,7 +389,7 @@ namespace SolriNix.DoublePics
 						counters = c;
 					}, priority: DispatcherPriority.Background ) , title: "checking usage" );
 				if( counters == null )
-					return true;
+					return false;
 				bool query;
 				// When only history tracks refer to the value, a short question is asked.
 				// Otherwise every reference count is listed. Both questions default to No.
