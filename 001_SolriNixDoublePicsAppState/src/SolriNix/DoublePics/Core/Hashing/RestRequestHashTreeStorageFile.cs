@@ -151,6 +151,8 @@ namespace SolriNix.DoublePics.Core.Hashing
 				var length = wr.ContentLength;
 				if (length < 1)
 				{
+					httpContent.Dispose();
+					wr.Dispose();
 					throw new NotSupportedException("Cannot map file without length!");
 				}
 				// The cache name combines HTS_ with the id, so different entries get different
