@@ -1,6 +1,8 @@
 using System.IO;
 using System.Linq;
+using SolriNix.Common;
 using SolriNix.DoublePics.AppState;
+using SolriNix.DoublePics.AppState.UserFeedback;
 using SolriNix.DoublePics.LogicalModel;
 using SolriNix.DoublePics.StoreModel;
 using SolriNix.Tests.Patterns;
@@ -105,6 +107,30 @@ namespace SolriNix.Tests.AppStateJobs
 			Assert.Same(appState.CategoryController.Categories.Single(ci => ci.Category.Name == "Known"), known.Category);
 			var stored = appState.ContextAccessor.ExecuteAgainstContext($"check", context => context.DB.HashSets.Select(hs => hs.Category.Name).Single());
 			Assert.Equal("Known", stored);
+		}
+
+		[Fact]
+		public void CsvHashSet_WithAnExistingCategoryRuleWhileNoCategoryExists_IsImported()
+		{
+			var appState = OpenAppState();
+			var csv = Path.Combine(Directory, "known.csv");
+			System.IO.File.WriteAllLines(csv, new[] { "md5,note", Hash.BytesToString(Enumerable.Repeat((byte)1, 16).ToArray()) + ",seen" });
+			var entries = 0;
+			Gui.Send(_ =>
+			{
+				// The user picks the file, adds a rule for the note column and switches it to an
+				// existing category, of which there is none.
+				var import = new HashSetImport(appState) { Target = appState.HashSources.Single(hs => hs.HashSource.Acronym == "MD5") };
+				import.FileName = csv;
+				import.AddCategoryRuleCommand.Execute(null);
+				import.CategoryRules.Single().Mode = HashSetImport.CategoryRuleMode.MapSingleValueToExistingCategory;
+				entries = import.Execute(new DummyProgressCallback(false));
+			}, null);
+			Gui.Drain();
+
+			Assert.Empty(Gui.Errors);
+			Assert.Equal(1, entries);
+			Assert.Equal(new[] { "known" }, appState.HashSets.Select(hs => hs.HashSet.Name));
 		}
 	}
 }

@@ -434,6 +434,11 @@ namespace SolriNix.DoublePics.AppState.UserFeedback
 
         void TrySelectHashColumn()
         {
+            if (this.Target?.HashSource == null)
+            {
+                return;
+            }
+
             var hexdigits = new HashSet<char>("0123456789abcdefABCDEF");
             // Each hex digit carries 4 bits, e.g. a 128-bit hash source expects 32 characters per
             // value.
@@ -828,6 +833,11 @@ namespace SolriNix.DoublePics.AppState.UserFeedback
 
             internal override IEnumerable<string> GetCategoryNames(string columnValue)
             {
+                if (this.Category == null)
+                {
+                    return null;
+                }
+
                 var cv = this.Category.Target;
 
                 // The comparison ignores case in the current culture, e.g. MappedValue "yes" also
