@@ -290,6 +290,10 @@ namespace SolriNix.DoublePics.AppState.UserFeedback
             {
                 await discoverTask;
             }
+            catch (Exception)
+            {
+                // Discovery is best effort, so a failed run keeps the servers found so far.
+            }
             finally
             {
                 // The finally block clears the flag even when discovery throws, so a later
