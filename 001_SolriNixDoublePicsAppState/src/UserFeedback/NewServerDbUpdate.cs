@@ -142,6 +142,15 @@ namespace SolriNix.DoublePics.AppState.UserFeedback
             }
 
             using (cleanup)
+            using (Func.RunOnDispose(
+                                     () =>
+                                     {
+                                         if (resultFile != null && resultFile.Exists)
+                                         {
+                                             resultFile.Delete();
+                                         }
+                                     },
+                                     false))
             {
                 int fileCount;
                 int imageCount;
