@@ -237,7 +237,7 @@ namespace SolriNix.DoublePics.LogicalModel
 				IVfsFile vfsFile = file.ToVfs();
 				// Files without a real path, such as entries inside containers, are never deleted
 				// and give false.
-				if (!vfsFile.HasFileSystemPath)
+				if (vfsFile == null || !vfsFile.HasFileSystemPath)
 					return false;
 
 				if (useRecyclebin)
@@ -335,7 +335,7 @@ namespace SolriNix.DoublePics.LogicalModel
 				string driveTypeString = (drive.DriveType).ToString();
 				// Removable and optical media are matched by type, label and size before drive
 				// letter, because the letter can change between mounts.
-				if (drive.DriveType == DriveType.CDRom || drive.DriveType == DriveType.Removable)
+				if ((drive.DriveType == DriveType.CDRom || drive.DriveType == DriveType.Removable) && drive.IsReady)
 				{
 					ev(m => m.DriveType == driveTypeString && m.Folder.Name == drive.VolumeLabel && m.TotalSize == drive.TotalSize);
 				}
