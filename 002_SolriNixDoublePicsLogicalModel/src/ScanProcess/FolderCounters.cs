@@ -177,17 +177,18 @@ namespace SolriNix.DoublePics.LogicalModel.ScanProcess
 
         #region statistics clone
         /// <summary>
-        /// ReadOnlyCollection wraps rather than copies, so the clone's lists still show files added
+        /// The lists are copied under the pcc lock, so the clone's lists do not show files added
         /// to this instance later, and any Add through the clone throws NotSupportedException. The
         /// initializer runs the error setters, which take the clone's own lock and record changes
         /// there.
         /// </summary>
         public FolderCounters CreatePureStatisticsClone()
         {
+            lock (pcc)
             return new FolderCounters(RunningNumber, FullPath
-                                    , new ReadOnlyCollection<FileDetail>(DataFilesList)
-                                    , new ReadOnlyCollection<FileDetail>(FailedProbesList)
-                                    , new ReadOnlyCollection<FileDetail>(ProcessingErrorsList))
+                                    , new ReadOnlyCollection<FileDetail>(DataFilesList.ToList())
+                                    , new ReadOnlyCollection<FileDetail>(FailedProbesList.ToList())
+                                    , new ReadOnlyCollection<FileDetail>(ProcessingErrorsList.ToList()))
             {
                 TotalFiles        = TotalFiles,
                 QueuedFiles       = QueuedFiles,
