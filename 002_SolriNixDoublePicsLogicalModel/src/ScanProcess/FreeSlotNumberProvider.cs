@@ -372,7 +372,16 @@ namespace SolriNix.DoublePics.LogicalModel.ScanProcess
         }
       }, TaskCreationOptions.LongRunning);
 
-      return freeSlotRanges.GetConsumingEnumerable().LazyForEach(range =>
+      return freeSlotRanges.GetConsumingEnumerable()
+        .Concat(Enumerable.Range(0, 1).SelectMany(_ =>
+        {
+          // Checked once the collection is completed, so a failure after the last range is
+          // passed on as well.
+          if (error != null)
+            throw new Exception("Error in async usedSlotNumberRangesIterator!", error);
+          return Enumerable.Empty<RangeInfo<long>>();
+        }))
+        .LazyForEach(range =>
       {
         logger.Debug("got free slot numbers #{0}..{1} for decompressing", range.Start, range.Stop);
         // Checked for each consumed range, which passes the background failure on to callers of
