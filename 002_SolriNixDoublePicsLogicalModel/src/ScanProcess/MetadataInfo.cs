@@ -298,7 +298,7 @@ namespace SolriNix.DoublePics.LogicalModel.ScanProcess
                     }
                 }
             }
-            if (dms == null)
+            if (dms == null || dms.Length < 3)
                 return null;
             var result = dms[0] + dms[1] / 60.0 + dms[2] / 3600.0;
             if (latRef.Equals(negativeReference, StringComparison.OrdinalIgnoreCase))
