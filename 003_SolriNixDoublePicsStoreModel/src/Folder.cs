@@ -342,10 +342,10 @@ namespace SolriNix.DoublePics.StoreModel
             if (ParentFolderId == other.ParentFolderId)
                 return String.Compare(NonNullName, other.NonNullName, StringComparison.CurrentCulture);
 
-            // With different parents, a root folder (no ParentFolderId) sorts before any non-root
-            // folder.
-            if (ParentFolderId == null) return -1;
-            if (other.ParentFolderId == null) return 1;
+            // With different parents, a root folder (no ParentFolderId) sorts before the folders
+            // below it; other roots are ordered by the path comparison that follows.
+            if (ParentFolderId == null && ReferenceEquals(other.FindRoot(), this)) return -1;
+            if (other.ParentFolderId == null && ReferenceEquals(FindRoot(), other)) return 1;
 
             // Both stacks hold the folder and all its ancestors with the root on top, so popping
             // compares the two paths level by level from the root downward.

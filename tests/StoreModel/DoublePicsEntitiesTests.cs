@@ -156,6 +156,27 @@ namespace SolriNix.Tests.StoreModel
 				Assert.Equal(1, context.Hashes.Count(h => h.SourceId == md5 && h.Value == value));
 			}
 		}
+
+		[Fact]
+		public void FoldersUnderDifferentRootsSortByTheirPaths()
+		{
+			using (var context = database.Open())
+			{
+				var a = context.Folders.Create();
+				a.Name = "A";
+				context.Folders.Add(a);
+				var aa = context.Folders.Create();
+				aa.Name = "AA";
+				context.Folders.Add(aa);
+				var b = a.GetOrCreateSubFolder("B", out _, context.Folders);
+				context.SaveChanges();
+
+				Assert.True(((IComparable)b).CompareTo(aa) < 0);
+				Assert.True(((IComparable)aa).CompareTo(b) > 0);
+				Assert.True(((IComparable)a).CompareTo(b) < 0);
+				Assert.True(((IComparable)b).CompareTo(a) > 0);
+			}
+		}
 	}
 
 	/// <summary>A new empty DoublePics database in its own temp folder, deleted on dispose.</summary>
