@@ -187,7 +187,7 @@ namespace SolriNix.DoublePics.StoreModel.Helpers {
             var catId = category.CategoryId;
             writer.Write("category");
             writer.Write(catId);
-            foreach (var categoryValue in context.CategoryValues.Where(cv => cv.CategoryId == catId)) {
+            foreach (var categoryValue in context.CategoryValues.Where(cv => cv.CategoryId == catId).OrderBy(cv => cv.Index)) {
                var index = categoryValue.Index;
                // Each value is written as the char '#', then the index, then the XmlId, with null
                // written as an empty string. The char ':' follows, and then the image ids with no
