@@ -90,7 +90,7 @@ namespace SolriNix.DoublePics.StoreModel
 		#region I M A G E C A T E G O R Y
 
 		[NotMapped]
-		IDetachable IImplicitDetachable.Dependency => this.Image?.File;
+		IDetachable IImplicitDetachable.Dependency => this.File;
 
 
 		public static readonly Expression<System.Func<ImageCategory, bool>> IsTopExpression = (ImageCategory ic) => ic.SupersededById == null;
