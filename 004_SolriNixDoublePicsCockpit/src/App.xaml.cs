@@ -306,7 +306,11 @@ namespace SolriNix.DoublePics.Cockpit
 					throw new PureInformativeException(Message.DatabaseInUseByAnotherProcess.Translate(), ex);
 				}
 
-				if (pcb.IsCanceled) return;
+				if (pcb.IsCanceled)
+				{
+					((IDisposable)patternCollection).Dispose();
+					return;
+				}
 
 				// The collection is disposed as soon as the check ends; the real connection is
 				// made later with a new DoublePicsDb built from baseFilename.
