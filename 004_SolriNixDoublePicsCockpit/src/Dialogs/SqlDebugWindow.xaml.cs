@@ -59,6 +59,9 @@ namespace SolriNix.DoublePics.Cockpit.Dialogs {
       var fullPathColumn = table.Columns.Add("FullPath");
 
       foreach (DataRow row in table.Rows) {
+        if (row.IsNull(fullPathFromFolderId))
+          continue;
+
         var folderId = (long)row[fullPathFromFolderId];
 
         var f = App.State.FolderTreeController.CurrentSnapshot.TryGetFolder(folderId);
