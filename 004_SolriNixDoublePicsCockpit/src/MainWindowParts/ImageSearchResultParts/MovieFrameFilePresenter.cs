@@ -180,7 +180,8 @@ namespace SolriNix.DoublePics.Cockpit.MainWindowParts.ImageSearchResultParts
             var vsp = (VirtualizingStackPanel) sender;
             // Wheel up moves left and wheel down moves right by WheelScrollLines units; marking
             // the event handled stops the ScrollViewer's own handling.
-            vsp.ScrollOwner.PreviewMouseWheel += (o, mwea) =>
+            var scrollOwner = vsp.ScrollOwner;
+            MouseWheelEventHandler wheelHandler = (o, mwea) =>
             {
                 if (mwea.Delta > 0)
                     vsp.SetHorizontalOffset(vsp.HorizontalOffset - SystemParameters.WheelScrollLines);
@@ -188,6 +189,14 @@ namespace SolriNix.DoublePics.Cockpit.MainWindowParts.ImageSearchResultParts
                     vsp.SetHorizontalOffset(vsp.HorizontalOffset + SystemParameters.WheelScrollLines);
                 mwea.Handled = true;
             };
+            scrollOwner.PreviewMouseWheel += wheelHandler;
+            RoutedEventHandler unloadedHandler = null;
+            unloadedHandler = (o, rea) =>
+            {
+                scrollOwner.PreviewMouseWheel -= wheelHandler;
+                vsp.Unloaded -= unloadedHandler;
+            };
+            vsp.Unloaded += unloadedHandler;
         }
     }
 }
