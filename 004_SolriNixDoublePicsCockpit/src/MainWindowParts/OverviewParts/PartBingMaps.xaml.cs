@@ -74,9 +74,9 @@ namespace SolriNix.DoublePics.Cockpit.MainWindowParts.OverviewParts
             // Cleared first, so a file without GPS data leaves the map with no pin at all.
             this.currentLayer.Children.Clear();
             var metadata = ((FileInformation) this.map.DataContext)?.Slot?.Metadata;
-            // With no FileInformation, slot or metadata, both tests see null, so the method
-            // returns with an empty layer.
-            if (metadata?.GpsLatitude == null && metadata?.GpsLongitude == null)
+            // With no FileInformation, slot or metadata, or with either coordinate missing, the
+            // method returns with an empty layer.
+            if (metadata?.GpsLatitude == null || metadata?.GpsLongitude == null)
             {
                 return;
             }
@@ -233,7 +233,7 @@ namespace SolriNix.DoublePics.Cockpit.MainWindowParts.OverviewParts
                         , c.Longitude);
                     var files =
                         from FileInformation fi in (ObservableCollection<object>) folderController.MultiSelection
-                        where fi.Slot?.Metadata != null && fi.Slot.Metadata.GpsLatitude != null
+                        where fi.Slot?.Metadata != null && fi.Slot.Metadata.GpsLatitude != null && fi.Slot.Metadata.GpsLongitude != null
                         select fi;
                     var initialLength = sb.Length;
                     // At most ten files become points. The first is prefixed with "&sp=" and the
