@@ -277,7 +277,7 @@ namespace SolriNix.DoublePics.Cockpit.MainWindowParts
             // The StatusBar's templated parent is cast to ContentPresenter; if the StatusBar is
             // not hosted by one, the cast throws.
             var contentPresenter = (ContentPresenter)((FrameworkElement)sender).TemplatedParent;
-            contentPresenter.HorizontalAlignment = HorizontalAlignment.Stretch;
+            contentPresenter.HorizontalAlignment = HorizontalAlignment.Left;
         }
         #endregion // StatusBar event handlers
     }
