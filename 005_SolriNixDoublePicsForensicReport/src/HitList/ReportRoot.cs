@@ -34,14 +34,16 @@ namespace SolriNix.DoublePics.ForensicReports.HitList
             var baseDate = new DateTime(1990, 1, 1);
 
             var groups = new List<ReportGroup>();
-            for (var i = 0; i < random.Next(50, 100); i++)
+            var groupCount = random.Next(50, 100);
+            for (var i = 0; i < groupCount; i++)
             {
                 var group = new ReportGroup {
                     GroupNumber = i+1,
                     AllHits = new List<ReportHit>()
                 };
 
-                for (var j = 0; j < random.Next(1, 10); j++)
+                var hitCount = random.Next(1, 10);
+                for (var j = 0; j < hitCount; j++)
                 {
                     var h = new ReportHit
                     {
