@@ -234,9 +234,9 @@ namespace SolriNix.EF.Tools
 			}
 			catch (Exception e)
 			{
-				// Any failure is wrapped with the full generated connection string in the message,
-				// including the provider part.
-				throw new Exception("Could not use extracted connectionstring: " + cs, e);
+				// Any failure is wrapped; the generated connection string is left out of the
+				// message.
+				throw new Exception("Could not use extracted connectionstring", e);
 			}
 		}
 
@@ -308,6 +308,7 @@ namespace SolriNix.EF.Tools
 
 					foreach (ObjectContext context in contexts)
 					{
+						if (context == null) { continue; }
 						// Each context is rendered on its own so its changes sit under a Context
 						// element carrying its container name and type.
 						var changes = GetChangesDebugXml(
