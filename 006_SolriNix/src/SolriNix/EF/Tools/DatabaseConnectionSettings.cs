@@ -10,6 +10,7 @@
 using System;
 using System.Data.Entity.Core.EntityClient;
 using System.Data.SqlClient;
+using System.Runtime.Serialization;
 
 namespace SolriNix.EF.Tools
 {
@@ -23,6 +24,15 @@ namespace SolriNix.EF.Tools
         /// Only the public properties carry the settings; this builder is their sole storage.
         /// </summary>
         [NonSerialized] private SqlConnectionStringBuilder sqlConnectionStringBuilder;
+
+        /// <summary>
+        /// The builder is not serialized, so a deserialized instance starts with empty settings.
+        /// </summary>
+        [OnDeserialized]
+        private void OnDeserialized(StreamingContext context)
+        {
+            sqlConnectionStringBuilder = new SqlConnectionStringBuilder { MultipleActiveResultSets = true };
+        }
 
         /// <summary>
         /// Parameterless constructor for use in Xml serialization only.
