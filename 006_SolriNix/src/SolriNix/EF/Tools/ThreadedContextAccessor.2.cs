@@ -773,8 +773,8 @@ namespace SolriNix.EF.Tools
 					var timeout = inGuiThread ? .2 : 1.0;
 					// Example: the GUI thread waits in 0.2-second slices, so the fifth unfinished
 					// slice reports 1.0s; other threads use one-second slices. The loop ends on
-					// completion or once the handler has stored an error.
-					while ((invokeStatus = invokeOp.Wait(TimeSpan.FromSeconds(timeout))) != DispatcherOperationStatus.Completed && item.Error == null)
+					// completion, on abort or once the handler has stored an error.
+					while ((invokeStatus = invokeOp.Wait(TimeSpan.FromSeconds(timeout))) != DispatcherOperationStatus.Completed && invokeStatus != DispatcherOperationStatus.Aborted && item.Error == null)
 					{
 						// Cancellation through the progress callback leaves the loop only when
 						// CancelIfPendingInQueue returns true. Otherwise the caller keeps waiting.
