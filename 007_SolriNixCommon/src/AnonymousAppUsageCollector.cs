@@ -415,6 +415,7 @@ namespace SolriNix.Common
                     if (fs.Length == 0) //file empty
                     {
                         logger.Warn("deleting file '{0}' with zero size.", fi);
+                        fs.Dispose();
                         fi.Delete();
                         continue;
                     }
