@@ -197,9 +197,11 @@ namespace SolriNix.Common {
         /// </summary>
         /// <returns>An unsorted enumeration.</returns>
         public IEnumerable<UsageTrackLogItem> ExpandItems() {
-            // PackageTime is marked as UTC so the rebuilt timestamps are UTC whatever kind the
-            // deserializer gave the value.
-            var pt = DateTime.SpecifyKind(this.PackageTime, DateTimeKind.Utc);
+            // PackageTime is converted to UTC when the deserializer gave a local value, and marked
+            // as UTC otherwise, so the rebuilt timestamps are UTC.
+            var pt = this.PackageTime.Kind == DateTimeKind.Local
+                ? this.PackageTime.ToUniversalTime()
+                : DateTime.SpecifyKind(this.PackageTime, DateTimeKind.Utc);
             foreach (var sess in this.Items) {
                 // Parsing the hex text back to the numeric session id throws FormatException for
                 // non-hex text and OverflowException for values beyond eight hex digits.
