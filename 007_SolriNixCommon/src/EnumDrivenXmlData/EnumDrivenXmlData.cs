@@ -155,6 +155,7 @@ namespace SolriNix.Common.EnumDrivenXmlData
 				if ( string.IsNullOrWhiteSpace( xml ) )
 				{
 					// Empty or whitespace data leaves every item deselected.
+					this.RecalculateCanSelect();
 					return;
 				}
 
