@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using SolriNix.Common.Hashing;
 using Xunit;
 
@@ -52,6 +53,20 @@ namespace SolriNix.Tests.Common
 
 			var expected = new[] { "MD5", "SHA-1", "SHA-256", "SHA-384", "SHA-512", "RIPEMD-160", "CRC32" }.Select(n => KnownDigests[n]);
 			Assert.Equal(expected, generators.Select(g => digests[g]));
+		}
+
+		[Fact]
+		public void ComputeHash_JobFailsOnLongStream_ThrowsInsteadOfHanging()
+		{
+			// Four full 512 KB chunks: the failing job takes only the first, so the reader would
+			// block on the fourth once that job's queue of two is full.
+			var input = new MemoryStream(new byte[4 * 512 * 1024]);
+			var jobs = new List<HashJob> { new HashJob(new Md5Generator(), hash => { }) };
+
+			var run = Task.Run(() => HashTools.ComputeHash(jobs, input, CancellationToken.None, position => { throw new InvalidOperationException("progress failed"); }));
+
+			Assert.True(((IAsyncResult)run).AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(30)), "ComputeHash did not return");
+			Assert.Contains(run.Exception.Flatten().InnerExceptions, ex => ex is InvalidOperationException);
 		}
 
 		private static string ToHex(byte[] hash)

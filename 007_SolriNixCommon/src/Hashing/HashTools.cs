@@ -44,6 +44,8 @@ namespace SolriNix.Common.Hashing
 						var job = jobs[jobIdx];
 						threads[jobIdx] = Task.Factory.StartNew(() =>
 						{
+							try
+							{
 							using (var hash = job.Generator.InitializeStreamTransform())
 							{
 								try
@@ -67,6 +69,13 @@ namespace SolriNix.Common.Hashing
 								if (localCancellationToken.IsCancellationRequested)
 									return; // jump out
 								job.Writer(hash.GetStreamResultHash());
+							}
+							}
+							catch (Exception)
+							{
+								// A failed job cancels the others and unblocks the reader.
+								cancellationSource.Cancel();
+								throw;
 							}
 						});
 					}
