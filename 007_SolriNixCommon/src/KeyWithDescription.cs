@@ -75,7 +75,7 @@ namespace SolriNix.Common
       public override int GetHashCode()
       {
          // ReSharper disable NonReadonlyMemberInGetHashCode
-         return Key.GetHashCode() ^ Value.GetHashCode();
+         return Value.GetHashCode();
          // ReSharper restore NonReadonlyMemberInGetHashCode
       }
 
