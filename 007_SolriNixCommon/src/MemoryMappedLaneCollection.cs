@@ -138,6 +138,7 @@ namespace SolriNix.Common
 						finally
 						{
 							logger.Trace("Resize done --> Monitor.PulseAll()");
+							requestMoreSlots = null;
 							Monitor.PulseAll(offsetsCache);
 						}
 					else

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using SolriNix.Common;
 using Xunit;
 
@@ -62,6 +63,31 @@ namespace SolriNix.Tests.Common
 				using (var lanes = Open(paths, false))
 				{
 					Assert.Throws<ArgumentOutOfRangeException>(() => lanes.GetOffsets(lanes.HighestPossibleSlot + 1, false));
+				}
+			}
+			finally
+			{
+				File.Delete(paths[0]);
+			}
+		}
+
+		[Fact]
+		public void FailedResize_LetsBlockIfPendingResizeReturn()
+		{
+			var paths = new[] { Path.GetTempFileName() };
+			try
+			{
+				using (Open(paths, false))
+				{
+				}
+
+				using (var lanes = Open(paths, true))
+				{
+					// Read-only lanes cannot grow, so the resize for this write throws.
+					Assert.Throws<InvalidOperationException>(() => lanes.GetOffsets(lanes.HighestPossibleSlot + 1, true));
+
+					var wait = Task.Run(() => lanes.BlockIfPendingResize());
+					Assert.True(wait.Wait(TimeSpan.FromSeconds(10)), "BlockIfPendingResize did not return");
 				}
 			}
 			finally
