@@ -43,8 +43,13 @@ namespace SolriNix.Common.NLogExtensions
 		{
 			// GroupBy keeps keys in order of first appearance, so the thread with the newest entry
 			// comes first, and entries inside each thread stay newest first.
+			KeyValuePair<string, string>[] snapshot;
+			lock ( this.log )
+			{
+				snapshot = this.log.ToArray();
+			}
 			IEnumerable<XElement> threadParts =
-				from kv in this.log
+				from kv in snapshot
 				group kv.Value by kv.Key into grp
 				select CreateThreadXml( grp );
 
@@ -85,10 +90,13 @@ namespace SolriNix.Common.NLogExtensions
 
 			// New entries go to the front and the oldest are trimmed from the back, so the 251st
 			// write drops the earliest entry and the count stays at 250.
-			this.log.AddFirst( new KeyValuePair<string, string>( key, value ) );
-			while ( this.log.Count > 250 )
+			lock ( this.log )
 			{
-				this.log.RemoveLast();
+				this.log.AddFirst( new KeyValuePair<string, string>( key, value ) );
+				while ( this.log.Count > 250 )
+				{
+					this.log.RemoveLast();
+				}
 			}
 		}
 
