@@ -86,9 +86,17 @@ namespace SolriNix.Common
                 {
                     // e.UserState is the customId passed to DownloadStringAsync, while the
                     // caller's userState is captured by the lambda.
-                    ServiceAvailabilityResult result = e.Error != null
-                        ? GenerateExceptionResult((String)e.UserState, e.Error)
-                        : GenerateResult((String)e.UserState, XDocument.Parse(e.Result));
+                    ServiceAvailabilityResult result;
+                    try
+                    {
+                        result = e.Error != null
+                            ? GenerateExceptionResult((String)e.UserState, e.Error)
+                            : GenerateResult((String)e.UserState, XDocument.Parse(e.Result));
+                    }
+                    catch (Exception ex)
+                    {
+                        result = GenerateExceptionResult((String)e.UserState, ex);
+                    }
                     var args = new CheckCustomIdCompletedEventArgs(
                         result, 
                         e.Error, 
@@ -205,7 +213,7 @@ namespace SolriNix.Common
             var webEx = ex as WebException;
             if (webEx != null)
             {
-                var httpResponse = (HttpWebResponse)webEx.Response;
+                using (var httpResponse = (HttpWebResponse)webEx.Response)
                 // A 404 means the server holds no status file for this id.
                 if (httpResponse != null && httpResponse.StatusCode == HttpStatusCode.NotFound)
                 {
