@@ -197,6 +197,9 @@ namespace SolriNix.Common
 				if (!int.TryParse(m.Groups["chr"].Value, out unicode))
 					return m.Value;
 
+				if (unicode > 0xFFFF && unicode <= 0x10FFFF)
+					return char.ConvertFromUtf32(unicode);
+
 				return ((char)unicode).ToString(CultureInfo.InvariantCulture);
 
 			};
