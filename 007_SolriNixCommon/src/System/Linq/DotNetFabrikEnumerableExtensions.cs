@@ -8,8 +8,8 @@
  * caller drains it, and the finally blocks cancel the feeder, wait for it and dispose what is
  * left. Union, Contains, Distinct and CreateComparer share FuncBasedEqualityComparer, and
  * GetRecursive relies on TryMoveNext to catch failures while enumerating child sequences. No
- * static state is shared between calls; only CachingEnumerable and CapacityBoundingCheck instances
- * keep state across calls.
+ * static state is shared between calls; only CachingEnumerable instances keep state across
+ * calls.
  */
 #pragma warning disable 1591 // internal use, not documented yet
 #define NET_OFFICIAL
@@ -1301,11 +1301,13 @@ namespace System.Linq
         }
 
         /// <summary>
-        /// Wraps boundedCapacity in a CapacityBoundingCheck and hands it to the general overload.
+        /// Converts on the feeder task and bounds the queue as the maxAhead overload does: the
+        /// feeder waits while boundedCapacity items are queued, and a capacity below 1 throws
+        /// ArgumentOutOfRangeException when enumeration starts.
         /// </summary>
         public static IEnumerable<TOut> AsAsyncPreloaded<TIn, TOut>(this IEnumerable<TIn> source, Func<TIn, TOut> converter, int boundedCapacity)
         {
-            return source.AsAsyncPreloaded(converter, new CapacityBoundingCheck<TIn, TOut>(boundedCapacity));
+            return source.Select(converter).AsAsyncPreloaded(boundedCapacity);
         }
 
         /// <summary>
@@ -1636,6 +1638,10 @@ namespace System.Linq
                         // CompleteAdding.
                         foreach (var item in queue.GetConsumingEnumerable())
                         {
+                            if (boundingCheck != null)
+                            {
+                                boundingCheck.NotifyRemoved(item);
+                            }
                             yield return item;
                         }
                         // Set only after the whole queue was drained; an early exit leaves it
@@ -1717,7 +1723,12 @@ namespace System.Linq
                         // item is dropped, not retried.
                         if ((this.boundingCheck == null) || this.boundingCheck.CanAdd(item))
                         {
-                            this.queue.Add(this.converter(item), this.cancelToken);
+                            TOut converted = this.converter(item);
+                            if (this.boundingCheck != null)
+                            {
+                                this.boundingCheck.NotifyAdded(converted);
+                            }
+                            this.queue.Add(converted, this.cancelToken);
                         }
                     }
                 }
@@ -1794,47 +1805,6 @@ namespace System.Linq
                         this.source = null;
                     }
                 }
-            }
-        }
-
-        /// <summary>
-        /// Counts items through NotifyAdded and NotifyRemoved and lets CanAdd test whether one more
-        /// would still fit within max.
-        /// </summary>
-        private sealed class CapacityBoundingCheck<TIn, TOut> : IBoundingCheck<TIn, TOut>
-        {
-            private readonly int max;
-            private int current;
-
-            public CapacityBoundingCheck(int boundedCapacity)
-            {
-                this.max = boundedCapacity;
-            }
-
-            public bool CanAdd(TIn item)
-            {
-                // The increment is undone in finally, so CanAdd leaves the counter as it found it.
-                // Example: max 2 and a count of 2: the test sees 3, returns false and the count
-                // goes back to 2.
-                int current = Interlocked.Increment(ref this.current);
-                try
-                {
-                    return current <= this.max;
-                }
-                finally
-                {
-                    Interlocked.Decrement(ref this.current);
-                }
-            }
-
-            public void NotifyAdded(TOut item)
-            {
-                Interlocked.Increment(ref this.current);
-            }
-
-            public void NotifyRemoved(TOut item)
-            {
-                Interlocked.Decrement(ref this.current);
             }
         }
 
