@@ -40,16 +40,17 @@ namespace System.Linq {
         /// one.
         /// </summary>
         public void ReloadFromOriginalSource() {
+            T[] items = this.originalSource.ToArray();
             this.Clear();
-            foreach (T item in this.originalSource) {
+            foreach (T item in items) {
                 Add(item);
             }
         }
 
         protected override void InsertItem(int index, T item) {
-            // Contains uses T's default equality, so an item equal to one already held is skipped
-            // silently and raises no Add event.
-            if (!Contains(item)) {
+            // Contains uses T's default equality, so while IgnoreDuplicates is set an item equal to
+            // one already held is skipped silently and raises no Add event.
+            if (!this.IgnoreDuplicates || !Contains(item)) {
                 base.InsertItem(index, item);
             }
         }
@@ -235,9 +236,9 @@ namespace System.Linq {
         public static IList<TOut> ToTwoWaySyncedObservable<TColl, T, TOut>(this TColl source, Func<T, TOut> creator,
                                                                            Func<TOut, T> backMapper)
             where T : class where TColl : IEnumerable<T>, INotifyCollectionChanged {
-            // Both callbacks are null, so edits made on the returned list are never passed back to
-            // source; changes flow only from source to list.
-            IList<TOut> list = ToDelegatedAddableObservable(source, creator, backMapper, null, null);
+            // Both callbacks do nothing, so the list stays writable but edits made on the returned
+            // list are never passed back to source; changes flow only from source to list.
+            IList<TOut> list = ToDelegatedAddableObservable(source, creator, backMapper, item => { }, item => { });
 
             source.CollectionChanged += (sender, e) => {
                 switch (e.Action) {
