@@ -86,7 +86,7 @@ namespace SolriNix.Common
                 // one; empty sources are skipped this way.
                 read = this.enumerator.Current.Read(buffer, offset, count);
             }
-            while (read == 0 && this.TrySeekNextStream(true));
+            while (read == 0 && count > 0 && this.TrySeekNextStream(true));
             return read;
         }
 
