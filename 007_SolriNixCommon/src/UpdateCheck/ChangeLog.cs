@@ -64,7 +64,7 @@ namespace SolriNix.Common.UpdateCheck
         {
             this.Versions.CollectionChanged += (sender, args) =>
             {
-                if ((from clv in args.NewItems.OfType<ChangeLogVersion>() where clv.ItemState == ChangeLogVersion.State.CreatedForStorage select clv).Any() && !DidAnyLoading)
+                if (args.NewItems != null && (from clv in args.NewItems.OfType<ChangeLogVersion>() where clv.ItemState == ChangeLogVersion.State.CreatedForStorage select clv).Any() && !DidAnyLoading)
                 {
                     LoadMode = Mode.Storage;
                 }
@@ -402,14 +402,15 @@ namespace SolriNix.Common.UpdateCheck
                     CurrentAppVersion = currentVersion.ToString();
                 }
 
+                int addedCount = 0;
                 Action<ChangeLogVersion> add;
                 if (syncContext != null)
                 {
-                    add = clv => syncContext.Post(clv, this.Versions.Add);
+                    add = clv => { addedCount++; syncContext.Post(clv, this.Versions.Add); };
                 }
                 else
                 {
-                    add = this.Versions.Add;
+                    add = clv => { addedCount++; this.Versions.Add(clv); };
                 }
 
                 int currentVersionId = 0;
@@ -457,7 +458,7 @@ namespace SolriNix.Common.UpdateCheck
                             {
                                 newState = ChangeLogVersion.State.CurrentVersion;
 
-                                if (crumbState == ChangeLogVersion.State.NewerThanLastUsage && mode == Mode.UpdateCheck && this.Versions.Count == 0)
+                                if (crumbState == ChangeLogVersion.State.NewerThanLastUsage && mode == Mode.UpdateCheck && addedCount == 0)
                                 {
                                     LoadMode = Mode.LatestChangeLog;
                                     LatestChangeLogOffset = lastSeen;
@@ -465,7 +466,7 @@ namespace SolriNix.Common.UpdateCheck
                             }
                             else
                             {
-                                if (mode == Mode.UpdateCheck && (lastSeen == null || this.Versions.Count > 0))
+                                if (mode == Mode.UpdateCheck && (lastSeen == null || addedCount > 0))
                                 {
                                     break;
                                 }
