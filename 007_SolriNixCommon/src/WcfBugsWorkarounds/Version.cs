@@ -52,6 +52,11 @@ namespace SolriNix.Common.WcfBugsWorkarounds
             // System.Version's constructors throw ArgumentOutOfRangeException for negative parts,
             // so a -1 revision uses the three-part constructor; for example 1.2.3 comes back as
             // 1.2.3.
+            if (localVer.Build == -1)
+            {
+                return new System.Version(localVer.Major, localVer.Minor);
+            }
+
             if (localVer.Revision == -1)
             {
                 // except!
