@@ -120,6 +120,12 @@ namespace SolriNix.Common
                                 yield return item;
                             }
                         }
+
+                        // An empty element leaves the reader on its own start tag, so step past it.
+                        if (xmlReader.NodeType == XmlNodeType.Element)
+                        {
+                            xmlReader.Read();
+                        }
                     }
                     else
                     {
