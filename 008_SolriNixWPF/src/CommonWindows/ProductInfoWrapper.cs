@@ -348,8 +348,10 @@ namespace SolriNix.WPF.CommonWindows
 
         if (si.IsUpgrade)
         {
-          // The indexer requires an upgrade entry for the product id of every upgrade packet.
-          upgrades[si.ProductId].Packets.Add(new UpgradeSaleInfoWrapper(si, this));
+          // Upgrade packets for a product id not listed among the upgrades are dropped.
+          UpgradeWrapper packetUpgrade;
+          if (upgrades.TryGetValue(si.ProductId, out packetUpgrade))
+            packetUpgrade.Packets.Add(new UpgradeSaleInfoWrapper(si, this));
           continue;
         }
 
