@@ -111,16 +111,24 @@ namespace SolriNix.WPF.CommonWindows
 			                         	}
 			                         	catch ( CancelProgressException ex ) {
 			                         		// Only a cancel raised for this window is swallowed;
-			                         		// one carrying another progress object is rethrown out
-			                         		// of the wrapper.
-			                         		if ( ex.Progress != this )
-			                         			throw;
+			                         		// one carrying another progress object is kept as the
+			                         		// error for Execute to rethrow.
+			                         		if ( ex.Progress != this ) {
+			                         			error = ex;
+			                         			status.IsRunning = false;
+			                         			return;
+			                         		}
 			                         		Trace.Assert( IsCanceled );
 			                         	}
 			                         	catch ( Exception ex ) {
 			                         		// Clearing IsRunning makes ThreadCallback close the
 			                         		// dialog with false, after which Execute throws with
-			                         		// this as the inner exception.
+			                         		// this as the inner exception. An abort the user
+			                         		// confirmed after canceling stays a cancel.
+			                         		if ( ex is ThreadAbortException && IsCanceled ) {
+			                         			Thread.ResetAbort();
+			                         			return;
+			                         		}
 			                         		error = ex;
 			                         		status.IsRunning = false;
 			                         	}
