@@ -81,7 +81,7 @@ namespace SolriNix.WPF.Controls.Converters {
 		    Double inputValue = System.Convert.ToDouble(value);
 
             // http://stackoverflow.com/a/3756252/2168416
-            var decimals = (int) Math.Ceiling(Math.Log10(inputValue+1));
+            var decimals = (int) Math.Ceiling(Math.Log10(Math.Abs(inputValue)+1));
             // wieviele Tausender-Gruppen müssen wir vor dem Komma anzeigen?
             var groups = (decimals - 1) / 3;
             var scales = 3*groups;
@@ -100,14 +100,16 @@ namespace SolriNix.WPF.Controls.Converters {
 		    String value1 = roundedByDecimalsBeforePoint.ToString(
                 // "0.000" wird zu "1000.000", wir bevorzugen "1000"
                 // also kein Komma, wenn keine Ziffern folgen
-                formats[inputValue < 1000 ? 0 : decimalsBeforePoint],
+                formats[Math.Abs(inputValue) < 1000 ? 0 : decimalsBeforePoint],
                 // mit CultureInfo vorm Spaces macht das Display auf
                 // deutschen Systemen Deutsche leserlichere Zahlen raus
                 culture
                 );
 
 		    // Group 2 selects names[1], the name for 10^6. Group 0 adds no suffix.
-		    String value2 = (groups > 0) ? " " + names[groups-1] : String.Empty;
+		    // Groups beyond the known names are shown as a power of ten.
+		    String value2 = (groups > names.Length) ? "E+" + scales.ToString(culture)
+		        : (groups > 0) ? " " + names[groups-1] : String.Empty;
 
 		    return value1 + value2;
 		}
