@@ -28,9 +28,9 @@ namespace SolriNix.WPF.Controls
             {
                 return string.IsNullOrEmpty(s) ? CultureInfo.InvariantCulture : CultureInfo.GetCultureInfo(s);
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                return e;
+                return Binding.DoNothing;
             }
         }
 
