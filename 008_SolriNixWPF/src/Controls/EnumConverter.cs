@@ -61,6 +61,34 @@ namespace SolriNix.WPF.Controls
 
                 base.RemoveItem(index);
             }
+
+            protected override void ClearItems()
+            {
+                if (ItemDeleted != null)
+                {
+                    for (var i = 0; i < Count; i++)
+                    {
+                        ItemDeleted(base[i], i);
+                    }
+                }
+
+                base.ClearItems();
+            }
+
+            protected override void SetItem(int index, EnumCaption item)
+            {
+                var oldItem = base[index];
+                if (ItemDeleted != null)
+                {
+                    ItemDeleted(oldItem, index);
+                }
+
+                base.SetItem(index, item);
+                if (ItemAdded != null)
+                {
+                    ItemAdded(item, index);
+                }
+            }
         }
 
         private sealed class Helper<T> : Helper
