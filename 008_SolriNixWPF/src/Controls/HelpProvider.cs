@@ -480,7 +480,10 @@ namespace SolriNix.WPF.Controls
                // An empty file opened read-only has nothing to load or save, so the handler is not
                // called.
                if (mapStream.Length == 0)
+               {
+                  mapStream.Dispose();
                   return;
+               }
                writable = false;
                logger.Warn("using {0} in read-only mode because no write access!", mapFilename);
             }
