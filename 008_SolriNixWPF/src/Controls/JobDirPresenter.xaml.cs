@@ -1,8 +1,8 @@
 /*
  * Code-behind that links the job directory view's routed commands to the
  * JobDirectoryManagerViewModel held in DataContext. A data-context change records the new view
- * model as manager and disposes an outgoing context that is IDisposable. Unloading clears
- * DataContext, so the view model is released when the control leaves the tree. Delete asks for
+ * model as manager and disposes an outgoing context that is IDisposable. Unloading clears a
+ * locally set DataContext, so the control falls back to the inherited one. Delete asks for
  * confirmation first, then reports how many jobs were really deleted. Restart puts a failed job
  * back to the job type recorded in its FailInfo document.
  */
@@ -56,7 +56,7 @@ namespace SolriNix.WPF.Controls
         void OnUnloaded(object sender, RoutedEventArgs e)
         {
             logger.Trace("{0}: OnUnloaded", id);
-            DataContext = null;
+            ClearValue(DataContextProperty);
         }
 
         private void OnLoaded(object sender, RoutedEventArgs e)
