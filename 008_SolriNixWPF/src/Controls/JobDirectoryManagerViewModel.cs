@@ -178,6 +178,11 @@ namespace SolriNix.WPF.Controls
             private DateTime current = DateTime.MaxValue;
 
             /// <summary>
+            /// Set to 1 while a scan holds the right to run; taken and released atomically.
+            /// </summary>
+            private int reloadGate;
+
+            /// <summary>
             /// A rescan happens only when the root exists, no scan is running, and the root's own
             /// last write time differs from that of the last completed scan. If the scan throws,
             /// current is not updated, so the next call scans again; the finally block always
@@ -186,7 +191,7 @@ namespace SolriNix.WPF.Controls
             internal void DoReload()
             {
                 root.Refresh();
-                if (!root.Exists || current == root.LastWriteTimeUtc || IsSumming) return;
+                if (!root.Exists || current == root.LastWriteTimeUtc || Interlocked.CompareExchange(ref reloadGate, 1, 0) != 0) return;
 
                 IsSumming = true;
                 try
@@ -207,6 +212,7 @@ namespace SolriNix.WPF.Controls
                 finally
                 {
                     IsSumming = false;
+                    Interlocked.Exchange(ref reloadGate, 0);
                     this.OnPropertyChanged(IsSummingExpression);
                 }
             }
