@@ -176,7 +176,10 @@ namespace SolriNix.WPF.Controls
         /// </summary>
         protected internal virtual void AddToSourceColl(T data)
         {
-            sourceColl.Add(data);
+            if (sourceColl != null)
+            {
+                sourceColl.Add(data);
+            }
         }
 
         /// <summary>
@@ -210,7 +213,7 @@ namespace SolriNix.WPF.Controls
                     foreach (object object2 in e.OldItems)
                     {
                         Selectable selectable = CastOrUnwrapAndMakeSelectable(object2);
-                        ManyColl.Remove(selectable);
+                        ManyColl.Remove(ManyColl.FirstOrDefault(s => EqualityComparer<T>.Default.Equals(s.Data, selectable.Data)));
                     }
                     break;
                 case NotifyCollectionChangedAction.Reset:
