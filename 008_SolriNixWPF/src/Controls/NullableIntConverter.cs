@@ -22,7 +22,7 @@ namespace SolriNix.WPF.Controls
             var s = (string)value;
             if (string.IsNullOrEmpty(s))
             {
-                return isNullable ? null : (object)0;
+                return isNullable ? null : (object)0m;
             }
 
             return decimal.Parse(s, culture);
