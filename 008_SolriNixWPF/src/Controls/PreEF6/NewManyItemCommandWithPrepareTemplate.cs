@@ -69,7 +69,7 @@ namespace SolriNix.WPF.Controls.PreEF6
             var root = GetRoot(parameter);
             // Enabled only when there is a root, the subclass reports all members ready, and
             // IsDupe finds no duplicate among the existing children.
-            return root != null && AreAllMembersReady() && !collectionSelector(root).Any(IsDupe);
+            return root != null && AreAllMembersReady() && !(collectionSelector(root)?.Any(IsDupe) ?? false);
         }
 
         protected virtual void EnsureManyCollectionIsNotNull(TRoot root)
@@ -104,7 +104,11 @@ namespace SolriNix.WPF.Controls.PreEF6
             {
                 if (currentRoot != null)
                 {
-                    collectionSelector(currentRoot).AssociationChanged -= CollOnAssociationChanged;
+                    var oldColl = collectionSelector(currentRoot);
+                    if (oldColl != null)
+                    {
+                        oldColl.AssociationChanged -= CollOnAssociationChanged;
+                    }
                     currentRoot = null;
                     RootChanged.Fire(this);
                 }
@@ -118,7 +122,11 @@ namespace SolriNix.WPF.Controls.PreEF6
                         throw new InvalidOperationException("Unexpected type " + e.NewValue.GetType().FullName);
                     }
                     RootChanged.Fire(this);
-                    collectionSelector(currentRoot).AssociationChanged += CollOnAssociationChanged;
+                    var newColl = collectionSelector(currentRoot);
+                    if (newColl != null)
+                    {
+                        newColl.AssociationChanged += CollOnAssociationChanged;
+                    }
                 }
             }
             // Any property change, not only Root, raises CanExecuteChanged.
@@ -170,7 +178,7 @@ namespace SolriNix.WPF.Controls.PreEF6
                 }
                 // True only when the entity belongs to the current root's collection; otherwise a
                 // trace line is written.
-                var result = parent.collectionSelector(parent.currentRoot).Contains(entity);
+                var result = parent.collectionSelector(parent.currentRoot)?.Contains(entity) ?? false;
                 System.Diagnostics.Trace.WriteLineIf( !result, "!! ManyEntity " + entity + " is not in collection of " + parent.currentRoot);
                 return result;
             }
