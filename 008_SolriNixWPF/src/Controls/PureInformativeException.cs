@@ -77,7 +77,7 @@ namespace SolriNix.WPF.Controls
     }
 
     /// <summary>
-    /// When null, the chosen owner window's title becomes the caption.
+    /// When null, the chosen owner window's title becomes the caption, or none without an owner.
     /// </summary>
     public string Title
     {
@@ -135,6 +135,12 @@ namespace SolriNix.WPF.Controls
       // window.
       var owner = forceOwner ?? Owner ?? Application.Current.MainWindow;
       // The box offers only OK and its result is discarded.
+      if (owner == null)
+      {
+        MessageBox.Show(this.Message, (Title ?? string.Empty), MessageBoxButton.OK, Image);
+        return;
+      }
+
       MessageBox.Show(owner, this.Message, (Title ?? owner.Title), MessageBoxButton.OK, Image);
     }
   }
