@@ -99,9 +99,8 @@ namespace SolriNix.WPF.Controls {
 
         public void PostActivationToOtherProcess() {
             logger.Info("broadcast " + messageName);
-            if (NativeMethods.SendMessage(broadcastMessage, this.showMeMessage, IntPtr.Zero, IntPtr.Zero) == IntPtr.Zero) {
-                throw new Win32Exception();
-            }
+            // A broadcast send returns no meaningful result, and zero is the normal reply.
+            NativeMethods.SendMessage(broadcastMessage, this.showMeMessage, IntPtr.Zero, IntPtr.Zero);
         }
 
         public void RegisterMainWindow([NotNull] Window mainWindow, Action<Window> preActivationHandler = null) {
