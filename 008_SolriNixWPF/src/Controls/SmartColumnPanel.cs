@@ -126,7 +126,10 @@ namespace SolriNix.WPF.Controls
             set
             {
                 SetValue(ColumnCountProperty, value);
-                FittedColumnProperty.DefaultMetadata.DefaultValue = value - 1;
+                if (ReadLocalValue(FittedColumnProperty) == DependencyProperty.UnsetValue)
+                {
+                    SetCurrentValue(FittedColumnProperty, value - 1);
+                }
             }
         }
 
