@@ -316,14 +316,16 @@ namespace SolriNix.WPF.Controls {
 		}
 
 		/// <summary>
-		/// Runs on the UI thread, so the wrapped exception surfaces there. Unsubscribing first
-		/// means later collection changes no longer open the window.
+		/// Runs on the UI thread, where a failed load is shown in the exception window without
+		/// ending the program. Unsubscribing first means later collection changes no longer open
+		/// the window.
 		/// </summary>
 		private void HandleTaskResult(Task task) {
 			changelog.Versions.CollectionChanged -= VersionsOnCollectionChanged;
 
 			if (task.Exception != null) {
-				throw new Exception("Update check crashed!", task.Exception);
+				ExceptionWindow.HandleException(new Exception("Update check crashed!", task.Exception));
+				return;
 			}
 
 			// With new versions the date is stamped when the window is shown; with none, the
