@@ -328,11 +328,13 @@ namespace SolriNix.WPF.Controls {
 					//assumes that the wiki is read-protected
 					//in the case that this result is sent:
 					//user not logged in or not allowed to see this page
+					using (ex.Response) {
 					var resp = ex.Response as HttpWebResponse;
 					// Any other status, or no response at all, counts as missing. Other exception
 					// types propagate and leave lastRefresh unchanged, so the next read tries
 					// again.
-					exists = resp != null && resp.StatusCode == HttpStatusCode.BadGateway;
+					exists = resp != null && (resp.StatusCode == HttpStatusCode.Unauthorized || resp.StatusCode == HttpStatusCode.Forbidden);
+					}
 				}
 
 				lastRefresh = DateTime.Now;
