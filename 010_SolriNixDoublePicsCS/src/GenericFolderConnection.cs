@@ -83,13 +83,14 @@ namespace SolriNix.DoublePics.CS
 					{
 						// Environment variables in the folder are expanded, and a null folder
 						// counts as empty. If DiskFolder construction throws, the error is logged
-						// as a warning and folder comes back null instead of the call failing.
+						// as a warning and then rethrown to the caller.
 						folder = new DiskFolder(Environment.ExpandEnvironmentVariables(Folder ?? string.Empty));
 					}
 					catch(Exception e)
 					{
 						LogManager.GetCurrentClassLogger().Warn(e, "Folder creation failed: {0}", e.Message);
 						folder = null;
+						throw;
 					}
 					result = Disposable.Empty;
 					break;
