@@ -22,11 +22,15 @@ namespace SolriNix.DoublePics.CS
 			get
 			{
 				// The token source is created and hooked to the callback's Canceled event on first
-				// request, so the token reflects cancellation only from then on.
+				// request; a cancellation that happened earlier is carried over at that point.
 				if (cts == null)
 				{
 					cts = new CancellationTokenSource();
 					pcb.Canceled += OnPcbOnCanceled;
+					if (pcb.IsCanceled)
+					{
+						cts.Cancel();
+					}
 				}
 				return cts.Token;
 			}

@@ -69,5 +69,15 @@ namespace SolriNix.Tests.CS
 			Assert.Equal("examiner@example.com", details.ReturnAddress.Address);
 			Assert.Equal(55080, ((ISearchOptionsRepository)details).TryGet(new SquarePatternCompareOptions { CompareRelevantCreatorOptionsID = "SQ24" }).TotalTolerance);
 		}
+
+		[Fact]
+		public void CommunicatorOfAnAlreadyCanceledCallback_HandsOutACanceledToken()
+		{
+			var pcb = new DummyProgressCallback(false);
+			pcb.DoCancel();
+
+			using (var communicator = new JobCommunicatorFromProgressCallback(pcb))
+				Assert.True(((IJobCommunicator)communicator).CancellationToken.IsCancellationRequested);
+		}
 	}
 }
