@@ -297,7 +297,7 @@ namespace SolriNix.DoublePics.CS.JobStatus
                 Source = StatusJobPrefix + id,
                 SourceDate = DateTimeOffset.Now,
                 Text = text,
-                Timestamp = DateTime.UtcNow
+                Timestamp = DateTime.Now
             };
         }
 
