@@ -123,12 +123,14 @@ namespace SolriNix.DoublePics.CS.JobStatus
         /// </summary>
         public static JobDirBySourceMachine CreateForException(Exception ex, string errorMessage)
         {
-            return new JobDirBySourceMachine(new[] { JobPartial.CreateForException(ex, errorMessage) })
+            var result = new JobDirBySourceMachine(new[] { JobPartial.CreateForException(ex, errorMessage) })
                        {
                            Source = Environment.MachineName,
                            IsSelf = true,
                            IsExpanded = true
                        };
+            result.ConnectParents();
+            return result;
 
         }
 
