@@ -194,7 +194,7 @@ namespace SolriNix.DoublePics.CS
                 if (type == null) throw new NullReferenceException("typeof(T) failed!");
                 if (type.FullName == null) throw new NullReferenceException("typeof(T) has no FullName!");
                 // Builds a class -> (optId -> element) map and ignores entries that lack either
-                // attribute. Two entries with the same class and optId make ToDictionary throw.
+                // attribute. Of entries with the same class and optId, the last one added is used.
                 // For example, asking for a type whose entries carry optIds "A" and "*" yields the
                 // inner map {A, *}; a type with no entry returns null.
                 if (!SearchOptionsRepository.Elements()
@@ -206,7 +206,7 @@ namespace SolriNix.DoublePics.CS
                     .Select(g => new
                     {
                         Class = g.Key,
-                        OptIds = g.ToDictionary(x => x.OptId, x => x.Element)
+                        OptIds = g.GroupBy(x => x.OptId).ToDictionary(x => x.Key, x => x.Last().Element)
                     })
                     .ToDictionary(x => x.Class, x => x.OptIds)
                     .TryGetValue(type.FullName, out var dictByClass)) //null-check applied above

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net.Mail;
 using System.Threading;
 using Ionic.Zip;
 using SolriNix.Common;
@@ -68,6 +69,16 @@ namespace SolriNix.Tests.CS
 			Assert.Equal("/data/suspect", details.OriginalSourceDirectory);
 			Assert.Equal("examiner@example.com", details.ReturnAddress.Address);
 			Assert.Equal(55080, ((ISearchOptionsRepository)details).TryGet(new SquarePatternCompareOptions { CompareRelevantCreatorOptionsID = "SQ24" }).TotalTolerance);
+		}
+
+		[Fact]
+		public void SearchOptionsAddedTwiceUnderTheSameId_TheLastOneIsFound()
+		{
+			var details = new SearchJobDetails("/data/suspect", new MailAddress("examiner@example.com"), "J1", ".", SpecialResultTransform.NoTransform);
+			details.AddSearchOptions(new SquarePatternCompareOptions { TotalTolerance = 100 }, true);
+			details.AddSearchOptions(new SquarePatternCompareOptions { TotalTolerance = 200 }, true);
+
+			Assert.Equal(200, ((ISearchOptionsRepository)details).TryGet(new SquarePatternCompareOptions { CompareRelevantCreatorOptionsID = "SQ24" }).TotalTolerance);
 		}
 
 		[Fact]
