@@ -51,7 +51,7 @@ namespace SolriNix.DoublePics.CS
                 // Cancellation is checked only between files; cancelling leaves the job without
                 // the final upload.
                 cancellation.ThrowIfCancellationRequested();
-                progressHandler?.Invoke(file.Name, (double)totalTransferred / totalSize);
+                progressHandler?.Invoke(file.Name, totalSize == 0 ? 0 : (double)totalTransferred / totalSize);
                 using (var inStream = file.OpenRead())
                 {
                     var statusCode = communicator.UploadJobFile(this.FullJobName, inStream, file.Name);

@@ -1,10 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using DoublePicsServer;
 using SolriNix.Common.JobDirectory;
 using SolriNix.DoublePics.CS;
 using SolriNix.DoublePics.CS.JobStatus;
+using Xceed.FileSystem;
 using Xunit;
 
 namespace SolriNix.Tests.CS
@@ -48,6 +50,21 @@ namespace SolriNix.Tests.CS
 			Assert.Equal(writer.FullJobName, partial.ID);
 			Assert.Equal(MainJobType.Search, partial.JobType);
 			Assert.Equal(JobTypeKind.Working, partial.Kind);
+		}
+
+		[Fact]
+		public void UploadOfEmptyFiles_ReportsProgressBetweenZeroAndOne()
+		{
+			var communicator = new NonPublicServerCommunicator(server.BaseUri, null);
+			var writer = JobWriter.Create(null, communicator, "case 1", MainJobType.Search, "CoPi");
+			var empty = new MemoryFile { Name = "empty.txt" };
+			empty.Create();
+			var progress = new List<double>();
+
+			writer.CopyFilesToJob(new[] { empty }, CancellationToken.None, (name, share) => progress.Add(share));
+
+			Assert.NotEmpty(progress);
+			Assert.All(progress, p => Assert.InRange(p, 0, 1));
 		}
 	}
 }
