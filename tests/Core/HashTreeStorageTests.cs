@@ -63,17 +63,26 @@ namespace SolriNix.Tests.Core
 		}
 
 		[Fact]
+		public void IntegratingWithSeveralReferences_RaisesTheRepeatedOneInPlace()
+		{
+			byte[] hash = null;
+			var found = Integrate("a.jpg", ref hash, new HashStorageSourceReference("a.jpg"), new HashStorageSourceReference("b.jpg"), new HashStorageSourceReference("b.jpg"));
+
+			Assert.Equal(new[] { "a.jpg:1", "b.jpg:2" }, found.References.Select(r => r.FileName + ":" + r.IntegrationCounter));
+		}
+
+		[Fact]
 		public void UnknownHash_IsNotFound()
 		{
 			Assert.Null(storage.GetStorageFile(new byte[64]));
 		}
 
-		private HashStorageFileBase Integrate(string name, ref byte[] hash)
+		private HashStorageFileBase Integrate(string name, ref byte[] hash, params HashStorageSourceReference[] references)
 		{
 			var source = Path.Combine(folder, name);
 			File.WriteAllText(source, "picture bytes", new UTF8Encoding(false));
 			using (var input = new LongPathVfsFile(source).OpenRead(FileShare.Read))
-				return storage.IntegrateAndReturnStorageLocation(input, false, ref hash);
+				return storage.IntegrateAndReturnStorageLocation(input, false, ref hash, references);
 		}
 	}
 }

@@ -409,6 +409,7 @@ namespace SolriNix.DoublePics.Core.Hashing {
         private static void WriteFileNameReferenceToInfoBlock( FileStream infoStream, String fileName, Int32 increase, String onBehalfOfMachineName ) {
             // A stream shorter than the marker cannot carry it; otherwise its first bytes are
             // compared and the position is rewound for the parser.
+            infoStream.Position = 0;
             Boolean hasUtf8Id = infoStream.Length >= utf8Id.Length;
             if( hasUtf8Id ) {
                 var specialMarkerBytes = new Byte[utf8Id.Length];
@@ -617,9 +618,11 @@ namespace SolriNix.DoublePics.Core.Hashing {
                                                                                              };
             ConcurrentDictionary<String, CharHashSetWithCounter> dict = new ConcurrentDictionary<String, CharHashSetWithCounter>();
             Action<KeyValuePair<String, List<Char>>> addEnumeratedResult = kv => {
-                                                                               dict.AddOrUpdate( kv.Key,
-                                                                                                 _ => updateExpectedTotalIfDone( new CharHashSetWithCounter( kv.Value ) ),
-                                                                                                 ( key, hs ) => updateExpectedTotalIfDone( hs.Add( kv.Value ) ) );
+                                                                               lock( dict ) {
+                                                                                   dict.AddOrUpdate( kv.Key,
+                                                                                                     _ => updateExpectedTotalIfDone( new CharHashSetWithCounter( kv.Value ) ),
+                                                                                                     ( key, hs ) => updateExpectedTotalIfDone( hs.Add( kv.Value ) ) );
+                                                                               }
                                                                            };
             IEnumerator<KeyValuePair<String, List<Char>>>[] enumerators = new IEnumerator<KeyValuePair<String, List<Char>>>[workerCount];
             for( int i = 0; i < workerCount; i++ ) {
