@@ -463,15 +463,18 @@ namespace SolriNix.HierarchicalSettings
 
 		private HierarchicalSettingBase GetActualValue(string key, out StoragePriority prio)
 		{
-			EnsureInitialized();
-			// Walks dicts in the order EnsureInitialized added them. Disabled entries are passed
-			// over, so a lower layer can still supply the value.
-			foreach (var kvPair in dicts)
+			lock (dicts)
 			{
-				if (kvPair.Value.TryGetValue(key, out var hs) && !hs.Disabled)
+				EnsureInitialized();
+				// Walks dicts in the order EnsureInitialized added them. Disabled entries are passed
+				// over, so a lower layer can still supply the value.
+				foreach (var kvPair in dicts)
 				{
-					prio = kvPair.Key;
-					return hs;
+					if (kvPair.Value.TryGetValue(key, out var hs) && !hs.Disabled)
+					{
+						prio = kvPair.Key;
+						return hs;
+					}
 				}
 			}
 
