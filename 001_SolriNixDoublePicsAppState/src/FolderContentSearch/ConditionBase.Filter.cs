@@ -59,7 +59,7 @@ namespace SolriNix.DoublePics.AppState.FolderContentSearch
         }
 
         /// <summary>
-        /// value is the UTC start of the chosen day; the day ends 24 hours later.
+        /// value is the UTC start of the chosen day; the day ends at the following local midnight.
         /// </summary>
         protected static Expression<Func<File, bool>> ExpressionBuilder(DateTime value, DateConditionMode mode, Expression<Func<File, DateTime?>> valueExtractor)
         {
@@ -110,7 +110,7 @@ namespace SolriNix.DoublePics.AppState.FolderContentSearch
 
         private static Expression<Func<DateTime?, bool>> DateTest(DateTime day, DateConditionMode mode)
         {
-            DateTime nextDay = day.AddDays(1);
+            DateTime nextDay = day.ToLocalTime().AddDays(1).ToUniversalTime();
             switch (mode)
             {
                 case DateConditionMode.OnThatDay:
