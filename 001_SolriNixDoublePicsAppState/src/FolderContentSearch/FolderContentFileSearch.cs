@@ -312,11 +312,16 @@ namespace SolriNix.DoublePics.AppState.FolderContentSearch
 
         /// <summary>
         /// Handlers are removed right away, but the lists are emptied through Post, so the clearing
-        /// runs later on the app state's synchronization context.
+        /// runs later on the app state's synchronization context. Without an owner nothing was
+        /// hooked, so nothing is done.
         /// </summary>
         protected override void Disconnect()
         {
-            var appState = this.Owner.AppState;
+            var appState = this.Owner?.AppState;
+            if (appState == null)
+            {
+                return;
+            }
             INotifyCollectionChanged hashSets = appState.HashSets;
             if (hashSets != null)
             {
