@@ -519,12 +519,13 @@ namespace SolriNix.EF.Tools46
 
 				WorkItemEnqueued.Fire(this, item);
 				if (pcb != null) pcb.SetProgressText(Resources.ContextAccessorWaiting);
-				dispatcher.BeginInvoke(priority, blockingHandler);
+				var operation = dispatcher.BeginInvoke(priority, blockingHandler);
 
 				// Waiting in slices logs the wait and lets a cancellation on the progress callback withdraw a still pending item.
+				// An operation aborted by the dispatcher's shutdown never runs, so the wait ends then as well.
 				int hangedUpCount = 0;
 				var timeout = inGuiThread ? .2 : 1.0;
-				while (!done.Wait(TimeSpan.FromSeconds(timeout)))
+				while (!done.Wait(TimeSpan.FromSeconds(timeout)) && operation.Status != DispatcherOperationStatus.Aborted)
 				{
 					if (pcb != null && pcb.IsCanceled && item.CancelIfPendingInQueue())
 						break;
