@@ -2028,7 +2028,7 @@ namespace SolriNix.DoublePics.Cockpit
                     {
                         if (++counter % 250 == 0)
                         {
-                            pcb.SetProgress(counter, totalCount, Message.DeletedFilesStatusLineFormat.Translate(counter, deletedFilesSize / 1e6, file.ParentFolder.ToVfs()));
+                            pcb.SetProgress(counter, totalCount, Message.DeletedFilesStatusLineFormat.Translate(counter, deletedFilesSize / 1e6, file.ParentFolder?.ToVfs()));
                         }
 
                         bool userDecision = file.Delete(useRecycleBin);
