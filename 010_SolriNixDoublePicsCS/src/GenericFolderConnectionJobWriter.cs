@@ -119,7 +119,7 @@ namespace SolriNix.DoublePics.CS
 							doneSize += file.Size;
 							logger.Trace("ItemProgression-{0}: {1}", args.UserData,
 								new { doneSize, files, file.Name});
-							progressHandler?.Invoke(file.Name, doneSize / ((double) totalSize));
+							progressHandler?.Invoke(file.Name, totalSize == 0 ? 0 : doneSize / ((double) totalSize));
 						}
 					};
 

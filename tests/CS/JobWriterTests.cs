@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Mail;
@@ -9,6 +10,7 @@ using SolriNix.Common.JobDirectory;
 using SolriNix.DoublePics.CorePatterns;
 using SolriNix.DoublePics.CS;
 using SolriNix.DoublePics.CS.JobStatus;
+using Xceed.FileSystem;
 using Xunit;
 
 namespace SolriNix.Tests.CS
@@ -89,6 +91,20 @@ namespace SolriNix.Tests.CS
 
 			using (var communicator = new JobCommunicatorFromProgressCallback(pcb))
 				Assert.True(((IJobCommunicator)communicator).CancellationToken.IsCancellationRequested);
+		}
+
+		[Fact]
+		public void JobOfEmptyFiles_ReportsProgressBetweenZeroAndOne()
+		{
+			var writer = JobWriter.Create(new GenericFolderConnection { Mode = FolderMode.Unc, Folder = folder }, null, "case 1", MainJobType.Search, "CoPi");
+			var empty = new MemoryFile { Name = "empty.txt" };
+			empty.Create();
+			var progress = new List<double>();
+
+			writer.CopyFilesToJob(new[] { empty }, CancellationToken.None, (name, share) => progress.Add(share));
+
+			Assert.NotEmpty(progress);
+			Assert.All(progress, p => Assert.InRange(p, 0, 1));
 		}
 	}
 }
