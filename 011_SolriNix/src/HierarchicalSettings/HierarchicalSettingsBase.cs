@@ -344,6 +344,12 @@ namespace SolriNix.HierarchicalSettings
 
 							if (value != null) yield return value;
 						}
+
+						// An empty element leaves the reader on its own start tag, so step past it.
+						if (dictReader.NodeType == XmlNodeType.Element)
+						{
+							dictReader.Read();
+						}
 					}
 					else
 					{
