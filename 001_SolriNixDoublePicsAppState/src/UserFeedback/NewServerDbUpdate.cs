@@ -366,7 +366,8 @@ namespace SolriNix.DoublePics.AppState.UserFeedback
 
                 using (var cts = new CancellationTokenSource())
                 {
-                    // Turns progress-dialog cancellation into a token cancel for CopyFilesToJob.
+                    // Turns progress-dialog cancellation into a token cancel for CopyFilesToJob,
+                    // also one that came before the handler was added.
                     // The handler is removed in finally so the callback keeps no reference to this
                     // token source.
                     EventHandler handler = (sender, args) => cts.Cancel();
@@ -378,6 +379,10 @@ namespace SolriNix.DoublePics.AppState.UserFeedback
                     try
                     {
                         pcb.Canceled += handler;
+                        if (pcb.IsCanceled)
+                        {
+                            cts.Cancel();
+                        }
 
                         jobWriter.CopyFilesToJob(
                                                  files,
