@@ -260,7 +260,7 @@ namespace SolriNix.DoublePics.AppState
 		/// <summary>
 		/// A file probed as an image or movie whose statistics report zero frames.
 		/// </summary>
-		public override bool JustData => (File.ProbedImage || File.ProbedMovie) && FileStats.FrameCount == 0;
+		public override bool JustData => (File.ProbedImage || File.ProbedMovie) && FileStats?.FrameCount == 0;
 
 		public override GenericObjectWrapper<object> CategoryInfo
 		{
@@ -462,7 +462,7 @@ namespace SolriNix.DoublePics.AppState
 			}
 
 			// The expected frame count can exceed the real one; for example, Index 3 with 3
-			// decoded frames yields null.
+			// decoded frames makes the indexer throw.
 			return Slot.Index < helper.FrameCount
 				? helper[Slot.Index].Frame
 				: null;

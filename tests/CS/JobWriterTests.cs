@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net.Mail;
 using System.Threading;
 using Ionic.Zip;
 using SolriNix.Common;
@@ -8,6 +10,7 @@ using SolriNix.Common.JobDirectory;
 using SolriNix.DoublePics.CorePatterns;
 using SolriNix.DoublePics.CS;
 using SolriNix.DoublePics.CS.JobStatus;
+using Xceed.FileSystem;
 using Xunit;
 
 namespace SolriNix.Tests.CS
@@ -68,6 +71,40 @@ namespace SolriNix.Tests.CS
 			Assert.Equal("/data/suspect", details.OriginalSourceDirectory);
 			Assert.Equal("examiner@example.com", details.ReturnAddress.Address);
 			Assert.Equal(55080, ((ISearchOptionsRepository)details).TryGet(new SquarePatternCompareOptions { CompareRelevantCreatorOptionsID = "SQ24" }).TotalTolerance);
+		}
+
+		[Fact]
+		public void SearchOptionsAddedTwiceUnderTheSameId_TheLastOneIsFound()
+		{
+			var details = new SearchJobDetails("/data/suspect", new MailAddress("examiner@example.com"), "J1", ".", SpecialResultTransform.NoTransform);
+			details.AddSearchOptions(new SquarePatternCompareOptions { TotalTolerance = 100 }, true);
+			details.AddSearchOptions(new SquarePatternCompareOptions { TotalTolerance = 200 }, true);
+
+			Assert.Equal(200, ((ISearchOptionsRepository)details).TryGet(new SquarePatternCompareOptions { CompareRelevantCreatorOptionsID = "SQ24" }).TotalTolerance);
+		}
+
+		[Fact]
+		public void CommunicatorOfAnAlreadyCanceledCallback_HandsOutACanceledToken()
+		{
+			var pcb = new DummyProgressCallback(false);
+			pcb.DoCancel();
+
+			using (var communicator = new JobCommunicatorFromProgressCallback(pcb))
+				Assert.True(((IJobCommunicator)communicator).CancellationToken.IsCancellationRequested);
+		}
+
+		[Fact]
+		public void JobOfEmptyFiles_ReportsProgressBetweenZeroAndOne()
+		{
+			var writer = JobWriter.Create(new GenericFolderConnection { Mode = FolderMode.Unc, Folder = folder }, null, "case 1", MainJobType.Search, "CoPi");
+			var empty = new MemoryFile { Name = "empty.txt" };
+			empty.Create();
+			var progress = new List<double>();
+
+			writer.CopyFilesToJob(new[] { empty }, CancellationToken.None, (name, share) => progress.Add(share));
+
+			Assert.NotEmpty(progress);
+			Assert.All(progress, p => Assert.InRange(p, 0, 1));
 		}
 	}
 }

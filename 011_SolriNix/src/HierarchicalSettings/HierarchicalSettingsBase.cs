@@ -344,6 +344,12 @@ namespace SolriNix.HierarchicalSettings
 
 							if (value != null) yield return value;
 						}
+
+						// An empty element leaves the reader on its own start tag, so step past it.
+						if (dictReader.NodeType == XmlNodeType.Element)
+						{
+							dictReader.Read();
+						}
 					}
 					else
 					{
@@ -463,15 +469,18 @@ namespace SolriNix.HierarchicalSettings
 
 		private HierarchicalSettingBase GetActualValue(string key, out StoragePriority prio)
 		{
-			EnsureInitialized();
-			// Walks dicts in the order EnsureInitialized added them. Disabled entries are passed
-			// over, so a lower layer can still supply the value.
-			foreach (var kvPair in dicts)
+			lock (dicts)
 			{
-				if (kvPair.Value.TryGetValue(key, out var hs) && !hs.Disabled)
+				EnsureInitialized();
+				// Walks dicts in the order EnsureInitialized added them. Disabled entries are passed
+				// over, so a lower layer can still supply the value.
+				foreach (var kvPair in dicts)
 				{
-					prio = kvPair.Key;
-					return hs;
+					if (kvPair.Value.TryGetValue(key, out var hs) && !hs.Disabled)
+					{
+						prio = kvPair.Key;
+						return hs;
+					}
 				}
 			}
 
