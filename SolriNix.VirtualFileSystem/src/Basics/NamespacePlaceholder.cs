@@ -1,5 +1,5 @@
 /*
- * Part 001 imports the namespace SolriNix.VirtualFileSystem.Basics, but none of its types is used
+ * SolriNix.DoublePics.AppState imports the namespace SolriNix.VirtualFileSystem.Basics, but none of its types is used
  * any more. This internal type only keeps the namespace present so that the using directive
  * resolves.
  */

@@ -27,7 +27,7 @@ namespace SolriNix.DoublePics.CS
         Unc,
 
         /// <summary>
-        /// The server's own job folder (004), a local or UNC folder.
+        /// The server's own job folder as the Cockpit sets it, a local or UNC folder.
         /// </summary>
         Custom = Unc
     }

@@ -1,6 +1,7 @@
 /*
- * Files of this part (and 004) import these namespaces, but none of their types is used any more.
- * These internal types only keep the namespaces present so that those using directives resolve.
+ * Files of this project and of SolriNix.DoublePics.Cockpit import these namespaces, but none of
+ * their types is used any more. These internal types only keep the namespaces present so that
+ * those using directives resolve.
  */
 namespace SolriNix.Basal.DataTypes
 {
