@@ -86,13 +86,13 @@ namespace SolriNix.DoublePics.AppState
         /// </summary>
         DeferredAction deferredFolderSearchStartAction;
 
-        readonly AppState act;
+        readonly AppState appState;
 
         internal FolderTreeController(AppState appState)
         {
             // Filters are built and reset before the baseline is captured, so the baseline holds
             // the default state and not whatever the filters were built with.
-            this.act = appState;
+            this.appState = appState;
             this.Categories = new ImageCategoriesController(appState);
             if (appState.Dispatcher != null)
                 this.deferredFolderSearchStartAction = DeferredAction.Create(this.DeferredFolderContentSearchStart);
@@ -277,7 +277,7 @@ namespace SolriNix.DoublePics.AppState
 
         public AppState AppState
         {
-            [DebuggerStepThrough] get { return this.act; }
+            [DebuggerStepThrough] get { return this.appState; }
         }
 
         internal FolderTreeItem SelectedFolderTreeItem => this.selectedFolder;
