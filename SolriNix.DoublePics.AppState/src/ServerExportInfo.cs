@@ -277,10 +277,10 @@ namespace SolriNix.DoublePics.AppState
             {
                 folderTreeController.ResetFolderContentSearchFilters(true);
 
-                var folderTreeSnapshot = Export.FolderId != null
+                var exportFolder = Export.FolderId != null
                     ? folderTreeController.CurrentSnapshot.TryGetFolder(Export.FolderId.Value)
                     : null;
-                folderTreeController.ChangeFolderSelectionByEngine((IFolderStatProvider)folderTreeSnapshot
+                folderTreeController.ChangeFolderSelectionByEngine((IFolderStatProvider)exportFolder
                                                                    ?? folderTreeController.CurrentSnapshot, true);
 
                 // Single throws unless there is exactly one file search and this export appears
