@@ -773,9 +773,9 @@ namespace SolriNix.DoublePics.AppState
         /// </summary>
         private void TryExtractAttachmentFromMailPickup([NotNull] Func<string, Tuple<byte[], Action>> attachmentFinder)
         {
-            var exportPT = Path.GetFileName(Export.ExportFile);
+            var jobFileName = Path.GetFileName(Export.ExportFile);
 
-            var tuple = attachmentFinder(exportPT);
+            var tuple = attachmentFinder(jobFileName);
             if (tuple == null)
                 return;
             var bytes = tuple.Item1;
