@@ -810,14 +810,10 @@ namespace SolriNix.DoublePics.AppState {
 			return rv;
 		}
 		public Int32 ForceSaveChanges() {
-			Int32 rv =
-				this.ContextAccessor.ExecuteAgainstContext($@"ForceSaveChanges", context => context.DB.SaveChanges());
-			return rv;
+			return this.ContextAccessor.ExecuteAgainstContext($@"ForceSaveChanges", context => context.DB.SaveChanges());
 		}
 		public Task<Int32> ForceSaveChangesAsync() {
-			Task<Int32> task =
-				this.ContextAccessor.ExecuteAgainstContextAsync($@"ForceSaveChanges", context => context.DB.SaveChanges());
-			return task;
+			return this.ContextAccessor.ExecuteAgainstContextAsync($@"ForceSaveChanges", context => context.DB.SaveChanges());
 		}
 		public IList<File> GetNonImageFiles(out Int32 totalFiles) {
 			Int32 totalCount = 0;
