@@ -522,8 +522,7 @@ namespace SolriNix.DoublePics.AppState
                 var settingTask = Task.Run(() =>
                 {
                     var databaseinfo = DataContractSerialization.Deserialize<DatabaseInfo>(Export.DatabaseInfo);
-                    var result = ReportRootBase.CreateSearchResult(xmlReport, databaseinfo, Export.Name);
-                    return result;
+                    return ReportRootBase.CreateSearchResult(xmlReport, databaseinfo, Export.Name);
                 });
 
                 pcb.SetProgress(text: "[4/4] preparing thumbnails");
