@@ -322,8 +322,7 @@ namespace SolriNix.DoublePics.AppState {
         /// </summary>
         internal void TrackCategoryValueCreatedOnIntegrationPoint(string xmlId, IntegrationPoint point) {
             if (point != null) {
-                var path = point.GetNodePath();
-                this.integrationPointNames[xmlId] = path;
+                this.integrationPointNames[xmlId] = point.GetNodePath();
             } else {
                 this.integrationPointNames.Remove(xmlId);
             }
