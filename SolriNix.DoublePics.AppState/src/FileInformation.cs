@@ -501,9 +501,7 @@ namespace SolriNix.DoublePics.AppState
 			if (source == null || FileStats == null || (FileStats.Hashes & source.HashSource.BitMask) == 0)
 				return null;
 
-			var storageHash = GetHashTreeStorageHash();
-
-			return TryGetHashTreeStorageFile(storageHash);
+			return TryGetHashTreeStorageFile(GetHashTreeStorageHash());
 		}
 
 		private byte[] GetHashTreeStorageHash()
