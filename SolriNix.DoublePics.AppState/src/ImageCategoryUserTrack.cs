@@ -55,7 +55,7 @@ namespace SolriNix.DoublePics.AppState
 							var fileID = fileId;
 							var slotNr = slotNumber;
 							var catId = categoryId;
-							var history = context.DB.ImageCategories
+							return context.DB.ImageCategories
 								.Where(ic => ic.FileId == fileID)
 								.Where(ic => ic.ImageId == slotNr || (slotNr == null && ic.ImageId == null))
 								.Where(ic => ic.CategoryId == catId)
@@ -66,8 +66,6 @@ namespace SolriNix.DoublePics.AppState
 								.OrderByDescending(chbv => chbv.CurrentlyEnabled)
 								.ThenBy(chbv => chbv.CategoryValue.Name)
 								.ToList();
-
-							return history;
 						},
 						true,
 						DispatcherPriority.Normal);
