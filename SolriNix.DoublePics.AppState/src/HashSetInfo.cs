@@ -137,7 +137,7 @@ namespace SolriNix.DoublePics.AppState {
             // throws if two values produce the same key.
             var categoryDict = appState.CategoryController.Categories
                 .SelectMany(ci => ci.Category.Values)
-                .ToDictionary(cv => ((long) cv.CategoryId << 16) + cv.Index);
+                .ToDictionary(cv => (cv.CategoryId << 16) + cv.Index);
  
             var affected = 0;
             appState.ContextAccessor.ExecuteAgainstContext(pcb,
