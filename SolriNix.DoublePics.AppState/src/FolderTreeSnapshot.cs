@@ -699,7 +699,7 @@ namespace SolriNix.DoublePics.AppState
             // children come from treeByIds, and an id with no children yields an empty sequence
             // from the lookup.
             totalStat.CalculateRecursiveStats(fi => fi.FolderId.HasValue ?
-                treeByIds[fi.FolderId.Value].Cast<long>().Select(id => statDict[id]).ToArray() : rootFolderStats);
+                treeByIds[fi.FolderId.Value].Select(id => statDict[id]).ToArray() : rootFolderStats);
 
             // Statistics are attached on the UI synchronization context because the property
             // changes drive bindings; the slow queries below continue on this thread meanwhile.
