@@ -252,11 +252,11 @@ namespace SolriNix.DoublePics.AppState
 		{
 			var communicator = ServerConnection.CreateCommunicator(this);
 			var ok = false;
-			this.appState.UserFeedback.RunWithProgress((Action<IProgressCallback>)(pcb =>
+			this.appState.UserFeedback.RunWithProgress(pcb =>
 			{
 				communicator.GetStatus(false).CheckProtocolVersion();
 				ok = true;
-			}), "Testing...");
+			}, "Testing...");
 			if (ok)
 				this.appState.UserFeedback.ShowInfoMessageBox(TitleOrCaption.ServerSettings, "OK!");
 		}
