@@ -135,13 +135,11 @@ namespace SolriNix.DoublePics.AppState
 			// The row is looked up with false here, while saving uses true; no row gives null
 			// paths, and an empty stored string gives no entries.
 			var setting = context[DbSetting.ImageHashTreeStoragePaths, false];
-			var hashStoragePaths_ = (setting == null) ? null : (setting.AsString ?? string.Empty).Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
-			hashStoragePaths = hashStoragePaths_;
+			var paths = (setting == null) ? null : (setting.AsString ?? string.Empty).Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
+			hashStoragePaths = paths;
 			// Out parameters cannot be captured by a lambda, so the posted callback uses this
 			// local copy; the caller gets the array at once, while the observable list is replaced
 			// later.
-			string[] paths = hashStoragePaths_;
-
 			this.appState.SynchronizationContext.Post(_ =>
 			{
 				this.ResetHashTreeStoragePaths(paths);
