@@ -146,8 +146,8 @@ namespace SolriNix.DoublePics.AppState
 			}, null);
 
 			// Each registered setting wrapper then rereads its own value from the same context.
-			foreach (var setting2 in this.allSettings)
-				setting2.Reload(context);
+			foreach (var wrapper in this.allSettings)
+				wrapper.Reload(context);
 		}
 
 		/// <summary>
