@@ -466,7 +466,7 @@ namespace SolriNix.DoublePics.AppState {
             logger.Trace("timer callback in T#{0}", Environment.CurrentManagedThreadId);
             try {
                 lock (this.doneJobs) {
-                    this.autoRefreshTimer?.Change(-1, -1);
+                    this.autoRefreshTimer?.Change(Timeout.Infinite, Timeout.Infinite);
                 }
                 this.ReloadStatus(null);
             } finally {
