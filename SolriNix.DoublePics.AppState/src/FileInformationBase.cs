@@ -466,10 +466,10 @@ namespace SolriNix.DoublePics.AppState
 		/// </summary>
 		protected internal BitmapFrame DeskewPatternThumb(BitmapSource pt)
 		{
-			var defPrjxPtStartSize = 6d;
+			var startFactor = 6d;
 
 			// proportional
-			var xFactor = defPrjxPtStartSize;
+			var xFactor = startFactor;
 			var yFactor = xFactor;
 
 			var ratio = ImageWidth / (double?)ImageHeight ?? 1;
