@@ -825,9 +825,9 @@ namespace SolriNix.DoublePics.AppState
 
       // Starts as true and is passed by reference; the answer written back decides whether to
       // continue, and false cancels by returning null.
-      var m = true;
-      this.AppState.UserFeedback.ShowYesNoQueryMessageBox(ref m, false, TitleOrCaption.ServerIntegrationConfirmation, UserQuestion.ServerIntegrationConfirmation, valueName, this.Source.Category.Name, target.GetNodePath());
-      if(!m)
+      var confirmed = true;
+      this.AppState.UserFeedback.ShowYesNoQueryMessageBox(ref confirmed, false, TitleOrCaption.ServerIntegrationConfirmation, UserQuestion.ServerIntegrationConfirmation, valueName, this.Source.Category.Name, target.GetNodePath());
+      if(!confirmed)
         return null;
 
       var icv = new NewIntegrationPointCategoryValue { Name = valueName, FolderId = target.FolderId };
