@@ -173,8 +173,7 @@ namespace SolriNix.DoublePics.AppState
       logger.Trace("toggle {0} {1} at {2}", this.Source.Category.NumpadToggle, this.Source.Category.Name, selection);
 
       // A null IsSelected, as with a mixed selection, counts as false, so the toggle then selects.
-      var b = this.IsSelected ?? false;
-      this.IsSelected = !b;
+      this.IsSelected = !(this.IsSelected ?? false);
     }
 
     [CanBeNull]
