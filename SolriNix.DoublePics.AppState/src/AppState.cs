@@ -775,8 +775,8 @@ namespace SolriNix.DoublePics.AppState {
 					this.OnPropertyChanged(AppState.CurrentBusyNotificationExpression);
 				}
 			};
-			if (notification is IDisposableWithInfo saoo) {
-				saoo.Disposed += (sender, args) => {
+			if (notification is IDisposableWithInfo disposableNotification) {
+				disposableNotification.Disposed += (sender, args) => {
 					cleanUp();
 				};
 			}
