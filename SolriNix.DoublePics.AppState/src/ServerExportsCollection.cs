@@ -104,9 +104,9 @@ namespace SolriNix.DoublePics.AppState
             var jobDirs =
                 (from sei in items
                  where !sei.CheckImportAvailable()
-                 from soe in new[] { sei.Export.ExportFile }
-                 where !string.IsNullOrEmpty(soe)
-                 select Path.GetDirectoryName(soe)).Distinct(StringComparer.OrdinalIgnoreCase);
+                 from exportFile in new[] { sei.Export.ExportFile }
+                 where !string.IsNullOrEmpty(exportFile)
+                 select Path.GetDirectoryName(exportFile)).Distinct(StringComparer.OrdinalIgnoreCase);
             // A job folder qualifies only if it contains a .manifest file and a MailPickup
             // subfolder. Its .eml files are then enumerated lazily while the loop runs.
             var allfiles =
