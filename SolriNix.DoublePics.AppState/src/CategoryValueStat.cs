@@ -12,10 +12,10 @@ namespace SolriNix.DoublePics.AppState
 {
 	public class CategoryValueStat : PureNotifyPropertyChangedBase
 	{
-		readonly internal static PropCache<CategoryValueStat, int?> UsageCountProp = Prop<CategoryValueStat, int?>(() => hsi => hsi.UsageCount);
-		readonly static PropCache<CategoryValueStat, int?> HistoryCountProp = Prop<CategoryValueStat, int?>(() => hsi => hsi.HistoryCount);
-		readonly static PropCache<CategoryValueStat, int?> FolderCountProp = Prop<CategoryValueStat, int?>(() => hsi => hsi.FolderCount);
-		readonly static PropCache<CategoryValueStat, bool> StatisticsAreOutdatedProp = Prop<CategoryValueStat, bool>(() => hsi => hsi.StatisticsAreOutdated);
+		readonly internal static PropCache<CategoryValueStat, int?> UsageCountProp = Prop<CategoryValueStat, int?>(() => cvs => cvs.UsageCount);
+		readonly static PropCache<CategoryValueStat, int?> HistoryCountProp = Prop<CategoryValueStat, int?>(() => cvs => cvs.HistoryCount);
+		readonly static PropCache<CategoryValueStat, int?> FolderCountProp = Prop<CategoryValueStat, int?>(() => cvs => cvs.FolderCount);
+		readonly static PropCache<CategoryValueStat, bool> StatisticsAreOutdatedProp = Prop<CategoryValueStat, bool>(() => cvs => cvs.StatisticsAreOutdated);
 
 		internal CategoryValueStat(CategoryValue target, CategoryInfo parent)
 		{
