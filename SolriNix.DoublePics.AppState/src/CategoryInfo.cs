@@ -30,11 +30,11 @@ namespace SolriNix.DoublePics.AppState
     /// Cached property accessors handed to ChangeAndNotify so the setters below raise notifications
     /// for the right property.
     /// </summary>
-    private static readonly PropCache<CategoryInfo, int?> UsageCountProp = Prop<CategoryInfo, int?>(() => (CategoryInfo hsi) => hsi.UsageCount);
-    private static readonly PropCache<CategoryInfo, int?> HistoryCountProp = Prop<CategoryInfo, int?>(() => (CategoryInfo hsi) => hsi.HistoryCount);
-    private static readonly PropCache<CategoryInfo, int?> FolderCountProp = Prop<CategoryInfo, int?>(() => (CategoryInfo hsi) => hsi.FolderCount);
+    private static readonly PropCache<CategoryInfo, int?> UsageCountProp = Prop<CategoryInfo, int?>(() => (CategoryInfo ci) => ci.UsageCount);
+    private static readonly PropCache<CategoryInfo, int?> HistoryCountProp = Prop<CategoryInfo, int?>(() => (CategoryInfo ci) => ci.HistoryCount);
+    private static readonly PropCache<CategoryInfo, int?> FolderCountProp = Prop<CategoryInfo, int?>(() => (CategoryInfo ci) => ci.FolderCount);
 
-    private static readonly PropCache<CategoryInfo, bool> StatisticsAreOutdatedProp = Prop<CategoryInfo, bool>(() => (CategoryInfo hsi) => hsi.StatisticsAreOutdated);
+    private static readonly PropCache<CategoryInfo, bool> StatisticsAreOutdatedProp = Prop<CategoryInfo, bool>(() => (CategoryInfo ci) => ci.StatisticsAreOutdated);
 
     #endregion
 
