@@ -12,7 +12,7 @@ namespace SolriNix.DoublePics.AppState
       Filter,
       Dedupe,
 
-      // names the callers (004) use
+      // names the callers in SolriNix.DoublePics.Cockpit use
       None = Inactive,
       DatabaseSetup = Database,
       ScanConfigurationAndStart = Scan,
