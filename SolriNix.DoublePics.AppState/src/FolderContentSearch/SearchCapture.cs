@@ -32,8 +32,8 @@ namespace SolriNix.DoublePics.AppState.FolderContentSearch
          filters = searchParts.SelectMany( fcs => fcs.EnumerateFilterExpressions() ).NonNull().ToArray();
 
          StringBuilder sb = new StringBuilder();
-         foreach( IFolderContentSearch _ in searchParts )
-            _.Describe( sb );
+         foreach( IFolderContentSearch part in searchParts )
+            part.Describe( sb );
          // Each part appends its own text, and trailing line breaks are trimmed.
          Description = sb.ToString().TrimEnd( '\r', '\n' );
       }
