@@ -60,17 +60,17 @@ namespace SolriNix.DoublePics.AppState.FolderContentSearch
                   {
                      // Counts each distinct string and orders the groups by the string; for
                      // example, a, b, a gives a:2 then b:1.
-                     List<GroupCount<string>> _ =
+                     List<GroupCount<string>> groups =
                         defaultValuesRetriever( context.DB )
                            .GetGroupCount( s => s )
                            .OrderByKey().ToList();
 
                      // Sum of all group counts, 3 in the example above, which is passed to each
                      // item as its total.
-                     int total = _.Sum( gc => gc.Count );
+                     int total = groups.Sum( gc => gc.Count );
 
                      IEnumerable<DefaultValueWithCount> groupsCounts =
-                        _.Select( grp => new DefaultValueWithCount( total )
+                        groups.Select( grp => new DefaultValueWithCount( total )
                                         {
                                            Key = grp.Key,
                                            Count = grp.Count
@@ -78,7 +78,7 @@ namespace SolriNix.DoublePics.AppState.FolderContentSearch
 
 
                      // Sized to the group count because each group yields exactly one item.
-                     var result = new List<GroupCountWithTotals<string>>( _.Count );
+                     var result = new List<GroupCountWithTotals<string>>( groups.Count );
                      result.AddRange( groupsCounts );
                      return result;
                   },
