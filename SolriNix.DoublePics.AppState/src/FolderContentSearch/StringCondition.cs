@@ -224,9 +224,7 @@ namespace SolriNix.DoublePics.AppState.FolderContentSearch
       /// </summary>
       protected override Expression<Func<DoublePicsEntities, File, bool>> DoBuildFilter2()
       {
-         string _ = Value;
-         StringConditionMode __ = Mode;
-         return expressionBuilder( _, __ );
+         return expressionBuilder( Value, Mode );
       }
 
       /// <summary>
