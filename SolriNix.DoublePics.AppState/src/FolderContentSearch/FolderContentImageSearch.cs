@@ -35,7 +35,6 @@ namespace SolriNix.DoublePics.AppState.FolderContentSearch
             {
                 return;
             }
-            var ast = owner.AppState;
             this.DoReset();
         }
 
@@ -61,7 +60,6 @@ namespace SolriNix.DoublePics.AppState.FolderContentSearch
 
         protected override void Disconnect()
         {
-            var ast =  this.Owner?.AppState;
         }
 
         /// <summary>
