@@ -492,14 +492,14 @@ namespace SolriNix.DoublePics.AppState.FolderContentSearch
 				}
 			}
 			Stopwatch stopwatch = Stopwatch.StartNew();
-			IQueryable<File> files1 = ((IObjectContextAdapter)context.DB).ObjectContext.CreateObjectSet<File>().Where(filter);
+			IQueryable<File> matchingFiles = ((IObjectContextAdapter)context.DB).ObjectContext.CreateObjectSet<File>().Where(filter);
 			if (this.FlaggedFilesOnly)
 			{
-				files1 = this.AppState.FilterFlaggedForProcessing(files1, context.DB);
+				matchingFiles = this.AppState.FilterFlaggedForProcessing(matchingFiles, context.DB);
 			}
 			// Only FileId and FolderId are fetched, without tracking, so no File entities are
 			// attached here.
-			var files = files1.Select(fi => new { fi.FileId, fi.FolderId }).AsObjectQuery();
+			var files = matchingFiles.Select(fi => new { fi.FileId, fi.FolderId }).AsObjectQuery();
 			// Cancellation cannot stop a running SQLite statement by itself. This handler makes
 			// SQLite interrupt the statement at its next progress callback.
 			SQLiteProgressEventHandler progressEventHandler = (sender, args) =>
@@ -509,19 +509,19 @@ namespace SolriNix.DoublePics.AppState.FolderContentSearch
 					 args.ReturnCode = SQLiteProgressReturnCode.Interrupt;
 				 }
 			 };
-			int counter1 = 0;
+			int fileCount = 0;
 			Dictionary<long, int> folderStat = new Dictionary<long, int>();
 			LinkedList<List<long>> result;
 			try
 			{
 				context.DB.Connection.SQLiteConnection.ProgressOps = 100000; // one callback per 100,000 virtual machine instructions ~ roughly a few ms, we estimate
 				context.DB.Connection.SQLiteConnection.Progress += progressEventHandler;
-				var aTask = files.ExecuteAsync(MergeOption.NoTracking, cancellationToken);
+				var readerTask = files.ExecuteAsync(MergeOption.NoTracking, cancellationToken);
 				try
 				{
 					// Logs a warning each second while the reader is still pending. A cancelled
 					// token makes Wait throw OperationCanceledException, which is caught below.
-					while (!aTask.Wait(1000, cancellationToken))
+					while (!readerTask.Wait(1000, cancellationToken))
 					{
 						Logger.Warn("query execution (waiting for reader) active for {0:n1} s!", stopwatch.Elapsed.TotalSeconds);
 					}
@@ -533,12 +533,12 @@ namespace SolriNix.DoublePics.AppState.FolderContentSearch
 						// For each row, the count is incremented, TotalFileCount is published
 						// about every 200 ms for the UI, and the files are counted per folder for
 						// the debug log.
-						chunks = aTask.Result.Select(x =>
+						chunks = readerTask.Result.Select(x =>
 						 {
-							 counter1++; // ReSharper disable AccessToDisposedClosure
+							 fileCount++; // ReSharper disable AccessToDisposedClosure
 							 if (stopwatch.ElapsedMilliseconds > 200)
 							 {
-								 this.TotalFileCount = counter1;
+								 this.TotalFileCount = fileCount;
 								 stopwatch.Restart();
 							 }
 							 int folder;
@@ -583,11 +583,11 @@ namespace SolriNix.DoublePics.AppState.FolderContentSearch
 				this.TotalFileCount = -1;
 				return null;
 			}
-			this.TotalFileCount = counter1;
-			Logger.Debug("expecting {0:n0} files in {1:n0} folders @ {2}", counter1, folderStat.Count, this.Elapsed);
+			this.TotalFileCount = fileCount;
+			Logger.Debug("expecting {0:n0} files in {1:n0} folders @ {2}", fileCount, folderStat.Count, this.Elapsed);
 			if (this.IsFiltered)
 			{
-				AnonymousAppUsageCollector.Track(TimingStat.LoadFilteredResultCount, 1, counter1);
+				AnonymousAppUsageCollector.Track(TimingStat.LoadFilteredResultCount, 1, fileCount);
 			}
 			return result;
 		}
