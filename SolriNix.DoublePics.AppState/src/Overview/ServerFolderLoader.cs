@@ -70,7 +70,7 @@ namespace SolriNix.DoublePics.AppState.Overview
 		protected override async Task<LinkedList<List<long>>> GetAffectedIDsAsync()
 		{
 			this.IsLoading = true;
-			var allDetails = await ((ServerCommunicator) serverConnection.Communicator).GetFileIdsAsync(
+			var allDetails = await serverConnection.Communicator.GetFileIdsAsync(
 																			emptyFilter,
 																			serverFolderId,
 																			null,
@@ -93,7 +93,7 @@ namespace SolriNix.DoublePics.AppState.Overview
 			counter += chunk.Count;
 			LoadProgress = (double) counter / TotalFileCount.Value;
 
-			var slotInfos = ((ServerCommunicator) serverConnection.Communicator).GetSlotInfos(
+			var slotInfos = serverConnection.Communicator.GetSlotInfos(
 																  chunk,
 																  serverFolderId,
 																  null);

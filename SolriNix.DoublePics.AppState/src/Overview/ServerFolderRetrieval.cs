@@ -75,7 +75,7 @@ namespace SolriNix.DoublePics.AppState.Overview
 		/// </summary>
 		private async Task<ICollection<ServerFileInformation>> LoadInfos(IProgress<double> p)
 		{
-			var all = await ((ServerCommunicator) serverConnection.Communicator).GetFileIdsAsync(emptyFilter, serverFolderId, null, cts.Token).ConfigureAwait(false);
+			var all = await serverConnection.Communicator.GetFileIdsAsync(emptyFilter, serverFolderId, null, cts.Token).ConfigureAwait(false);
 			int total = all.Sum(r => (int) r.Count());
 			var allInfos = new List<ServerFileInformation>(total);
 			var appState = AppState;
@@ -87,7 +87,7 @@ namespace SolriNix.DoublePics.AppState.Overview
 					break;
 				counter += range.Count;
 				p?.Report((double) counter / total);
-				var slotInfos = await ((ServerCommunicator) serverConnection.Communicator).GetSlotInfosAsync(range, null, default(CancellationToken)).ConfigureAwait(false);
+				var slotInfos = await serverConnection.Communicator.GetSlotInfosAsync(range, null, default(CancellationToken)).ConfigureAwait(false);
 				allInfos.AddRange(slotInfos.Select(slot => ServerFileInformation.CreateForSlotInfo(slot.DowngradeIfNeeded(), appState)));
 			}
 			allInfos.Sort((x, y) => string.Compare(x.NormalizedName, y.NormalizedName, StringComparison.CurrentCultureIgnoreCase));

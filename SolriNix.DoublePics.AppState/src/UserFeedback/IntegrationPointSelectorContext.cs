@@ -32,9 +32,7 @@ namespace SolriNix.DoublePics.AppState.UserFeedback
             // AppState is reached through Source, so Source must be assigned before this line.
             var serverConnection = this.AppState.ServerConnection;
             this.IntegrationCategoryServerId = serverConnection.GetIntegrationCategoryServerId(source.Category);
-            // The connection's communicator must be a ServerCommunicator, otherwise this cast
-            // throws.
-            var structureTask = ((ServerCommunicator)serverConnection.Communicator).GetIntegrationPointsAsync(this.IntegrationCategoryServerId, false, (PerDbInfo)null);
+            var structureTask = serverConnection.Communicator.GetIntegrationPointsAsync(this.IntegrationCategoryServerId, false, null);
             this.Structure = structureTask.CreateMonitor();
         }
         public event EventHandler PointSelected;
