@@ -169,7 +169,7 @@ namespace SolriNix.DoublePics.AppState.Overview
 			}
 
 			// Bytes are divided by 1048576 to give MiB for the dialog text.
-			double totalSizeInMiB = Files.Sum(sfi => (long) sfi.FileSize) / 1048576.0;
+			double totalSizeInMiB = Files.Sum(sfi => sfi.FileSize) / 1048576.0;
 			var path = AppState.UserFeedback.SelectFolderDialog($"Select destination folder for {totalSizeInMiB:n2} MiB (no file will be overridden, conflicting files will be renamed automatically)", true);
 			if (string.IsNullOrWhiteSpace(path))
 				return;
