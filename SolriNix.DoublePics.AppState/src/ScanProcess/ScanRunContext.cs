@@ -35,7 +35,7 @@ namespace SolriNix.DoublePics.AppState.ScanProcess {
 	/// chaos with timestamp mixing.
 	/// </summary>
 	internal sealed class ScanRunContext : ScanProgress, IDisposable, IWorkerWithRespawningClientService<VideoProbingService, IVideoProbingServiceCallback, ScanRunContext> {
-	    private readonly AppState afu;
+	    private readonly AppState appState;
 		private readonly Guid uniqueId = Guid.NewGuid();
         private readonly object delayLock = new object();
 		private readonly CancellationToken cancellationToken;
@@ -100,7 +100,7 @@ namespace SolriNix.DoublePics.AppState.ScanProcess {
 
 			cancellation = CancellationTokenSource.CreateLinkedTokenSource(cancelToken);
 			cancellationToken = cancellation.Token;
-			this.afu = appState;
+			this.appState = appState;
 			dbInitializationTask = ContextAccessor.ExecuteAgainstContextAsync(DbMessage.InitializingContext.Translate2FS(), Initialize, true, DispatcherPriority.Normal);
 			workQueue = new BlockingCollection<FileProcessingData>(workers.Length * 10);
 			activeFolders = new Dictionary<Folder, ManualResetEventSlim>();
@@ -121,7 +121,7 @@ namespace SolriNix.DoublePics.AppState.ScanProcess {
 
 		public ContextAccessor ContextAccessor => AppState.ContextAccessor;
 
-		public AppState AppState => afu;
+		public AppState AppState => appState;
 
 		public ReadOnlyCollection<Tuple<HashSource, IHashGenerator>> HashSources { get; private set; }
 
