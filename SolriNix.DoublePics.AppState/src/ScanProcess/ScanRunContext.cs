@@ -183,7 +183,7 @@ namespace SolriNix.DoublePics.AppState.ScanProcess {
 			IncCancellationCounter(workQueue.Count);
 			foreach (var ipd in workQueue) {
 				logger.Info("disposing unprocessed ipd: {0}", ipd.LongName);
-				((FolderCounters) ipd.Folder).IncProcessingCancelled();
+				ipd.Folder.IncProcessingCancelled();
 				ipd.DisposeExplicitly();
 			}
 
