@@ -222,20 +222,20 @@ namespace SolriNix.DoublePics.AppState.ScanProcess {
 				
 				Folder.SetFileHashes(File, hashTools);
 
-				var asd = Folder.ScanRunContext.AppState;
+				var appState = Folder.ScanRunContext.AppState;
 				// Backup needs a hash-tree storage, the folder's backup setting and a computed
 				// hash for the storage's own hash source.
-				if (asd.HashTreeStorage != null && Folder.ScanItem.BackupToHashTreeStorage) {
-					var storeHashTreeHash = hashTools[asd.HashTreeStorageHashSource.HashSource];
+				if (appState.HashTreeStorage != null && Folder.ScanItem.BackupToHashTreeStorage) {
+					var storeHashTreeHash = hashTools[appState.HashTreeStorageHashSource.HashSource];
 					if (storeHashTreeHash.CurrentHash != null) {
 						var sw = Stopwatch.StartNew();
 						var hash = storeHashTreeHash.CurrentHash;
-                        HashStorageFile = asd.HashTreeStorage.IntegrateAndReturnStorageLocation(Stream, false, ref hash);
+                        HashStorageFile = appState.HashTreeStorage.IntegrateAndReturnStorageLocation(Stream, false, ref hash);
 						logger.Debug("HTS [{0:n1}ms]: {1} <- {2}", sw.Elapsed.TotalMilliseconds, HashStorageFile.Base54Name, Stream.Source);
 					}
 				}
 
-				var storeMd5 = hashTools[asd.Md5HashSource.HashSource];
+				var storeMd5 = hashTools[appState.Md5HashSource.HashSource];
 				return this.computedMd5 = storeMd5.CurrentHash;
 			}
 			catch (Exception ex) {
