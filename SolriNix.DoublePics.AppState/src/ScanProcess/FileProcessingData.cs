@@ -135,10 +135,10 @@ namespace SolriNix.DoublePics.AppState.ScanProcess {
 		public bool FileCharacteristicsMatch(IVfsFile fileInfo) {
 			// For the file this instance wraps, the size comes from FileSize, which may open the
 			// stream; for any other file it is the file's size, or 0 if it is missing.
-			var fi = ReferenceEquals(fileInfo, this.streamSource) ? FileSize : fileInfo.Exists ? fileInfo.Size : 0;
+			var size = ReferenceEquals(fileInfo, this.streamSource) ? FileSize : fileInfo.Exists ? fileInfo.Size : 0;
 			var file = File;
 			lock (file) {
-				return file.FileCharacteristicsMatch(fileInfo, fi);
+				return file.FileCharacteristicsMatch(fileInfo, size);
 			}
 		}
 
