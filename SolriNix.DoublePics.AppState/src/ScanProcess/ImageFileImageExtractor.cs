@@ -143,8 +143,8 @@ namespace SolriNix.DoublePics.AppState.ScanProcess {
 				// the composed canvas.
 				var imageInfo = ImageInformation.Create(frame.OriginalFrame ?? frame.ComposedFrame, "16M-gif");
 				if (frame.OriginalFrame != null && index == 0) {
-					if (((BitmapSource)frame.OriginalFrame).PixelWidth != ((BitmapSource)frame.ComposedFrame).PixelWidth
-						|| ((BitmapSource)frame.OriginalFrame).PixelHeight != ((BitmapSource)frame.ComposedFrame).PixelHeight) {
+					if (frame.OriginalFrame.PixelWidth != frame.ComposedFrame.PixelWidth
+						|| frame.OriginalFrame.PixelHeight != frame.ComposedFrame.PixelHeight) {
 						logger.Trace("{0} != {1}", frame.ComposedFrame, frame.OriginalFrame);
 					}
 				}
@@ -179,7 +179,7 @@ namespace SolriNix.DoublePics.AppState.ScanProcess {
 				dv = new DrawingVisual();
 				using (DrawingContext dc = dv.RenderOpen()) {
 					dc.DrawImage(ImageProcessor.EnsureWritable(lastFrame), new Rect(0, 0, width, height));
-					dc.DrawImage(ImageProcessor.EnsureWritable((BitmapSource)frameInfo.Frame), frameInfo.Rect);
+					dc.DrawImage(ImageProcessor.EnsureWritable(frameInfo.Frame), frameInfo.Rect);
 				}
 				RenderTargetBitmap newFrame = new RenderTargetBitmap(width, height, 96, 96, PixelFormats.Default);
 				newFrame.Render(dv);
