@@ -189,13 +189,13 @@ namespace SolriNix.DoublePics.AppState.ScanProcess {
 				if (gce != null) {
 					// The GIF delay is stored in hundredths of a second, so a value of 5 gives 50
 					// ms.
-					var gct = new TimeSpan(0, 0, 0, 0, ((ushort)gce.GetQuery("/Delay")) * 10);
+					var frameDelay = new TimeSpan(0, 0, 0, 0, ((ushort)gce.GetQuery("/Delay")) * 10);
 					disposal = (byte)gce.GetQuery("/Disposal");
 					// A frame with zero delay and disposal 1 whose next frame does not cover the
 					// whole canvas is not yielded; it stays on the canvas and delay counts it. For
 					// example, frames A (delay 0) and B (smaller than the canvas) produce one
 					// output of A with B on top, and its OriginalFrame is null.
-					if (gct.Ticks == 0 && disposal == 1 && frameInfo.Next != null) {
+					if (frameDelay.Ticks == 0 && disposal == 1 && frameInfo.Next != null) {
 						/* 1x1 empty GIF image */
 						if (frameInfo.Next.Rect.Width < width || frameInfo.Next.Rect.Height < height) {
 							lastFrame = newFrame;
