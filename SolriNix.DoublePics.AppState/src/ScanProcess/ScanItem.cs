@@ -896,8 +896,8 @@ namespace SolriNix.DoublePics.AppState.ScanProcess
 
             // A probe exception makes the result ProcessingError, and that wins over InvalidImage
             // below.
-            bool realImageProbleProblem = ipd.ImageProbeException != null;
-            FolderCounters.ProbeProblem? enByPDProblem = null;
+            bool hasProbeException = ipd.ImageProbeException != null;
+            FolderCounters.ProbeProblem? problem = null;
 
             // This branch always ends with ipd disposed and nulled by finally, whatever it
             // returns.
@@ -905,8 +905,8 @@ namespace SolriNix.DoublePics.AppState.ScanProcess
             {
                 try
                 {
-                    if (realImageProbleProblem)
-                        enByPDProblem = FolderCounters.ProbeProblem.ProcessingError;
+                    if (hasProbeException)
+                        problem = FolderCounters.ProbeProblem.ProcessingError;
 
                     if (AnalyzeImages)
                     {
@@ -915,23 +915,23 @@ namespace SolriNix.DoublePics.AppState.ScanProcess
                         // probe exception gives ProcessingError.
                         if ((ipd.File.IndexInfo == null) || (ipd.File.IndexInfo.Count == 0))
                         {
-                            if (!realImageProbleProblem)
-                                enByPDProblem = FolderCounters.ProbeProblem.InvalidImage;
+                            if (!hasProbeException)
+                                problem = FolderCounters.ProbeProblem.InvalidImage;
 
                             folder.SetScanStatus(ipd.File, decoderFlags, ipd.ImageProbeException);
-                            return enByPDProblem;
+                            return problem;
                         }
                     }
 
                     // Reached when analysis is off or index info exists but the probe still threw;
                     // the error is recorded on the folder.
-                    if (realImageProbleProblem)
+                    if (hasProbeException)
                     {
                         folder.SetScanStatus(ipd.File, decoderFlags, ipd.ImageProbeException);
-                        return enByPDProblem;
+                        return problem;
                     }
 
-                    enByPDProblem = FolderCounters.ProbeProblem.NoProblem;
+                    problem = FolderCounters.ProbeProblem.NoProblem;
                 }
                 finally
                 {
@@ -944,11 +944,11 @@ namespace SolriNix.DoublePics.AppState.ScanProcess
                 if (cancelled)
                 {
                     DisposableHelpers.DisposeAndSetNull(ref ipd);
-                    enByPDProblem = FolderCounters.ProbeProblem.NoProblem;
+                    problem = FolderCounters.ProbeProblem.NoProblem;
                 }
             }
 
-            return enByPDProblem;
+            return problem;
         }
 
 
