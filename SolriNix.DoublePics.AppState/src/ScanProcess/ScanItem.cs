@@ -1104,17 +1104,17 @@ namespace SolriNix.DoublePics.AppState.ScanProcess
         /// </summary>
         private void LimitVisiblePreviousFolders()
         {
-            var maxMaxItems = MaxPreviousFolders;
-            if (maxMaxItems <= 0)
+            var maxItems = MaxPreviousFolders;
+            if (maxItems <= 0)
                 return;
 
             for (var cnt = this.previousFolders.Count - 1; cnt > -1; cnt--)
             {
-                if (this.previousFolders.Count <= maxMaxItems)
+                if (this.previousFolders.Count <= maxItems)
                     break;
 
                 if (this.previousFolders[cnt].StillActive)
-                    maxMaxItems++;
+                    maxItems++;
                 else
                     this.previousFolders.RemoveAt(cnt);
             }
