@@ -418,9 +418,9 @@ namespace SolriNix.DoublePics.AppState.ScanProcess
         {
             get
             {
-                var ticks = StopTime - StartTime;
-                return ticks.HasValue
-                    ? TimeSpan.FromSeconds(Math.Ceiling(ticks.Value.TotalSeconds))
+                var elapsed = StopTime - StartTime;
+                return elapsed.HasValue
+                    ? TimeSpan.FromSeconds(Math.Ceiling(elapsed.Value.TotalSeconds))
                     : (TimeSpan?) null;
             }
         }
