@@ -676,7 +676,7 @@ namespace SolriNix.DoublePics.AppState.ScanProcess
                         }
                         using (var rootTx = context.DB.Database.BeginTransaction())
                         {
-                            Medium rootDBMedium2 = MediaManager.FindOrCreateMedium(context.DB, this.Path, out rootFolder, logFolderCreation);
+                            Medium medium = MediaManager.FindOrCreateMedium(context.DB, this.Path, out rootFolder, logFolderCreation);
 
                             // A root folder in the Added state was just created by
                             // FindOrCreateMedium, so the tree statistics are flagged outdated and
@@ -705,7 +705,7 @@ namespace SolriNix.DoublePics.AppState.ScanProcess
                             // Both saves commit together; an exception before this leaves the
                             // transaction uncommitted when the using block ends.
                             rootTx.Commit();
-                            return rootDBMedium2;
+                            return medium;
                         }
                     }
                     ,
