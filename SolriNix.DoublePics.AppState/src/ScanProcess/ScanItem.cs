@@ -761,8 +761,8 @@ namespace SolriNix.DoublePics.AppState.ScanProcess
                             // subfolders are skipped.
                             if (dirWrapper.IsPathTooLong(out pathException))
                             {
-                                var x2FolderName = dirWrapper.BuildFullPathViaParent();
-                                var xfolder = new XceedVfsFolder(new Xceed.FileSystem.DiskFolder(x2FolderName), (XceedVfsMedium) null);
+                                var fullPath = dirWrapper.BuildFullPathViaParent();
+                                var xfolder = new XceedVfsFolder(new Xceed.FileSystem.DiskFolder(fullPath), (XceedVfsMedium) null);
                                 var fake = new FolderCounters(cnt, xfolder) { FilesRetrievalError = pathException, SubDirRetrievalError = pathException };
                                 scanRunContext.AppState.ScanState.SynchronizeIfNeeded(() =>
                                 {
