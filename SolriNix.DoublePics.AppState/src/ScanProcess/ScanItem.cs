@@ -1173,7 +1173,7 @@ namespace SolriNix.DoublePics.AppState.ScanProcess
                     this.previousFolders[index] = newFolder;
             }
 
-            if (@detectedError)
+            if (detectedError)
                 this.failedFolders.Add(newFolder);
 
             // Cancelled processing is logged per folder as a warning with the count and path.
