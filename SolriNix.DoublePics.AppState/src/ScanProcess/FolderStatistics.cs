@@ -319,9 +319,9 @@ namespace SolriNix.DoublePics.AppState.ScanProcess
 				if (!ReferenceEquals(file, this.selfTrack))
 					if (this.ScanItem.MovieDetection != MovieDetectionMode.RegEx) // in regex mode, duplicates might happen
 					{
-						var kf = this.fileDictionaryLoader.Result;
-						lock (kf)
-							kf.Remove(file.Name);
+						var knownFiles = this.fileDictionaryLoader.Result;
+						lock (knownFiles)
+							knownFiles.Remove(file.Name);
 					}
 
 			if (sizeOfSet == 0)
