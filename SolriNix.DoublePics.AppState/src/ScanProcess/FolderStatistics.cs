@@ -381,15 +381,15 @@ namespace SolriNix.DoublePics.AppState.ScanProcess
 
 			var files = ScanFileStatistics.LoadForFolder<PrivateFileStatistics>(wc.DB, this.Folder);
 			var capacity = files.Count();
-			var fm = new Dictionary<string, PrivateFileStatistics>(capacity, StringComparer.OrdinalIgnoreCase);
+			var filesByName = new Dictionary<string, PrivateFileStatistics>(capacity, StringComparer.OrdinalIgnoreCase);
 			// This FileId index exists only during the load, to attach hashes and slots. A hash or
 			// slot row for a file missing from it throws.
-			var fidm = new Dictionary<long, PrivateFileStatistics>(capacity);
+			var filesById = new Dictionary<long, PrivateFileStatistics>(capacity);
 
 			foreach (var file in files)
 			{
-				fm.Add(file.Name, file);
-				fidm.Add(file.FileId, file);
+				filesByName.Add(file.Name, file);
+				filesById.Add(file.FileId, file);
 			}
 
 			// Selects the hashes of this folder's files whose source has the given acronym.
@@ -402,17 +402,17 @@ namespace SolriNix.DoublePics.AppState.ScanProcess
 																				 .Select(x => new KeyValuePair<long, byte[]>(x.FileId, x.Hash));
 
 			foreach (var hash in loadHashes("MD5"))
-				fidm[hash.Key].Md5 = hash.Value;
+				filesById[hash.Key].Md5 = hash.Value;
 
 			foreach (var hash in loadHashes(HashTreeStorage.HashAcronym))
-				fidm[hash.Key].HashTreeHash = hash.Value;
+				filesById[hash.Key].HashTreeHash = hash.Value;
 
 			var frameCounter = 0;
 			// Groups consecutive rows with the same FileId, so the rows for one file are expected
 			// to be adjacent.
 			foreach (var slots in SlotStat.GetForFolder(wc.DB, Folder.FolderId).GroupBySequentialOccurrence(ss => ss.FileId))
 			{
-				var file = fidm[slots.Key];
+				var file = filesById[slots.Key];
 				var indexInfo = new Dictionary<int, TinySlotDetails>(slots.Count);
 
 				frameCounter += slots.Count;
@@ -423,8 +423,8 @@ namespace SolriNix.DoublePics.AppState.ScanProcess
 				file.IndexInfo = indexInfo;
 			}
 
-			fidm.Clear();
-			return fm;
+			filesById.Clear();
+			return filesByName;
 		}
 		#endregion
 
