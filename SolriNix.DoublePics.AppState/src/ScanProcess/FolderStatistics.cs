@@ -401,7 +401,7 @@ namespace SolriNix.DoublePics.AppState.ScanProcess
 																				 .AsEnumerable()
 																				 .Select(x => new KeyValuePair<long, byte[]>(x.FileId, x.Hash));
 
-			foreach (var hash in loadHashes("MD5"))
+			foreach (var hash in loadHashes(HashSource.Md5Acronym))
 				filesById[hash.Key].Md5 = hash.Value;
 
 			foreach (var hash in loadHashes(HashTreeStorage.HashAcronym))
