@@ -50,8 +50,8 @@ namespace SolriNix.DoublePics.AppState.Commands
          bool disposeMayBeIgnored;
          Exception streamException;
          // Opens a stream only to test it and disposes it at once, so every check costs one open.
-         using( StreamWithVfsSource _ = fi.GetStreamAndPath( false, out disposeMayBeIgnored, out streamException, false ) )
-            return _ != null;
+         using( StreamWithVfsSource stream = fi.GetStreamAndPath( false, out disposeMayBeIgnored, out streamException, false ) )
+            return stream != null;
       }
 
       private static void DoOpenWithDefaultApp( FileInformationBase fi )
