@@ -92,18 +92,18 @@ namespace SolriNix.DoublePics.AppState.Commands
       private static void DoSaveAs( FileInformationBase fi )
       {
          AppState appState = fi.AppState;
-         string source = appState.UserFeedback.SaveFileDialog( "Select target folder",
+         string target = appState.UserFeedback.SaveFileDialog( "Select target folder",
             Path.GetExtension( fi.NormalizedName ),
             fi.NormalizedName );
          // A blank dialog result ends the command without copying.
-         if( string.IsNullOrWhiteSpace( source ) )
+         if( string.IsNullOrWhiteSpace( target ) )
             return;
 
          bool disposeMayBeIgnored;
          Exception streamException;
          using( StreamWithVfsSource stream = fi.GetStreamAndPath( false, out disposeMayBeIgnored, out streamException, false ) )
 
-            CopyToFile( stream, source, appState );
+            CopyToFile( stream, target, appState );
       }
 
       private static bool CanFocusInWindowsExplorer( FileInformationBase fi )
