@@ -140,7 +140,7 @@ namespace SolriNix.DoublePics.AppState.UserFeedback
 				compareOptions.ColorTolerance = 16;
 				compareOptions.ErrorTolerance = 5;
 				compareOptions.TotalTolerance = 55080;
-				compareOptions.Orientations = (RESTTypes.ImageOrientation)byte.MaxValue;
+				compareOptions.Orientations = RESTTypes.ImageOrientation.All;
 				}
 			else
 				{
