@@ -302,8 +302,8 @@ namespace SolriNix.DoublePics.AppState.UserFeedback
                 {
                     // BuildImportData is an iterator, so the file is only read and hash sets or
                     // categories only created as ImportHashSetEntries enumerates it.
-                    var tmp = BuildImportData(context.DB, createdHashSets, pcb);
-                    var importedCount = Target.ImportHashSetEntries(tmp, context, pcb);
+                    var importData = BuildImportData(context.DB, createdHashSets, pcb);
+                    var importedCount = Target.ImportHashSetEntries(importData, context, pcb);
 
                     context.DB.SaveChanges();
 
