@@ -849,7 +849,7 @@ namespace SolriNix.DoublePics.AppState.UserFeedback
 
                 // Encodes the existing value as "category|value" so BuildImportData resolves it
                 // back to the stored value.
-                return new[] { cv.Category.Name + "|" + cv.Value };
+                return new[] { cv.Category.Name + CategoryValueSeparator + cv.Value };
             }
         }
 
