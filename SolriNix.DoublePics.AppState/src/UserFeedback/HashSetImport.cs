@@ -549,7 +549,7 @@ namespace SolriNix.DoublePics.AppState.UserFeedback
                             {
                                 catName = categoryName;
                                 // A bare name links to the category's catch-all "*" value.
-                                catValue = "*";
+                                catValue = CategoryValue.Index0Value;
                             }
 
 
@@ -566,7 +566,7 @@ namespace SolriNix.DoublePics.AppState.UserFeedback
 
                                 categoryValue = context.CategoryValues.Create();
                                 categoryValue.UniqueId = category.UniqueId;
-                                categoryValue.Value = "*";
+                                categoryValue.Value = CategoryValue.Index0Value;
                                 categoryValue.Tooltip = newCategoryValueExplanation;
                                 category.Values.Add(categoryValue);
 
