@@ -225,7 +225,7 @@ namespace SolriNix.DoublePics.AppState.UserFeedback
                 return;
             }
 
-            var discoverTask = Task.Run((Action)(() =>
+            var discoverTask = Task.Run(() =>
                                                  {
                                                      // Seeded with the servers already listed and
                                                      // compared ignoring case, so URIs found again in
@@ -280,7 +280,7 @@ namespace SolriNix.DoublePics.AppState.UserFeedback
                                                                                             },
                                                                                             uri);
                                                                                         }, 5000);
-                                                 }));
+                                                 });
 
             // Set after Task.Run but before the await, on the calling thread, so a second call
             // arriving during discovery sees true and returns.
