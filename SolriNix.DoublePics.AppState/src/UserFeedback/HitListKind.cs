@@ -6,7 +6,7 @@ namespace SolriNix.DoublePics.AppState.UserFeedback
     public enum HitListKind
     {
         Unset, SequentialImages, ConsolidatedImages, ImageOptimizer, Files,
-        // name the callers (004) use
+        // name the callers (SolriNix.DoublePics.Cockpit) use
         ShowOnlyDuplicateFiles = Files
     }
 }
