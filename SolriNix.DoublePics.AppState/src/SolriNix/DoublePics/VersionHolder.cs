@@ -124,7 +124,7 @@ namespace SolriNix.DoublePics
 		string IVersionHolder.CompanyName { [DebuggerStepThrough]get { return CompanyName; } }
 		string IVersionHolder.SuiteName { [DebuggerStepThrough]get { return VersionHolder.SuiteName; } }
 		string IVersionHolder.AssemblyFileVersion { [DebuggerStepThrough]get { return AssemblyFileVersion; } }
-		string IVersionHolder.VersionMajor { [DebuggerStepThrough]get { return "5"; } }
+		string IVersionHolder.VersionMajor { [DebuggerStepThrough]get { return VersionMajor; } }
 		string IVersionHolder.InformationalVersion { [DebuggerStepThrough]get { return InformationalVersion; } }
 		string IVersionHolder.CopyrightString { [DebuggerStepThrough]get { return CopyrightString; } }
 		string IVersionHolder.VersionControlSystemID { [DebuggerStepThrough]get { return VersionControlSystemID; } }
