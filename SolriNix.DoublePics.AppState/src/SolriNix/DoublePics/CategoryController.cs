@@ -213,8 +213,7 @@ namespace SolriNix.DoublePics
 							// XmlId x1 and acronym MD5 gives "A_B [x1].md5". CreateText overwrites
 							// an existing file.
 							var filename = FileSystemTools.ReplaceInvalidFileNameChars( $"{categoryValue.Name} [{categoryValue.XmlId}].{SelectedExportHashSource.HashSource.Acronym.ToLowerInvariant()}", replacement: '_' );
-							var file = System.IO.File.CreateText( System.IO.Path.Combine( targetDir, filename ) );
-							writer = file;
+							writer = System.IO.File.CreateText( System.IO.Path.Combine( targetDir, filename ) );
 						}
 						writer.Write( Hash.BytesToString( hash.Hash ) );
 						writer.Write( ' ' );
