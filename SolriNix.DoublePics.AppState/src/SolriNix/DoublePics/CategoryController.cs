@@ -264,7 +264,7 @@ namespace SolriNix.DoublePics
 				cvi.TrackHistoryCount( 0 );
 				cvi.TrackUsageCount( 0 );
 
-				var ci = categories.SingleOrDefault( _ => _.Category == cv.Category );
+				var ci = categories.SingleOrDefault( info => info.Category == cv.Category );
 				ci.AddCategoryValue( cvi );
 				CreatedAdHocCategoryValue.FireIfNotNull( this, cvi );
 				if( EditingData != null && SelectedCategory != null && SelectedCategory.Category == cv.Category )
@@ -340,7 +340,7 @@ namespace SolriNix.DoublePics
 				var result = RemoveOrReplaceWithUserFeedbackInternal( toremove );
 				// Single throws unless exactly one loaded CategoryInfo has this category id. When
 				// the removed value had Index 0, the whole CategoryInfo is dropped from the list.
-				var ci = categories.Single( _ => _.Category.CategoryId == categoryId );
+				var ci = categories.Single( info => info.Category.CategoryId == categoryId );
 				if( result && toremove.Index == 0 )
 					categories.Remove( ci );
 				if( result )
