@@ -367,7 +367,7 @@ namespace SolriNix.DoublePics
 					{
 						// db operations must happen inside a database context, so we
 						// load the reference counters here
-						var hACTIVECATEGORY = (short)ImageCategoryHistorySourceType.HACTIVECATEGORY;
+						var activeKind = (short)ImageCategoryHistorySourceType.HACTIVECATEGORY;
 						var entry = wc.DB.Entry(toremove);
 						entry.Collection( CategoryValue.ConsumingExportsExpression ).LoadIfNotLoaded();
 						entry.Collection( CategoryValue.FoldersExpression ).LoadIfNotLoaded();
@@ -376,15 +376,15 @@ namespace SolriNix.DoublePics
 
 						// Assignments are counted per SourceType. A kind with no entries leaves
 						// its count at 0, the default from TryGetValue.
-						var kinds = toremove.Assignments.GroupBy( ic => ic.SupersededById == null ? hACTIVECATEGORY : (short)ImageCategoryHistorySourceType.HHISTORY ).Select( g => new { Kind = g.Key, Count = g.Count() } ).ToDictionary( a => a.Kind, a => a.Count );
-						kinds.TryGetValue( hACTIVECATEGORY, out var ACTIVECATEGORY );
-						kinds.TryGetValue( (short)ImageCategoryHistorySourceType.HHISTORY, out var HISTORY );
+						var kinds = toremove.Assignments.GroupBy( ic => ic.SupersededById == null ? activeKind : (short)ImageCategoryHistorySourceType.HHISTORY ).Select( g => new { Kind = g.Key, Count = g.Count() } ).ToDictionary( a => a.Kind, a => a.Count );
+						kinds.TryGetValue( activeKind, out var activeCount );
+						kinds.TryGetValue( (short)ImageCategoryHistorySourceType.HHISTORY, out var historyCount );
 						var c = new RefCounters();
 						c.ConsumingExports = toremove.ConsumingExports.Count;
 						c.Folders = toremove.Folders.Count;
 						c.HashSetEntries = toremove.HashSetEntries.Count;
-						c.ActiveImages = ACTIVECATEGORY;
-						c.HistoryImages = HISTORY;
+						c.ActiveImages = activeCount;
+						c.HistoryImages = historyCount;
 						counters = c;
 					}, priority: DispatcherPriority.Background ) , title: "checking usage" );
 				if( counters == null )
