@@ -478,7 +478,7 @@ namespace SolriNix.DoublePics
 						from ic in context.Entry( replacement ).Collection( CategoryValue.AssignmentsExpression ).Query().Where( ImageCategory.IsTopExpression )
 						where ic.ImageId != null
 						select ic;
-					var tops2 = tops.FilterByVirtualPurePrimaryKeys( context, x => x.ImageId.Value ).ToDictionary( ic => ic.ImageId.Value, ic => ic );
+					var topsByImage = tops.FilterByVirtualPurePrimaryKeys( context, x => x.ImageId.Value ).ToDictionary( ic => ic.ImageId.Value, ic => ic );
 					var time = DateTime.UtcNow;
 					var pos = 0;
 					foreach( var KV in ups )
@@ -489,7 +489,7 @@ namespace SolriNix.DoublePics
 						// An image whose top track on the replacement is already enabled gets no
 						// new track. A disabled top track is superseded by the new one. All new
 						// tracks share one timestamp and the connection's current user.
-						if( tops2.TryGetValue( imageId, out var ic1 ) && ic1.IsEnabled )
+						if( topsByImage.TryGetValue( imageId, out var ic1 ) && ic1.IsEnabled )
 							continue;
 						var ic = context.ImageCategories.Create();
 						ic.AutoCreated = ic0.AutoCreated;
