@@ -49,24 +49,24 @@ namespace SolriNix.DoublePics.AppState.FolderContentSearch
                 // FolderContentImageSearch child. If two filters share a type, Element returns the
                 // first match for both.
                 var partName = (XName)part.GetType().Name;
-                var partGetter = storage.Element(partName);
+                var partElement = storage.Element(partName);
 
-                if (partGetter == null  &&  partName == "FolderContentFileSearch")
+                if (partElement == null  &&  partName == "FolderContentFileSearch")
                 {
                     // älteres format
-                    partGetter = storage.Element("FolderContentBaseSearch");
+                    partElement = storage.Element("FolderContentBaseSearch");
                 }
 
                 // A missing element resets the filter instead of leaving its old state, so absent
                 // parts never throw. Storage children that match no filter are ignored.
-                if (partGetter == null)
+                if (partElement == null)
                 {
                     logger.Warn("storage does not contain part '{0}' (just resetting)!", partName);
                     part.Reset();
                 }
                 else
                 {
-                    part.ApplyCapturedState(partGetter);
+                    part.ApplyCapturedState(partElement);
                 }
             }
         }
