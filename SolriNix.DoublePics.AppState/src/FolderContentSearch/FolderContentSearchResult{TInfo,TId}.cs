@@ -266,10 +266,10 @@ namespace SolriNix.DoublePics.AppState.FolderContentSearch
           // value before the call.
           var startPercent = counter / totalFileCount;
           var endPercent = (counter + chunk.Count) / totalFileCount;
-          var subResult2 = this.LoadChunk(chunk, startPercent, endPercent, ref counter);
+          var pieceResult = this.LoadChunk(chunk, startPercent, endPercent, ref counter);
           // ReSharper disable once AccessToDisposedClosure
-          this.AppState?.Dispatcher?.InvokeAsync(() => this.DispatchResultChunkInGuiThread(subResult2), ResultToGuiDispatchPriority);
-          subResult.AddRange(subResult2);
+          this.AppState?.Dispatcher?.InvokeAsync(() => this.DispatchResultChunkInGuiThread(pieceResult), ResultToGuiDispatchPriority);
+          subResult.AddRange(pieceResult);
           // Cancellation is checked only after each piece, so a started LoadChunk always finishes.
           // The partial sub-result is still added to result.
           if(token.IsCancellationRequested)
