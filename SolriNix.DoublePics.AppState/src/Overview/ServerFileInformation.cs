@@ -200,8 +200,8 @@ namespace SolriNix.DoublePics.AppState.Overview
 			if (slotInfo?.HashTreeID == null || storage == null)
 				return null;
 
-			var pem = storage.GetStorageFile(slotInfo.HashTreeID)?.GetPreviewImageFile(slotInfo.Index);
-			return pem == null || !pem.Exists ? null : pem;
+			var previewFile = storage.GetStorageFile(slotInfo.HashTreeID)?.GetPreviewImageFile(slotInfo.Index);
+			return previewFile == null || !previewFile.Exists ? null : previewFile;
 		}
 
 		/// <summary>
