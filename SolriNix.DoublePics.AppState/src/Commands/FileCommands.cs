@@ -116,9 +116,9 @@ namespace SolriNix.DoublePics.AppState.Commands
 
       private static void DoFocusInWindowsExplorer( FileInformationBase fi )
       {
-         var di = new FileInfo( fi.FullPath.GetFileSystemPath() );
+         var file = new FileInfo( fi.FullPath.GetFileSystemPath() );
          AnonymousAppUsageCollector.TrackFeatureUse( FileCmd.FocusInWindowsExplorer );
-         FileSystemTools.OpenInExplorerPreselected( di );
+         FileSystemTools.OpenInExplorerPreselected( file );
       }
 
       private static string CopyToTempFile( IVfsFile source, string extension, AppState appState )
