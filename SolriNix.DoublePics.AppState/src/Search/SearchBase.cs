@@ -65,7 +65,7 @@ namespace SolriNix.DoublePics.AppState.Search
       /// started, and CleanUp sets it back to null.
       /// </summary>
       [CanBeNull]
-      private HashSet<File> fileDict;
+      private HashSet<File> trackedFiles;
 
       /// <summary>
       /// Set means run and reset means pause. It is created set when the search starts and disposed
@@ -116,7 +116,7 @@ namespace SolriNix.DoublePics.AppState.Search
       [CanBeNull]
       public virtual ResultGenerator ResultGenerator { get; internal set; }
 
-      public int TrackedFilesCount => this.fileDict?.Count ?? 0;
+      public int TrackedFilesCount => this.trackedFiles?.Count ?? 0;
 
       public double? ProgressPercent
       {
@@ -202,24 +202,24 @@ namespace SolriNix.DoublePics.AppState.Search
 
          DisposableHelpers.DisposeAndSetNull(ref this.pauseEvent);
 
-         if (this.fileDict == null)
+         if (this.trackedFiles == null)
             return;
 
-         // Runs fire-and-forget, so fileDict is checked again inside in case an earlier cleanup
+         // Runs fire-and-forget, so trackedFiles is checked again inside in case an earlier cleanup
          // already released it. Each tracked file is decremented once, matching the single
          // increment in TrackMaterializedFile, before the derived CleanUp and the save.
          this.AppState.ContextAccessor.ExecuteAgainstContext(
             DbMessage.SearchCleanUp.Translate2FS(this.ResultGenerator.GetType().Name),
             context =>
                {
-                  if (this.fileDict == null)
+                  if (this.trackedFiles == null)
                      return;
 
-                  foreach (File file in this.fileDict)
+                  foreach (File file in this.trackedFiles)
                      file.ChangeUsageCounter(UsageChange.Decrement, "SB-CU");
 
-                  this.fileDict.Clear();
-                  this.fileDict = null;
+                  this.trackedFiles.Clear();
+                  this.trackedFiles = null;
 
                   this.CleanUp(context.DB);
                   context.DB.SaveChanges();
@@ -239,7 +239,7 @@ namespace SolriNix.DoublePics.AppState.Search
          try
          {
             // A non-null file set means this instance is already tracking a run.
-            if (this.fileDict != null)
+            if (this.trackedFiles != null)
                throw new InvalidOperationException(Message.SearchIsRunning.Translate());
 
             StringBuilder sbUsage = new StringBuilder();
@@ -268,7 +268,7 @@ namespace SolriNix.DoublePics.AppState.Search
             this.IsRunning = true;
 
             if (this.ResultGenerator.IsLiveView)
-               this.fileDict = new HashSet<File>();
+               this.trackedFiles = new HashSet<File>();
 
             // The derived class does the actual work; its task is returned unawaited, so the
             // logged time covers only preparation and start.
@@ -299,7 +299,7 @@ namespace SolriNix.DoublePics.AppState.Search
       {
          // A file already in the set is neither counted again nor announced, keeping one increment
          // per file for the single decrement in CleanUp.
-         if (!this.fileDict.Add(file))
+         if (!this.trackedFiles.Add(file))
             return;
 
          file.ChangeUsageCounter(UsageChange.Increment, "SB-TMF: " + debugReason);
