@@ -272,10 +272,10 @@ namespace SolriNix.DoublePics.AppState.Search
 
             // The derived class does the actual work; its task is returned unawaited, so the
             // logged time covers only preparation and start.
-            Task result_ = this.StartSearchAsync();
+            Task searchTask = this.StartSearchAsync();
 
             result = Message.Success.Translate();
-            return result_;
+            return searchTask;
          }
          finally
          {
