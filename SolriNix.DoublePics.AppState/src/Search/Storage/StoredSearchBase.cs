@@ -168,9 +168,9 @@ namespace SolriNix.DoublePics.AppState.Search.Storage
 
       protected override ResultGenerator CreateReloadGenerator(out SearchBase target)
       {
-         ImageBasedSearch target_ = new ImageBasedSearch(this.Controller, this.setup.Metadata);
-         target = target_;
-         return new ServerSearchResultReload(target_, this, this.setup);
+         ImageBasedSearch imageSearch = new ImageBasedSearch(this.Controller, this.setup.Metadata);
+         target = imageSearch;
+         return new ServerSearchResultReload(imageSearch, this, this.setup);
       }
 
       protected override void Remove()
@@ -286,10 +286,10 @@ namespace SolriNix.DoublePics.AppState.Search.Storage
 
       protected override ResultGenerator CreateReloadGenerator(out SearchBase target)
       {
-         ImageBasedSearch target_ = new ImageBasedSearch(this.Controller, this.setup.Metadata);
-         target = target_;
+         ImageBasedSearch imageSearch = new ImageBasedSearch(this.Controller, this.setup.Metadata);
+         target = imageSearch;
          // The reload follows the setup's IgnoreNonexistingFiles setting.
-         return new ImageSearchResultReload(this, target_, this.setup.IgnoreNonexistingFiles);
+         return new ImageSearchResultReload(this, imageSearch, this.setup.IgnoreNonexistingFiles);
       }
 
       protected override void OnRunningSearchChanged(SearchBase oldValue, SearchBase newValue)
