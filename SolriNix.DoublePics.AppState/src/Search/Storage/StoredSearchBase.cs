@@ -235,8 +235,7 @@ namespace SolriNix.DoublePics.AppState.Search.Storage
       {
          get
          {
-            ImageSearch storage = this.Storage;
-            return storage?.Started.ToLocalTime();
+            return this.Storage?.Started.ToLocalTime();
          }
       }
 
@@ -245,9 +244,7 @@ namespace SolriNix.DoublePics.AppState.Search.Storage
       {
          get
          {
-            ImageSearch storage = this.Storage;
-            var result = storage?.Ended;
-            return result?.ToLocalTime();
+            return this.Storage?.Ended?.ToLocalTime();
          }
       }
 
@@ -258,8 +255,7 @@ namespace SolriNix.DoublePics.AppState.Search.Storage
       {
          get
          {
-            var storage = this.Storage;
-            if (storage?.Ended != null)
+            if (this.Storage?.Ended != null)
                return this.Storage.Ended.Value - this.Storage.Started;
             return null;
          }
