@@ -176,10 +176,9 @@ namespace SolriNix.DoublePics.AppState.Search
 
         internal void CancelAllRunningSearches()
         {
-            var cancelled = this.cancelAllRunning;
             // The field is null only after Dispose, so the null-conditional covers a call made
             // after that.
-            cancelled?.Cancel();
+            this.cancelAllRunning?.Cancel();
 
             // Taken as an array so the wait does not depend on the dictionary, which the
             // continuations change as tasks finish.
