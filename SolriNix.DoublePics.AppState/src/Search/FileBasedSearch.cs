@@ -84,9 +84,7 @@ namespace SolriNix.DoublePics.AppState.Search
                     var allhits = new List<FileHit>(totalHits);
                     foreach (var orgGroup in groupsCollection)
                     {
-                        // Cast throws InvalidCastException if a group holds anything that is not a
-                        // FileHit.
-                        allhits.AddRange(orgGroup.Cast<FileHit>().Select(hit => hit));
+                        allhits.AddRange(orgGroup);
                     }
                     // Post does not wait, so the worker can finish before the UI sees the new
                     // collections.
