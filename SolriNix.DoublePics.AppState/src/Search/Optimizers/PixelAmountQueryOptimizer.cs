@@ -120,7 +120,7 @@ namespace SolriNix.DoublePics.AppState.Search.Optimizers
 				            : workInput.OrderBy(sortExpr);
 
 			return
-				((IQueryable<SlotInfoWithPixelAmount>)workInput).AsCancellable(cancelToken, 1000,
+				workInput.AsCancellable(cancelToken, 1000,
 				                                                               informativeProgressUpdater);
 		}
 

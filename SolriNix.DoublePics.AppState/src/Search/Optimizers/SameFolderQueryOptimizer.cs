@@ -73,8 +73,7 @@ namespace SolriNix.DoublePics.AppState.Search.Optimizers
 				};
 			// ThenBy on FileId keeps a file's slots next to each other within a folder.
 			return
-				((IQueryable<SlotInfoWithFolderId>)
-				TinySlotInfo.Transform(input, transformator, isRepoScope)).OrderBy(siwfi => siwfi.FolderId).ThenBy(
+				TinySlotInfo.Transform(input, transformator, isRepoScope).OrderBy(siwfi => siwfi.FolderId).ThenBy(
 					siwfi => siwfi.FileId).AsCancellable(cancelToken, 1000, informativeProgressUpdater);
 		}
 

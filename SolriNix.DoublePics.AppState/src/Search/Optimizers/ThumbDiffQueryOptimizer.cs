@@ -80,8 +80,7 @@ namespace SolriNix.DoublePics.AppState.Search.Optimizers
 				};
 
 			return
-				((IQueryable<SlotInfoWithThumbSlotNumber>)
-				 TinySlotInfo.Transform(input, transformator, isRepoScope)).AsCancellable(cancelToken,
+				TinySlotInfo.Transform(input, transformator, isRepoScope).AsCancellable(cancelToken,
 				                                                                          1000, informativeProgressUpdater);
 		}
 
