@@ -76,7 +76,7 @@ namespace SolriNix.DoublePics.AppState.Search.ResultGenerators
             // been handed over; the completion notice follows without waiting for the save.
             roc.SaveChangesAsync(true, DispatcherPriority.Normal);
 
-		    ((IImageSearchQueryOptimizer)optimizer)?.NotifySearchCompleted();
+		    optimizer?.NotifySearchCompleted();
 		}
 
 		/// <summary>
