@@ -88,8 +88,7 @@ namespace SolriNix.DoublePics.AppState.Search.ResultGenerators
 			if(optimizerFilter != null)
 				backbone = backbone.Where(optimizerFilter);
 
-			var result = StoreQueries.CheckForFalsePositives(backbone);
-			return result;
+			return StoreQueries.CheckForFalsePositives(backbone);
 		}
 	}
 
