@@ -97,7 +97,7 @@ namespace SolriNix.DoublePics.AppState.Search.ResultGenerators
 		{
 			// Capacity is the stored count, and the grouping key becomes the group number through
 			// an int cast.
-			var musterGroup = new ImageGroup(group.Count, (int)group.Key, Target);
+			var imageGroup = new ImageGroup(group.Count, (int)group.Key, Target);
 
 			// Example: a stored group of 3 with 2 missing files keeps 1 hit and yields null; with
 			// 1 missing file it keeps 2 hits and is returned.
@@ -109,13 +109,13 @@ namespace SolriNix.DoublePics.AppState.Search.ResultGenerators
 				// A missing TotalDifference is stored as -1, and every reloaded hit is marked
 				// FalsePositiveKind.False.
 				if(!missingFiles.Contains(slot.FileId))
-					musterGroup.InternalList.Add(new ImageHit(Target, isg.HitScope, slot,
-						musterGroup, isg.TotalDifference ?? -1, isg.Orientation,
+					imageGroup.InternalList.Add(new ImageHit(Target, isg.HitScope, slot,
+						imageGroup, isg.TotalDifference ?? -1, isg.Orientation,
 						FalsePositiveKind.False));
 			}
 
 			// skip groups solely containing gone files
-			return musterGroup.InternalList.Count <= 1 ? null : musterGroup;
+			return imageGroup.InternalList.Count <= 1 ? null : imageGroup;
 		}
 	}
 }
