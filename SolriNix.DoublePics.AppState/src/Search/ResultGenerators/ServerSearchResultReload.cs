@@ -80,10 +80,9 @@ namespace SolriNix.DoublePics.AppState.Search.ResultGenerators
 						// any returned slot outside these keys.
 						var loadedImagesAndFiles = Target.LoadImagesAndFiles(db, groupedTinyHits.Keys, CancelToken, false);
 
-						var token = CancelToken;
 						// Returning null skips the dispatch at the end, so a cancelled reload
 						// shows no partial groups.
-						if (token.IsCancellationRequested)
+						if (CancelToken.IsCancellationRequested)
 							return null;
 
 						var list = new List<ImageGroup>(loadedImagesAndFiles.Count);
