@@ -132,14 +132,14 @@ namespace SolriNix.DoublePics.AppState.Search.ResultGenerators
 				// Runs asynchronously at Send priority. The continuation stores the saved
 				// ImageSearch entity in sis.Storage, where the group-writing and completion code
 				// later reads it through Storage.
-				var newIentity = context.DB.ImageSearches.Create();
-				newIentity.Description = StoreDescription;
-				newIentity.Started = DateTime.UtcNow;
-				newIentity.User = AppState.Connection.CurrentUser;
-				newIentity.OptionsXml = optionsXml;
-				context.DB.ImageSearches.Add(newIentity);
+				var newEntity = context.DB.ImageSearches.Create();
+				newEntity.Description = StoreDescription;
+				newEntity.Started = DateTime.UtcNow;
+				newEntity.User = AppState.Connection.CurrentUser;
+				newEntity.OptionsXml = optionsXml;
+				context.DB.ImageSearches.Add(newEntity);
 				context.DB.SaveChanges();
-				return newIentity;
+				return newEntity;
 			}, false, DispatcherPriority.Send).ContinueWith(task => sis.Storage = task.Result);
 		}
 
