@@ -321,10 +321,10 @@ namespace SolriNix.DoublePics.AppState.Search.ResultGenerators
 					CurrentOptions.Optimizer.NotifySearchCompleted();
 
 				// save information about success
-				var analog = Storage;
+				var storedSearch = Storage;
 				// Writes the outcome, the end time, and clears RunningSearch on the stored search.
 				// This runs in finally, so a cancelled or failed run is also marked as ended.
-				AppState.ContextAccessor.ExecuteAgainstContext(DbMessage.DbMarkAsCompleted.Translate2FS(analog.Storage.Description), context => { analog.Storage.CompletedSuccessfully = success; analog.Storage.Ended = DateTime.UtcNow; analog.RunningSearch = null; context.DB.SaveChanges(); }, default(AsyncMode), DispatcherPriority.Normal);
+				AppState.ContextAccessor.ExecuteAgainstContext(DbMessage.DbMarkAsCompleted.Translate2FS(storedSearch.Storage.Description), context => { storedSearch.Storage.CompletedSuccessfully = success; storedSearch.Storage.Ended = DateTime.UtcNow; storedSearch.RunningSearch = null; context.DB.SaveChanges(); }, default(AsyncMode), DispatcherPriority.Normal);
 			}
 		}
 
