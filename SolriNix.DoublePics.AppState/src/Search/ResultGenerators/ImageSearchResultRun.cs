@@ -380,7 +380,7 @@ namespace SolriNix.DoublePics.AppState.Search.ResultGenerators
 				var search = Storage; // keep TableLock time in DB interaction thread low by using local (closure) value which has been loaded by search
 				// Running index across all chunks, so IndexInGroup goes 0, 1, 2 … over the whole
 				// group. Its final value is the member count passed to IncStatistics.
-				var imageGroup = 0;
+				var indexInGroup = 0;
 				// Rows are saved every 1000 hits, and ToChunks receives the cancel token, so very
 				// large groups are written in parts.
 				foreach (var chunk in hg.ToChunks(1000, CancelToken))
@@ -397,7 +397,7 @@ namespace SolriNix.DoublePics.AppState.Search.ResultGenerators
 						// FlippableIgnoredInThumbDiffMode; the same mapping is applied to the
 						// ImageHit below, so database and view agree.
 						isg.HitScope = (thumbDiffMode && hit.HitScope == HitScope.TwoEquals3) ? HitScope.FlippableIgnoredInThumbDiffMode : hit.HitScope;
-						isg.IndexInGroup = imageGroup++;
+						isg.IndexInGroup = indexInGroup++;
 						isg.TotalDifference = hit.TotalDifference;
 						isg.Orientation = hit.Orientation;
 						search.Storage.Groups.Add(isg);
@@ -406,7 +406,7 @@ namespace SolriNix.DoublePics.AppState.Search.ResultGenerators
 				}
 
 				// statistics in header
-				search.IncStatistics(imageGroup, 1);
+				search.IncStatistics(indexInGroup, 1);
 
 				// Outside live view, the group rows are already saved; the first hit's slot is
 				// recorded and null is returned, so no ImageGroup is built. The group number has
