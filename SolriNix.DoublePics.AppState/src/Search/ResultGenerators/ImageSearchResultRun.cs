@@ -436,14 +436,14 @@ namespace SolriNix.DoublePics.AppState.Search.ResultGenerators
 			var lookup = imageSlots.ToDictionary(slot => slot.SlotNumber);
 			var searchHitGroup = new ImageGroup(imageSlots.Count, groupNumber, Target);
 			// Only the first hit in hg is added to sequentialPrimarySlots.
-			var primaryIdentified = true; // QueryOptimizers sort internal collection so first one does not mean scan slot
+			var primaryPending = true; // QueryOptimizers sort internal collection so first one does not mean scan slot
 
 			foreach (var hit in hg)
 			{
-				if (primaryIdentified)
+				if (primaryPending)
 				{
 					sequentialPrimarySlots.Add(hit.SlotNumber);
-					primaryIdentified = false;
+					primaryPending = false;
 				}
 				if (lookup.TryGetValue(hit.SlotNumber, out var slot))
 				{
