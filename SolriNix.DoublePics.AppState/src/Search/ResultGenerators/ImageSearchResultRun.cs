@@ -732,7 +732,7 @@ namespace SolriNix.DoublePics.AppState.Search.ResultGenerators
 
 			TargetBase.ProgressPercent = 0;
 			var slotLoopSeqNr = 0;
-			var digitalHitCount = 0;
+			var emittedLoopCount = 0;
 			foreach (var scanTinySlot in scanTinySlots)
 			{
 				slotLoopSeqNr++;
@@ -763,10 +763,10 @@ namespace SolriNix.DoublePics.AppState.Search.ResultGenerators
 				// one present in it gets TwoEquals3. With a shared list, the lookup is null, null
 				// == false is false, and TwoEquals3 is used.
 				var scanSlotHitScope = repoSlotNumbersReduceHitScopeLookup?.Contains(scanTinySlot.Slotnumber) == false ? HitScope.TwoEquals : HitScope.TwoEquals3;
-				// digitalHitCount only increments for loops that are actually emitted, so sequence
+				// emittedLoopCount only increments for loops that are actually emitted, so sequence
 				// numbers stay gapless even when slots are skipped. The reordering consumer would
 				// otherwise wait for numbers that never arrive.
-				slotLoop.Initialize(++digitalHitCount, scanTinySlot, scanSlotHitScope, innerLoopItems, progressForEta);
+				slotLoop.Initialize(++emittedLoopCount, scanTinySlot, scanSlotHitScope, innerLoopItems, progressForEta);
 
 				yield return slotLoop;
 			}
