@@ -657,13 +657,13 @@ namespace SolriNix.DoublePics.AppState.Search.ResultGenerators
 				queryOptimizer = null;
 
 			// create runtime information used by producer loop to execute pattern handler and prepare all slotloops
-			var ctx1 = AppState.ContextAccessor;
+			var contextAccessor = AppState.ContextAccessor;
 			var icsOptions = CurrentOptions.Options;
 			logger.Info("loading 'scan' slotnumbers...");
 
 			// Loads the slot list of the scan scope. ScopeToList receives a callback that assigns
 			// LoadedScanSlots; the final count is assigned afterwards.
-			var scanTinySlots = ctx1.ExecuteAgainstContext(DbMessage.DbLoadTinySlotInfo.Translate2FS("SCAN", StoreDescription), context => ScopeToList(context.DB, src.ScanScope, false, i => LoadedScanSlots = i), DispatcherPriority.Normal);
+			var scanTinySlots = contextAccessor.ExecuteAgainstContext(DbMessage.DbLoadTinySlotInfo.Translate2FS("SCAN", StoreDescription), context => ScopeToList(context.DB, src.ScanScope, false, i => LoadedScanSlots = i), DispatcherPriority.Normal);
 			logger.Debug($"... got {scanTinySlots.Count}");
 			LoadedScanSlots = scanTinySlots.Count;
 			if (scanTinySlots.Count == 0)
@@ -688,7 +688,7 @@ namespace SolriNix.DoublePics.AppState.Search.ResultGenerators
 			else
 			{
 				logger.Info("loading 'repo' slotnumbers");
-				repoTinySlots = ctx1.ExecuteAgainstContext(DbMessage.DbLoadTinySlotInfo.Translate2FS("REPO", StoreDescription), context => ScopeToList(context.DB, src.RepoScope, true, i => LoadedRepoSlots = i), DispatcherPriority.Normal);
+				repoTinySlots = contextAccessor.ExecuteAgainstContext(DbMessage.DbLoadTinySlotInfo.Translate2FS("REPO", StoreDescription), context => ScopeToList(context.DB, src.RepoScope, true, i => LoadedRepoSlots = i), DispatcherPriority.Normal);
 				logger.Debug($"... got {repoTinySlots.Count}");
 			}
 
