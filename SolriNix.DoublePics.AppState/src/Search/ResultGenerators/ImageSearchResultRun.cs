@@ -1017,8 +1017,8 @@ namespace SolriNix.DoublePics.AppState.Search.ResultGenerators
 				// and is skipped by the consumer.
 				if (HitGroup == null)
 				{
-					var src = new InternalHit(ScanSlot.Slotnumber, ScanHitScope, 0, ImageOrientation.Rotate0, falsePositiveKindMaster);
-					HitGroup = new InternalHitGroup { src };
+					var scanEntry = new InternalHit(ScanSlot.Slotnumber, ScanHitScope, 0, ImageOrientation.Rotate0, falsePositiveKindMaster);
+					HitGroup = new InternalHitGroup { scanEntry };
 				}
 
 				InternalHit hit;
