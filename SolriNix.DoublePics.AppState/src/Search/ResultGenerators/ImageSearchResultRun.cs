@@ -949,7 +949,7 @@ namespace SolriNix.DoublePics.AppState.Search.ResultGenerators
 			static SlotLoop()
 			{
 				var tcs = new TaskCompletionSource<FalsePositiveKind>();
-				tcs.SetResult(FalsePositiveKind.UndefinedSymbolReserveForTwoLookaheadOperators);
+				tcs.SetResult(FalsePositiveKind.Master);
 				falsePositiveKindMaster = tcs.Task;
 			}
 
