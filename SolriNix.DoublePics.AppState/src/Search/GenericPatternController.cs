@@ -132,7 +132,7 @@ namespace SolriNix.DoublePics.AppState.Search
             // Single throws unless exactly one closed IPatternHandler<,> is implemented; a handler
             // implementing IPatternHandler<A,B> yields the arguments A and B, so
             // GenericPatternController<A,B> is built below.
-            var genericArgs = ((object)patternInfo.Handler).GetType().GetInterfaces()
+            var genericArgs = patternInfo.Handler.GetType().GetInterfaces()
                         .Where(i => i.IsGenericType && i.GetGenericTypeDefinition() == genTypDef)
                         .Select(i => i.GetGenericArguments()).Single();
             genTypDef = typeof(GenericPatternController<,>);
