@@ -156,11 +156,11 @@ namespace SolriNix.DoublePics.AppState.Search
             // NetDataContractSerializer records the concrete type, so ReadObject recreates the
             // same generic subclass rather than the abstract base.
             var serializer = new NetDataContractSerializer();
-            var sb = new XDocument();
-            using (var wr = sb.CreateWriter())
+            var document = new XDocument();
+            using (var wr = document.CreateWriter())
                 serializer.WriteObject(wr, this);
             GenericPatternController result;
-            using (var rd = sb.CreateReader())
+            using (var rd = document.CreateReader())
                 result = (GenericPatternController)serializer.ReadObject(rd);
             // fill in fields with data which should
             // not be copied:
