@@ -65,8 +65,7 @@ namespace SolriNix.DoublePics.AppState.Search
                 // IDefaultImageSearchQueryOptimizer<X>; the result is null when there is no host
                 // or no match, and SingleOrDefault throws if two optimizers match.
                 var desiredOptimizerType = typeof(IDefaultImageSearchQueryOptimizer<>).MakeGenericType(this.patternHandler.GetType());
-                var current = this.Host;
-                var op = current?.GetOptimizersForPattern(this);
+                var op = this.Host?.GetOptimizersForPattern(this);
                 return op?.SingleOrDefault(desiredOptimizerType.IsInstanceOfType);
             }
         }
