@@ -133,9 +133,7 @@ namespace SolriNix.DoublePics.AppState.Search.Results
 		{
 			get
 			{
-				ReadOnlyCollection<ImageHitBase> items = DataObj.Items;
-				
-				return items.Count < 10;
+				return DataObj.Items.Count < 10;
 			}
 		}
 
@@ -241,9 +239,7 @@ namespace SolriNix.DoublePics.AppState.Search.Results
 			ICollectionView hitListCV = CollectionViewSource.GetDefaultView(DataObj.Items);
 			// A null sort order falls back to the empty collection; the result says whether
 			// ApplyTo reported a change.
-			Boolean sortOrderChanged = (Parent.HitSortOrder ?? NamedSortDescriptionCollection.Empty).ApplyTo(hitListCV, Parent.InvertHitSortOrder);
-
-			return sortOrderChanged;
+			return (Parent.HitSortOrder ?? NamedSortDescriptionCollection.Empty).ApplyTo(hitListCV, Parent.InvertHitSortOrder);
 		}
 		#endregion
 
