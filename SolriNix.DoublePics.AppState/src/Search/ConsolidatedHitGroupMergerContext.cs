@@ -153,11 +153,11 @@ namespace SolriNix.DoublePics.AppState.Search {
 			// The lowest-numbered meta group wins, so the target's own number never changes when
 			// the others are removed.
 			ImageMetaGroup metaGroup = uniqueMetaHits.Select(ih => ih.MetaGroup).NonNull().OrderBy(mg => mg.GroupNumber).FirstOrDefault();
-			bool deep = metaGroup == null;
+			bool isNewMetaGroup = metaGroup == null;
 
 			// ReSharper disable once PossibleNullReferenceException
 			bool changedAnything = false;
-			if (deep) {
+			if (isNewMetaGroup) {
 				// New groups are numbered Count + 1, which keeps numbers matching list positions
 				// from 1 upward.
 				metaGroup = new ImageMetaGroup(@group.InternalList.Count, this.metaGroups.Count + 1, this.Owner);
@@ -212,7 +212,7 @@ namespace SolriNix.DoublePics.AppState.Search {
 
 					// Only a newly created group gets its primary file assigned, and only when it
 					// holds exactly one entry.
-					if (deep && metaGroup.InternalList.Count == 1) {
+					if (isNewMetaGroup && metaGroup.InternalList.Count == 1) {
 						metaGroup.EnsurePrimaryFileAssigned(false);
 					}
 				}
@@ -220,7 +220,7 @@ namespace SolriNix.DoublePics.AppState.Search {
 
 			// An existing group whose membership was touched is invalidated so its all-files-gone
 			// state is evaluated again.
-			if (changedAnything && !deep) {
+			if (changedAnything && !isNewMetaGroup) {
 				// invalidate if anything changed, even when A set had intersection with another meta group and discarded all or some of them and there's 
 				// only one item remaining to force reevaluation:
 				metaGroup.InvalidateAllFilesAreGone();
