@@ -243,10 +243,10 @@ namespace SolriNix.DoublePics.AppState.Search.Optimizers
                     // Hits from the root's own file are skipped. This also skips the root itself
                     // and keeps FilePairKey from throwing on equal ids.
                     if (root.Image.FileId == candidate.Image.FileId) continue;
-                    var query = new FilePairKey(root.Image.FileId, candidate.Image.FileId);
+                    var pairKey = new FilePairKey(root.Image.FileId, candidate.Image.FileId);
                     // Indexing creates the pair container on first use, loading both files unless
                     // they are already cached.
-                    MovieFrameFilePair pair = filePairDictionary[query];
+                    MovieFrameFilePair pair = filePairDictionary[pairKey];
                     pair.TrackHits(root, candidate);
                     // A pair that already qualified keeps collecting hits but is not queued again.
                     if (pair.HasBeenAdded) continue;
