@@ -231,7 +231,7 @@ namespace SolriNix.DoublePics.AppState.Search.Optimizers
         void IAdvancedImageSearchQueryOptimizer.TrackSequentialGroups(ICollection<ImageGroup> groups)
         {
             // Created only when a pair first qualifies, so a batch with nothing new posts nothing.
-            List<MovieFrameFile> queuedForFileNextFileEvent = null;
+            List<MovieFrameFile> queuedMovies = null;
             foreach (ImageGroup imageGroup in groups)
             {
                 // Every hit in a group is paired with the group's first hit. A group whose first
@@ -261,18 +261,18 @@ namespace SolriNix.DoublePics.AppState.Search.Optimizers
                     // goes to AddIfNotAdded together with the queue.
                     if (!pair.Part1.Movie.HasBeenAdded || !pair.Part2.Movie.HasBeenAdded)
                     {
-                        if (queuedForFileNextFileEvent == null) queuedForFileNextFileEvent = new List<MovieFrameFile>();
-                        pair.Part1.Movie.AddIfNotAdded(queuedForFileNextFileEvent);
-                        pair.Part2.Movie.AddIfNotAdded(queuedForFileNextFileEvent);
+                        if (queuedMovies == null) queuedMovies = new List<MovieFrameFile>();
+                        pair.Part1.Movie.AddIfNotAdded(queuedMovies);
+                        pair.Part2.Movie.AddIfNotAdded(queuedMovies);
                     }
                 }
             }
-            if (queuedForFileNextFileEvent != null)
+            if (queuedMovies != null)
             {
                 // Additions to the observable collection are posted to the app's synchronization
                 // context rather than made here, with the queued list passed as the post state.
                 this.Search.AppState.SynchronizationContext.Post(
-                    queuedForFileNextFileEvent,
+                    queuedMovies,
                     list =>
                     {
                         foreach (MovieFrameFile movieFrameFile in list)
