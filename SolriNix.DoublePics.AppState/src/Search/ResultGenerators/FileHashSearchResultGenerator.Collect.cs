@@ -22,7 +22,7 @@ namespace SolriNix.DoublePics.AppState.Search.ResultGenerators
 		/// <summary>
 		/// Gives the lowest image index of a file, null for a file without images.
 		/// </summary>
-		private Func<DoublePicsEntities, long, int?> CreateCompiledSlotLoader()
+		private Func<DoublePicsEntities, long, int?> CreateSlotLoader()
 		{
 			return (db, fileId) => db.ImageSlots.Where(sl => sl.FileId == fileId).Min(sl => (int?)sl.Index);
 		}

@@ -98,16 +98,16 @@ namespace SolriNix.DoublePics.AppState.Search.ResultGenerators
 
 		internal IEnumerable<FileGroup> CreateFileGroups()
 		{
-			// The captured repository is initialized for this run first; then a compiled slot
+			// The captured repository is initialized for this run first; then a slot
 			// loader is built and handed to CollectFileGroups inside the context call.
 			src.Initialize(AppState, CancelToken);
-			var compiledSlotLoader = CreateCompiledSlotLoader();
+			var slotLoader = CreateSlotLoader();
 
 			var resHitsList =
 				AppState.ContextAccessor.ExecuteAgainstContext
 				(
 					DbMessage.LoadingFileHits2_LoadingHashing.Translate2FS(hashAcronym),
-					workContext => CollectFileGroups(workContext, compiledSlotLoader),
+					workContext => CollectFileGroups(workContext, slotLoader),
 					DispatcherPriority.Normal);
 
 			// A null result from the context call ends the run without sorting.
