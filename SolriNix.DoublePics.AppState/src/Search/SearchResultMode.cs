@@ -8,7 +8,7 @@ namespace SolriNix.DoublePics.AppState.Search
       Files,
       Images,
 
-      // names the callers (004) use
+      // names the callers use
       FileHash = Files,
       ImageHash = Images,
       ImageBased = Images
