@@ -1357,8 +1357,8 @@ namespace System.Linq
                         {
                             // A foreach variable cannot be passed by ref, so each leftover item is
                             // copied into a local before going to DisposableHelpers.
-                            T nonNullItem = item;
-                            DisposableHelpers.DisposeIfDisposableAndSetNull(ref nonNullItem);
+                            T leftover = item;
+                            DisposableHelpers.DisposeIfDisposableAndSetNull(ref leftover);
                         }
                     }
                 }
@@ -1659,8 +1659,8 @@ namespace System.Linq
                         task.Wait();
                         foreach (TOut item in queue)
                         {
-                            TOut foo = item;
-                            DisposableHelpers.DisposeIfDisposableAndSetNull(ref foo);
+                            TOut leftover = item;
+                            DisposableHelpers.DisposeIfDisposableAndSetNull(ref leftover);
                         }
                     }
                 }
