@@ -1329,7 +1329,7 @@ namespace System.Linq
 
                 try
                 {
-                    bool isBroken = false;
+                    bool isDrained = false;
                     try
                     {
                         // Ends when the feeder has called CompleteAdding and the queue is empty;
@@ -1340,11 +1340,11 @@ namespace System.Linq
                         }
                         // Set only after all items were consumed; any other way out of the loop,
                         // such as an early break or an exception, cancels the feeder below.
-                        isBroken = true;
+                        isDrained = true;
                     }
                     finally
                     {
-                        if (!isBroken)
+                        if (!isDrained)
                         {
                             // Cancelling releases a feeder blocked in Add, since that Add takes
                             // the same token.
@@ -1631,7 +1631,7 @@ namespace System.Linq
 
                 try
                 {
-                    bool isBroken = false;
+                    bool isDrained = false;
                     try
                     {
                         // No token is passed here, so the loop ends only when the feeder calls
@@ -1646,11 +1646,11 @@ namespace System.Linq
                         }
                         // Set only after the whole queue was drained; an early exit leaves it
                         // false and cancels the feeder.
-                        isBroken = true;
+                        isDrained = true;
                     }
                     finally
                     {
-                        if (!isBroken)
+                        if (!isDrained)
                         {
                             cancelToken.Cancel();
                         }
