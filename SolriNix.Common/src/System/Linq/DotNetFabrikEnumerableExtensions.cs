@@ -1444,14 +1444,14 @@ namespace System.Linq
             {
                 throw new ArgumentException("must be >0", "tupleMemberCount");
             }
-            using (IEnumerator<T> nameEnum = source.GetEnumerator())
+            using (IEnumerator<T> enumerator = source.GetEnumerator())
             {
                 T[] current = null;
                 int membersPosition = 0;
 
-                while (nameEnum.MoveNext())
+                while (enumerator.MoveNext())
                 {
-                    var newMember = nameEnum.Current;
+                    var newMember = enumerator.Current;
                     if (current == null)
                     {
                         current = new T[tupleMemberCount];
