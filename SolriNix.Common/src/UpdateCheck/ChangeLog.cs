@@ -290,23 +290,23 @@ namespace SolriNix.Common.UpdateCheck
 
             var publicChannel = WebTools.LazyEnumerateItems<SerializationPart>(uri, TryLoadRootNodeAttributes, requestHeaderCustomization: options.RequestHeaderCustomization);
 
-            IEnumerable<Tuple<SerializationPart, string>> xx;
+            IEnumerable<Tuple<SerializationPart, string>> parts;
             if (specialChannelUri != null)
             {
                 logger.Debug("loading ChangeLog from uris: {0} + {1}", specialChannelUri, uri);
 
                 var specialChannel = WebTools.LazyEnumerateItems<SerializationPart>(specialChannelUri, requestHeaderCustomization: options.RequestHeaderCustomization);
 
-                xx = IncludeSpecialChannelIfNewer(publicChannel, specialChannel, specialChannelName);
+                parts = IncludeSpecialChannelIfNewer(publicChannel, specialChannel, specialChannelName);
             }
             else
             {
                 logger.Debug("loading ChangeLog from uri: {0}", uri);
 
-                xx = from part in publicChannel select Tuple.Create(part, (string)null);
+                parts = from part in publicChannel select Tuple.Create(part, (string)null);
             }
 
-            Load(xx, options);
+            Load(parts, options);
         }
 
         private static IEnumerable<Tuple<SerializationPart, string>> IncludeSpecialChannelIfNewer(IEnumerable<SerializationPart> publicChannel, IEnumerable<SerializationPart> specialChannel, string specialChannelName)
@@ -375,9 +375,9 @@ namespace SolriNix.Common.UpdateCheck
 
         public void Load(XmlReader reader, LoadOptions options)
         {
-            var xx = reader.LazyEnumerateItems<SerializationPart>(TryLoadRootNodeAttributes);
+            var parts = reader.LazyEnumerateItems<SerializationPart>(TryLoadRootNodeAttributes);
 
-            Load(from part in xx select Tuple.Create(part, (string)null), options);
+            Load(from part in parts select Tuple.Create(part, (string)null), options);
         }
 
         private void Load(IEnumerable<Tuple<SerializationPart, string>> serializationParts, LoadOptions options)
