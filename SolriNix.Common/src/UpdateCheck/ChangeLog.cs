@@ -311,59 +311,59 @@ namespace SolriNix.Common.UpdateCheck
 
         private static IEnumerable<Tuple<SerializationPart, string>> IncludeSpecialChannelIfNewer(IEnumerable<SerializationPart> publicChannel, IEnumerable<SerializationPart> specialChannel, string specialChannelName)
         {
-            using (var a = publicChannel.GetEnumerator())
+            using (var publicEnumerator = publicChannel.GetEnumerator())
             {
-                if (!a.MoveNext())
+                if (!publicEnumerator.MoveNext())
                 {
-                    using (var b = specialChannel.GetEnumerator())
+                    using (var specialEnumerator = specialChannel.GetEnumerator())
                     {
-                        while (b.MoveNext())
+                        while (specialEnumerator.MoveNext())
                         {
-                            yield return Tuple.Create(b.Current, specialChannelName);
+                            yield return Tuple.Create(specialEnumerator.Current, specialChannelName);
                         }
                     }
 
                     yield break;
                 }
 
-                var p = (SerializationRelease)a.Current;
+                var publicLatestRelease = (SerializationRelease)publicEnumerator.Current;
 
 
-                using (var b = specialChannel.GetEnumerator())
+                using (var specialEnumerator = specialChannel.GetEnumerator())
                 {
                     SerializationRelease otherChannelLatestRelease;
                     try
                     {
-                        b.MoveNext();
-                        otherChannelLatestRelease = (SerializationRelease)b.Current;
+                        specialEnumerator.MoveNext();
+                        otherChannelLatestRelease = (SerializationRelease)specialEnumerator.Current;
                     }
                     catch
                     {
                         otherChannelLatestRelease = null;
                     }
 
-                    if (otherChannelLatestRelease != null && (p == null || otherChannelLatestRelease.ReleaseDate > p.ReleaseDate))
+                    if (otherChannelLatestRelease != null && (publicLatestRelease == null || otherChannelLatestRelease.ReleaseDate > publicLatestRelease.ReleaseDate))
                     {
                         yield return Tuple.Create<SerializationPart, string>(otherChannelLatestRelease, specialChannelName);
 
 
-                        while (b.MoveNext())
+                        while (specialEnumerator.MoveNext())
                         {
-                            yield return Tuple.Create(b.Current, specialChannelName);
+                            yield return Tuple.Create(specialEnumerator.Current, specialChannelName);
                         }
                     }
                 }
 
-                if (p == null)
+                if (publicLatestRelease == null)
                 {
                     yield break;
                 }
 
-                yield return Tuple.Create<SerializationPart, string>(p, null);
+                yield return Tuple.Create<SerializationPart, string>(publicLatestRelease, null);
 
-                while(a.MoveNext())
+                while(publicEnumerator.MoveNext())
                 {
-                    yield return Tuple.Create(a.Current, (string)null);
+                    yield return Tuple.Create(publicEnumerator.Current, (string)null);
                 }
             }
         }
