@@ -49,7 +49,7 @@ namespace SolriNix.Common
 			int headerSize,
 			int slotSize,
 			bool readOnly,
-			int slotsPerCluster = 0x4000)
+			int slotsPerCluster = MemoryMappedLane.DefaultSlotsPerCluster)
 		{
 			if (streams == null) throw new ArgumentNullException("streams");
 			if (streams.Length == 0) throw new ArgumentException("Array must not be empty!", "streams");
