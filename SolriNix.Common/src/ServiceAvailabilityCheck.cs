@@ -149,8 +149,7 @@ namespace SolriNix.Common
             // Relative resolution follows the Uri rules: if the base path does not end in '/', its
             // last segment is replaced instead of extended; the escaping turns characters such as
             // spaces into percent codes.
-            var uri = new Uri(baseUri, Uri.EscapeDataString(filenameOnServer));
-            return uri;
+            return new Uri(baseUri, Uri.EscapeDataString(filenameOnServer));
         }
 
         [NotNull]
