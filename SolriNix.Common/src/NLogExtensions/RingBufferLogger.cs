@@ -104,8 +104,7 @@ namespace SolriNix.Common.NLogExtensions
 		{
 			XElement resThread = new XElement( "thread", from line in @group
 			                                             select new XElement( "entry", line ) );
-			string id = group.Key;
-			resThread.Add( new XAttribute( "id", id ) );
+			resThread.Add( new XAttribute( "id", group.Key ) );
 			return resThread;
 		}
 	}
