@@ -252,8 +252,7 @@ namespace System.Linq {
                         // class-constrained T) against backMapper of every wrapper. Single throws
                         // if no wrapper, or more than one, maps to it.
                         foreach (T item in e.OldItems) {
-                            T localItem = item;
-                            list.Remove(list.Single(wrapper => backMapper(wrapper) == localItem));
+                            list.Remove(list.Single(wrapper => backMapper(wrapper) == item));
                         }
                         break;
                     // Replace and Reset on the source, as raised by Clear, throw from inside the
