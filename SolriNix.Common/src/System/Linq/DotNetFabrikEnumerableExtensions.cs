@@ -1080,8 +1080,7 @@ namespace System.Linq
                 }
                 else
                 {
-                    bool skipItem = item.Equals(last);
-                    if (skipItem)
+                    if (item.Equals(last))
                     {
                         continue;
                     }
