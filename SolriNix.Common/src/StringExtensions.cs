@@ -24,8 +24,7 @@ namespace SolriNix.Common
 		[StringFormatMethod("format")]
 		public static void SetProgressText(this IProgressCallback progress, string format, params object[] args)
 		{
-			string msg = string.Format(CultureInfo.CurrentCulture, format, args);
-			progress.SetProgressText(msg);
+			progress.SetProgressText(string.Format(CultureInfo.CurrentCulture, format, args));
 		}
 
 		[StringFormatMethod("format")]
@@ -119,15 +118,13 @@ namespace SolriNix.Common
 		[StringFormatMethod("format")]
 		public static StringBuilder AppendFormatLine(this StringBuilder builder, string format, params object[] args)
 		{
-			string text = string.Format(format, args);
-			return builder.AppendLine(text);
+			return builder.AppendLine(string.Format(format, args));
 		}
 
 		[StringFormatMethod("format")]
 		public static StringBuilder AppendFormatLine(this StringBuilder builder, IFormatProvider provider, string format, params object[] args)
 		{
-			string text = string.Format(provider, format, args);
-			return builder.AppendLine(text);
+			return builder.AppendLine(string.Format(provider, format, args));
 		}
 
 		public static IEnumerable<string> GetSqlGoBlocks(this IEnumerable<string> source)
