@@ -63,8 +63,7 @@ namespace SolriNix.Common.EnumDrivenXmlData
 
 		public virtual void WriteDataTo(XElement node)
 		{
-			var subEnumAttrib = new XAttribute(SubEnumAttribName, this.selectedValue); 
-			node.Add(subEnumAttrib);
+			node.Add(new XAttribute(SubEnumAttribName, this.selectedValue));
 		}
 
 		public virtual void LoadDataFrom(XElement node)
