@@ -216,8 +216,7 @@ namespace SolriNix.Common
         {
             // A null value becomes an empty string; other values use invariant culture, so an exit
             // code of 0 is stored as "0".
-            var s = formattableValue == null ? string.Empty : formattableValue.ToString(CultureInfo.InvariantCulture);
-            Track(verb, dataVersion, s);
+            Track(verb, dataVersion, formattableValue == null ? string.Empty : formattableValue.ToString(CultureInfo.InvariantCulture));
         }
 
         [JetBrains.Annotations.StringFormatMethod("format")]
