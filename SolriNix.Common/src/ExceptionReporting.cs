@@ -50,11 +50,9 @@ namespace SolriNix.Common
 			bugServiceAddress = DefaultBugserviceAddress;
 			bugServiceAddress = SettingsSection.Instance.BugserviceLocation;
 
-			var minLevel = LogLevel.Debug;
-
 			// Inserting at index 0 makes every logger ("*") at Debug and above also write into the
 			// ring buffer, ahead of the existing rules.
-			LogManager.Configuration.LoggingRules.Insert(index: 0, item: new LoggingRule(loggerNamePattern: "*", minLevel: minLevel, target: rbl));
+			LogManager.Configuration.LoggingRules.Insert(index: 0, item: new LoggingRule(loggerNamePattern: "*", minLevel: LogLevel.Debug, target: rbl));
 			// Loggers created before this point keep their old rule set unless they are
 			// reconfigured here.
 			LogManager.ReconfigExistingLoggers();
