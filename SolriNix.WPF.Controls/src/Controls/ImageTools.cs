@@ -34,12 +34,11 @@ namespace SolriNix.WPF.Controls {
             var scaleFactor = targetDpi / WpfDpi;
             Rect rect = VisualTreeHelper.GetContentBounds(visual);
             int width = (int)Math.Ceiling(rect.Width * scaleFactor);
-            // widthDpi holds the bitmap's pixel height, taken from the content bounds' height.
-            int widthDpi = (int)Math.Ceiling(rect.Height * scaleFactor);
+            int height = (int)Math.Ceiling(rect.Height * scaleFactor);
 
             // The bitmap carries targetDpi so it keeps the visual's physical size while holding
             // more pixels.
-            var bitmap = new RenderTargetBitmap(width, widthDpi, targetDpi, targetDpi, pixelFormat);
+            var bitmap = new RenderTargetBitmap(width, height, targetDpi, targetDpi, pixelFormat);
             bitmap.Render(visual);
             return CreatePngBitmapByteArray(bitmap);
         }
