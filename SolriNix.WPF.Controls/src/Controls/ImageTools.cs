@@ -90,7 +90,7 @@ namespace SolriNix.WPF.Controls {
         /// unrotated painting; with no measures finalMeasure stays -1.
         /// </summary>
         public static bool FitWithFixedMeasures(DrawingGroup drawingGroup, MeasuredPaintHandler paintHandler, double maxWidth, double maxHeight, ScaleFitRotation rotation, System.Collections.Generic.IEnumerable<decimal> measures, out decimal finalMeasure) {
-            var b = false;
+            var fits = false;
             finalMeasure = decimal.MinusOne;
             foreach (var dm in measures.OrderBySelf()) {
                 finalMeasure = dm;
@@ -106,7 +106,7 @@ namespace SolriNix.WPF.Controls {
                     dc.Pop();
                 }
                 if (drawingGroup.Bounds.Width <= maxWidth && drawingGroup.Bounds.Height <= maxHeight) {
-                    b = true;
+                    fits = true;
                     break;
                 }
                 if (rotation != ScaleFitRotation.None && drawingGroup.Bounds.Width <= maxHeight && drawingGroup.Bounds.Height <= maxWidth) {
@@ -120,11 +120,11 @@ namespace SolriNix.WPF.Controls {
                         paintHandler(dc, dm, true);
                         dc.Pop();
                     }
-                    b = true;
+                    fits = true;
                     break;
                 }
             }
-            return b;
+            return fits;
         }
 
         public static bool FitWithFixedMeasures(DrawingGroup drawingGroup, MeasuredPaintHandler paintHandler, FrameworkElement maxSize, ScaleFitRotation rotation, System.Collections.Generic.IEnumerable<decimal> measures, out decimal finalMeasure) {
