@@ -125,7 +125,7 @@ namespace SolriNix.WPF.Controls
                 if (ExpectedType != null &&
                     e.NewValue != null &&
                     !ExpectedType.IsAssignableFrom(e.NewValue.GetType()) &&
-                    // HACK for Microsoft.Windows.Design (BUG #0705)
+                    // HACK for Microsoft.Windows.Design
                     e.NewValue.GetType().FullName != "Microsoft.Windows.Design.Documents.Identities.ItemIdentity")
                 {
                     throw new NotSupportedException(string.Format(CultureInfo.CurrentCulture, "ExpectedType '{0}' does not allow values for property 'Bound' of type '{1}' ({2})!",
