@@ -203,16 +203,16 @@ namespace SolriNix.WPF.Controls
             switch (e.Action)
             {
                 case NotifyCollectionChangedAction.Add:
-                    foreach (object object2 in e.NewItems)
+                    foreach (object item in e.NewItems)
                     {
-                        Selectable selectable = CastOrUnwrapAndMakeSelectable(object2);
+                        Selectable selectable = CastOrUnwrapAndMakeSelectable(item);
                         ManyColl.Add(selectable);
                     }
                     break;
                 case NotifyCollectionChangedAction.Remove:
-                    foreach (object object2 in e.OldItems)
+                    foreach (object item in e.OldItems)
                     {
-                        Selectable selectable = CastOrUnwrapAndMakeSelectable(object2);
+                        Selectable selectable = CastOrUnwrapAndMakeSelectable(item);
                         ManyColl.Remove(ManyColl.FirstOrDefault(s => EqualityComparer<T>.Default.Equals(s.Data, selectable.Data)));
                     }
                     break;
