@@ -333,10 +333,10 @@ namespace SolriNix.WPF.Controls
                 // its grouping and sorting.
                 PrepareNewValuesView(valuesView);
                 Values = valuesView;
-                var source = CollectionViewSource.GetDefaultView(ManySource);
+                var manySourceView = CollectionViewSource.GetDefaultView(ManySource);
                 // From here on, Add, Remove and Reset on ManySource's view reach
                 // ManySourceView_CollectionChanged.
-                source.CollectionChanged += ManySourceView_CollectionChanged;
+                manySourceView.CollectionChanged += ManySourceView_CollectionChanged;
             }
         }
 
@@ -346,10 +346,10 @@ namespace SolriNix.WPF.Controls
             // unusable new binding leaves no earlier collection in use.
             if (realSourceCollection != null)
             {
-                ICollectionView oldItem = CollectionViewSource.GetDefaultView(realSourceCollection);
+                ICollectionView oldView = CollectionViewSource.GetDefaultView(realSourceCollection);
                 sourceColl = null;
                 realSourceCollection = null;
-                oldItem.CollectionChanged -= SourceCollView_CollectionChanged;
+                oldView.CollectionChanged -= SourceCollView_CollectionChanged;
             }
 
             if (Source == null || SourceCollectionBinding == null)
@@ -381,12 +381,12 @@ namespace SolriNix.WPF.Controls
                 }
                 else
                 {
-                    var newItem = CollectionViewSource.GetDefaultView(realSourceCollection);
-                    if (newItem != null)
+                    var newView = CollectionViewSource.GetDefaultView(realSourceCollection);
+                    if (newView != null)
                     {
                         // Changes to the target collection's view, such as items added elsewhere,
                         // make every Selectable announce Selected again.
-                        newItem.CollectionChanged += SourceCollView_CollectionChanged;
+                        newView.CollectionChanged += SourceCollView_CollectionChanged;
                     }
                 }
                 RefreshSelectedState();
