@@ -453,8 +453,7 @@ namespace SolriNix.WPF.Controls
                     {
                         return null;
                     }
-                    bool result = localColl.Contains(Data);
-                    return result;
+                    return localColl.Contains(Data);
                 }
                 set
                 {
