@@ -290,8 +290,7 @@ namespace SolriNix.WPF.Controls
         }
         else
         {
-          IEnumerable<TY> allYs = cells.Keys;
-          changedYs = allYs;
+          changedYs = cells.Keys;
         }
 
         foreach (TY y in changedYs)
