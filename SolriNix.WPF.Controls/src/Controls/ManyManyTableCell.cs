@@ -41,9 +41,7 @@ namespace SolriNix.WPF.Controls
             // obj must be another cell. Anything else throws InvalidCastException, and null throws
             // NullReferenceException when its CompareValue is read.
             ManyManyTableCell other = (ManyManyTableCell)obj;
-            int thisOne = CompareValue;
-            int otherOne = other.CompareValue;
-            return thisOne.CompareTo(otherOne);
+            return CompareValue.CompareTo(other.CompareValue);
         }
         /// <summary>
         /// Maps false to 0, null to 1 and true to 2. An ascending sort therefore lists unchecked
