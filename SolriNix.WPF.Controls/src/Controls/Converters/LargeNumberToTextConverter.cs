@@ -97,7 +97,7 @@ namespace SolriNix.WPF.Controls.Converters {
 		    // Below 1000 the "0" format prints whole numbers, so 12.34 shows as "12". Otherwise
 		    // the decimals match the rounding and keep trailing zeros, so 1000 prints as "1.000".
 		    // The binding's culture supplies the separator.
-		    String value1 = roundedByDecimalsBeforePoint.ToString(
+		    String numberText = roundedByDecimalsBeforePoint.ToString(
                 // "0.000" wird zu "1000.000", wir bevorzugen "1000"
                 // also kein Komma, wenn keine Ziffern folgen
                 formats[Math.Abs(inputValue) < 1000 ? 0 : decimalsBeforePoint],
@@ -108,10 +108,10 @@ namespace SolriNix.WPF.Controls.Converters {
 
 		    // Group 2 selects names[1], the name for 10^6. Group 0 adds no suffix.
 		    // Groups beyond the known names are shown as a power of ten.
-		    String value2 = (groups > names.Length) ? "E+" + scales.ToString(culture)
+		    String groupSuffix = (groups > names.Length) ? "E+" + scales.ToString(culture)
 		        : (groups > 0) ? " " + names[groups-1] : String.Empty;
 
-		    return value1 + value2;
+		    return numberText + groupSuffix;
 		}
 
 		/// <summary>
