@@ -119,18 +119,18 @@ namespace SolriNix.WPF.CommonWindows
 				// ReSharper disable once LoopCanBeConvertedToQuery
 				foreach ( var entry in entries ) {
 					// Each cache value is the descriptor array for the type held in the entry key.
-					var indices = (PropertyDescriptor[])entry.Value;
-					if ( indices == null )
+					var descriptors = (PropertyDescriptor[])entry.Value;
+					if ( descriptors == null )
 						continue;
-					foreach ( var index in indices ) {
+					foreach ( var descriptor in descriptors ) {
 						// ReSharper disable PossibleNullReferenceException
-						var ht = (Hashtable)valueChangedHandlersField.GetValue( index );
+						var ht = (Hashtable)valueChangedHandlersField.GetValue( descriptor );
 						// ReSharper restore PossibleNullReferenceException
 						if ( ht == null || ht.Count == 0 )
 							continue;
 						// Only descriptors whose handler table has entries are listed; the key's
 						// ToString supplies the type name.
-						result.Add( new ReflectPropertyDescriptorInfo( entry.Key.ToString(), index.Name, ht.Count ) );
+						result.Add( new ReflectPropertyDescriptorInfo( entry.Key.ToString(), descriptor.Name, ht.Count ) );
 					}
 				}
 			}
