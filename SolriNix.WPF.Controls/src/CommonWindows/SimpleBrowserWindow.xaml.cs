@@ -81,14 +81,14 @@ namespace SolriNix.WPF.CommonWindows
 
 		private IntPtr BrowserMessageHook( IntPtr hwnd,
 		                                   int msg,
-		                                   IntPtr wideParam,
-		                                   IntPtr lowerParam,
+		                                   IntPtr wParam,
+		                                   IntPtr lParam,
 		                                   ref bool handled
 		                                   ) {
 			// Const takeover from Win32 headers:
 			const int WM_NCDESTROY = 0x0082;
 			// Stop javascript from closing all browser windows recursively, because (h)wnd == 0 then:
-			if ( msg == WM_NCDESTROY && lowerParam == IntPtr.Zero && IsLoaded )
+			if ( msg == WM_NCDESTROY && lParam == IntPtr.Zero && IsLoaded )
 				Close();
 			// handled stays false, so the message goes on to normal processing.
 			return IntPtr.Zero;
