@@ -26,26 +26,26 @@ namespace SolriNix.WPF.Controls
                 // make the elements visible when they are normally created outside of DataContext, which doesn't give a nice behavior in Visual Studio designer
                 return true;
             }
-            // inverse holds true for a non-null value before the parameter is applied; a null
+            // result holds true for a non-null value before the parameter is applied; a null
             // value with parameter "-1" therefore yields true.
-            var inverse = value != null;
+            var result = value != null;
             var xorParam = Convert.ToString(parameter);
             if (xorParam == "-1")
             {
-                inverse = !inverse;
+                result = !result;
             }
             if (targetType == typeof(Visibility))
             {
                 // BooleanToVisibilityConverter maps true to Visible and false to Collapsed.
                 // Because the parameter is a single string, "-1" and "hide" cannot be combined.
-                var visCandidate = (Visibility)boolToVisConv.Convert(inverse, targetType, parameter, culture);
+                var visCandidate = (Visibility)boolToVisConv.Convert(result, targetType, parameter, culture);
                 if (visCandidate == Visibility.Collapsed && "hide".Equals(xorParam, StringComparison.OrdinalIgnoreCase))
                 {
                     visCandidate = Visibility.Hidden;
                 }
                 return visCandidate;
             }
-            return inverse;
+            return result;
         }
 
         object IValueConverter.ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) { throw new NotSupportedException(); }
