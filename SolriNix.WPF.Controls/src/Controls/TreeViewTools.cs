@@ -50,9 +50,9 @@ namespace SolriNix.WPF.Controls {
 
             // Items without a realized container, such as those in collapsed branches, are
             // skipped; the lazy query stops at the first subtree that finds the item.
-            var otvi = from object i in allItems select new { item = i, container = (TreeViewItem)generator.ContainerFromItem(i) };
-            var rotvi =  from d in otvi where d.container != null select FindTreeViewContainerFromItem(d.container, item);
-            return rotvi.FirstOrDefault(tvi2 =>tvi2!=null);
+            var childContainers = from object i in allItems select new { item = i, container = (TreeViewItem)generator.ContainerFromItem(i) };
+            var subtreeMatches =  from d in childContainers where d.container != null select FindTreeViewContainerFromItem(d.container, item);
+            return subtreeMatches.FirstOrDefault(tvi2 =>tvi2!=null);
         }
     }
 }
