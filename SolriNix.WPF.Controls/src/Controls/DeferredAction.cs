@@ -54,7 +54,7 @@ namespace SolriNix.WPF.Controls
 
         public void Defer(TimeSpan delay, object data)
         {
-            timer.Change(delay, TimeSpan.FromMilliseconds(-1));
+            timer.Change(delay, Timeout.InfiniteTimeSpan);
             lastData = data;
         }
 
