@@ -188,7 +188,7 @@ namespace SolriNix.WPF.Controls
 
                 if (niceNameDic.ContainsValue(strVal))
                     return niceNameDic.Single(pair => pair.Value == strVal).Key;
-                return Enum.Parse(typeof(T), (string)value);
+                return Enum.Parse(typeof(T), strVal);
             }
 
             public override IEnumerable<Enum> GetAllValues(EnumConverterSortOrder order)
