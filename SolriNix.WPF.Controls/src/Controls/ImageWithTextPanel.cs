@@ -45,8 +45,7 @@ namespace SolriNix.WPF.Controls
 
         protected override Size MeasureOverride(Size availableSize)
         {
-            var childrenCount = Children.Count;
-            switch (childrenCount)
+            switch (Children.Count)
             {
                 case 1:
                     {
@@ -84,8 +83,7 @@ namespace SolriNix.WPF.Controls
             {
                 logger.Trace("A#{0}: {1}", id, finalSize);
             }
-            var childrenCount = Children.Count;
-            switch (childrenCount)
+            switch (Children.Count)
             {
                 case 1:
                     Children[0].Arrange(new Rect(new Point(), finalSize));
