@@ -297,11 +297,11 @@ namespace SolriNix.WPF.Controls {
 
 			cts.Cancel();
 
-			var changeLogger = app.AppSettings as IChangelogInfo;
+			var changeLogProvider = app.AppSettings as IChangelogInfo;
 
-			if (changelog.LoadException == null && changeLogger != null) {
+			if (changelog.LoadException == null && changeLogProvider != null) {
 				if (changelog.LoadMode == ChangeLog.Mode.Full || changelog.LoadMode == ChangeLog.Mode.FirstUse) {
-					changeLogger.LastSeenChangeLogVersion = app.Version.ToString();
+					changeLogProvider.LastSeenChangeLogVersion = app.Version.ToString();
 				}
 			}
 		}
