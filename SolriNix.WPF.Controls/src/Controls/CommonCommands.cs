@@ -247,11 +247,11 @@ namespace SolriNix.WPF.Controls {
                 ? ApplicationDeployment.CurrentDeployment.UpdateLocation.GetLeftPart(UriPartial.Path)
                 : Environment.GetCommandLineArgs()[0]
             ;
-            var expecteUpdatedLocation = settingsSection.ExpectedClickOnceUpdateUri.AbsoluteUri;
+            var expectedUpdateLocation = settingsSection.ExpectedClickOnceUpdateUri.AbsoluteUri;
 
             // The comparison ignores case but is otherwise exact, so a trailing slash present on
             // only one side counts as a mismatch.
-            if (expecteUpdatedLocation.Equals(currentUpdateLocation, StringComparison.OrdinalIgnoreCase)) {
+            if (expectedUpdateLocation.Equals(currentUpdateLocation, StringComparison.OrdinalIgnoreCase)) {
                 return true;
             }
 
@@ -262,7 +262,7 @@ namespace SolriNix.WPF.Controls {
             // DefaultDesktopOnly shows the box without an owner window, so it can appear before
             // any window exists. Yes is the default button.
             MessageBoxResult resultButton = MessageBox.Show(
-                Messages.Get(Message.ClickonceUpdateUriExpectationFailedMessage, prodName, currentUpdateLocation, expecteUpdatedLocation),
+                Messages.Get(Message.ClickonceUpdateUriExpectationFailedMessage, prodName, currentUpdateLocation, expectedUpdateLocation),
                 Messages.Get(Message.ClickonceUpdateUriExpectationFailedTitle),
                 MessageBoxButton.YesNo, MessageBoxImage.Exclamation, MessageBoxResult.Yes, MessageBoxOptions.DefaultDesktopOnly
             );
@@ -273,11 +273,11 @@ namespace SolriNix.WPF.Controls {
                 if (ApplicationDeployment.IsNetworkDeployed    &&
                     ApplicationDeployment.CurrentDeployment.ActivationUri != null) {
                     // soweit wie möglich verlinkte Seite aufrufen
-                    expecteUpdatedLocation += ApplicationDeployment.CurrentDeployment.ActivationUri.Query;
+                    expectedUpdateLocation += ApplicationDeployment.CurrentDeployment.ActivationUri.Query;
                 }
                 // Process.Start hands the URI string to the shell, which opens it with its
                 // associated handler, typically the default browser.
-                Process.Start(expecteUpdatedLocation);
+                Process.Start(expectedUpdateLocation);
             }
             // Yes gives false and No gives true. True means the caller continues with the current
             // installation; false means the expected location was opened instead.
