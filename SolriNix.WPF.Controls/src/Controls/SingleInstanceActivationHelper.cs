@@ -30,7 +30,7 @@ namespace SolriNix.WPF.Controls {
         /// <summary>
         /// 0xffff is the Win32 broadcast handle, so the message reaches every top-level window.
         /// </summary>
-        private static readonly HandleRef broadcastMessage = new HandleRef(null, new IntPtr(0xffff));
+        private static readonly HandleRef broadcastHandle = new HandleRef(null, new IntPtr(0xffff));
 
         public SingleInstanceActivationHelper(IVersionHolder appId, bool includeAppConfigUpdaterRealm = true) {
             // The name is WM_SHOW_ plus company and suite, then the optional app name and realm,
@@ -100,7 +100,7 @@ namespace SolriNix.WPF.Controls {
         public void PostActivationToOtherProcess() {
             logger.Info("broadcast " + messageName);
             // A broadcast send returns no meaningful result, and zero is the normal reply.
-            NativeMethods.SendMessage(broadcastMessage, this.showMeMessage, IntPtr.Zero, IntPtr.Zero);
+            NativeMethods.SendMessage(broadcastHandle, this.showMeMessage, IntPtr.Zero, IntPtr.Zero);
         }
 
         public void RegisterMainWindow([NotNull] Window mainWindow, Action<Window> preActivationHandler = null) {
