@@ -37,9 +37,9 @@ namespace SolriNix.WPF.Controls {
             // and it must match exactly across instances for them to find each other; an empty
             // realm becomes NOREALM.
             var messageNameBuilder = new StringBuilder("WM_SHOW_" + appId.CompanyName + "_" + appId.SuiteName);
-            var hasAppName = appId as IVersionHolderWithAppName;
-            if (hasAppName != null) {
-                messageNameBuilder.Append('_').Append(hasAppName.AppName);
+            var appIdWithName = appId as IVersionHolderWithAppName;
+            if (appIdWithName != null) {
+                messageNameBuilder.Append('_').Append(appIdWithName.AppName);
             }
             if (includeAppConfigUpdaterRealm && AppConfigUpdater.Singleton != null) {
                 messageNameBuilder.Append('_').Append(AppConfigUpdater.Singleton.RealmName.NullIfEmpty() ?? "NOREALM");
