@@ -14,10 +14,10 @@ namespace SolriNix.WPF.Controls
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
             var cv = value as ICollectionView;
-            var wrappedordinaryList =
+            var wrappedList =
                 ((cv == null) ? value : cv.SourceCollection) as IEnumerable<IGenericObjectWrapper<object>>;
 
-            return wrappedordinaryList == null ? null : wrappedordinaryList.UnWrap();
+            return wrappedList == null ? null : wrappedList.UnWrap();
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
