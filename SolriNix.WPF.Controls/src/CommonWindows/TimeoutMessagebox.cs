@@ -80,7 +80,7 @@ namespace SolriNix.WPF.CommonWindows
         /// Fallback is returned only on timeout. The result of a finished delegate is returned even
         /// if it equals the fallback.
         /// </summary>
-        public T Execute<T>(Func<Window, T> action, T timoutResult)
+        public T Execute<T>(Func<Window, T> action, T timeoutResult)
         {
             var window = new HelperWindow<T>(this);
             try
@@ -92,7 +92,7 @@ namespace SolriNix.WPF.CommonWindows
                 owner.Dispatcher.BeginInvoke(DispatcherPriority.Input, consumer, action);
                 // DoExecute closes the helper without setting DialogResult, so ShowDialog returns
                 // false and Result is used. Only SignalTimeout yields true.
-                return window.ShowDialog() == true ? timoutResult : window.Result;
+                return window.ShowDialog() == true ? timeoutResult : window.Result;
             }
             finally
             {
