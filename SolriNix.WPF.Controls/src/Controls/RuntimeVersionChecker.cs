@@ -19,12 +19,6 @@ namespace SolriNix.WPF.Controls
 
   using NLog;
 
-  using DFDebug = System.Diagnostics.Debug;
-  using DFEnvironment = System.Environment;
-  using DFFieldInfo = System.Reflection.FieldInfo;
-  using DFGCLatencyMode = System.Runtime.GCLatencyMode;
-  using DFProcess = System.Diagnostics.Process;
-
   public static class RuntimeVersionChecker
   {
     /// <summary>
@@ -125,7 +119,7 @@ namespace SolriNix.WPF.Controls
 
         // A major OS version below 6 selects the older installer and its version text; newer
         // systems are sent to the newer one.
-        if (DFEnvironment.OSVersion.Version.Major < 6)
+        if (Environment.OSVersion.Version.Major < 6)
         {
           minOsReqReadable = "4.0.3";
           urlInstallerPage = @"http://www.microsoft.com/download/details.aspx?id=29053";
@@ -138,7 +132,7 @@ namespace SolriNix.WPF.Controls
 
         // The page is opened in the default browser before the message box appears, so it is
         // already open when the user reads the text.
-        DFProcess.Start(urlInstallerPage);
+        System.Diagnostics.Process.Start(urlInstallerPage);
 
         ShowMessage(string.Format("Your version of .NET 4 is rather old. Please install the newest updates available for your operating system.\r\n\r\nYou can install version {0} from the following URL (your default web browser should already have opened it):\r\n  {1}", minOsReqReadable, urlInstallerPage), "Outdated .NET Runtime Version");
 
