@@ -326,12 +326,12 @@ namespace SolriNix.WPF.Controls
                         if (sumOfColsWithoutFittedOnes > remaining)
                         {
                             // cannot fit into available space -> resize them
-                            var sh = remaining/sumOfColsWithoutFittedOnes;
+                            var scale = remaining/sumOfColsWithoutFittedOnes;
                             for (var i = 0; i < colMaxWidth.Length; i++)
                             {
                                 if (i != fittedColumnIdx)
                                 {
-                                    colMaxWidth[i] = colMaxWidth[i]*sh;
+                                    colMaxWidth[i] = colMaxWidth[i]*scale;
                                 }
                             }
                         }
