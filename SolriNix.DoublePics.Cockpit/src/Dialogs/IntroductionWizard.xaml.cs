@@ -135,13 +135,13 @@ namespace SolriNix.DoublePics.Cockpit.Dialogs
                 internal Dispatcher Dispatcher => window.Dispatcher;
 
                 /// <summary>
-                /// Despite the name, this jumps to the first page before the selected one whose
+                /// Jumps to the first page before the selected one whose
                 /// step is unfinished and either blocks or runs on demo data. For example, with
                 /// Dedupe selected and the database disconnected, the DB page is chosen. Pages
                 /// after the selected one are never considered, and if nothing qualifies the
                 /// selection stays.
                 /// </summary>
-                internal void SelectLastNonskippablePage()
+                internal void SelectFirstNonskippablePage()
                     {
                         var wizard = window.wizard;
             
@@ -299,7 +299,7 @@ namespace SolriNix.DoublePics.Cockpit.Dialogs
                 private void DoInvalidateIsDone()
                     {
                         this.OnPropertyChanged(iws => iws.IsDone);
-                        Context.SelectLastNonskippablePage();
+                        Context.SelectFirstNonskippablePage();
 
                     }
             }
