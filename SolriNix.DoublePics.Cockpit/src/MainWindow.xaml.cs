@@ -674,14 +674,14 @@ namespace SolriNix.DoublePics.Cockpit
                 return;
             }
 
-            string dbDirectory = Settings.Default.LastUsedDbBaseName;
+            string baseName = Settings.Default.LastUsedDbBaseName;
 
-            if (string.IsNullOrWhiteSpace(dbDirectory))
+            if (string.IsNullOrWhiteSpace(baseName))
             {
                 return;
             }
 
-            App.CurrentApp.OpenExistingDb(dbDirectory + ".dpdb");
+            App.CurrentApp.OpenExistingDb(baseName + ".dpdb");
         }
 
         /// <summary>
