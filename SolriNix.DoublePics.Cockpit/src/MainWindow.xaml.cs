@@ -2031,13 +2031,13 @@ namespace SolriNix.DoublePics.Cockpit
                             pcb.SetProgress(counter, totalCount, Message.DeletedFilesStatusLineFormat.Translate(counter, deletedFilesSize / 1e6, file.ParentFolder?.ToVfs()));
                         }
 
-                        bool userDecision = file.Delete(useRecycleBin);
+                        bool deleted = file.Delete(useRecycleBin);
 
                         if (file.Exists() == FileSystemExistence.None)
                         {
                             ++deletedFilesCount;
 
-                            if (userDecision)
+                            if (deleted)
                             {
                                 deletedFilesSize += file.Size;
                             }
