@@ -1234,14 +1234,13 @@ namespace SolriNix.DoublePics.Cockpit
         {
             var tab = new ToolWindowContainer();
 
-            var tw = new ToolWindow
+            var contextAccessorVisualizerToolWindow = new ToolWindow
             {
                 Content = new PartContextAccessorVisualizer(),
                 Title = "ContextAccessorVisualizer",
                 Name = "partContextAccessorVisualizer"
             };
 
-            var contextAccessorVisualizerToolWindow = tw;
             tab.Windows.Add(contextAccessorVisualizerToolWindow);
             this.dockSite.AutoHideRightContainers.Add(tab);
 
@@ -2244,12 +2243,10 @@ namespace SolriNix.DoublePics.Cockpit
         {
             return this.ActivateOrCreateDocument(() =>
             {
-                var doc = new T
+                return new T
                 {
                     DataContext = App.State
                 };
-
-                return doc;
             }, predicate);
         }
 
