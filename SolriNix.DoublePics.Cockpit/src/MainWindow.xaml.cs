@@ -2295,13 +2295,13 @@ namespace SolriNix.DoublePics.Cockpit
         /// </summary>
         private void AddFolderInfoToScanQueueCommandBindingExecuted(object sender, ExecutedRoutedEventArgs e)
         {
-            var recursive = e.Parameter as FolderTreeSnapshot;
+            var snapshot = e.Parameter as FolderTreeSnapshot;
 
-            var paths = recursive == null ? new[]
+            var paths = snapshot == null ? new[]
                                             {
                                                 (FolderInformation)e.Parameter
                                             } :
-                recursive.SearchAllVirtualRoots();
+                snapshot.SearchAllVirtualRoots();
 
             foreach (var folderInfo in paths)
             {
