@@ -2376,10 +2376,10 @@ namespace SolriNix.DoublePics.Cockpit
         /// </summary>
         private void FlagEntireImageGroupAsFalsePositivesCommandBindingCanExecute(object sender, CanExecuteRoutedEventArgs e)
         {
-            var oGroup = e.Parameter as ImageGroup;
-            var resGroup = oGroup as ImageMetaGroup;
+            var group = e.Parameter as ImageGroup;
+            var metaGroup = group as ImageMetaGroup;
 
-            e.CanExecute = oGroup != null && oGroup.GroupNumber > 0 && (resGroup == null || !resGroup.IsEmpty);
+            e.CanExecute = group != null && group.GroupNumber > 0 && (metaGroup == null || !metaGroup.IsEmpty);
         }
 
         private void FlagEntireImageGroupAsFalsePositiveMistakeCommandBindingExecuted(object sender, ExecutedRoutedEventArgs e)
