@@ -43,15 +43,15 @@ namespace SolriNix.DoublePics.Cockpit.MainWindowParts.ImageSearchResultParts
             // HACK: some type mess here:
             // movieFrameFileDetails.SelectedDetail: MovieframeRootitem
             // movieFrameFileDetails.Details: IList<IMovieframeRootitem>
-            var variable = ((MovieFrameFileDetails) listBox.DataContext)?.SelectedDetail ??
+            var detail = ((MovieFrameFileDetails) listBox.DataContext)?.SelectedDetail ??
                 ((MovieFrameFileDetails) listBox.DataContext)?.Details.FirstOrDefault();
-            if (variable == null)
+            if (detail == null)
                 return;
-            logger.Trace("scroll in view item: {0}", variable);
+            logger.Trace("scroll in view item: {0}", detail);
             Action<object> aktion = listBox.ScrollIntoView;
             // Deferred through the dispatcher at DataBind priority instead of called directly, so
             // it runs after the current handler returns.
-            listBox.Dispatcher.BeginInvoke(aktion, System.Windows.Threading.DispatcherPriority.DataBind, variable);
+            listBox.Dispatcher.BeginInvoke(aktion, System.Windows.Threading.DispatcherPriority.DataBind, detail);
         }
 
         private void SelectMovieCommandBindingCanExecute(object sender, CanExecuteRoutedEventArgs e)
