@@ -85,10 +85,10 @@ namespace SolriNix.DoublePics.Cockpit.MainWindowParts.ImageSearchResultParts
             else
             {
                 // Note: data bound to the menu item
-                var tag = (WPF.Controls.SimpleObjectBinder)e.Parameter;
+                var binder = (WPF.Controls.SimpleObjectBinder)e.Parameter;
                 // Note: this is the selected listbox item
-                var selection = (IList) tag.Bound;
-                forceFlag = (string)tag.Tag == "force";
+                var selection = (IList) binder.Bound;
+                forceFlag = (string)binder.Tag == "force";
                 imageHits = selection.OfType<ImageHit>();
             }
             // Grouping by file id changes each file once: three hits, two for file 7 and one for
