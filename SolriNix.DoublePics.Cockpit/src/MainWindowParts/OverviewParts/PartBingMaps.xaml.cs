@@ -141,8 +141,8 @@ namespace SolriNix.DoublePics.Cockpit.MainWindowParts.OverviewParts
             }
 
             var zoom = (double) e.Value;
-            var onOrgBreak = Convert.ToDouble(e.Parameter);
-            e.Result = zoom >= onOrgBreak ? Visibility.Visible : Visibility.Hidden;
+            var minimumZoom = Convert.ToDouble(e.Parameter);
+            e.Result = zoom >= minimumZoom ? Visibility.Visible : Visibility.Hidden;
         }
 
         private void PartBingMaps_OnLoaded(object sender, RoutedEventArgs e)
