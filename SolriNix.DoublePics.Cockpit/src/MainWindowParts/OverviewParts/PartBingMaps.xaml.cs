@@ -257,8 +257,7 @@ namespace SolriNix.DoublePics.Cockpit.MainWindowParts.OverviewParts
                     throw new ArgumentOutOfRangeException(nameof(mapType));
             }
 
-            var mapUri = sb.ToString();
-            return mapUri;
+            return sb.ToString();
         }
 
         /// <summary>
