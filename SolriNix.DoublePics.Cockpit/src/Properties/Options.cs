@@ -125,19 +125,19 @@ namespace SolriNix.DoublePics.Cockpit.Properties
 
 
 
-		internal static XElement  WriteDockLayout( DockSiteLayoutSerializer dosilase, DockSite dockSite )
+		internal static XElement  WriteDockLayout( DockSiteLayoutSerializer serializer, DockSite dockSite )
 		{
 			var doc = new XDocument();
 			// The writer is disposed before Root is read so that all serialized output has reached
 			// the document.
 			using( var writer = doc.CreateWriter() )
 			{
-				dosilase.SaveToXmlWriter( writer, dockSite );
+				serializer.SaveToXmlWriter( writer, dockSite );
 			}
 			return doc.Root;
 		}
 
-		internal static void  ApplyDockLayout( XElement data, DockSiteLayoutSerializer dosilase, DockSite dockSite )
+		internal static void  ApplyDockLayout( XElement data, DockSiteLayoutSerializer serializer, DockSite dockSite )
 		{
 			// A null element means no layout is stored, and the dock site keeps its current
 			// layout.
@@ -148,7 +148,7 @@ namespace SolriNix.DoublePics.Cockpit.Properties
 
 			using( var reader = new XDocument( data ).CreateReader() )
 			{
-				dosilase.LoadFromXmlReader( reader, dockSite );
+				serializer.LoadFromXmlReader( reader, dockSite );
 			}
 		}
 
@@ -156,11 +156,11 @@ namespace SolriNix.DoublePics.Cockpit.Properties
 		{
 			// Serializes a fresh XmlDockSiteLayout without a dock site. This serves as the default
 			// for all three dock layout settings.
-			var dosilase = new DockSiteLayoutSerializer( new XmlDockSiteLayout() );
-			var doc      = new XDocument();
+			var serializer = new DockSiteLayoutSerializer( new XmlDockSiteLayout() );
+			var doc        = new XDocument();
 			using( var writer = doc.CreateWriter() )
 			{
-				dosilase.SaveToXmlWriter( writer );
+				serializer.SaveToXmlWriter( writer );
 			}
 			return doc.Root;
 		}
