@@ -24,9 +24,9 @@ namespace SolriNix.DoublePics.Cockpit.Presenters
 {
     public partial class ImageViewer
     {
-        public static readonly DependencyProperty IsAutoZoomEnabledProperty = DependencyProperty.Register("IsAutoZoomEnabled", typeof(Boolean), typeof(ImageViewer), new PropertyMetadata((Boolean)false));
+        public static readonly DependencyProperty IsAutoZoomEnabledProperty = DependencyProperty.Register("IsAutoZoomEnabled", typeof(Boolean), typeof(ImageViewer), new PropertyMetadata(false));
 
-        public static readonly DependencyProperty IsViewControlPaneMinimizedProperty = DependencyProperty.Register("IsViewControlPaneMinimized", typeof(Boolean), typeof(ImageViewer), new PropertyMetadata((Boolean)false));
+        public static readonly DependencyProperty IsViewControlPaneMinimizedProperty = DependencyProperty.Register("IsViewControlPaneMinimized", typeof(Boolean), typeof(ImageViewer), new PropertyMetadata(false));
 
         public Boolean IsAutoZoomEnabled
         {
