@@ -59,12 +59,12 @@ namespace SolriNix.DoublePics.Cockpit.Presenters
             // Create an image consisting of a waiting indicator. This is used as the null-source of the control
             DrawingImage drawingImage = (DrawingImage)Application.Current.TryFindResource("waitImage");
 
-            Image image2 = new Image {Source = drawingImage};
-            image2.Arrange(new Rect(0, 0, 100, 100));
+            Image placeholderImage = new Image {Source = drawingImage};
+            placeholderImage.Arrange(new Rect(0, 0, 100, 100));
             // Renders the arranged 100 by 100 image at 96 DPI into a bitmap, and Freeze makes it
             // immutable so all instances can share it.
             RenderTargetBitmap bitmap = new RenderTargetBitmap(100, 100, 96, 96, PixelFormats.Default);
-            bitmap.Render(image2);
+            bitmap.Render(placeholderImage);
             bitmap.Freeze();
             EmptyBitMapSource = bitmap;
         }
