@@ -63,8 +63,8 @@ namespace SolriNix.DoublePics.Cockpit.ToolClasses {
 		/// and 1 is the only stop.
 		/// </summary>
 		public static void PrepareZoomControlZoomStops(double maxZoom, double maxShrink, ActiproSoftware.Windows.Controls.Navigation.ZoomContentControl zoomContentControl) {
-			zoomContentControl.MaxZoomLevel = (double)maxZoom;
-			zoomContentControl.MinZoomLevel = (double)1 / maxShrink;
+			zoomContentControl.MaxZoomLevel = maxZoom;
+			zoomContentControl.MinZoomLevel = 1 / maxShrink;
 			System.Collections.Generic.List<Double> stops = new System.Collections.Generic.List<Double> { 1 };
 			double zoom = 1;
 			double factor = Math.Sqrt(Math.Sqrt(2));
