@@ -47,13 +47,11 @@ namespace SolriNix.DoublePics.Cockpit.ToolClasses {
 			};
 			clone.SetBinding(System.Windows.Shapes.Rectangle.WidthProperty, new System.Windows.Data.Binding("ActualWidth") { Source = visual });
 			clone.SetBinding(System.Windows.Shapes.Rectangle.HeightProperty, new System.Windows.Data.Binding("ActualHeight") { Source = visual });
-			var result = new System.Windows.Controls.ToolTip {
+			return new System.Windows.Controls.ToolTip {
 				Content = clone,
 				Background = System.Windows.Media.Brushes.LemonChiffon,
 				Padding = new Thickness(10.0),
 			};
-
-			return result;
 		}
 
 		/// <summary>
