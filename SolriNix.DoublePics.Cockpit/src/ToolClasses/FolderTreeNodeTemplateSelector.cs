@@ -12,8 +12,8 @@ namespace SolriNix.DoublePics.Cockpit.ToolClasses {
 		public DataTemplate FolderTemplate { get; set; }
 
 		public override DataTemplate SelectTemplate(object item, DependencyObject container) {
-			var result = item as FolderInformation;
-			if (result != null)
+			var folder = item as FolderInformation;
+			if (folder != null)
 				return FolderTemplate;
 			else if (item is FolderTreeSnapshot)
 				return DatabaseTemplate;
