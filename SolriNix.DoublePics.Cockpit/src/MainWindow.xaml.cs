@@ -321,12 +321,12 @@ namespace SolriNix.DoublePics.Cockpit
         /// </summary>
         public bool PrepareSmartFlagging(SmartFlaggingOptions data)
         {
-            var wiz = new SmartFlaggingOptionsWindow(data)
+            var dlg = new SmartFlaggingOptionsWindow(data)
             {
                 Owner = this
             };
 
-            bool? uresp = wiz.ShowDialog();
+            bool? uresp = dlg.ShowDialog();
 
             if (uresp != true)
             {
