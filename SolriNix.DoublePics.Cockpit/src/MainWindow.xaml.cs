@@ -1638,8 +1638,7 @@ namespace SolriNix.DoublePics.Cockpit
 
             Settings.Default.LastUsedDbBaseName = res;
 
-            var doublePicsDb = new DoublePicsDb(res);
-            appState.ConnectToDb(doublePicsDb, null);
+            appState.ConnectToDb(new DoublePicsDb(res), null);
         }
 
         private void OpenExistingDbCommandBindingCanExecute(object sender, CanExecuteRoutedEventArgs e)
