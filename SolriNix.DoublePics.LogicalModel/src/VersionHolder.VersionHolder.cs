@@ -296,11 +296,10 @@ internal class VersionHolder : IVersionHolder
 	{
 		// Concatenating the two strings forms the year, and the constructor's length check keeps
 		// VersionYear at two characters so the result has four digits.
-		var patchYear = int.Parse(Century + VersionYear);
-		// Despite its name this holds the month parsed from VersionMonth; int.Parse accepts a
-		// leading zero, as in "07".
-		var actYear = int.Parse(VersionMonth);
-		var actDay = int.Parse(VersionDay);
+		var year = int.Parse(Century + VersionYear);
+		// int.Parse accepts a leading zero, as in "07".
+		var month = int.Parse(VersionMonth);
+		var day = int.Parse(VersionDay);
 
 		DateTime result;
 
@@ -308,17 +307,17 @@ internal class VersionHolder : IVersionHolder
 		// Only when the day constant is 57 is the date taken from the assembly instead of the
 		// constants. Build counts days from the base date in the code, so Build 10 gives the tenth
 		// day after it.
-		if (actDay == 57)
+		if (day == 57)
 		{
-			var assemlyName = new AssemblyName(typeof(VersionHolder).Assembly.FullName);
-			assemblyVersion = assemlyName.Version;
+			var assemblyName = new AssemblyName(typeof(VersionHolder).Assembly.FullName);
+			assemblyVersion = assemblyName.Version;
 			result = new DateTime(2000, 1, 1).AddDays(assemblyVersion.Build);
 		}
 		else
 		{
 			// DateTime throws ArgumentOutOfRangeException if the month and day constants do not
 			// form a real calendar date.
-			result = new DateTime(patchYear, actYear, actDay);
+			result = new DateTime(year, month, day);
 			assemblyVersion = (new AssemblyName(typeof(VersionHolder).Assembly.FullName)).Version;
 		}
 
