@@ -192,16 +192,14 @@ internal class VersionHolder : IVersionHolder
 		if (day == 57)
 		{
 			var assyName = new AssemblyName(typeof (VersionHolder).Assembly.FullName);
-			var assyVer = assyName.Version;
-			assy = assyVer;
-			buildDate = new DateTime(2000, 1, 1).AddDays(assyVer.Build);
+			assy = assyName.Version;
+			buildDate = new DateTime(2000, 1, 1).AddDays(assy.Build);
 		}
 		else
 		{
 			buildDate = new DateTime(year, month, day);
 			var assyName = new AssemblyName(typeof (VersionHolder).Assembly.FullName);
-			var assyVer = assyName.Version;
-			assy = assyVer;
+			assy = assyName.Version;
 		}
 		// The revision counts two-second steps, e.g. revision 18000 adds 36000 seconds, giving
 		// 10:00. This matches the .NET rule that a '*' revision holds half the seconds since local
