@@ -121,9 +121,9 @@ internal class VersionHolder : IVersionHolder
 		{
 			result = new DateTime(year, month, day);
 
-			var name2 = new System.Reflection.AssemblyName(typeof(VersionHolder).Assembly.FullName);
+			var name = new System.Reflection.AssemblyName(typeof(VersionHolder).Assembly.FullName);
 
-			version = name2.Version;
+			version = name.Version;
 		}
 
 		result = result.AddSeconds(version.Revision * 2);
