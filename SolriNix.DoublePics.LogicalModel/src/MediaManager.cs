@@ -280,8 +280,8 @@ namespace SolriNix.DoublePics.LogicalModel
 			// The medium and folder chain for the target's parent are found or created first, so
 			// finalFolder is always a stored folder.
 			context.FindOrCreateMedium(targetDir.ParentFolder, out Folder finalFolder, null);
-			Folder conflicting2 = finalFolder.GetSubFolderByName(targetDir.Name);
-			if (conflicting2 != null)
+			Folder conflicting = finalFolder.GetSubFolderByName(targetDir.Name);
+			if (conflicting != null)
 				throw new InvalidOperationException("A folder with name '" + targetDir.Name + "' already exists in new target location '" + finalFolder.GetFullPathString() + "'!");
 			// The folder is renamed before it is moved, so RelocateTo works with the new name.
 			folder.Name = targetDir.Name;
