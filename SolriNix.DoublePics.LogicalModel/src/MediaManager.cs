@@ -310,7 +310,7 @@ namespace SolriNix.DoublePics.LogicalModel
 			// VolumeSerialNumber and RootDirFileIndex are null. Media that already carry a
 			// hardware identity can therefore only match through the exact serial and index
 			// filter.
-			void ev(Expression<Func<Medium, bool>> filter) => filters.Add(filter.AndExtended(m => m.VolumeSerialNumber == null && m.RootDirFileIndex == null));
+			void addFallbackFilter(Expression<Func<Medium, bool>> filter) => filters.Add(filter.AndExtended(m => m.VolumeSerialNumber == null && m.RootDirFileIndex == null));
 
 			ByHandleFileInformation? fileInformation = ByHandleFileInformation.GetForFileOrDirectory(rootFullName);
 			int volumeSerial;
@@ -337,13 +337,13 @@ namespace SolriNix.DoublePics.LogicalModel
 				// letter, because the letter can change between mounts.
 				if ((drive.DriveType == DriveType.CDRom || drive.DriveType == DriveType.Removable) && drive.IsReady)
 				{
-					ev(m => m.DriveType == driveTypeString && m.Folder.Name == drive.VolumeLabel && m.TotalSize == drive.TotalSize);
+					addFallbackFilter(m => m.DriveType == driveTypeString && m.Folder.Name == drive.VolumeLabel && m.TotalSize == drive.TotalSize);
 				}
-				ev(m => m.DriveType == driveTypeString && m.DefaultRootName == drive.Name);
+				addFallbackFilter(m => m.DriveType == driveTypeString && m.DefaultRootName == drive.Name);
 			}
 			else
 			{
-				ev(m => m.DefaultRootName == rootFullName);
+				addFallbackFilter(m => m.DefaultRootName == rootFullName);
 			}
 
 			// Filters are tried lazily in order and the first that yields a medium wins. Only root
