@@ -79,47 +79,47 @@ namespace SolriNix.DoublePics.LogicalModel.ScanProcess
             // A missing query or a failed cast yields null for altitude or direction.
             gpsAltitude = CatchExceptions(() => (double?)bmd.GetQuery("System.GPS.Altitude"), "System.GPS.Altitude");
             gpsDirection = CatchExceptions(() => (double?)bmd.GetQuery("System.GPS.ImgDirection"), "System.GPS.ImgDirection");
-            var localAltitude = this.GpsAltitude;
-            if (localAltitude.HasValue)
+            var gpsValue = this.GpsAltitude;
+            if (gpsValue.HasValue)
             {
                 // An AltitudeRef of 1 marks a height below sea level, so 120 becomes -120. A
                 // missing ref counts as 0 and leaves the value positive.
                 if ((CatchExceptions(() => (byte?)bmd.GetQuery("System.GPS.AltitudeRef"), "System.GPS.AltitudeRef") ?? 0) == 1)
                 {
-                    localAltitude = this.GpsAltitude;
-                    gpsAltitude = localAltitude == null ? default(double?) : -localAltitude.GetValueOrDefault();
+                    gpsValue = this.GpsAltitude;
+                    gpsAltitude = gpsValue == null ? default(double?) : -gpsValue.GetValueOrDefault();
                 }
             }
-            localAltitude = this.GpsDirection;
+            gpsValue = this.GpsDirection;
             const double MicrosoftStockPhotosDefaultGpsImgDirection = 65535;
             // A direction equal to the constant above is discarded as a default rather than kept
             // as a bearing.
-            if (localAltitude.GetValueOrDefault() == MicrosoftStockPhotosDefaultGpsImgDirection && localAltitude != null)
+            if (gpsValue.GetValueOrDefault() == MicrosoftStockPhotosDefaultGpsImgDirection && gpsValue != null)
                 gpsDirection = null;
             // https://www.w3.org/TR/AERDF/#R-prop-ImageDirection:
             // This is specified in the range [0,360)
-            localAltitude = this.GpsDirection;
-            if (localAltitude != null)
+            gpsValue = this.GpsDirection;
+            if (gpsValue != null)
             {
-                localAltitude = this.GpsDirection;
+                gpsValue = this.GpsDirection;
                 // Double modulo keeps the sign of the dividend, hence the second step: -90 gives
                 // (-90 + 360) % 360 = 270, and 450 gives (90 + 360) % 360 = 90.
-                gpsDirection = (localAltitude.Value % 360 + 360) % 360;
+                gpsDirection = (gpsValue.Value % 360 + 360) % 360;
             }
             // If all four GPS values are null or exactly zero, all four are cleared, so a record
             // at 0,0 with no altitude or direction counts as no position. A single non-zero value
             // keeps all four as read.
-            localAltitude = this.GpsLatitude;
-            if (localAltitude.GetValueOrDefault() == 0)
+            gpsValue = this.GpsLatitude;
+            if (gpsValue.GetValueOrDefault() == 0)
             {
-                localAltitude = this.GpsLongitude;
-                if (localAltitude.GetValueOrDefault() == 0)
+                gpsValue = this.GpsLongitude;
+                if (gpsValue.GetValueOrDefault() == 0)
                 {
-                    localAltitude = this.GpsAltitude;
-                    if (localAltitude.GetValueOrDefault() == 0)
+                    gpsValue = this.GpsAltitude;
+                    if (gpsValue.GetValueOrDefault() == 0)
                     {
-                        localAltitude = this.GpsDirection;
-                        if (localAltitude.GetValueOrDefault() == 0)
+                        gpsValue = this.GpsDirection;
+                        if (gpsValue.GetValueOrDefault() == 0)
                         {
                             gpsLatitude = null;
                             gpsLongitude = null;
