@@ -271,8 +271,8 @@ namespace SolriNix.DoublePics.LogicalModel.ScanProcess
             [NotNull] string policyQuery, [NotNull] string refQuery, [NotNull] string negativeReference,
             params string[] fallbackQueries)
         {
-            var latRef = CatchExceptions(() => (string)bmd.GetQuery(refQuery), refQuery);
-            if (string.IsNullOrEmpty(latRef))
+            var reference = CatchExceptions(() => (string)bmd.GetQuery(refQuery), refQuery);
+            if (string.IsNullOrEmpty(reference))
                 return null;
 
             var dms = CatchExceptions(() => (double[])bmd.GetQuery(policyQuery), policyQuery);
@@ -301,7 +301,7 @@ namespace SolriNix.DoublePics.LogicalModel.ScanProcess
             if (dms == null || dms.Length < 3)
                 return null;
             var result = dms[0] + dms[1] / 60.0 + dms[2] / 3600.0;
-            if (latRef.Equals(negativeReference, StringComparison.OrdinalIgnoreCase))
+            if (reference.Equals(negativeReference, StringComparison.OrdinalIgnoreCase))
                 result = -result;
             return result;
         }
