@@ -204,7 +204,7 @@ namespace SolriNix.DoublePics.LogicalModel
             ///     A reference to an <see cref="IHashGenerator" /> object or <see langword="null" />.
             /// </returns>
             [CanBeNull]
-            public IHashGenerator this[[NotNull] string acronym] => hashGenDict != null && hashGenDict.TryGetValue(acronym, out var dummy) ? dummy : null;
+            public IHashGenerator this[[NotNull] string acronym] => hashGenDict != null && hashGenDict.TryGetValue(acronym, out var generator) ? generator : null;
         }
     }
 }
