@@ -166,14 +166,13 @@ namespace SolriNix.DoublePics.LogicalModel
          // The both-set case is tested first; otherwise a hash with parents and children would
          // stop at the parents branch and report Newest. Parents only gives Newest, children only
          // gives Oldest, and neither gives NoHistoryYet.
-         var hashHistoryState = (hasParents && hasChildren)
+         return (hasParents && hasChildren)
             ? HashHistoryState.InTheMiddle
             : hasParents
                ? HashHistoryState.Newest
                : hasChildren
                   ? HashHistoryState.Oldest
                   : HashHistoryState.NoHistoryYet;
-         return hashHistoryState;
       }
 
       /// <summary>Value of expression <see cref="HasHashWithHashSetMatchExpression"/></summary>
@@ -244,8 +243,7 @@ namespace SolriNix.DoublePics.LogicalModel
          // HasCategories (16) gives 48 & 16 = 16, so the result is true. Passing a combined mask
          // requires all of its bits. Passing None always yields true, because anything & 0 equals
          // 0.
-         var isSet = (this.InfoBits & flag) == flag;
-         return isSet;
+         return (this.InfoBits & flag) == flag;
       }
 
       /// <summary>Default output format</summary>
