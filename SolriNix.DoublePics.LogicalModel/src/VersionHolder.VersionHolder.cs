@@ -273,10 +273,9 @@ internal class VersionHolder : IVersionHolder
 		// The text reads as company, suite, "v" plus the file version, a hyphen and the deployment
 		// state, then the build date in square brackets. The state RTM therefore appears as "-RTM"
 		// directly after the version.
-		var versionStr = String.Format(
+		return String.Format(
 			"{0} {1} v{2}-{3} [{4}]",
 			CompanyName, SuiteName, AssemblyFileVersion, DeploymentState, rec.ToString(format));
-		return versionStr;
 	}
 
 	/// <summary>
