@@ -286,28 +286,28 @@ namespace SolriNix.DoublePics.LogicalModel {
 					.Where(fo => !fo.SubFolders.Any())
 					.Include(fo => fo.RootDetails)
 				;
-				foreach (var leaveChunk in leaves.ToChunks(1000)) {
+				foreach (var leafChunk in leaves.ToChunks(1000)) {
 
-					processedFolders += leaveChunk.Count;
+					processedFolders += leafChunk.Count;
 					var removedChunkSize = 0;
-					foreach (var fo1 in leaveChunk) {
+					foreach (var leaf in leafChunk) {
 						// Leaves rejected by folderFilter stay in place and count as processed but
 						// not removed.
-						if (folderFilter == null || folderFilter(fo1)) {
+						if (folderFilter == null || folderFilter(leaf)) {
 							// A folder with imported server results stops the whole operation with
 							// a WarningException before this chunk is saved; chunks saved earlier
 							// stay removed.
-							if (fo1.ServerExports.Any(se => se.ImportTimeUtc.HasValue)) {
+							if (leaf.ServerExports.Any(se => se.ImportTimeUtc.HasValue)) {
 								throw new WarningException(
 									string.Format("Cannot remove folder #{0} because it contains imported server-results ({1})! You have to remove them first.",
-										fo1.FolderId, fo1.GetFullPathString()
+										leaf.FolderId, leaf.GetFullPathString()
 									)
 								);
 							}
 							// The folder's server exports, none of them imported at this point,
 							// are removed with it.
-							entities.ServerExports.RemoveRange(fo1.ServerExports);
-							entities.Folders.Remove(fo1);
+							entities.ServerExports.RemoveRange(leaf.ServerExports);
+							entities.Folders.Remove(leaf);
 							removedChunkSize++;
 						}
 					}
