@@ -406,10 +406,10 @@ namespace SolriNix.DoublePics.StoreModel.Helpers {
          // return value is whatever the script or the upgrade class reports, and a version without
          // a case throws.
          switch (targetVersion) {
-            case 2: // #121: Add VolumeGUID & VolumeGUIDSurrogateFolderId
+            case 2: // Add VolumeGUID & VolumeGUIDSurrogateFolderId
                minimumOlderVersion = 2;
                return context.Database.ExecuteSqlCommand(SchemaScripts.Zip.UpgradeToV002);
-            case 3: // #112: Add BehaviorOnMissingImages to folders
+            case 3: // Add BehaviorOnMissingImages to folders
                minimumOlderVersion = 2; // readonly legacy currently not supported because of database.setting setups
                return context.Database.ExecuteSqlCommand(SchemaScripts.Zip.UpgradeToV003);
             case 4: // trivial cleanup of the new (broken?) session index
@@ -571,10 +571,10 @@ namespace SolriNix.DoublePics.StoreModel.Helpers {
             case 51: // fixes `source = minValue ==> null` in order to ensure setting File.LowestIntegrityUnixMillis doesn't interfere with minimum source constraint
                minimumOlderVersion = /* v51 => */ 50;
                return context.Database.ExecuteSqlCommand(SchemaScripts.Zip.UpgradeToV051);
-            case 52: // adds `Files.LowestIntegrityUnixMillis` column (required for #TD15)
+            case 52: // adds `Files.LowestIntegrityUnixMillis` column
                minimumOlderVersion = /* v52 => */ 50;
                return context.Database.ExecuteSqlCommand(SchemaScripts.Zip.UpgradeToV052);
-            case 53: // dump integrity checks for eventual source MAX(marks) file results => more discriminative results as needed value would be 99, not 100; first usage: TD24
+            case 53: // dump integrity checks for eventual source MAX(marks) file results => more discriminative results as needed value would be 99, not 100
                minimumOlderVersion = /* v53 => */ 50;
                return context.Database.ExecuteSqlCommand(SchemaScripts.Zip.UpgradeToV053);
             case 54: // Allow DPGUI (v3.0.0.0) defaults for `Settings.ContainedIteration` and `Settings.MaxFilesize`, file path length >= 7 on windows,
