@@ -755,7 +755,7 @@ namespace SolriNix.DoublePics.StoreModel.Helpers {
          if (settingSetting == null) {
             var dbVersion = context.SettingSet.Where(s => s.Version == currentHighestVersion).Select(s => new { s.SlotSource, s.MinimumVersion }).Single();
             if (dbVersion.MinimumVersion > 60) {
-               throw new WarningException($"Cannot use this database. It uses schema v{currentHighestVersion} which is backwards compatible up to v{dbVersion.MinimumVersion}, but this version (v{(Int16)60}) is too old.\r\n" + "You need a newer version of DoublePics to open this database.");
+               throw new WarningException($"Cannot use this database. It uses schema v{currentHighestVersion} which is backwards compatible up to v{dbVersion.MinimumVersion}, but this version (v{60}) is too old.\r\n" + "You need a newer version of DoublePics to open this database.");
             }
 
             // A newer database that still accepts v60 gets a v60 row here, created with the
