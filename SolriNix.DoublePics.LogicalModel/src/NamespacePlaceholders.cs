@@ -1,6 +1,7 @@
 /*
- * 010 (DatabaseStructureCopyContext) imports SolriNix.DoublePics.LogicalModel.Vfs, 001 imports
- * SolriNix.DoublePics.LogicalModel.Targets and this part's FreeSlotNumberProvider imports
+ * SolriNix.DoublePics.CS (DatabaseStructureCopyContext) imports SolriNix.DoublePics.LogicalModel.Vfs,
+ * SolriNix.DoublePics.AppState (ServerImageHit) imports SolriNix.DoublePics.LogicalModel.Targets and
+ * this project's FreeSlotNumberProvider imports
  * SolriNix.Public.Basics.Helpers(.Extensions), but none of their types is used (ToVfs is
  * MediaManager's, in SolriNix.DoublePics.LogicalModel; the range helpers are SolriNix.Common's).
  * These internal types only keep the namespaces present so that those using directives resolve.
