@@ -369,8 +369,7 @@ namespace SolriNix.DoublePics.StoreModel
         /// </summary>
         public bool ReadFlag(DecoderFlags flag)
         {
-            var flags = DecoderFlags;
-            return ((flags & flag) == flag);
+            return ((DecoderFlags & flag) == flag);
         }
 
         /// <summary>

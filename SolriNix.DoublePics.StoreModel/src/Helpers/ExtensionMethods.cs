@@ -40,8 +40,7 @@ namespace SolriNix.DoublePics.StoreModel.Helpers
         {
             // Projecting to the key first means only the key column is read from the database.
             IQueryable<TKey> idsQuery = query.Select(keySelector);
-            List<TKey> ids = RetrieveAllByOptimizedChunks(idsQuery, cancellationToken);
-            return ids;
+            return RetrieveAllByOptimizedChunks(idsQuery, cancellationToken);
         }
 
         /// <summary>
