@@ -176,11 +176,11 @@ namespace SolriNix.DoublePics.StoreModel
 			var allAlreadyOverridingImageCategories = this.ImageCategories.Where(ic => ic.SupersededById == null).ToDictionary(ic => ic.CategoryValue);
 			foreach (var categoryValue in uniqueCategoryValuesInSomeOther)
 			{
-				allAlreadyOverridingImageCategories.TryGetValue(categoryValue, out var id);
+				allAlreadyOverridingImageCategories.TryGetValue(categoryValue, out var existing);
 				// Example: other slots carry enabled values A and B, and this slot has A enabled
 				// and B disabled. A is skipped, and B gets a new enabled entry that supersedes the
 				// old one, giving 2.
-				if (id == null || !id.IsEnabled)
+				if (existing == null || !existing.IsEnabled)
 				{
 					var ic = imageCategoriesSet.Create();
 					ic.Image = this;
@@ -191,11 +191,11 @@ namespace SolriNix.DoublePics.StoreModel
 					ic.AutoCreated = flagAsAutoCreated;
 					result++;
 
-					if (id != null)
+					if (existing != null)
 					{
 						// The disabled entry stays as history and points to its replacement, which
 						// becomes the only current entry for that value.
-						id.SupersededBy = ic;
+						existing.SupersededBy = ic;
 						result++;
 					}
 				}
