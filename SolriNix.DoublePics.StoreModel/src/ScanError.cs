@@ -139,17 +139,17 @@ namespace SolriNix.DoublePics.StoreModel {
                     sb.Append(lines[index]);
                 }
 
-                string ind2 = "   " + indent;
+                string innerIndent = "   " + indent;
                 if (ex is AggregateException agg) {
-                    for (int in2 = 0; in2 < agg.InnerExceptions.Count; in2++) {
-                        Exception innerException = agg.InnerExceptions[in2];
+                    for (int innerIndex = 0; innerIndex < agg.InnerExceptions.Count; innerIndex++) {
+                        Exception innerException = agg.InnerExceptions[innerIndex];
                         sb.AppendLine();
-                        BuildMessage(innerException, ind2, $"{in2 + 1}|{agg.InnerExceptions.Count} ");
+                        BuildMessage(innerException, innerIndent, $"{innerIndex + 1}|{agg.InnerExceptions.Count} ");
                     }
                 }
                 else if (ex.InnerException != null) {
                     sb.AppendLine();
-                    BuildMessage(ex.InnerException, ind2);
+                    BuildMessage(ex.InnerException, innerIndent);
                 }
             }
         }
