@@ -84,16 +84,16 @@ namespace SolriNix.DoublePics.StoreModel
 			new HashSet<ServerExport>();
 
 		public static readonly Expression<Func<CategoryValue, ICollection<ServerExport>>>
-			ConsumingExportsExpression = ic => ic.ConsumingExports;
+			ConsumingExportsExpression = cv => cv.ConsumingExports;
 
 		public static readonly Expression<Func<CategoryValue, ICollection<Folder>>>
-			FoldersExpression = ic => ic.Folders;
+			FoldersExpression = cv => cv.Folders;
 
 		public static readonly Expression<Func<CategoryValue, ICollection<HashSetEntry>>>
-			HashSetEntriesExpression = ic => ic.HashSetEntries;
+			HashSetEntriesExpression = cv => cv.HashSetEntries;
 
 		public static readonly Expression<Func<CategoryValue, ICollection<ImageCategory>>>
-			AssignmentsExpression = ic => ic.Assignments;
+			AssignmentsExpression = cv => cv.Assignments;
 
 		#endregion NotMapped
 
