@@ -564,7 +564,7 @@ namespace SolriNix.DoublePics.AppState
         // when category content is0 or FolderCategoryFilter is set, fi.Slot might be null
         var existingCurrentCategories = (fi.Slot?.ImageCategories ?? fi.File.Categories.Where(ic => ic.ImageId == null))
           .Where(ic => ic.SupersededById == null && ic.CategoryId == categoryId) // it is expected that there are no superseded entries for this thread/image combination
-          .OrderBy(ImageCategory.CategoryIndexPredicate).ToDictionary(ImageCategory.CategoryIndexPredicate);
+          .OrderBy(ImageCategory.CategoryIndexSelector).ToDictionary(ImageCategory.CategoryIndexSelector);
 
         var change = 0;
         var now = DateTime.UtcNow;

@@ -101,7 +101,7 @@ namespace SolriNix.DoublePics.StoreModel
 		/// </summary>
 		public static readonly System.Func<ImageCategory, bool> IsEnabledAndTopPredicate = (ImageCategory ic) => ic.SupersededById == null && ic.IsEnabled;
 
-		public static readonly System.Func<ImageCategory, short> CategoryIndexPredicate = (ImageCategory ic) => ic.CategoryIndex;
+		public static readonly System.Func<ImageCategory, short> CategoryIndexSelector = (ImageCategory ic) => ic.CategoryIndex;
 
 		#endregion
 	}
