@@ -154,9 +154,9 @@ namespace SolriNix.DoublePics.CS.JobStatus
         {
             foreach (var job in manager.GetAllExistingJobs())
             {
-                MainJobType mainctype;
+                MainJobType mainJobType;
                 // The parsed type is kept for the row and for the fallback identifier.
-                switch (mainctype = EnumExtensions.Parse<MainJobType>(job.JobType, true))
+                switch (mainJobType = EnumExtensions.Parse<MainJobType>(job.JobType, true))
                 {
                     case MainJobType.Incoming:
                     case MainJobType.DbUpdate:
@@ -247,13 +247,13 @@ namespace SolriNix.DoublePics.CS.JobStatus
                 {
                     // Only an explicit false gives the bracketed waiting message; true or null
                     // give "???: " plus the job type, such as "???: Search".
-                    jobIdent = job.ExtractionDone != false ? "???: " + mainctype : "[" + waitingForUnzipMessage + "]";
+                    jobIdent = job.ExtractionDone != false ? "???: " + mainJobType : "[" + waitingForUnzipMessage + "]";
                 }
 
                 JobPartial result = new JobPartial
                 {
                     ID = job.ID,
-                    JobType = mainctype,
+                    JobType = mainJobType,
                     JobDescription = job.JobTypeInfo.Description,
                     Kind = job.JobTypeInfo.Kind,
                     IsError = job.JobTypeInfo.Kind == JobTypeKind.Failed ||
