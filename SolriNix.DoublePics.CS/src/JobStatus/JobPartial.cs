@@ -250,7 +250,7 @@ namespace SolriNix.DoublePics.CS.JobStatus
                     jobIdent = job.ExtractionDone != false ? "???: " + mainJobType : "[" + waitingForUnzipMessage + "]";
                 }
 
-                JobPartial result = new JobPartial
+                yield return new JobPartial
                 {
                     ID = job.ID,
                     JobType = mainJobType,
@@ -276,8 +276,6 @@ namespace SolriNix.DoublePics.CS.JobStatus
                     Source = machineName,
                     SourceDate = searchDate
                 };
-
-                yield return result;
             }
         }
 
