@@ -106,8 +106,7 @@ namespace SolriNix.DoublePics.CS
 			// Throws if the root element is not a DatabaseInfo contract in the namespace set by
 			// the DataContract attribute. Members marked DataMember but absent from the XML keep
 			// their defaults.
-			DatabaseInfo result = (DatabaseInfo)CreateSerializer().ReadObject(reader);
-			return result;
+			return (DatabaseInfo)CreateSerializer().ReadObject(reader);
 		}
 
 		#endregion

@@ -130,8 +130,7 @@ namespace SolriNix.DoublePics
 			get
 			{
 				bool hasTime;
-				DateTime result = GetBuildDate(out hasTime);
-				return result;
+				return GetBuildDate(out hasTime);
 			}
 		}
 
@@ -176,8 +175,7 @@ namespace SolriNix.DoublePics
 			{
 				// Version parses each part as an integer, so leading zeros drop and
 				// "5.0016.0520.00135" becomes 5.16.520.135.
-				Version result = new Version(AssemblyFileVersion);
-				return result;
+				return new Version(AssemblyFileVersion);
 			}
 		}
 
