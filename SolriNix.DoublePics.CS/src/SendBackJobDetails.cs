@@ -147,7 +147,7 @@ namespace SolriNix.DoublePics.CS
                 foreach (var @file in EnumerateResultFiles(job))
                 {
                     var zippedInfoCopy = (ZippedFile)resultsFolder.GetFile(exportId + @file.Name);
-                    _ = (ZippedFile)@file.CopyTo(zippedInfoCopy, true);
+                    @file.CopyTo(zippedInfoCopy, true);
                     zippedInfoCopy.Comment = @file.FullName; //stores the original path
                 }
             }
