@@ -151,7 +151,7 @@ namespace SolriNix.DoublePics.CS
                 new XAttribute(optIdXName,
                     genericId
                         ? "*"
-                        : options.CompareRelevantCreatorOptionsID as string
+                        : options.CompareRelevantCreatorOptionsID
                 )
             );
 
