@@ -614,7 +614,7 @@ namespace SolriNix.DoublePics.CS
 		/// <summary>
 		/// Writes one chunk in a single accessor call. For each source file it reuses the target
 		/// file with the same name or clones a new one, records container files, and copies the
-		/// content through ProcessFile. It saves early once more than chunkSize (1000) changes
+		/// content through ProcessFile. It saves early once more than saveThreshold (1000) changes
 		/// build up; for example, one file with 1200 new images triggers a save after it. Returns
 		/// false only when cancellation is seen between files.
 		/// </summary>
@@ -658,7 +658,7 @@ namespace SolriNix.DoublePics.CS
 						changedEntities += ProcessFile(targetContext, sourceInfo, targetInfo);
 						
 						// manual flush
-						if (changedEntities > chunkSize)
+						if (changedEntities > saveThreshold)
 						{
 							targetContext.SaveChanges();
 							changedEntities = 0;
@@ -1129,7 +1129,7 @@ namespace SolriNix.DoublePics.CS
 		/// Save threshold for changed entities within one accessor call; it is separate from the
 		/// read chunk size of 100 files.
 		/// </summary>
-		private const int chunkSize = 1000;
+		private const int saveThreshold = 1000;
 		
 		[NotNull]
 		private readonly IHashTreeStorage hts;
