@@ -309,18 +309,18 @@ namespace SolriNix.DoublePics.CS
 		/// </summary>
 		private void InitializeDictionaries(DoublePicsEntities targetContext, Dictionary<PatternInformation, PatternInformation> patternMap)
 		{
-			var targetHashSouces = targetContext.HashSources.ToDictionary(hs => hs.Acronym, StringComparer.OrdinalIgnoreCase);
+			var targetHashSources = targetContext.HashSources.ToDictionary(hs => hs.Acronym, StringComparer.OrdinalIgnoreCase);
 
 			// A new hash source gets the next higher bit. With target masks 1, 2 and 4 the maximum
 			// is 4, so the first new source gets 8 and the next gets 16. With no target sources
 			// the first gets 1.
-			long maxBitMask = targetHashSouces.Values.Max(hs => (long?)hs.BitMask) ?? 0;
+			long maxBitMask = targetHashSources.Values.Max(hs => (long?)hs.BitMask) ?? 0;
 			Func<long> bitMaskProvider = () => maxBitMask = maxBitMask == 0 ? 1 : maxBitMask << 1;
 
 			foreach (HashSource sourceHashSource in sourceContext.HashSources)
 			{
 				HashSource targetHashSource;
-				if (!targetHashSouces.TryGetValue(sourceHashSource.Acronym, out targetHashSource))
+				if (!targetHashSources.TryGetValue(sourceHashSource.Acronym, out targetHashSource))
 				{
 					targetHashSource = sourceHashSource.CloneStorageValues(targetContext);
 					targetHashSource.BitMask = bitMaskProvider();
