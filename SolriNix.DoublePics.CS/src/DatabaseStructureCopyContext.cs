@@ -131,10 +131,9 @@ namespace SolriNix.DoublePics.CS
 			var patternMap = new Dictionary<PatternInformation, PatternInformation>();
 			foreach (PatternInformation sourcePattern in sourcePatternCollection.Patterns)
 			{
-				PatternInformation sourceSample = sourcePattern;
 				// Each source pattern is paired with the single target pattern that has equal
 				// creator options; SingleOrDefault throws if two target patterns match.
-				PatternInformation targetPattern = targetPatternCollection.Patterns.SingleOrDefault(pi => pi.EqualsCreatorOptions(sourceSample));
+				PatternInformation targetPattern = targetPatternCollection.Patterns.SingleOrDefault(pi => pi.EqualsCreatorOptions(sourcePattern));
 				// Every source pattern must already exist in the target; one without a match stops
 				// construction with NotImplementedException.
 				if (targetPattern == null)
