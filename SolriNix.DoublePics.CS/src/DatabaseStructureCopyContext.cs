@@ -338,7 +338,7 @@ namespace SolriNix.DoublePics.CS
 
 			// Source values with these two XmlIds are never copied: ProcessCategories and
 			// FlattenFolderCategorization skip them.
-			IQueryable<CategoryValue> notUsedCategoryValues = sourceContext.CategoryValues.Where(cv => cv.XmlId == "[HashMatch]" || cv.XmlId == "{NULL}");
+			IQueryable<CategoryValue> notUsedCategoryValues = sourceContext.CategoryValues.Where(cv => cv.XmlId == ForensicConstants.HashMatchCategoryXmlId || cv.XmlId == ForensicConstants.UncategorizedCategoryXmlId);
 			sourceCategoryValuesToIgnore.UnionWith(notUsedCategoryValues);
 
 			// IMPORTANT for GetCategoryValue!!
