@@ -101,7 +101,8 @@ namespace SolriNix.DoublePics.CS
         Failed,
 
         /// <summary>
-        /// The name 001 gives the integration job (the database handed over for integration).
+        /// The name SolriNix.DoublePics.AppState gives the integration job (the database handed over
+        /// for integration).
         /// </summary>
         Exchange = Integration
     }
