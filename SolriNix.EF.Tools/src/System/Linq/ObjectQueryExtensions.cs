@@ -87,8 +87,7 @@ namespace System.Linq
 			// Each row is projected to an empty string, so no column data matters. Counting goes
 			// through the sequence returned by AsCancellable, which receives the token and the
 			// reporting settings, rather than through the query provider.
-			var r           = enumeration.Count();
-			return r;
+			return enumeration.Count();
 		}
 
 		/// <summary>
@@ -118,8 +117,7 @@ namespace System.Linq
 			// Two steps: GetRanges groups the keys chosen by keySelector into ranges, and
 			// GetMissing turns those ranges into the missing ones. This overload handles int keys.
 			var ranges = source.GetRanges(keySelector);
-			var r      = ranges.GetMissing();
-			return r;
+			return ranges.GetMissing();
 		}
 
 		/// <summary>
@@ -143,8 +141,7 @@ namespace System.Linq
 			// Same two steps as the int overload, for long keys; the matching GetRanges and
 			// GetMissing overloads are chosen by the key type.
 			var ranges = source.GetRanges(keySelector);
-			var r      = ranges.GetMissing();
-			return r;
+			return ranges.GetMissing();
 		}
 
 		/// <summary>
@@ -169,8 +166,7 @@ namespace System.Linq
 			// whole result, so the number returned covers every non-null object the query
 			// produced.
 			var objects = query.Execute(mergeOption).OfType<object>();
-			var count   = objects.Count();
-			return count;
+			return objects.Count();
 		}
 
 		/// <summary>
@@ -233,8 +229,7 @@ namespace System.Linq
 		{
 			Contract.Ensures(Contract.Result<DelegatedObservableCollection<T>>() != null);
 			// A null filter makes the overload below wrap the whole object set.
-			var r = source.ToDelegatedAddableObservable(null);
-			return r;
+			return source.ToDelegatedAddableObservable(null);
 		}
 
 		/// <summary>
@@ -276,10 +271,9 @@ namespace System.Linq
 			}
 			// The set's AddObject and DeleteObject are passed as method groups, so the collection
 			// is tied to this particular ObjectSet instance and its context.
-			var r = tmp.ToDelegatedAddableObservable(
+			return tmp.ToDelegatedAddableObservable(
 				source.AddObject,
 				source.DeleteObject);
-			return r;
 		}
 
 		/// <summary>
@@ -382,8 +376,7 @@ namespace System.Linq
 			// A direct cast that succeeds for ObjectSet<T>, which derives from ObjectQuery<T>. It
 			// throws InvalidCastException for any IQueryable that is not an ObjectQuery<T>, and a
 			// null source gives null.
-			var r = (ObjectQuery<T>)source;
-			return r;
+			return (ObjectQuery<T>)source;
 		}
 
 		/// <summary>
@@ -418,8 +411,7 @@ namespace System.Linq
 		{
 			// The IEntityWithKey constraint limits this overload to lambdas that end in a single
 			// related entity; collection properties use the overload below.
-			var r = source.InternalInclude(simplePropertyAccessorLambdaExpression);
-			return r;
+			return source.InternalInclude(simplePropertyAccessorLambdaExpression);
 		}
 
 		/// <summary>
@@ -451,8 +443,7 @@ namespace System.Linq
 		{
 			// Chosen when the lambda returns an EntityCollection, for example customer =>
 			// customer.Orders. The path is built the same way as for a single reference.
-			var r = source.InternalInclude(simplePropertyAccessorLambdaExpression);
-			return r;
+			return source.InternalInclude(simplePropertyAccessorLambdaExpression);
 		}
 
 		/// <summary>
@@ -487,8 +478,7 @@ namespace System.Linq
 		{
 			// Two-level path: the first lambda must reach a collection, and the second reaches a
 			// single entity from an element of that collection.
-			var r = source.InternalInclude(lambda1, lambda2);
-			return r;
+			return source.InternalInclude(lambda1, lambda2);
 		}
 
 		/// <summary>
@@ -522,8 +512,7 @@ namespace System.Linq
 			where TDummy2 : class, IEntityWithKey
 		{
 			// Two-level path in which both steps are collections.
-			var r = source.InternalInclude(lambda1, lambda2);
-			return r;
+			return source.InternalInclude(lambda1, lambda2);
 		}
 
 		/// <summary>
@@ -564,8 +553,7 @@ namespace System.Linq
 			where TDummy3 : IEntityWithKey
 		{
 			// Three-level path: two collection steps followed by a single entity.
-			var r = source.InternalInclude(lambda1, lambda2, lambda3);
-			return r;
+			return source.InternalInclude(lambda1, lambda2, lambda3);
 		}
 
 		/// <summary>
@@ -608,8 +596,7 @@ namespace System.Linq
 		{
 			// Three-level path made only of collection steps. Overload resolution picks this one
 			// over the previous overload when the third lambda returns an EntityCollection.
-			var r = source.InternalInclude(lambda1, lambda2, lambda3);
-			return r;
+			return source.InternalInclude(lambda1, lambda2, lambda3);
 		}
 
 		[CodeInspectionIgnored("CPlusPlusMacroInCSharp", "Satisfy Contracts")]
@@ -622,8 +609,7 @@ namespace System.Linq
 			// to the string Include of ObjectQuery<T>, an instance method, so this does not
 			// recurse into the lambda overloads above.
 			var nameOrNull = default(T).GetPropertyName(simplePropertyAccessorLambdaExpression);
-			var r          = source.Include(nameOrNull);
-			return r;
+			return source.Include(nameOrNull);
 		}
 
 		/// <summary>
@@ -661,8 +647,7 @@ namespace System.Linq
 			// The char joins the names with a dot, so names Orders and Details form the path
 			// Orders.Details, the dotted form Include uses for nested navigation.
 			var name  = name1 + '.' + name2;
-			var r     = source.Include(name);
-			return r;
+			return source.Include(name);
 		}
 
 		/// <summary>
@@ -710,8 +695,7 @@ namespace System.Linq
 
 			// Names Orders, Details and Product give the path Orders.Details.Product.
 			var name = name1 + '.' + name2 + '.' + name3;
-			var r    = source.Include(name);
-			return r;
+			return source.Include(name);
 		}
 
 		/// <summary>
