@@ -266,8 +266,7 @@ namespace System.Linq
 				tmp = sortingAndFiltering(source);
 			else
 			{
-				var t2 = source as IEnumerable<T>;
-				tmp = t2;
+				tmp = source;
 			}
 			// The set's AddObject and DeleteObject are passed as method groups, so the collection
 			// is tied to this particular ObjectSet instance and its context.
