@@ -148,8 +148,7 @@ namespace SolriNix.EF.Tools
 
 			try
 			{
-				var result = context.SaveChanges();
-				return result;
+				return context.SaveChanges();
 			}
 			catch (UpdateException ex)
 			{
@@ -343,10 +342,9 @@ namespace SolriNix.EF.Tools
 				return null;
 			}
 
-			var result =
+			return
 				new XElement("UpdateExceptionStateEntries",
 							 GetChangesDebugXml(updateException.StateEntries));
-			return result;
 		}
 
 		public static IEnumerable<XElement> GetChangesDebugXml(IEnumerable<ObjectStateEntry> changes)
