@@ -38,8 +38,8 @@ namespace SolriNix.EF.Tools
             // Environment.Version is the version of the running common language runtime, and this
             // check runs once, before the first use of this type or any subclass.
             var currentVersion = Environment.Version;
-            var lowestRequironment = new Version(4, 0, 30319, 1);
-            if (currentVersion < lowestRequironment)
+            var lowestRequirement = new Version(4, 0, 30319, 1);
+            if (currentVersion < lowestRequirement)
             {
                 // Throwing in a static constructor leaves the type unusable for the rest of the
                 // application domain: this access and every later one surfaces as a
