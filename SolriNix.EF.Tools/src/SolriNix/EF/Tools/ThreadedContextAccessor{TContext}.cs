@@ -300,10 +300,10 @@ namespace SolriNix.EF.Tools
 		/// <returns>Return value of the given function.</returns>
 		public T ExecuteAgainstContext<T>([NotNull] string statusText, [InstantHandle] Func<WorkContext, T> action, DispatcherPriority priority = DispatcherPriority.Normal)
 		{
-			ContextAccessorWorkItem nope;
+			ContextAccessorWorkItem workItem;
 			// The work item is discarded. When called from another thread, an exception thrown by
 			// action still reaches the caller wrapped in a TargetInvocationException.
-			return ExecuteAgainstContextInternal(null, statusText, action, priority, out nope);
+			return ExecuteAgainstContextInternal(null, statusText, action, priority, out workItem);
 		}
 
 		/// <summary>
