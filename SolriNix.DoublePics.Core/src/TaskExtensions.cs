@@ -192,12 +192,12 @@ namespace SolriNix
             // without calling valueCreator.
             lock (dataHolder)
             {
-                THolder _;
-                if (dataHolder.TryGetTarget(out _))
+                THolder holder;
+                if (dataHolder.TryGetTarget(out holder))
                 {
-                    if (!comparer.Equals(_.Value, defaultValue))
+                    if (!comparer.Equals(holder.Value, defaultValue))
                     {
-                        return _.Value;
+                        return holder.Value;
                     }
                 }
             }
@@ -208,23 +208,23 @@ namespace SolriNix
 
             lock (dataHolder)
             {
-                THolder _;
+                THolder holder;
                 // The holder was never set or has been collected; a new one is created and
                 // newHolderCreated is called while the lock is still held.
-                if (!dataHolder.TryGetTarget(out _))
+                if (!dataHolder.TryGetTarget(out holder))
                 {
-                    dataHolder.SetTarget(_ = new THolder());
-                    newHolderCreated?.Invoke(_);
+                    dataHolder.SetTarget(holder = new THolder());
+                    newHolderCreated?.Invoke(holder);
                 }
 
                 // The first stored value wins. If thread A stores 5 while thread B computes 7, B
                 // sees 5, leaves it in place and still returns 7. Value and UpdateIsDone are set
                 // on the calling thread, not through the dispatcher.
-                if (comparer.Equals(_.Value, defaultValue))
+                if (comparer.Equals(holder.Value, defaultValue))
                 {
                     // Wert nur setzen, wenn er zurzeit nicht gesetzt ist
-                    _.Value = result;
-                    _.UpdateIsDone = true;
+                    holder.Value = result;
+                    holder.UpdateIsDone = true;
                 }
             }
 
