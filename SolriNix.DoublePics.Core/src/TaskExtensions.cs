@@ -399,9 +399,8 @@ namespace SolriNix
 
             public void Execute()
             {
-                var cancellationToken = token;
                 // Cancelled before starting: nothing is queued, so the holder stays pending.
-                if (cancellationToken.IsCancellationRequested)
+                if (token.IsCancellationRequested)
                 {
                     return;
                 }
@@ -444,9 +443,7 @@ namespace SolriNix
             /// </summary>
             private bool UpdateInvoker(string debugInfo, Action<T> updateProc, DispatcherPriority priority)
             {
-                var cancellationToken = token;
-
-                if (cancellationToken.IsCancellationRequested)
+                if (token.IsCancellationRequested)
                 {
                     return false;
                 }
