@@ -171,7 +171,7 @@ namespace SolriNix.HierarchicalSettings
 					// Because && binds tighter than ||, a path is shown symbolically when it
 					// precedes the current priority numerically (unless the current file is the
 					// roaming one) or when it is the exe folder.
-					sb.AppendLine(BuildFilePath(prio, (int)prio < (int)priority && priority != StoragePriority.RoamingUserAppData || prio == StoragePriority.ExeFolder));
+					sb.AppendLine(BuildFilePath(prio, prio < priority && priority != StoragePriority.RoamingUserAppData || prio == StoragePriority.ExeFolder));
 				}
 
 				var detailedListFollows = priority == FactoryValuesDumpPriority;
@@ -404,7 +404,7 @@ namespace SolriNix.HierarchicalSettings
 					return new {key, value, prio};
 				})
 				.NonNull()
-				.Where(x => (int)x.prio <= (int)maxPriority).GroupBy(x => x.prio).ToDictionary(g => g.Key, g => g.ToDictionary(x => x.key, x => x.value));
+				.Where(x => x.prio <= maxPriority).GroupBy(x => x.prio).ToDictionary(g => g.Key, g => g.ToDictionary(x => x.key, x => x.value));
 		}
 
 		private DataContractSerializer BuildSerializer<T>()
