@@ -57,8 +57,7 @@ namespace SolriNix
 
         private static DataContractSerializer CreateSerializer<T>()
         {
-            var serializer = new DataContractSerializer(typeof(T));
-            return serializer;
+            return new DataContractSerializer(typeof(T));
         }
     }
 }

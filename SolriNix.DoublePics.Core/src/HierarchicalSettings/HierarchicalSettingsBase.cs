@@ -412,8 +412,7 @@ namespace SolriNix.HierarchicalSettings
 			// Registers HierarchicalSetting<T> (the base of each DefaultHierarchicalSetting<T>) as
 			// a known type for every registered T, so generic values of each type can round-trip.
 			var types = new HashSet<Type>(defaultDict.Values.Select(defVal => defVal.GetType().BaseType));
-			var serializer = new DataContractSerializer(typeof(T), types);
-			return serializer;
+			return new DataContractSerializer(typeof(T), types);
 		}
 
 		private IEnumerable<Tuple<string, object, StoragePriority>> EnumerateValuesInternal()

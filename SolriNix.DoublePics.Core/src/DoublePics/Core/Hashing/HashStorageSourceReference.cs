@@ -175,8 +175,7 @@ namespace SolriNix.DoublePics.Core.Hashing
             // duplicates are merged.
             if (group.Count() != 1)
             {
-                var csr = new HashStorageSourceReference(group);
-                return csr;
+                return new HashStorageSourceReference(group);
             }
             else
             {
