@@ -233,13 +233,13 @@ namespace SolriNix.DoublePics.Core
         {
             // Any load error disposes the partly loaded instance, so the handlers already created
             // for the readable patterns are released before the errors are thrown together.
-            var copy = new PatternCollection(baseFilename, readOnly, out var errors);
+            var collection = new PatternCollection(baseFilename, readOnly, out var errors);
             if (errors.Count > 0)
             {
-                DisposableHelpers.DisposeAndSetNull(ref copy);
+                DisposableHelpers.DisposeAndSetNull(ref collection);
                 throw new AggregateException("Connection to data files failed.", errors);
             }
-            return copy;
+            return collection;
         }
 
         public static void InitializePatternFactory(params Assembly[] assemblies)
