@@ -248,15 +248,15 @@ namespace SolriNix.DoublePics.Core
             // InheritedExport, every concrete subclass found in them is exported under the base
             // type and lands in AllCreators.
             using var aggCatalog = new AggregateCatalog(assemblies.Select(assembly => new AssemblyCatalog(assembly)));
-            using var db = new CompositionContainer(aggCatalog);
-            var obj = new StaticInformation();
-            AttributedModelServices.ComposeParts(db,
-                obj
+            using var container = new CompositionContainer(aggCatalog);
+            var information = new StaticInformation();
+            AttributedModelServices.ComposeParts(container,
+                information
             );
             // Assigned only after composition succeeds, so a failing composition leaves any
             // earlier creator set in place. Calling this again replaces the set, which changes the
             // known types used by later serializers.
-            staticInformation = obj;
+            staticInformation = information;
         }
 
         #endregion
