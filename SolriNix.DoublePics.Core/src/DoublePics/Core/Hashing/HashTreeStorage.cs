@@ -746,8 +746,8 @@ namespace SolriNix.DoublePics.Core.Hashing {
                     // The projection is filesPerBlock times the estimated blocks, rounded to a
                     // multiple of roundOff. For example, 12.4 × 8748 = 108475.2, which becomes
                     // 108500 with roundOff 100.
-                    Int64 m3 = (Int64) Math.Round( filesPerBlock * eT / roundOff, 0, MidpointRounding.AwayFromZero ) * roundOff;
-                    notifier( percent, m3, filesPerBlock, eT / expectedBlockCount );
+                    Int64 expectedTotalFiles = (Int64) Math.Round( filesPerBlock * eT / roundOff, 0, MidpointRounding.AwayFromZero ) * roundOff;
+                    notifier( percent, expectedTotalFiles, filesPerBlock, eT / expectedBlockCount );
                 }
                 foreach( IGrouping<String, HashStorageFile> item in items ) {
                     // A key with one entry yields that entry directly; more entries mean the same
