@@ -696,8 +696,7 @@ namespace SolriNix.DoublePics.Core.Hashing {
         public IEnumerable<HashStorageFileBase> EnumerateContents( ProgressEvent notifier = null, Int32 degreeOfParallelism = 2 ) {
             Int32 n = 0;
             Int64 total = 0;
-            const Int64 levelCount = 54 * 54;
-            Int32 expectedBlockCount = (Int32) (levelCount * Base54.Length);
+            Int32 expectedBlockCount = level1Count * Base54.Length;
             // Until the first level-1 name is complete, the estimate is every possible level-2
             // block, 54³ = 157464. The statistics callback then replaces it from a scanning
             // thread.
