@@ -1,6 +1,8 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using SolriNix.DoublePics.AppState.Search;
 using SolriNix.DoublePics.AppState.Search.Preparation;
 using SolriNix.DoublePics.AppState.UserFeedback;
@@ -66,6 +68,40 @@ namespace SolriNix.Tests.Search
 				.Execute(new DummyProgressCallback(false), AppState, search.Groups.ToArray(), false);
 			Gui.Drain();
 			Assert.Equal(new[] { false, false, true, false }, group.Select(hit => AppState.IsFlaggedForProcessing(hit.FileInfo.File)));
+		}
+
+		[Fact]
+		public void CancellingAllSearches_AfterOneEndedCancelled_LetsTheNextSearchRun()
+		{
+			OpenAppState();
+			var folder = Path.Combine(Directory, "files");
+			System.IO.Directory.CreateDirectory(folder);
+			File.WriteAllText(Path.Combine(folder, "a.dat"), "same content");
+			File.WriteAllText(Path.Combine(folder, "b.dat"), "same content");
+			AppState.ScanState.PathToAdd = folder;
+			AppState.ScanState.AddPathToQueue(false).AnalyzeImages = false;
+			Assert.True(AppState.ScanState.StartScanningWithWait(CancellationToken.None, _ => { }));
+			Gui.Drain();
+			var setup = Setup<FileHashSearchSetup>();
+			setup.HashAcronym = "MD5";
+
+			// The user cancels a search as it starts, and all searches are cancelled (as closing the
+			// database does) before the GUI has handled its end.
+			Gui.Send(_ =>
+			{
+				Task task = null;
+				for (var tries = 0; tries < 20 && task?.IsCanceled != true; tries++)
+				{
+					task = setup.ExecuteStartNewSearch(out var search);
+					search.RequestCancellation();
+					((IAsyncResult)task).AsyncWaitHandle.WaitOne();
+				}
+				Assert.True(task.IsCanceled);
+				AppState.SearchPreparation.CancelAllRunningSearches();
+			}, null);
+			Gui.Drain();
+
+			Assert.Single(Run<FileHashSearch>(setup).Groups);
 		}
 	}
 }

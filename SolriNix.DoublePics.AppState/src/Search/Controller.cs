@@ -186,7 +186,15 @@ namespace SolriNix.DoublePics.AppState.Search
             if (tasksToAwait.Length != 0)
             {
                 logger.Info("waiting for " + tasksToAwait.Length + " cancelled tasks");
-                Task.WaitAll(tasksToAwait);
+                try
+                {
+                    Task.WaitAll(tasksToAwait);
+                }
+                catch (AggregateException ex)
+                {
+                    // Searches that end cancelled or faulted are over all the same.
+                    logger.Info(ex, "cancelled tasks ended with errors");
+                }
             }
             DisposableHelpers.DisposeAndSetNull(ref this.cancelAllRunning);
             this.cancelAllRunning = new CancellationTokenSource();
