@@ -146,7 +146,7 @@ namespace SolriNix.DoublePics.AppState {
             if (!string.IsNullOrWhiteSpace(configuration.ServerUser.Value) && !string.IsNullOrWhiteSpace(configuration.ServerPassword.Value)) {
                 credential = new NetworkCredential(configuration.ServerUser.Value, configuration.ServerPassword.Value);
             }
-            return new NonPublicServerCommunicator(configuration.ServerUri.Value, LicenseInformation.Default?.VersionHolder);
+            return new NonPublicServerCommunicator(configuration.ServerUri.Value, LicenseInformation.Default?.VersionHolder) { Credentials = credential };
         }
         public void DumpCategoryContent(CatValInfo cvi, bool tryUseIntegrationManager = true) {
             this.DumpCategoryContent(cvi.XmlId, cvi.Category, cvi.Value, tryUseIntegrationManager);

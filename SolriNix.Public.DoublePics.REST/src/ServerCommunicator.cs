@@ -22,6 +22,7 @@ using System.Xml.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Bson;
 using RestSharp;
+using RestSharp.Authenticators;
 using SolriNix.Public.Basics;
 using SolriNix.Public.DoublePics.REST.Types;
 using SolriNix.Public.DoublePics.REST.Types.Categories;
@@ -44,6 +45,8 @@ namespace SolriNix.Public.DoublePics.REST
         public const int DiscoveryPort = 43210;
         public const string DiscoveryRequest = "DoublePics-Discovery";
 
+        private ICredentials credentials;
+
         /// <summary>
         /// app only labels the requests and may be null.
         /// </summary>
@@ -60,6 +63,19 @@ namespace SolriNix.Public.DoublePics.REST
         public Uri BaseUri { get; }
 
         protected RestClient Client { get; }
+
+        /// <summary>
+        /// The login sent when the server asks for one; null sends none.
+        /// </summary>
+        public ICredentials Credentials
+        {
+            get => credentials;
+            set
+            {
+                credentials = value;
+                Client.Authenticator = value == null ? null : new NtlmAuthenticator(value);
+            }
+        }
 
         /// <summary>
         /// Header values are URI-escaped, since user and machine names need not be ASCII.
@@ -398,6 +414,7 @@ namespace SolriNix.Public.DoublePics.REST
             var request = (HttpWebRequest)WebRequest.Create(new Uri(BaseUri, pathAndQuery));
             request.Method = method;
             request.UserAgent = Client.UserAgent;
+            request.Credentials = credentials;
             foreach (var header in CallerHeaders)
                 request.Headers[header.Key] = header.Value;
             if (body != null)

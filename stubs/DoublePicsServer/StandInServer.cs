@@ -28,6 +28,7 @@ namespace DoublePicsServer
         private readonly string dataFolder;
         private readonly HttpListener listener = new HttpListener();
         private Thread thread;
+        private NetworkCredential requiredLogin;
 
         public StandInServer(string dataFolder)
         {
@@ -35,6 +36,19 @@ namespace DoublePicsServer
         }
 
         public string BaseUri { get; private set; }
+
+        /// <summary>
+        /// When set, every request must log in with this user name and password (HTTP Basic).
+        /// </summary>
+        public NetworkCredential RequiredLogin
+        {
+            get => requiredLogin;
+            set
+            {
+                requiredLogin = value;
+                listener.AuthenticationSchemes = value == null ? AuthenticationSchemes.Anonymous : AuthenticationSchemes.Basic;
+            }
+        }
 
         public void Start(int port)
         {
@@ -72,6 +86,8 @@ namespace DoublePicsServer
         {
             try
             {
+                if (requiredLogin != null && !(c.User?.Identity is HttpListenerBasicIdentity login && login.Name == requiredLogin.UserName && login.Password == requiredLogin.Password))
+                    throw new HttpError(401, "wrong user name or password");
                 var rawPath = c.Request.RawUrl.Split('?')[0];
                 var path = rawPath.Trim('/').Split('/').Select(Uri.UnescapeDataString).ToArray();
                 Route(c, path);

@@ -2,12 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Xml.Linq;
 using DoublePicsServer;
 using Newtonsoft.Json;
 using SolriNix.DoublePics.AppState.UserFeedback;
 using SolriNix.DoublePics.LogicalModel;
 using SolriNix.DoublePics.StoreModel;
+using SolriNix.DoublePics.StoreModel.Helpers;
 using SolriNix.Public.DoublePics.REST.Types;
 using SolriNix.Public.DoublePics.REST.Types.Filter;
 using SolriNix.Public.DoublePics.REST.Types.Integration;
@@ -47,6 +49,26 @@ namespace SolriNix.Tests.AppStateJobs
 		{
 			ServerFile("db/main/filters.json", new[] { new FilterInfo { Name = "Large pictures", Description = "wider than 2000", Definition = new XElement("Filter") } });
 			var appState = NewDatabaseLinkedToTheServer();
+
+			appState.ConnectToDbWithWait(new DoublePicsDb(BaseFilename));
+			Gui.Drain();
+
+			Assert.Null(appState.ServerConnection.Error);
+			Assert.Equal(new[] { "Large pictures" }, appState.StoredFilters.Select(sf => sf.DataObj.Name));
+		}
+
+		[Fact]
+		public void ServerAskingForALogin_GetsTheUserAndPasswordOfTheDatabase()
+		{
+			server.RequiredLogin = new NetworkCredential("scanner", "secret");
+			ServerFile("db/main/filters.json", new[] { new FilterInfo { Name = "Large pictures", Description = "wider than 2000", Definition = new XElement("Filter") } });
+			var appState = NewDatabaseLinkedToTheServer();
+			WithAccessor(accessor => accessor.ExecuteAgainstContext($"server login", context =>
+			{
+				context.DB[DbSetting.ServerUser, true].AsString = "scanner";
+				context.DB[DbSetting.ServerPassword, true].AsString = "secret";
+				context.DB.SaveChanges();
+			}));
 
 			appState.ConnectToDbWithWait(new DoublePicsDb(BaseFilename));
 			Gui.Drain();
