@@ -29,7 +29,7 @@ namespace SolriNix.Common
   {
     private static readonly Logger logger = LogManager.GetCurrentClassLogger();
 
-    internal const string DefaultAppConfigServiceLocation = "http://webservice.solrinix.example/AppConfigService.svc";
+    internal const string DefaultAppConfigServiceLocation = "https://webservice.solrinix.example/AppConfigService.svc";
 
     private static readonly AppConfigUpdater singleton = new AppConfigUpdater();
 
@@ -265,7 +265,7 @@ namespace SolriNix.Common
 
       CustomBinding binding = new CustomBinding();
       binding.Elements.Add(new BinaryMessageEncodingBindingElement { MaxSessionSize = 131072 });
-      binding.Elements.Add(new HttpTransportBindingElement { AllowCookies = false });
+      binding.Elements.Add(new HttpsTransportBindingElement { AllowCookies = false });
       logger.Debug("calling uri '{0}'...", serviceUrl);
       EndpointAddress endpoint = new EndpointAddress(serviceUrl);
       using (AppConfigServiceClient client = new AppConfigServiceClient(binding, endpoint))

@@ -54,7 +54,7 @@ namespace SolriNix.Common.Configuration
 		private readonly ConfigurationProperty appConfigServiceLocation = new ConfigurationProperty(
 			AppConfigServiceLocationKey, 
 			typeof(string),
-			"http://webservice.vendor.example/AppConfigService.svc");
+			"https://webservice.vendor.example/AppConfigService.svc");
 		
 		private readonly ConfigurationProperty appConfigRealmName = new ConfigurationProperty(
 			AppConfigRealmNameKey, typeof (string));
@@ -124,7 +124,7 @@ namespace SolriNix.Common.Configuration
 			set { this[this.expectedClickOnceUpdateUri] = value; }
 		}
 		
-		[ConfigurationProperty(AppConfigServiceLocationKey, DefaultValue = "http://webservice.vendor.example/AppConfigService.svc")]
+		[ConfigurationProperty(AppConfigServiceLocationKey, DefaultValue = "https://webservice.vendor.example/AppConfigService.svc")]
 		public string AppConfigServiceLocation
 		{
 			get { return (string)this[this.appConfigServiceLocation]; }
