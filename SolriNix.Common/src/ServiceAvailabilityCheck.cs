@@ -73,6 +73,13 @@ namespace SolriNix.Common
 
         public static void CheckCustomIdAsync(String customId, Object userState)
         {
+            // Without a base URI the check is disabled, as in CheckCustomId, which then answers
+            // without any network access.
+            if (String.IsNullOrEmpty(SettingsSection.Instance.ServiceAvailabilityCheckBaseUri))
+            {
+                CheckCustomIdCompleted.Fire(null, new CheckCustomIdCompletedEventArgs(CheckCustomId(customId), null, false, userState));
+                return;
+            }
             var baseUri = new Uri(SettingsSection.Instance.ServiceAvailabilityCheckBaseUri);
             var wc = new WebClient();
             // A one-element array lets the lambda refer to itself, so it can detach itself from
