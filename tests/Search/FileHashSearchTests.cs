@@ -18,16 +18,7 @@ namespace SolriNix.Tests.Search
 		[Fact]
 		public void ScannedFolderWithTwoEqualFiles_GivesOneGroup_AndSmartFlaggingFlagsOneOfThem()
 		{
-			OpenAppState();
-			var folder = Path.Combine(Directory, "files");
-			System.IO.Directory.CreateDirectory(folder);
-			File.WriteAllText(Path.Combine(folder, "a.dat"), "same content");
-			File.WriteAllText(Path.Combine(folder, "b.dat"), "same content");
-			File.WriteAllText(Path.Combine(folder, "c.dat"), "other content");
-			AppState.ScanState.PathToAdd = folder;
-			AppState.ScanState.AddPathToQueue(false).AnalyzeImages = false;
-			Assert.True(AppState.ScanState.StartScanningWithWait(CancellationToken.None, _ => { }));
-			Gui.Drain();
+			ScanFolder(("a.dat", "same content"), ("b.dat", "same content"), ("c.dat", "other content"));
 
 			var setup = Setup<FileHashSearchSetup>();
 			setup.HashAcronym = "MD5";
@@ -46,15 +37,7 @@ namespace SolriNix.Tests.Search
 		[Fact]
 		public void FilesDeletedAfterTheScan_AreNotFlagged_WhenSmartFlaggingChecksThatTheFilesExist()
 		{
-			OpenAppState();
-			var folder = Path.Combine(Directory, "files");
-			System.IO.Directory.CreateDirectory(folder);
-			foreach (var name in new[] { "a.dat", "b.dat", "c.dat", "d.dat" })
-				File.WriteAllText(Path.Combine(folder, name), "same content");
-			AppState.ScanState.PathToAdd = folder;
-			AppState.ScanState.AddPathToQueue(false).AnalyzeImages = false;
-			Assert.True(AppState.ScanState.StartScanningWithWait(CancellationToken.None, _ => { }));
-			Gui.Drain();
+			var folder = ScanFolder(("a.dat", "same content"), ("b.dat", "same content"), ("c.dat", "same content"), ("d.dat", "same content"));
 			File.Delete(Path.Combine(folder, "b.dat"));
 			File.Delete(Path.Combine(folder, "d.dat"));
 
@@ -73,15 +56,7 @@ namespace SolriNix.Tests.Search
 		[Fact]
 		public void CancellingAllSearches_AfterOneEndedCancelled_LetsTheNextSearchRun()
 		{
-			OpenAppState();
-			var folder = Path.Combine(Directory, "files");
-			System.IO.Directory.CreateDirectory(folder);
-			File.WriteAllText(Path.Combine(folder, "a.dat"), "same content");
-			File.WriteAllText(Path.Combine(folder, "b.dat"), "same content");
-			AppState.ScanState.PathToAdd = folder;
-			AppState.ScanState.AddPathToQueue(false).AnalyzeImages = false;
-			Assert.True(AppState.ScanState.StartScanningWithWait(CancellationToken.None, _ => { }));
-			Gui.Drain();
+			ScanFolder(("a.dat", "same content"), ("b.dat", "same content"));
 			var setup = Setup<FileHashSearchSetup>();
 			setup.HashAcronym = "MD5";
 
@@ -102,6 +77,23 @@ namespace SolriNix.Tests.Search
 			Gui.Drain();
 
 			Assert.Single(Run<FileHashSearch>(setup).Groups);
+		}
+
+		/// <summary>
+		/// Opens the collection and scans a folder holding the given files, hashes only.
+		/// </summary>
+		private string ScanFolder(params (string Name, string Content)[] files)
+		{
+			OpenAppState();
+			var folder = Path.Combine(Directory, "files");
+			System.IO.Directory.CreateDirectory(folder);
+			foreach (var file in files)
+				File.WriteAllText(Path.Combine(folder, file.Name), file.Content);
+			AppState.ScanState.PathToAdd = folder;
+			AppState.ScanState.AddPathToQueue(false).AnalyzeImages = false;
+			Assert.True(AppState.ScanState.StartScanningWithWait(CancellationToken.None, _ => { }));
+			Gui.Drain();
+			return folder;
 		}
 	}
 }
